@@ -416,7 +416,7 @@ namespace Alritix
             for (int x = 4; x <= 27; x++)
                 for (int z = 5; z <= 26; z++)
                 {
-                    set(x, 0, z, BlockType.OakPlanks);
+                    set(x, 0, z, BlockType.FineWood);
                     bool boundary = x == 4 || x == 27 || z == 5 || z == 26;
                     bool entrance = z == 26 && x >= 15 && x <= 16;
                     // Columns stand every 5 blocks from the corners: at z 5, 10, 15, 20 and 25 on
@@ -435,7 +435,7 @@ namespace Alritix
                     // The upper floor at height 5 covers the inside except x 14 to 17, z 23 to 25,
                     // leaving an open area inside the entrance.
                     if (!boundary && (x < 14 || x > 17 || z < 23))
-                        set(x, 5, z, BlockType.OakPlanks);
+                        set(x, 5, z, BlockType.FineWood);
                 }
             for (int x = 3; x <= 28; x++)
                 for (int z = 4; z <= 27; z++)
@@ -446,10 +446,10 @@ namespace Alritix
                     // = 26 gables are filled up to the roof.
                     int rise = Math.Min(5, Math.Max(0,
                         Math.Min(x - 3, 28 - x) / 2));
-                    set(x, 9 + rise, z, BlockType.SpruceStairs);
+                    set(x, 9 + rise, z, BlockType.WoodenRoofTiles);
                     if (z == 5 || z == 26)
                         for (int height = 9; height < 9 + rise; height++)
-                            set(x, height, z, BlockType.SpruceStairs);
+                            set(x, height, z, BlockType.WoodenRoofTiles);
                 }
             // The ladder is placed after the upper floor, so it replaces the plank at (6,5,7) and
             // gives a way through.
@@ -485,7 +485,7 @@ namespace Alritix
                         for (int height = 1; height <= 5; height++)
                             set(x, height, z, MonasteryStone(x, z, height));
                         if (((x + z) & 1) == 0)
-                            set(x, 6, z, BlockType.IronBars);
+                            set(x, 6, z, BlockType.Grate);
                     }
 
                     // Cloister posts stand where (x + z) & 2 is 0, which gives two posts, then two
@@ -495,7 +495,7 @@ namespace Alritix
                         || (z == 7 || z == 24) && x >= 6 && x <= 25;
                     if (outerCloister && ((x + z) & 2) == 0)
                         for (int height = 1; height <= 4; height++)
-                            set(x, height, z, BlockType.StoneBrickWall);
+                            set(x, height, z, BlockType.CobblestoneWall);
                     if (x >= 6 && x <= 25 && z >= 7 && z <= 24
                         && (x == 6 || x == 25 || z == 7 || z == 24))
                         set(x, 5, z, BlockType.OakFence);
@@ -514,8 +514,8 @@ namespace Alritix
                                     set(x, height, z, MonasteryStone(x, z, height));
                         if (!innerBoundary)
                         {
-                            set(x, 5, z, BlockType.OakPlanks);
-                            set(x, 10, z, BlockType.OakPlanks);
+                            set(x, 5, z, BlockType.FineWood);
+                            set(x, 10, z, BlockType.FineWood);
                         }
                         set(x, 15, z, BlockType.OakFence);
                     }
@@ -552,7 +552,7 @@ namespace Alritix
                         for (int height = 1; height <= 5; height++)
                             set(x, height, z, ArenaStone(x, z, height));
                         if (((x + z) & 1) == 0)
-                            set(x, 6, z, BlockType.IronBars);
+                            set(x, 6, z, BlockType.Grate);
                     }
                     else if (distance >= 190 && distance < 440)
                     {
@@ -570,7 +570,7 @@ namespace Alritix
             foreach ((int x, int z) in new[] { (6, 6), (25, 6), (6, 25), (25, 25) })
             {
                 for (int height = 1; height <= 8; height++)
-                    set(x, height, z, BlockType.IronBars);
+                    set(x, height, z, BlockType.Grate);
                 set(x, 9, z, BlockType.RedstoneLamp);
             }
             set(11, 1, 11, BlockType.HayBlock);
@@ -659,7 +659,7 @@ namespace Alritix
                                 window ? BlockType.FrostedGlass : SpireStone(x, z, height));
                         else if (!boundary && height % 12 == 0)
                             set(x, height,
-                                z, BlockType.OakPlanks);
+                                z, BlockType.FineWood);
                     }
             }
             foreach (int height in new[] { 24, 48, 72 })

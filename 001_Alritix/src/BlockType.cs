@@ -596,5 +596,12 @@ public enum BlockType : ushort
     /// Campfire holds the highest id, so a kind added after it with the next number leaves every
     /// existing id unchanged.
     /// </summary>
-    Campfire = 495
+    Campfire = 495,
+    HayBlock = 496,
+    RedstoneLamp = 497,
+    LightningRod = 498,
+    NoteBlock = 499,
+    ChainlinkFence = 500,
+    Pumpkin = 501,
+    Road = 502
 }

@@ -66,13 +66,13 @@ public static class Blocks
     /// <summary>
     /// Recovers the sample item by subtracting the base from the block ID. Example: an item with
     /// value 7 stored as block 519 gives back 519 - 512 = 7. A result of 0 or below, or at or above
-    /// ItemType.Count, yields ItemType.None, which covers the plain FilterBasket and every ordinary
+    /// Items.Count, yields ItemType.None, which covers the plain FilterBasket and every ordinary
     /// block. This relies on no other block type having an ID from 513 to 511 + Count.
     /// </summary>
     public static ItemType FilterBasketSample(BlockType type)
     {
         int sampleValue = (int)type - FilterBasketSampleBase;
-        return sampleValue is > 0 and < (int)ItemType.Count ? (ItemType)sampleValue : ItemType.None;
+        return sampleValue is > 0 and < (int)Items.Count ? (ItemType)sampleValue : ItemType.None;
     }
     /// <summary>
     /// A basket counts whether it is empty, as the named FilterBasket ID, or holds a sample in its
@@ -86,7 +86,7 @@ public static class Blocks
     /// returns the same item.
     /// </summary>
     public static BlockType FilterBasketWithSample(ItemType item) =>
-        item <= ItemType.None || item >= ItemType.Count
+        item <= ItemType.None || (int)item >= Items.Count
             ? BlockType.FilterBasket
             : (BlockType)((int)FilterBasketSampleBase + (int)item);
 
@@ -267,9 +267,9 @@ public static class Blocks
     /// </summary>
     public static bool IsWool(BlockType t) => t >= BlockType.WoolWhite && t <= BlockType.WoolBlack;
     public static bool IsCarpet(BlockType t) => t >= BlockType.CarpetWhite && t <= BlockType.CarpetBlack;
-    public static bool IsGlazed(BlockType t) => t >= BlockType.WhiteGlazedTerracotta && t <= BlockType.BlackGlazedTerracotta;
-    public static bool IsConcretePowder(BlockType t) => t >= BlockType.WhiteConcretePowder && t <= BlockType.BlackConcretePowder;
-    public static bool IsStainedGlass(BlockType t) => t >= BlockType.WhiteStainedGlass && t <= BlockType.BlackStainedGlass;
+    public static bool IsGlazed(BlockType t) => t >= BlockType.GlazedWhite && t <= BlockType.GlazedBlack;
+    public static bool IsConcretePowder(BlockType t) => t >= BlockType.ConcretePowderWhite && t <= BlockType.ConcretePowderBlack;
+    public static bool IsStainedGlass(BlockType t) => t >= BlockType.StainedGlassWhite && t <= BlockType.StainedGlassBlack;
     /// <summary>
     /// Stained glass plus the two extra glass kinds; Occludes, IsTranslucent and LightTransparent
     /// all consult this.
@@ -293,16 +293,16 @@ public static class Blocks
             t = ShapeMaterial(t);
         // Colour families index ResourceColors by their offset from the white ID. Example: the
         // fourth terracotta ID has offset 3 and yields light_blue_terracotta.
-        if (t >= BlockType.WhiteConcrete && t <= BlockType.BlackConcrete)
-            return ResourceColors[t - BlockType.WhiteConcrete] + "_concrete";
-        if (t >= BlockType.WhiteConcretePowder && t <= BlockType.BlackConcretePowder)
-            return ResourceColors[t - BlockType.WhiteConcretePowder] + "_concrete_powder";
-        if (t >= BlockType.WhiteTerracotta && t <= BlockType.BlackTerracotta)
-            return ResourceColors[t - BlockType.WhiteTerracotta] + "_terracotta";
-        if (t >= BlockType.WhiteGlazedTerracotta && t <= BlockType.BlackGlazedTerracotta)
-            return ResourceColors[t - BlockType.WhiteGlazedTerracotta] + "_glazed_terracotta";
-        if (t >= BlockType.WhiteStainedGlass && t <= BlockType.BlackStainedGlass)
-            return ResourceColors[t - BlockType.WhiteStainedGlass] + "_stained_glass";
+        if (t >= BlockType.ConcreteWhite && t <= BlockType.ConcreteBlack)
+            return ResourceColors[t - BlockType.ConcreteWhite] + "_concrete";
+        if (t >= BlockType.ConcretePowderWhite && t <= BlockType.ConcretePowderBlack)
+            return ResourceColors[t - BlockType.ConcretePowderWhite] + "_concrete_powder";
+        if (t >= BlockType.TerracottaWhite && t <= BlockType.TerracottaBlack)
+            return ResourceColors[t - BlockType.TerracottaWhite] + "_terracotta";
+        if (t >= BlockType.GlazedWhite && t <= BlockType.GlazedBlack)
+            return ResourceColors[t - BlockType.GlazedWhite] + "_glazed_terracotta";
+        if (t >= BlockType.StainedGlassWhite && t <= BlockType.StainedGlassBlack)
+            return ResourceColors[t - BlockType.StainedGlassWhite] + "_stained_glass";
         // Carpet reuses the wool texture of the same colour, so there is no separate carpet
         // texture name.
         if (t >= BlockType.CarpetWhite && t <= BlockType.CarpetBlack)
@@ -401,16 +401,16 @@ public static class Blocks
         // Offset of the block within whichever 16-ID colour family it belongs to, or -1 for none.
         // Example: the third stained glass ID gives offset 2.
         int woolOffset =
-            t is >= BlockType.WhiteConcrete and <= BlockType.BlackConcrete ? t - BlockType.WhiteConcrete :
-            t is >= BlockType.WhiteConcretePowder and <= BlockType.BlackConcretePowder ? t - BlockType.WhiteConcretePowder :
-            t is >= BlockType.WhiteTerracotta and <= BlockType.BlackTerracotta ? t - BlockType.WhiteTerracotta :
-            t is >= BlockType.WhiteGlazedTerracotta and <= BlockType.BlackGlazedTerracotta ? t - BlockType.WhiteGlazedTerracotta :
-            t is >= BlockType.WhiteStainedGlass and <= BlockType.BlackStainedGlass ? t - BlockType.WhiteStainedGlass :
+            t is >= BlockType.ConcreteWhite and <= BlockType.ConcreteBlack ? t - BlockType.ConcreteWhite :
+            t is >= BlockType.ConcretePowderWhite and <= BlockType.ConcretePowderBlack ? t - BlockType.ConcretePowderWhite :
+            t is >= BlockType.TerracottaWhite and <= BlockType.TerracottaBlack ? t - BlockType.TerracottaWhite :
+            t is >= BlockType.GlazedWhite and <= BlockType.GlazedBlack ? t - BlockType.GlazedWhite :
+            t is >= BlockType.StainedGlassWhite and <= BlockType.StainedGlassBlack ? t - BlockType.StainedGlassWhite :
             t is >= BlockType.CarpetWhite and <= BlockType.CarpetBlack ? t - BlockType.CarpetWhite :
             -1;
         // Every colour family reuses the wool colour at the same offset, which requires the wool
         // IDs to follow the same colour order; offset 2 gives WoolMagenta.
-        if (woolOffset >= 0) { c = WoolColor(BlockType.WoolWhite + woolOffset); return true; }
+        if (woolOffset >= 0) { c = WoolColor((BlockType)((int)BlockType.WoolWhite + woolOffset)); return true; }
         bool found = true;
         // As in ResourceTextureName, related materials share one colour, for example all five
         // non-oak logs and all six fences.
@@ -482,24 +482,24 @@ public static class Blocks
     // SlabStone/SlabStoneTop pair.
     public static bool IsSlab(BlockType t) =>
         t == BlockType.SlabStone || t == BlockType.SlabStoneTop ||
-        (t >= BlockType.OakSlab && t <= BlockType.SlateTopSlab);
+        (t >= BlockType.OakSlab && t <= BlockType.SlateSlabTop);
 
     /// True for slabs that occupy the upper half of the cell.
     public static bool IsTopSlab(BlockType t) =>
         t == BlockType.SlabStoneTop ||
-        (t >= BlockType.OakSlab && t <= BlockType.SlateTopSlab && (t - BlockType.OakSlab) % 2 == 1);
+        (t >= BlockType.OakSlab && t <= BlockType.SlateSlabTop && (t - BlockType.OakSlab) % 2 == 1);
 
     // A stair is one of 8 variants per material: 4 facings (north, east,
     // south, west) times 2 vertical orientations (right-side-up or upside-down).
-    public static bool IsStairs(BlockType t) => t >= BlockType.OakStairsN && t <= BlockType.SlateTopStairsE;
+    public static bool IsStairs(BlockType t) => t >= BlockType.OakStairsNorth && t <= BlockType.SlateStairsWestTop;
 
     /// True for upside-down stairs whose full-depth block half is the top half.
     /// Right-side-up stairs use the bottom half, under a top step.
-    public static bool IsUpsideDownStairs(BlockType t) => t >= BlockType.OakTopStairsN && t <= BlockType.SlateTopStairsE;
+    public static bool IsUpsideDownStairs(BlockType t) => t >= BlockType.OakStairsNorthTop && t <= BlockType.SlateStairsWestTop;
 
     /// A vertical slab fills half the cell at full height, in 4 facings per material.
     public static bool IsVerticalSlab(BlockType t) =>
-        t >= BlockType.OakVerticalSlabN && t <= BlockType.SlateTopVerticalSlabE;
+        t >= BlockType.OakVerticalSlabNorth && t <= BlockType.SlateVerticalSlabWest;
 
     /// <summary>
     /// Reads the facing as the offset from OakVerticalSlabN modulo 4: 0 north, 1 east, 2 south, 3
@@ -507,7 +507,7 @@ public static class Blocks
     /// 0.
     /// </summary>
     public static int VerticalSlabFacing(BlockType t) =>
-        IsVerticalSlab(t) ? (t - BlockType.OakVerticalSlabN) % 4 : 0;
+        IsVerticalSlab(t) ? (t - BlockType.OakVerticalSlabNorth) % 4 : 0;
 
     /// <summary>
     /// Adds a facing offset to the material's north ID from a placement direction. The larger axis
@@ -515,7 +515,7 @@ public static class Blocks
     /// else north. Ties take the Z branch. Example: (dx, dz) = (-2, 1) adds 3, for west.
     /// </summary>
     public static BlockType VerticalSlabFacing(BlockType northVariant, int dx, int dz) =>
-        northVariant + (Math.Abs(dx) > Math.Abs(dz) ? (dx > 0 ? 1 : 3) : (dz > 0 ? 2 : 0));
+        (BlockType)((int)northVariant + (Math.Abs(dx) > Math.Abs(dz) ? (dx > 0 ? 1 : 3) : (dz > 0 ? 2 : 0)));
 
     // Rotating a placed piece only changes the facing its ID encodes; slabs
     // flip between bottom and top.
@@ -524,7 +524,7 @@ public static class Blocks
         // Slabs have no facing, so rotating flips between the bottom ID and the top ID one above
         // it.
         if (IsSlab(type))
-            return type + (IsTopSlab(type) ? -1 : 1);
+            return (BlockType)((int)type + (IsTopSlab(type) ? -1 : 1));
 
         // Only stairs, roof pieces and vertical slabs carry a facing; every other block, beams
         // included, gets -1 and is returned unchanged.
@@ -535,27 +535,27 @@ public static class Blocks
         // Moves the facing one step in the order N, E, S, W, wrapping W back to N, by removing the
         // current offset and adding the next one. Example: a west stair (facing 3) becomes type -
         // 3 + 0, the north stair of the same material and orientation.
-        return facing < 0 ? type : (BlockType)(ushort)(type - facing + (facing + 1) % 4);
+        return facing < 0 ? type : (BlockType)(ushort)((int)type - facing + (facing + 1) % 4);
     }
 
     /// An axial beam is one material in three axes. The axis is encoded by
     /// three adjacent block IDs per material: X-aligned, Y-aligned, Z-aligned,
     /// across the six beam materials in order: Wood, SpruceLog, BirchLog,
     /// JungleLog, AcaciaLog, DarkOakLog.
-    public static bool IsBeam(BlockType t) => t >= BlockType.BeamWoodX && t <= BlockType.BeamDarkOakZ;
+    public static bool IsBeam(BlockType t) => t >= BlockType.OakBeamX && t <= BlockType.DarkOakBeamZ;
 
     /// Returns 0=X, 1=Y, 2=Z for the beam axis. For non-beams returns 1 (Y).
-    public static int BeamAxis(BlockType t) => IsBeam(t) ? (t - BlockType.BeamWoodX) % 3 : 1;
+    public static int BeamAxis(BlockType t) => IsBeam(t) ? (t - BlockType.OakBeamX) % 3 : 1;
 
     /// Creates a beam block whose axis follows the given face normal.
     public static BlockType BeamFacing(BlockType xVariant, int dx, int dy, int dz) =>
-        xVariant + (dy != 0 ? 1 : (dx != 0 ? 0 : 2));
+        (BlockType)((int)xVariant + (dy != 0 ? 1 : (dx != 0 ? 0 : 2)));
 
     /// True for any roof cell.
-    public static bool IsRoofSlope(BlockType t) => t >= BlockType.RoofClayN && t <= BlockType.RoofMossyUpN;
+    public static bool IsRoofSlope(BlockType t) => t >= BlockType.ClayRoofNorth && t <= BlockType.MossyRoofWestTop;
 
     /// True for roof cells flipped ceiling-down.
-    public static bool IsUpsideDownRoof(BlockType t) => t >= BlockType.RoofCopperUpN && t <= BlockType.RoofMossyUpN;
+    public static bool IsUpsideDownRoof(BlockType t) => t >= BlockType.ClayRoofNorthTop && t <= BlockType.MossyRoofWestTop;
 
     /// Returns 0=North, 1=East, 2=South, 3=West for the roof's direction.
     /// For non-roofs returns 0.
@@ -565,12 +565,12 @@ public static class Blocks
         // is the facing.
         if (!IsRoofSlope(t))
             return 0;
-        return (t - BlockType.RoofClayN) % 4;  // 4 directions cycle: N, E, S, W
+        return (t - BlockType.ClayRoofNorth) % 4;  // 4 directions cycle: N, E, S, W
     }
 
     /// Creates a roof block with the given direction from a horizontal normal.
     public static BlockType RoofFacing(BlockType northVariant, float x, float z) =>
-        northVariant + (Math.Abs(x) > Math.Abs(z) ? (x >= 0f ? 1 : 3) : (z >= 0f ? 2 : 0));
+        (BlockType)((int)northVariant + (Math.Abs(x) > Math.Abs(z) ? (x >= 0f ? 1 : 3) : (z >= 0f ? 2 : 0)));
 
     /// Bilinear height of the roof surface at a unit horizontal position,
     /// taken from the four corner bits of the mask.
@@ -625,7 +625,7 @@ public static class Blocks
 
     /// Returns 0=North, 1=East, 2=South, 3=West for the stair's facing. For
     /// non-stair blocks returns 0.
-    public static int StairFacing(BlockType t) => IsStairs(t) ? (t - BlockType.OakStairsN) % 4 : 0;
+    public static int StairFacing(BlockType t) => IsStairs(t) ? (t - BlockType.OakStairsNorth) % 4 : 0;
 
     /// Quadrants of the stair's step, joined with a perpendicular matching
     /// neighbour into an inner or outer corner.
@@ -659,8 +659,8 @@ public static class Blocks
     /// The larger axis wins; ties resolve toward north/south.
     public static BlockType StairsFacing(BlockType northVariant, float x, float z) =>
         Math.Abs(x) > Math.Abs(z)
-            ? northVariant + (x >= 0f ? 1 : 3)  // East/West
-            : northVariant + (z >= 0f ? 2 : 0); // South/North
+            ? (BlockType)((int)northVariant + (x >= 0f ? 1 : 3))  // East/West
+            : (BlockType)((int)northVariant + (z >= 0f ? 2 : 0)); // South/North
 
     /// Maps a shaped block (slab, stair, vertical slab, beam, roof) to its
     /// base material; any other block maps to itself.
@@ -672,8 +672,8 @@ public static class Blocks
         // their own pair and map to Stone, and blocks that are not shaped come back unchanged.
         if (t is BlockType.SlabStone or BlockType.SlabStoneTop)
             return BlockType.Stone;
-        else if (t >= BlockType.OakSlab && t <= BlockType.SlateTopSlab)
-            return (t - BlockType.OakSlab) / 2 switch
+        else if (t >= BlockType.OakSlab && t <= BlockType.SlateSlabTop)
+            return ((t - BlockType.OakSlab) / 2) switch
             {
                 0 => BlockType.FineWood,
                 1 => BlockType.Cobblestone,
@@ -685,7 +685,7 @@ public static class Blocks
                 _ => BlockType.Slate,
             };
         else if (IsStairs(t))
-            return (t - BlockType.OakStairsN) % 32 / 4 switch
+            return ((t - BlockType.OakStairsNorth) % 32 / 4) switch
             {
                 0 => BlockType.FineWood,
                 1 => BlockType.Cobblestone,
@@ -697,7 +697,7 @@ public static class Blocks
                 _ => BlockType.Slate,
             };
         else if (IsVerticalSlab(t))
-            return (t - BlockType.OakVerticalSlabN) / 4 switch
+            return ((t - BlockType.OakVerticalSlabNorth) / 4) switch
             {
                 0 => BlockType.FineWood,
                 1 => BlockType.Cobblestone,
@@ -709,7 +709,7 @@ public static class Blocks
                 _ => BlockType.Slate,
             };
         else if (IsBeam(t))
-            return (t - BlockType.BeamWoodX) / 3 switch
+            return ((t - BlockType.OakBeamX) / 3) switch
             {
                 0 => BlockType.Wood,
                 1 => BlockType.SpruceLog,
@@ -719,7 +719,7 @@ public static class Blocks
                 _ => BlockType.DarkOakLog,
             };
         else if (IsRoofSlope(t))
-            return (t - BlockType.RoofClayN) % 32 / 4 switch
+            return ((t - BlockType.ClayRoofNorth) % 32 / 4) switch
             {
                 0 => BlockType.ClayRoofTiles,
                 1 => BlockType.SlateRoofTiles,
@@ -1163,7 +1163,7 @@ public static class Blocks
     /// the other range's north ID. Example: BedHeadEast (direction 1) becomes BedFootNorth + 1.
     /// </summary>
     public static BlockType OtherBedHalf(BlockType type) =>
-        (BlockType)(IsBedHead(type) ? BlockType.BedFootNorth : BlockType.BedHeadNorth) + BedDirection(type);
+        (BlockType)((int)(IsBedHead(type) ? BlockType.BedFootNorth : BlockType.BedHeadNorth) + BedDirection(type));
 
     /// <summary>
     /// Offset from this half to its partner. The foot steps one block along the bed direction to

@@ -433,7 +433,13 @@ public enum ItemType : ushort
     StonePillar,
     CarvedStonePanel,
     Campfire,
-    ArchitectsChisel
+    ArchitectsChisel,
+    Stick,
+    Paper,
+    Emerald,
+    Bone,
+    Acorn,
+    RoyalCrownLost
 }
 
 /// <summary>The kinds of mob the world can spawn.</summary>

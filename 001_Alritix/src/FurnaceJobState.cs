@@ -59,7 +59,7 @@ public sealed class FurnaceJobState
     /// counted could go back as an empty Bucket without that count overflowing.
     /// </summary>
     public static int AvailableLavaBuckets(int[] inventory) =>
-        Math.Min(inventory[(int)ItemType.LavaBucket], int.MaxValue - inventory[(int)ItemType.Bucket]);
+        Math.Min(inventory[(int)ItemType.LavaBucket], int.MaxValue - inventory[(int)ItemType.EmptyBucket]);
 
     private static bool UsesCoal(FurnaceFuel fuel) => fuel is FurnaceFuel.CoalFirst or FurnaceFuel.CoalOnly;
     private static bool UsesLava(FurnaceFuel fuel) => fuel is FurnaceFuel.CoalFirst or FurnaceFuel.LavaOnly;

@@ -67,14 +67,14 @@ public static class GreenrowVillage
         for (int sx = 9; sx <= 13; sx++)
             for (int sz = 4; sz <= 7; sz++)
             {
-                set(x + sx, ground, z + sz, BlockType.Planks);
+                set(x + sx, ground, z + sz, BlockType.FineWood);
                 set(x + sx, floorY + 3, z + sz, sx % 2 == 0 ? BlockType.WoolWhite : BlockType.WoolGreen);
                 // The north row z + 4 gets a plank counter one block high.
-                if (sz == 4) set(x + sx, floorY, z + sz, BlockType.Planks);
+                if (sz == 4) set(x + sx, floorY, z + sz, BlockType.FineWood);
                 // Fence posts three high at the four corners reach up to the awning at floorY + 3.
                 if ((sx == 9 || sx == 13) && (sz == 4 || sz == 7))
                     for (int py = 0; py < 3; py++)
-                        set(x + sx, floorY + py, z + sz, BlockType.Fence);
+                        set(x + sx, floorY + py, z + sz, BlockType.OakFence);
             }
         set(x + 11, floorY + 3, z + 5, BlockType.Torch);
 
@@ -129,19 +129,19 @@ public static class GreenrowVillage
         foreach (int sx in new[] { 10, 12 })
             set(x + sx, floorY + 2, z + 4, BlockType.Torch);
         set(x + 10, floorY + 1, z + 4, BlockType.Pumpkin);
-        set(x + 12, floorY + 1, z + 4, BlockType.Melon);
+        set(x + 12, floorY + 1, z + 4, BlockType.Watermelon2);
         // Fences close the west and east ends of the plot rows.
         for (int fz = 10; fz <= 13; fz++)
         {
-            set(x + 1, floorY, z + fz, BlockType.Fence);
-            set(x + 15, floorY, z + fz, BlockType.Fence);
+            set(x + 1, floorY, z + fz, BlockType.OakFence);
+            set(x + 15, floorY, z + fz, BlockType.OakFence);
         }
         set(x + 2, floorY, z + 7, BlockType.Dandelion);
         set(x + 6, floorY, z + 7, BlockType.Poppy);
         set(x + 14, floorY, z + 7, BlockType.Dandelion);
         // The trunk stands at (13, 2) from floorY to floorY + 3.
         for (int py = 0; py < 4; py++)
-            set(x + 13, floorY + py, z + 2, BlockType.OakLog);
+            set(x + 13, floorY + py, z + 2, BlockType.Wood);
         // Leaves form a diamond of radius 2 round the trunk at floorY + 3 and of radius 1 above
         // it. dz stops at 1, so no leaves land on row z + 4, where the stand's awning sits at that
         // height.
@@ -149,8 +149,8 @@ public static class GreenrowVillage
             for (int dz = -2; dz <= 1; dz++)
             {
                 int distance = Math.Abs(dx) + Math.Abs(dz);
-                if (distance > 0 && distance <= 2) set(x + 13 + dx, floorY + 3, z + 2 + dz, BlockType.OakLeaves);
-                if (distance <= 1) set(x + 13 + dx, floorY + 4, z + 2 + dz, BlockType.OakLeaves);
+                if (distance > 0 && distance <= 2) set(x + 13 + dx, floorY + 3, z + 2 + dz, BlockType.Leaves);
+                if (distance <= 1) set(x + 13 + dx, floorY + 4, z + 2 + dz, BlockType.Leaves);
             }
     }
 

@@ -13,7 +13,7 @@ namespace Alritix;
 /// <summary>Item definitions (names, placeable blocks, durability, combat, farming, lore items).</summary>
 public static class Items
 {
-    public const int Count = 398;
+    public const int Count = 404;
 
     /// <summary>
     /// Number of pours a full can holds. The fill level is stored in the item type itself: ten
@@ -69,7 +69,7 @@ public static class Items
         if (item == ItemType.WateringCan) return 0;
         // The ten depleted states are treated as consecutive values starting at
         // WateringCanDepleted9, and d is the offset into that run.
-        int d = item - ItemType.WateringCanDepleted9;
+        int d = item - ItemType.FilledWateringCan;
         // Items outside that run, which includes every item that is not a can, report -1.
         if (d is < 0 or > 9) return -1;
         // Offset 0 is the fullest state: WateringCanDepleted9 gives 10 - 0 = 10 pours, and offset
@@ -81,7 +81,7 @@ public static class Items
     /// Inclusive range test, so it assumes the 16 wool items run consecutively from white to black
     /// in the order of WoolColorNames. BlockFor relies on the same offset to pick the block.
     /// </summary>
-    public static bool IsWoolItem(ItemType i) => i >= ItemType.WhiteWoolItem && i <= ItemType.BlackWoolItem;
+    public static bool IsWoolItem(ItemType i) => i >= ItemType.WoolWhite && i <= ItemType.WoolBlack;
 
     /// <summary>
     /// Inverse of WateringCanPours for 0..10: pours 10 gives WateringCanDepleted9 + 0, pours 1
@@ -89,7 +89,7 @@ public static class Items
     /// the depleted run, where WateringCanPours answers -1.
     /// </summary>
     public static ItemType WateringCanWithPours(int pours)
-        => pours == 0 ? ItemType.WateringCan : (ItemType)((int)ItemType.WateringCanDepleted9 + WateringCanCapacity - pours);
+        => pours == 0 ? ItemType.WateringCan : (ItemType)((int)ItemType.FilledWateringCan + WateringCanCapacity - pours);
 
     /// <summary>
     /// Builds the display name in priority order: a can with pours left, then each 16-colour family
@@ -106,19 +106,19 @@ public static class Items
         // Each family below indexes WoolColorNames by its offset from its own white member. For
         // example, the item three past WhiteConcreteItem reads Light Blue Concrete.
         if (IsWoolItem(i))
-            return WoolColorNames[i - ItemType.WhiteWoolItem] + " Wool";
-        if (i >= ItemType.WhiteConcreteItem && i <= ItemType.BlackConcreteItem)
-            return WoolColorNames[i - ItemType.WhiteConcreteItem] + " Concrete";
-        if (i >= ItemType.WhiteConcretePowderItem && i <= ItemType.BlackConcretePowderItem)
-            return WoolColorNames[i - ItemType.WhiteConcretePowderItem] + " Concrete Powder";
-        if (i >= ItemType.WhiteTerracottaItem && i <= ItemType.BlackTerracottaItem)
-            return WoolColorNames[i - ItemType.WhiteTerracottaItem] + " Terracotta";
-        if (i >= ItemType.WhiteGlazedTerracottaItem && i <= ItemType.BlackGlazedTerracottaItem)
-            return WoolColorNames[i - ItemType.WhiteGlazedTerracottaItem] + " Glazed Terracotta";
-        if (i >= ItemType.WhiteStainedGlassItem && i <= ItemType.BlackStainedGlassItem)
-            return WoolColorNames[i - ItemType.WhiteStainedGlassItem] + " Stained Glass";
-        if (i >= ItemType.WhiteCarpetItem && i <= ItemType.BlackCarpetItem)
-            return WoolColorNames[i - ItemType.WhiteCarpetItem] + " Carpet";
+            return WoolColorNames[i - ItemType.WoolWhite] + " Wool";
+        if (i >= ItemType.ConcreteWhite && i <= ItemType.ConcreteBlack)
+            return WoolColorNames[i - ItemType.ConcreteWhite] + " Concrete";
+        if (i >= ItemType.ConcretePowderWhite && i <= ItemType.ConcretePowderBlack)
+            return WoolColorNames[i - ItemType.ConcretePowderWhite] + " Concrete Powder";
+        if (i >= ItemType.TerracottaWhite && i <= ItemType.TerracottaBlack)
+            return WoolColorNames[i - ItemType.TerracottaWhite] + " Terracotta";
+        if (i >= ItemType.GlazedWhite && i <= ItemType.GlazedBlack)
+            return WoolColorNames[i - ItemType.GlazedWhite] + " Glazed Terracotta";
+        if (i >= ItemType.StainedGlassWhite && i <= ItemType.StainedGlassBlack)
+            return WoolColorNames[i - ItemType.StainedGlassWhite] + " Stained Glass";
+        if (i >= ItemType.CarpetWhite && i <= ItemType.CarpetBlack)
+            return WoolColorNames[i - ItemType.CarpetWhite] + " Carpet";
         // Items with no arm here, such as Grass, Torch or Shield, fall through to ToString and
         // show the bare enum identifier. A new item without an entry therefore still gets a name
         // instead of an exception.
@@ -408,13 +408,13 @@ public static class Items
     {
         // Wool maps by offset: the item n past WhiteWoolItem places Blocks.Wool + n. The block run
         // must therefore be in the same colour order as the item run.
-        if (IsWoolItem(i)) return Blocks.Wool + (ushort)(i - ItemType.WhiteWoolItem);
+        if (IsWoolItem(i)) return BlockType.WoolWhite + (ushort)(i - ItemType.WoolWhite);
         // Every raw item value from WhiteConcreteItem through LastRangedBlockItem maps by one
         // shared offset from Blocks.Concrete. All coloured families in that span must lie in the
         // same order, with no gaps, in both enums. Adding an item inside the span shifts the block
         // chosen for every item after it.
-        if (i >= ItemType.WhiteConcreteItem && (int)i <= LastRangedBlockItem)
-            return Blocks.Concrete + (ushort)(i - ItemType.WhiteConcreteItem);
+        if (i >= ItemType.ConcreteWhite && (int)i <= LastRangedBlockItem)
+            return BlockType.ConcreteWhite + (ushort)(i - ItemType.ConcreteWhite);
         // Items that match neither range nor an arm get Air, which IsBlock reads as not placeable.
         // Directional blocks always come back as one fixed variant (SignNorth, the North stairs,
         // vertical slabs and roofs, the X beams); BlockFor never chooses another.

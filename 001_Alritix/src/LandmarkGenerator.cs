@@ -443,7 +443,7 @@ public sealed class LandmarkGenerator(
                 case BlockType.Basalt:
                 case BlockType.SmoothBasalt:
                 case BlockType.Tuff:
-                case >= BlockType.OakLog and <= BlockType.JungleLeaves:
+                case >= BlockType.Wood and <= BlockType.Leaves:
                     return y;
             }
         }

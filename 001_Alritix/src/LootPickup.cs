@@ -154,7 +154,7 @@ public static class LootPickup
 
     public static int[] MiningYield(BlockType block, Random random, bool rollLeafBonus = true)
     {
-        var counts = new int[398];
+        var counts = new int[Items.Count];
         var drop = Blocks.IsDoor(block) ? ItemType.Door : Mining.Drop(block);
         // A grown mushroom drops two of its item; any other block with a drop gives one.
         if (drop is not ItemType.None) counts[(int)drop] = Blocks.IsGrownMushroom(block) ? 2 : 1;
@@ -171,7 +171,7 @@ public static class LootPickup
         // random.Next(1, 3) adds one or two seeds.
         if (seed is not ItemType.None) counts[(int)seed] += random.Next(1, 3);
         if (block is BlockType.TallGrass && random.NextDouble() < 0.18)
-            counts[(int)ItemType.Clay]++;
+            counts[(int)ItemType.Seeds]++;
         // Grass is an ordinary ground cover as well as a crop surface.
         // Breaking it can rarely reveal vegetable seeds without a plot.
         // Keep the chance modest: grass is renewed continuously and should
@@ -193,7 +193,7 @@ public static class LootPickup
         if (rollLeafBonus && block is BlockType.Leaves or BlockType.AutumnLeaves)
         {
             if (random.NextDouble() < 0.08) counts[(int)ItemType.Stick]++;
-            if (random.NextDouble() < 0.22) counts[(int)ItemType.Sapling]++;
+            if (random.NextDouble() < 0.22) counts[(int)ItemType.Sprout]++;
         }
         return counts;
     }

@@ -21,15 +21,15 @@ public static class PlayerResourceCodec
             throw new ArgumentNullException(nameof(writer));
         if (inventory == null)
             throw new ArgumentNullException(nameof(inventory));
-        // Anything over 398 slots is refused before any bytes are written, so a failed call leaves
+        // Anything over Items.Count slots is refused before any bytes are written, so a failed call leaves
         // the writer untouched.
-        if (inventory.Length > 398)
+        if (inventory.Length > Items.Count)
         {
             throw new InvalidDataException(
                 "Inventory exceeds the protocol item count.");
         }
         int length = inventory.Length;
-        // Trailing empty slots are dropped, but never below minimumLength. A 398-slot inventory
+        // Trailing empty slots are dropped, but never below minimumLength. A full inventory
         // whose last non-zero slot is at index 99 writes 361 entries. An inventory shorter than
         // minimumLength is written in full.
         while (length > minimumLength && inventory[length - 1] == 0)
@@ -45,7 +45,7 @@ public static class PlayerResourceCodec
             throw new ArgumentNullException(nameof(reader));
         // The array comes back at the written length, so trimmed trailing zeros show up as a
         // shorter array.
-        int length = ReadLength(reader, 398, "inventory");
+        int length = ReadLength(reader, Items.Count, "inventory");
         int[] inventory = new int[length];
         for (int slot = 0; slot < length; slot++)
             inventory[slot] = reader.ReadInt32();

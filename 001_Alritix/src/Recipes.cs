@@ -21,21 +21,21 @@ public static class Recipes
     /// <summary>
     /// A torch burning charcoal fuel: 4 torches from charcoal on planks.
     /// </summary>
-    public static readonly Recipe CharcoalTorch = new(ItemType.Torch, 4, (ItemType.Planks, 1), (ItemType.Charcoal, 1));
+    public static readonly Recipe CharcoalTorch = new(ItemType.Torch, 4, (ItemType.FineWood, 1), (ItemType.Charcoal, 1));
 
     /// <summary>
     /// Hand-craftable recipes.
     /// </summary>
     public static readonly Recipe[] Hand =
     [
-        new(ItemType.CraftingTable, 1, (ItemType.Planks, 4)),
+        new(ItemType.CraftingTable, 1, (ItemType.FineWood, 4)),
         new(ItemType.FineWood, 4, (ItemType.Wood, 1)),
-        new(ItemType.FineWood, 4, (ItemType.LightWood, 1)),
-        new(ItemType.FineWood, 4, (ItemType.DarkWood, 1)),
-        new(ItemType.FineWood, 4, (ItemType.Bark, 1)),
-        new(ItemType.FineWood, 4, (ItemType.LightBark, 1)),
-        new(ItemType.FineWood, 4, (ItemType.DarkBark, 1)),
-        new(ItemType.Torch, 4, (ItemType.Planks, 1), (ItemType.Coal, 1)),
+        new(ItemType.FineWood, 4, (ItemType.BirchLog, 1)),
+        new(ItemType.FineWood, 4, (ItemType.DarkOakLog, 1)),
+        new(ItemType.FineWood, 4, (ItemType.SpruceLog, 1)),
+        new(ItemType.FineWood, 4, (ItemType.AcaciaLog, 1)),
+        new(ItemType.FineWood, 4, (ItemType.JungleLog, 1)),
+        new(ItemType.Torch, 4, (ItemType.FineWood, 1), (ItemType.Coal, 1)),
         CharcoalTorch,
     ];
 
@@ -45,9 +45,9 @@ public static class Recipes
     /// </summary>
     public static readonly Recipe[] Masonry =
     [
-        new(ItemType.StoneTrim, 1, (ItemType.Cobblestone, 1)),
-        new(ItemType.StonePillar, 1, (ItemType.Cobblestone, 1)),
-        new(ItemType.CarvedStonePanel, 1, (ItemType.Cobblestone, 1)),
+        new(ItemType.StoneTrim, 1, (ItemType.Stone, 1)),
+        new(ItemType.StonePillar, 1, (ItemType.Stone, 1)),
+        new(ItemType.CarvedStonePanel, 1, (ItemType.Stone, 1)),
     ];
 
     /// <summary>
@@ -55,76 +55,76 @@ public static class Recipes
     /// </summary>
     public static readonly Recipe[] TableOnly =
     [
-        new(ItemType.ArchitectsChisel, 1, (ItemType.IronIngot, 1), (ItemType.Planks, 1)),
+        new(ItemType.ArchitectsChisel, 1, (ItemType.IronIngot, 1), (ItemType.FineWood, 1)),
         new(ItemType.Lantern, 1, (ItemType.CopperIngot, 2), (ItemType.Stick, 1), (ItemType.Torch, 1)),
-        new(ItemType.WoodPickaxe, 1, (ItemType.Planks, 3)),
-        new(ItemType.WoodShovel, 1, (ItemType.Planks, 1)),
-        new(ItemType.WoodAxe, 1, (ItemType.Planks, 3)),
-        new(ItemType.WoodSword, 1, (ItemType.Planks, 2)),
-        new(ItemType.WoodHoe, 1, (ItemType.Planks, 2)),
-        new(ItemType.StonePickaxe, 1, (ItemType.Cobblestone, 3), (ItemType.Planks, 1)),
-        new(ItemType.StoneShovel, 1, (ItemType.Cobblestone, 1), (ItemType.Planks, 1)),
-        new(ItemType.StoneAxe, 1, (ItemType.Cobblestone, 3), (ItemType.Planks, 1)),
-        new(ItemType.StoneSword, 1, (ItemType.Cobblestone, 2), (ItemType.Planks, 1)),
-        new(ItemType.StoneHoe, 1, (ItemType.Cobblestone, 2), (ItemType.Planks, 1)),
-        new(ItemType.CopperPickaxe, 1, (ItemType.CopperIngot, 3), (ItemType.Planks, 1)),
-        new(ItemType.CopperShovel, 1, (ItemType.CopperIngot, 1), (ItemType.Planks, 1)),
-        new(ItemType.CopperAxe, 1, (ItemType.CopperIngot, 3), (ItemType.Planks, 1)),
-        new(ItemType.CopperSword, 1, (ItemType.CopperIngot, 2), (ItemType.Planks, 1)),
-        new(ItemType.CopperHoe, 1, (ItemType.CopperIngot, 2), (ItemType.Planks, 1)),
-        new(ItemType.IronPickaxe, 1, (ItemType.IronIngot, 3), (ItemType.Planks, 1)),
-        new(ItemType.IronShovel, 1, (ItemType.IronIngot, 1), (ItemType.Planks, 1)),
-        new(ItemType.IronAxe, 1, (ItemType.IronIngot, 3), (ItemType.Planks, 1)),
-        new(ItemType.IronSword, 1, (ItemType.IronIngot, 2), (ItemType.Planks, 1)),
-        new(ItemType.IronHoe, 1, (ItemType.IronIngot, 2), (ItemType.Planks, 1)),
-        new(ItemType.GoldPickaxe, 1, (ItemType.GoldIngot, 3), (ItemType.Planks, 1)),
-        new(ItemType.GoldShovel, 1, (ItemType.GoldIngot, 1), (ItemType.Planks, 1)),
-        new(ItemType.GoldAxe, 1, (ItemType.GoldIngot, 3), (ItemType.Planks, 1)),
-        new(ItemType.GoldSword, 1, (ItemType.GoldIngot, 2), (ItemType.Planks, 1)),
-        new(ItemType.GoldHoe, 1, (ItemType.GoldIngot, 2), (ItemType.Planks, 1)),
-        new(ItemType.DiamondPickaxe, 1, (ItemType.Diamond, 3), (ItemType.Planks, 1)),
-        new(ItemType.DiamondShovel, 1, (ItemType.Diamond, 1), (ItemType.Planks, 1)),
-        new(ItemType.DiamondAxe, 1, (ItemType.Diamond, 3), (ItemType.Planks, 1)),
-        new(ItemType.DiamondSword, 1, (ItemType.Diamond, 2), (ItemType.Planks, 1)),
-        new(ItemType.DiamondHoe, 1, (ItemType.Diamond, 2), (ItemType.Planks, 1)),
-        new(ItemType.Ladder, 4, (ItemType.Planks, 3)),
-        new(ItemType.Bow, 1, (ItemType.Planks, 3)),
-        new(ItemType.FishingRod, 1, (ItemType.Planks, 3), (ItemType.String, 2)),
-        new(ItemType.Arrow, 8, (ItemType.Planks, 1), (ItemType.Cobblestone, 1)),
+        new(ItemType.WoodPickaxe, 1, (ItemType.FineWood, 3)),
+        new(ItemType.WoodShovel, 1, (ItemType.FineWood, 1)),
+        new(ItemType.WoodAxe, 1, (ItemType.FineWood, 3)),
+        new(ItemType.WoodSword, 1, (ItemType.FineWood, 2)),
+        new(ItemType.WoodHoe, 1, (ItemType.FineWood, 2)),
+        new(ItemType.StonePickaxe, 1, (ItemType.Stone, 3), (ItemType.FineWood, 1)),
+        new(ItemType.StoneShovel, 1, (ItemType.Stone, 1), (ItemType.FineWood, 1)),
+        new(ItemType.StoneAxe, 1, (ItemType.Stone, 3), (ItemType.FineWood, 1)),
+        new(ItemType.StoneSword, 1, (ItemType.Stone, 2), (ItemType.FineWood, 1)),
+        new(ItemType.StoneHoe, 1, (ItemType.Stone, 2), (ItemType.FineWood, 1)),
+        new(ItemType.CopperPickaxe, 1, (ItemType.CopperIngot, 3), (ItemType.FineWood, 1)),
+        new(ItemType.CopperShovel, 1, (ItemType.CopperIngot, 1), (ItemType.FineWood, 1)),
+        new(ItemType.CopperAxe, 1, (ItemType.CopperIngot, 3), (ItemType.FineWood, 1)),
+        new(ItemType.CopperSword, 1, (ItemType.CopperIngot, 2), (ItemType.FineWood, 1)),
+        new(ItemType.CopperHoe, 1, (ItemType.CopperIngot, 2), (ItemType.FineWood, 1)),
+        new(ItemType.IronPickaxe, 1, (ItemType.IronIngot, 3), (ItemType.FineWood, 1)),
+        new(ItemType.IronShovel, 1, (ItemType.IronIngot, 1), (ItemType.FineWood, 1)),
+        new(ItemType.IronAxe, 1, (ItemType.IronIngot, 3), (ItemType.FineWood, 1)),
+        new(ItemType.IronSword, 1, (ItemType.IronIngot, 2), (ItemType.FineWood, 1)),
+        new(ItemType.IronHoe, 1, (ItemType.IronIngot, 2), (ItemType.FineWood, 1)),
+        new(ItemType.GoldPickaxe, 1, (ItemType.GoldIngot, 3), (ItemType.FineWood, 1)),
+        new(ItemType.GoldShovel, 1, (ItemType.GoldIngot, 1), (ItemType.FineWood, 1)),
+        new(ItemType.GoldAxe, 1, (ItemType.GoldIngot, 3), (ItemType.FineWood, 1)),
+        new(ItemType.GoldSword, 1, (ItemType.GoldIngot, 2), (ItemType.FineWood, 1)),
+        new(ItemType.GoldHoe, 1, (ItemType.GoldIngot, 2), (ItemType.FineWood, 1)),
+        new(ItemType.DiamondPickaxe, 1, (ItemType.Diamond, 3), (ItemType.FineWood, 1)),
+        new(ItemType.DiamondShovel, 1, (ItemType.Diamond, 1), (ItemType.FineWood, 1)),
+        new(ItemType.DiamondAxe, 1, (ItemType.Diamond, 3), (ItemType.FineWood, 1)),
+        new(ItemType.DiamondSword, 1, (ItemType.Diamond, 2), (ItemType.FineWood, 1)),
+        new(ItemType.DiamondHoe, 1, (ItemType.Diamond, 2), (ItemType.FineWood, 1)),
+        new(ItemType.Ladder, 4, (ItemType.FineWood, 3)),
+        new(ItemType.Bow, 1, (ItemType.FineWood, 3)),
+        new(ItemType.FishingRod, 1, (ItemType.FineWood, 3), (ItemType.String, 2)),
+        new(ItemType.Arrow, 8, (ItemType.FineWood, 1), (ItemType.Stone, 1)),
         new(ItemType.Bread, 1, (ItemType.Wheat, 3)),
-        new(ItemType.Furnace, 1, (ItemType.Cobblestone, 8)),
-        new(ItemType.Campfire, 1, (ItemType.Cobblestone, 4), (ItemType.Planks, 3)),
-        new(ItemType.MasonryBench, 1, (ItemType.Cobblestone, 4), (ItemType.Planks, 2)),
-        new(ItemType.Shield, 1, (ItemType.IronIngot, 4), (ItemType.Planks, 2)),
-        new(ItemType.CartographyTable, 1, (ItemType.Planks, 4), (ItemType.Stick, 2)),
-        new(ItemType.Map, 1, (ItemType.Leather, 1), (ItemType.Planks, 4)),
+        new(ItemType.Furnace, 1, (ItemType.Stone, 8)),
+        new(ItemType.Campfire, 1, (ItemType.Stone, 4), (ItemType.FineWood, 3)),
+        new(ItemType.MasonryBench, 1, (ItemType.Stone, 4), (ItemType.FineWood, 2)),
+        new(ItemType.Shield, 1, (ItemType.IronIngot, 4), (ItemType.FineWood, 2)),
+        new(ItemType.CartographyTable, 1, (ItemType.FineWood, 4), (ItemType.Stick, 2)),
+        new(ItemType.Map, 1, (ItemType.Leather, 1), (ItemType.FineWood, 4)),
         new(ItemType.HomeCompass, 1, (ItemType.CopperIngot, 2), (ItemType.IronIngot, 1), (ItemType.Stick, 1)),
-        new(ItemType.Boat, 1, (ItemType.Planks, 5)),
-        new(ItemType.ScoutGlider, 1, (ItemType.Planks, 12), (ItemType.WoolWhite, 6), (ItemType.IronIngot, 2), (ItemType.String, 4)),
-        new(ItemType.Door, 1, (ItemType.Planks, 6)),
-        new(ItemType.PressurePlate, 1, (ItemType.Planks, 2)),
-        new(ItemType.Chest, 1, (ItemType.Planks, 8)),
-        new(ItemType.Hopper, 1, (ItemType.CopperIngot, 4), (ItemType.Cobblestone, 2)),
-        new(ItemType.Rail, 16, (ItemType.Planks, 2), (ItemType.IronIngot, 2)),
+        new(ItemType.Boat, 1, (ItemType.FineWood, 5)),
+        new(ItemType.ScoutGlider, 1, (ItemType.FineWood, 12), (ItemType.WoolWhite, 6), (ItemType.IronIngot, 2), (ItemType.String, 4)),
+        new(ItemType.Door, 1, (ItemType.FineWood, 6)),
+        new(ItemType.PressurePlate, 1, (ItemType.FineWood, 2)),
+        new(ItemType.Chest, 1, (ItemType.FineWood, 8)),
+        new(ItemType.Hopper, 1, (ItemType.CopperIngot, 4), (ItemType.Stone, 2)),
+        new(ItemType.Rail, 16, (ItemType.FineWood, 2), (ItemType.IronIngot, 2)),
         new(ItemType.RailTerminal, 2, (ItemType.Rail, 2), (ItemType.GoldIngot, 1)),
-        new(ItemType.LiftStop, 2, (ItemType.Planks, 4), (ItemType.CopperIngot, 2)),
-        new(ItemType.LiftPlatform, 1, (ItemType.Planks, 6), (ItemType.IronIngot, 2), (ItemType.String, 4)),
+        new(ItemType.LiftStop, 2, (ItemType.FineWood, 4), (ItemType.CopperIngot, 2)),
+        new(ItemType.LiftPlatform, 1, (ItemType.FineWood, 6), (ItemType.IronIngot, 2), (ItemType.String, 4)),
         new(ItemType.CargoCart, 1, (ItemType.Chest, 1), (ItemType.IronIngot, 4)),
-        new(ItemType.SluiceGate, 1, (ItemType.Planks, 4), (ItemType.CopperIngot, 2)),
-        new(ItemType.FilterBasket, 1, (ItemType.Planks, 3), (ItemType.String, 2), (ItemType.CopperIngot, 1)),
-        new(ItemType.Bed, 1, (ItemType.WoolWhite, 3), (ItemType.Planks, 3)),
-        new(ItemType.StoneBricks, 4, (ItemType.Cobblestone, 4)),
-        new(ItemType.MossyCobblestone, 1, (ItemType.Cobblestone, 1), (ItemType.Leaves, 1)),
-        new(ItemType.MossyCobblestone, 1, (ItemType.Cobblestone, 1), (ItemType.Sapling, 1)),
+        new(ItemType.SluiceGate, 1, (ItemType.FineWood, 4), (ItemType.CopperIngot, 2)),
+        new(ItemType.FilterBasket, 1, (ItemType.FineWood, 3), (ItemType.String, 2), (ItemType.CopperIngot, 1)),
+        new(ItemType.Bed, 1, (ItemType.WoolWhite, 3), (ItemType.FineWood, 3)),
+        new(ItemType.StoneBricks, 4, (ItemType.Stone, 4)),
+        new(ItemType.MossyCobblestone, 1, (ItemType.Stone, 1), (ItemType.Leaves, 1)),
+        new(ItemType.MossyCobblestone, 1, (ItemType.Stone, 1), (ItemType.Sprout, 1)),
         new(ItemType.StoneSlab, 6, (ItemType.StoneBricks, 3)),
-        new(ItemType.Bookshelf, 1, (ItemType.Planks, 6)),
-        new(ItemType.Sign, 3, (ItemType.Planks, 6)),
+        new(ItemType.Bookshelf, 1, (ItemType.FineWood, 6)),
+        new(ItemType.Sign, 3, (ItemType.FineWood, 6)),
         new(ItemType.GoldBlock, 1, (ItemType.GoldIngot, 9)),
         new(ItemType.GoldIngot, 9, (ItemType.GoldBlock, 1)),
         new(ItemType.IronBlock, 1, (ItemType.IronIngot, 9)),
         new(ItemType.IronIngot, 9, (ItemType.IronBlock, 1)),
-        new(ItemType.RedDye, 1, (ItemType.Rose, 1)),
-        new(ItemType.YellowDye, 1, (ItemType.DeadBush, 1)),
+        new(ItemType.RedDye, 1, (ItemType.Poppy, 1)),
+        new(ItemType.YellowDye, 1, (ItemType.Dandelion, 1)),
         new(ItemType.WoolWhite, 1, (ItemType.String, 4)),
         new(ItemType.WoolRed, 1, (ItemType.WoolWhite, 1), (ItemType.RedDye, 1)),
         new(ItemType.WoolYellow, 1, (ItemType.WoolWhite, 1), (ItemType.YellowDye, 1)),
@@ -132,14 +132,14 @@ public static class Recipes
         new(ItemType.LeatherChestplate, 1, (ItemType.Leather, 8)),
         new(ItemType.LeatherLeggings, 1, (ItemType.Leather, 7)),
         new(ItemType.LeatherBoots, 1, (ItemType.Leather, 4)),
-        new(ItemType.WoodHelmet, 1, (ItemType.Planks, 5)),
-        new(ItemType.WoodChestplate, 1, (ItemType.Planks, 8)),
-        new(ItemType.WoodLeggings, 1, (ItemType.Planks, 7)),
-        new(ItemType.WoodBoots, 1, (ItemType.Planks, 4)),
-        new(ItemType.StoneHelmet, 1, (ItemType.Cobblestone, 5)),
-        new(ItemType.StoneChestplate, 1, (ItemType.Cobblestone, 8)),
-        new(ItemType.StoneLeggings, 1, (ItemType.Cobblestone, 7)),
-        new(ItemType.StoneBoots, 1, (ItemType.Cobblestone, 4)),
+        new(ItemType.WoodHelmet, 1, (ItemType.FineWood, 5)),
+        new(ItemType.WoodChestplate, 1, (ItemType.FineWood, 8)),
+        new(ItemType.WoodLeggings, 1, (ItemType.FineWood, 7)),
+        new(ItemType.WoodBoots, 1, (ItemType.FineWood, 4)),
+        new(ItemType.StoneHelmet, 1, (ItemType.Stone, 5)),
+        new(ItemType.StoneChestplate, 1, (ItemType.Stone, 8)),
+        new(ItemType.StoneLeggings, 1, (ItemType.Stone, 7)),
+        new(ItemType.StoneBoots, 1, (ItemType.Stone, 4)),
         new(ItemType.CopperHelmet, 1, (ItemType.CopperIngot, 5)),
         new(ItemType.CopperChestplate, 1, (ItemType.CopperIngot, 8)),
         new(ItemType.CopperLeggings, 1, (ItemType.CopperIngot, 7)),
@@ -169,17 +169,17 @@ public static class Recipes
     /// </summary>
     public static readonly Recipe[] Smelting =
     [
-        new(ItemType.IronIngot, 1, (ItemType.IronOre, 1), (ItemType.Coal, 1)),
-        new(ItemType.CopperIngot, 1, (ItemType.CopperOre, 1), (ItemType.Coal, 1)),
-        new(ItemType.GoldIngot, 1, (ItemType.GoldOre, 1), (ItemType.Coal, 1)),
-        new(ItemType.SmoothStone, 1, (ItemType.Cobblestone, 1), (ItemType.Coal, 1)),
+        new(ItemType.IronIngot, 1, (ItemType.IronRaw, 1), (ItemType.Coal, 1)),
+        new(ItemType.CopperIngot, 1, (ItemType.RawCopper, 1), (ItemType.Coal, 1)),
+        new(ItemType.GoldIngot, 1, (ItemType.RawGold, 1), (ItemType.Coal, 1)),
+        new(ItemType.SmoothStone, 1, (ItemType.Stone, 1), (ItemType.Coal, 1)),
         new(ItemType.Glass, 1, (ItemType.Sand, 1), (ItemType.Coal, 1)),
-        new(ItemType.Porkchop, 1, (ItemType.RawPork, 1), (ItemType.Coal, 1)),
+        new(ItemType.Porkchop, 1, (ItemType.RawPorkchop, 1), (ItemType.Coal, 1)),
         new(ItemType.Mutton, 1, (ItemType.RawMutton, 1), (ItemType.Coal, 1)),
         new(ItemType.Steak, 1, (ItemType.RawBeef, 1), (ItemType.Coal, 1)),
         new(ItemType.Charcoal, 1, (ItemType.Wood, 1), (ItemType.Coal, 1)),
         new(ItemType.MushroomStew, 1, (ItemType.BrownMushroom, 1), (ItemType.RedMushroom, 1), (ItemType.Paper, 1), (ItemType.Coal, 1)),
-        new(ItemType.PorkRoast, 1, (ItemType.RawPork, 1), (ItemType.RedMushroom, 1), (ItemType.Emerald, 1), (ItemType.Coal, 1)),
+        new(ItemType.PorkRoast, 1, (ItemType.RawPorkchop, 1), (ItemType.RedMushroom, 1), (ItemType.Emerald, 1), (ItemType.Coal, 1)),
         new(ItemType.BeefPie, 1, (ItemType.RawBeef, 1), (ItemType.Wheat, 3), (ItemType.Paper, 1), (ItemType.Coal, 1)),
     ];
 
@@ -230,18 +230,18 @@ public static class Recipes
         // The check compares underlying enum values and is inclusive at both ends. WoolFirst and
         // WoolLast themselves return the wool price, and so does any value that lies numerically
         // between them, whether or not it has a name in the enum.
-        if (item >= ItemType.WoolFirst && item <= ItemType.WoolLast)
+        if (item >= ItemType.WoolWhite && item <= ItemType.WoolBlack)
         {
-            // For example, SheepHerderPrice(ItemType.WoolFirst) returns 6 here, and no other check
+            // For example, SheepHerderPrice(ItemType.WoolWhite) returns 6 here, and no other check
             // is reached.
             return SheepHerderWoolPrice;
         }
 
         // This range is tested only after the wool range fails. If the two ranges ever overlapped,
         // the items they share would be priced as wool.
-        if (item >= ItemType.CarpetFirst && item <= ItemType.CarpetLast)
+        if (item >= ItemType.CarpetWhite && item <= ItemType.CarpetBlack)
         {
-            // For example, ItemType.CarpetLast skips the wool test and returns 4.
+            // For example, ItemType.CarpetBlack skips the wool test and returns 4.
             return SheepHerderCarpetPrice;
         }
 
@@ -271,7 +271,7 @@ public static class Recipes
         // inclusive, giving WoolLast - WoolFirst + 1 entries. Any unnamed value in a gap would be
         // added as well, which matches the range test in SheepHerderPrice, so every listed entry
         // gets a nonzero price.
-        for (ItemType wool = ItemType.WoolFirst; wool <= ItemType.WoolLast; wool++)
+        for (ItemType wool = ItemType.WoolWhite; wool <= ItemType.WoolBlack; wool++)
         {
             // No ingredient pairs are passed, so the entry carries only the item and a count of 1.
             // Nothing in the call holds a price; the wool price lives only in SheepHerderPrice.
@@ -280,7 +280,7 @@ public static class Recipes
 
         // Carpets are appended only after every wool. With 16 wools, the first carpet therefore
         // sits at index 16 and the last at 31, and this order is the shop-list order.
-        for (ItemType carpet = ItemType.CarpetFirst; carpet <= ItemType.CarpetLast; carpet++)
+        for (ItemType carpet = ItemType.CarpetWhite; carpet <= ItemType.CarpetBlack; carpet++)
         {
             // Like the wool entries, each carpet entry has no ingredients and a count of 1. Its
             // price of 4 comes from SheepHerderPrice's carpet range, not from this call.

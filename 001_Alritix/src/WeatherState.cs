@@ -30,9 +30,9 @@ public sealed class WeatherState
     public bool IsStorm => Kind == WeatherKind.Thunderstorm;
 
     /// <summary>Fraction to knock off ambient/sky light; 0 = full sun.</summary>
-    public float SkyDimming => WeatherLighting.For(Kind, Intensity).Dimming;
+    public float SkyDimming => 1 - WeatherLighting.For(Kind, Intensity).CeilingMul;
     /// <summary>0..1 fog blend toward the fog colour.</summary>
-    public float FogAmount => WeatherLighting.For(Kind, Intensity).Fog;
+    public float FogAmount => WeatherLighting.For(Kind, Intensity).DayNightMix;
 
     public string DisplayName => Kind switch
     {

@@ -196,7 +196,7 @@ public sealed class WorldweaverBroker
             message = conflict
                 ? "Result conflicts with another contributor; requesting a tie-breaker."
                 : "Result recorded; waiting for an independent contributor.";
-            return conflict ? WorldweaverSubmissionOutcome.TieBreaker : WorldweaverSubmissionOutcome.Pending;
+            return conflict ? WorldweaverSubmissionOutcome.Conflicted : WorldweaverSubmissionOutcome.Recorded;
         }
     }
 

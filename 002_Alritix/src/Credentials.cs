@@ -160,7 +160,7 @@ public class DropPile
     /// <summary>
     /// One count per index; a pile whose entries are all zero or less reports empty.
     /// </summary>
-    public readonly int[] Counts = new int[398];
+    public readonly int[] Counts = new int[Items.Count];
     public bool IsEmpty()
     {
         foreach (var v in Counts) if (v > 0) return false;

@@ -117,7 +117,7 @@ public sealed class MobExplosionSalvage
     /// The array has a fixed length of 398 and is readonly, so the reference never changes even
     /// though its entries can.
     /// </summary>
-    public readonly int[] Counts = new int[398];
+    public readonly int[] Counts = new int[Items.Count];
     /// <summary>
     /// Returns true when no entry is positive, so an all-zero or negative-only array counts as
     /// empty. The scan stops at the first positive count.

@@ -661,20 +661,20 @@ public partial class NetServer : IPluginNpcHost
     int PluginGetContainerItemCount(Alritix.PluginApi.BlockPosition position, int itemId)
     {
         // Ids outside 0 to 397 give -1; a position with no stored chest contents gives 0.
-        if (itemId < 0 || itemId >= 398) return -1;
+        if (itemId < 0 || itemId >= Items.Count) return -1;
         return chests.TryGetValue(new(position.X, position.Y, position.Z), out int[]? counts)
             && itemId < counts.Length ? counts[itemId] : 0;
     }
 
     bool PluginSetContainerItemCount(Alritix.PluginApi.BlockPosition position, int itemId, int count)
     {
-        if (itemId < 0 || itemId >= 398 || count < 0) return false;
+        if (itemId < 0 || itemId >= Items.Count || count < 0) return false;
         var pos = new Vector3i(position.X, position.Y, position.Z);
         // Only a position that really holds a chest block can be written.
         if (world.GetBlock(pos.X, pos.Y, pos.Z) != BlockType.Chest) return false;
         // Contents are created on first write, so an empty chest has no entry until a plugin or
         // player fills it.
-        if (!chests.TryGetValue(pos, out int[]? target)) chests[pos] = target = new int[398];
+        if (!chests.TryGetValue(pos, out int[]? target)) chests[pos] = target = new int[Items.Count];
         // The full contents are broadcast after every single-item change.
         target[itemId] = count; BroadcastChestSnapshot(pos, target, null); return true;
     }

@@ -28,7 +28,7 @@ public partial class NetServer : IPluginNpcHost
         // A container with no stored slots gets a fresh zero-filled array; one that has slots is
         // zeroed in place. Either way every client receives the emptied contents.
         if (!chests.TryGetValue(pos, out var slots))
-            chests[pos] = slots = new int[398];
+            chests[pos] = slots = new int[Items.Count];
         else Array.Clear(slots, 0, slots.Length);
         BroadcastChestSnapshot(pos, slots, null);
         return true;
@@ -472,7 +472,7 @@ public partial class NetServer : IPluginNpcHost
                 w.Write(a.Uid); w.Write(a.Name); w.Write(a.OwnerId); w.Write(a.ColorIndex); w.Write(a.HomeCX); w.Write(a.HomeCZ);
                 // A player with no inventory is written as a zero-filled array of the default
                 // length.
-                var a0 = a.Inventory ?? new int[398];
+                var a0 = a.Inventory ?? new int[Items.Count];
                 w.Write(a0.Length);
                 foreach (var t in a0) w.Write(t);
                 w.Write(a.Points); w.Write(a.Hunger);

@@ -59,7 +59,7 @@ public partial class NetServer : IPluginNpcHost
                     int slots = br.ReadInt32();
                     // The inventory is always sized 398, so saved slots beyond that are read to
                     // keep the stream aligned and then discarded.
-                    idn.Inventory = new int[398];
+                    idn.Inventory = new int[Items.Count];
                     for (int k = 0; k < slots; k++) { int code = br.ReadInt32(); if (k < idn.Inventory.Length) idn.Inventory[k] = code; }
                 }
                 if (ver >= 5) idn.Points = br.ReadInt32();
@@ -158,7 +158,7 @@ public partial class NetServer : IPluginNpcHost
                 {
                     var pos = new Vector3i(br.ReadInt32(), br.ReadInt32(), br.ReadInt32());
                     int lc = br.ReadInt32();
-                    var cnt = new int[398];
+                    var cnt = new int[Items.Count];
                     for (int k = 0; k < lc; k++) { int v = br.ReadInt32(); if (k < cnt.Length) cnt[k] = v; }
                     chests[pos] = cnt;
                 }
@@ -366,12 +366,12 @@ public partial class NetServer : IPluginNpcHost
     {
         // The enum path ignores case and rejects None, codes of 398 or more, and numeric strings
         // that name no defined value.
-        if (Enum.TryParse<ItemType>(name, true, out item) && item != ItemType.None && (int)item < 398
+        if (Enum.TryParse<ItemType>(name, true, out item) && item != ItemType.None && (int)item < Items.Count
             && Enum.IsDefined(item) && !name.Contains(',')) return true;  // Enum.Parse also accepts ToString text such as "1, 2".
         // Otherwise this scans every item for a case-insensitive match on its display name and
         // returns the first match.
         foreach (ItemType candidate in Enum.GetValues<ItemType>())
-            if (candidate != ItemType.None && (int)candidate < 398
+            if (candidate != ItemType.None && (int)candidate < Items.Count
                 && Items.Name(candidate).Equals(name, StringComparison.OrdinalIgnoreCase))
             { item = candidate; return true; }
         return false;
@@ -486,7 +486,7 @@ public partial class NetServer : IPluginNpcHost
             // Records are dropped when the seller's uid is unknown, the land is no longer the
             // seller's, the chest is missing, or the item or price is out of range.
             if (identities.TryGetValue(uid, out Identity? seller) && OwnsShopLand(pos, seller.OwnerId) && chests.ContainsKey(pos)
-                && item != ItemType.None && (int)item < 398 && price > 0) shops[pos] = new ShopListing(seller, item, price);
+                && item != ItemType.None && (int)item < Items.Count && price > 0) shops[pos] = new ShopListing(seller, item, price);
         }
     }
 

@@ -407,7 +407,7 @@ void DefeatCastleWarden(Conn c, Mob warden)
     var (chunkX,chunkZ) = world.ChunkOf(warden.Pos.X,warden.Pos.Z);
     if (!world.CaptureCastle(chunkX,chunkZ,c.OwnerId)) return;
     CompleteFactionContract(c, FactionContractKind.DefeatCastleWarden);
-    var reward = new int[398]; reward[(int)ItemType.TowerShield] = 1; reward[(int)ItemType.Gold] = 6; reward[(int)ItemType.CopperBar] = 2; reward[(int)ItemType.Diamond] = 1; DropLoot(warden.Pos, reward);
+    var reward = new int[Items.Count]; reward[(int)ItemType.TowerShield] = 1; reward[(int)ItemType.Gold] = 6; reward[(int)ItemType.CopperBar] = 2; reward[(int)ItemType.Diamond] = 1; DropLoot(warden.Pos, reward);
     if (world.IsCastleKeepChunk(chunkX,chunkZ)) // repaint the 3x3 keep area once ownership changes
         for (int ncx = chunkX - 1; ncx <= chunkX + 1; ncx++)
             for (int ncz = chunkZ - 1; ncz <= chunkZ + 1; ncz++) BroadcastOwner(ncx,ncz,c.OwnerId,force: true);
@@ -423,7 +423,7 @@ void DefeatFortressBoss(Conn? c, Mob boss)
     world.MarkFortressBossDefeated(chunkX, chunkZ, kind);
     SpawnMobDrops(boss.Pos, MobManager.FortressBossDrops(kind));
     if (kind == FortressBossKind.KingVarrik && c != null) { c.Inventory[(int)ItemType.RoyalCrownLost]++; SendInventory(c); }
-    else if (kind == FortressBossKind.KingVarrik) { var crown = new int[398]; crown[(int)ItemType.RoyalCrownLost]=1; DropLoot(boss.Pos, crown); }
+    else if (kind == FortressBossKind.KingVarrik) { var crown = new int[Items.Count]; crown[(int)ItemType.RoyalCrownLost]=1; DropLoot(boss.Pos, crown); }
     int alarmGeneration = mobs.EscalateFortressAlarm(world, chunkX, chunkZ);
     mobs.SpawnDungeonCaptain(world, chunkX, chunkZ);
     if (c == null) return;

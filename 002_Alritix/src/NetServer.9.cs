@@ -354,8 +354,8 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     static void EnsureInventory(Identity idn)
     {
-        if (idn.Inventory != null && idn.Inventory.Length >= 398) return;
-        var inv = new int[398];
+        if (idn.Inventory != null && idn.Inventory.Length >= Items.Count) return;
+        var inv = new int[Items.Count];
         if (idn.Inventory != null)
             Array.Copy(idn.Inventory, inv, idn.Inventory.Length);
         idn.Inventory = inv;

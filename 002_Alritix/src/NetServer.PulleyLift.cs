@@ -228,9 +228,9 @@ public partial class NetServer
         public float PosX;
         public float PosY;
         public float PosZ;
-        public int[] Inventory = new int[398];
+        public int[] Inventory = new int[Items.Count];
         public ItemType[] Armor = new ItemType[5];
-        public readonly int[] ArmorWear = new int[398];
+        public readonly int[] ArmorWear = new int[Items.Count];
         public int Hunger = 40;
         public readonly HashSet<long> Explored = new HashSet<long>();
     }

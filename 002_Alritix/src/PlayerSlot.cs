@@ -21,7 +21,7 @@ public class PlayerSlot
     /// The array is readonly, so its reference and its 398-entry length never change; only its
     /// elements are written.
     /// </summary>
-    public readonly int[] Inventory = new int[398];
+    public readonly int[] Inventory = new int[Items.Count];
     public readonly List<ItemType> ItemOrder = new List<ItemType>(); // Order of items
     public readonly ItemType[] Armor = new ItemType[5];
     public Player Player;

@@ -45,7 +45,7 @@ public static class PlayerStore
     {
         // Defaults: 398 inventory slots, 5 armor slots, and 40 health and hunger. These are
         // returned unchanged when no file exists.
-        var d = new Data { Inventory = new int[398], Armor = new ItemType[5], Health = 40, Hunger = 40 };
+        var d = new Data { Inventory = new int[Items.Count], Armor = new ItemType[5], Health = 40, Hunger = 40 };
         try
         {
             string path = PathFor(tag, worldId);

@@ -799,7 +799,7 @@ public static class WorldStore
                     int ni = r.ReadInt32();
                     // Every chest loads as a fixed-length array: shorter lists are zero-padded and
                     // extra values are read and dropped so the stream stays aligned.
-                    var items = new int[398];
+                    var items = new int[Items.Count];
                     for (int k = 0; k < ni; k++)
                     {
                         int val = r.ReadInt32();
@@ -875,7 +875,7 @@ public static class WorldStore
                 {
                     var key = new Vector3i(r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
                     int n = r.ReadInt32();
-                    var items = new int[398];
+                    var items = new int[Items.Count];
                     for (int j = 0; j < n; j++)
                     {
                         int value = r.ReadInt32();
