@@ -15,6 +15,8 @@ using Alritix.PluginApi;
 using System.IO.Compression;
 using System.Security.Cryptography;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Alritix.Tests")]
+
 namespace Alritix;
 
 /// <summary>
