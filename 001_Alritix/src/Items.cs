@@ -16,6 +16,12 @@ public static class Items
     public const int Count = 404;
 
     /// <summary>
+    /// Cells the object an item places covers, as offsets from its target cell, indexed by
+    /// ItemType. Every object covers its own cell; a door's two halves are each checked on theirs.
+    /// </summary>
+    public static readonly Vector3i[][] ItemDeltas = Enumerable.Repeat(new[] { new Vector3i(0, 0, 0) }, Count).ToArray();
+
+    /// <summary>
     /// Number of pours a full can holds. The fill level is stored in the item type itself: ten
     /// depleted item values cover 1..10 pours left, and the plain WateringCan is the zero-pour
     /// state. This value therefore sets both the range WateringCanPours accepts and the count Name
