@@ -85,7 +85,7 @@ public sealed partial class World
                 BlockType block = y > height - soil ? SurfaceBlock(sample.Biome, height, y) : rock[lx >> 2, lz >> 2, (y - VoxelDimensions.MinY) >> 2];
                 if ((!wet || y < height - CaveSeal) && IsCave(x, y, z))
                     block = y <= LavaLakeLevel ? BlockType.Lava : BlockType.Air;
-                else if (block == BlockType.Stone) block = Ore(x, y, z);
+                else if (y <= height - soil) block = Ore(x, y, z, block);
                 if (block != BlockType.Air) chunk.SetLocal(lx, y, lz, block);
             }
             for (int y = height + 1; y <= WaterLevel; y++)
@@ -114,29 +114,29 @@ public sealed partial class World
         for (int cy = 0; cy < VoxelDimensions.Height / 4; cy++)
             rock[cx, cz, cy] = terrain.UndergroundBiomeAt(baseX + cx * 4 + 2, VoxelDimensions.MinY + cy * 4 + 2, baseZ + cz * 4 + 2) switch
             {
-                UndergroundBiomeType.ObsidianRifts => BlockType.Obsidian,
-                UndergroundBiomeType.VolcanicDepths => BlockType.Basalt,
+                UndergroundBiomeType.ObsidianRifts or UndergroundBiomeType.VolcanicDepths => BlockType.Basalt,
                 UndergroundBiomeType.SlateChasms => BlockType.Slate,
                 UndergroundBiomeType.MarbleCaves => BlockType.Marble,
                 UndergroundBiomeType.LimestoneHollows => BlockType.Limestone,
                 UndergroundBiomeType.CrystalCaverns => BlockType.Calcite,
                 UndergroundBiomeType.DripstoneCaverns => BlockType.Dripstone,
-                UndergroundBiomeType.IceCaves => BlockType.Ice,
                 UndergroundBiomeType.FungalGrottoes or UndergroundBiomeType.SunkenCaverns => BlockType.Tuff,
                 _ => BlockType.Stone,
             };
         return rock;
     }
 
-    static BlockType Ore(int x, int y, int z)
+    /// <summary>An ore by depth and a fixed per-block roll, else the rock itself; basalt depths carry obsidian.</summary>
+    static BlockType Ore(int x, int y, int z, BlockType rock)
     {
         int roll = TerrainProfile.OreHash(x, y, z, 211) % 1000;
+        if (rock == BlockType.Basalt && y <= -36 && roll < 60) return BlockType.Obsidian;
         if (y <= -40 && roll < 2) return BlockType.DiamondOre;
         if (y <= 0 && roll < 5) return BlockType.GoldOre;
         if (y <= 64 && roll < 12) return BlockType.IronOre;
         if (y is >= -16 and <= 96 && roll < 18) return BlockType.CopperOre;
         if (y <= 128 && roll < 30) return BlockType.CoalOre;
-        return BlockType.Stone;
+        return rock;
     }
 
     static bool IsFrozen(BiomeType biome) => biome is BiomeType.FrozenPeaks or BiomeType.SnowyTaiga or BiomeType.Tundra;
