@@ -177,8 +177,6 @@ public sealed partial class World : IBlockWorld
     /// <summary>The resident chunk or null; never generates or loads.</summary>
     public Chunk GetChunk(int chunkX, int chunkZ) => store.Get(chunkX, chunkZ);
 
-    public bool ChunkExists(int chunkX, int chunkZ) => store.Get(chunkX, chunkZ) != null;
-
     public IEnumerable<Chunk> AllChunks() => store.Chunks;
 
     /// <summary>The resident chunk, or one generated and installed now.</summary>
