@@ -6,7 +6,6 @@
  * installs it. Crops, hazards and settlements are in World.Farming.cs, castles, the fortress and
  * chest loot in World.Castles.cs, and chunk generation in World.Generation.cs.
  */
-using System.Diagnostics;
 using System.Numerics;
 
 namespace Alritix;
