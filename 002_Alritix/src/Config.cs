@@ -14,7 +14,6 @@ using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Alritix;
-using Alritix.Shared;
 using System.Numerics;
 using System.Text.Json.Serialization;
 using System.Net.Http.Json;

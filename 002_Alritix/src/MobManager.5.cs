@@ -10,7 +10,6 @@
  */
 using System.Numerics;
 using Alritix;
-using Microsoft.Extensions.Logging;
 
 namespace Alritix;
 

@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
-using Alritix.Tools;
 
 namespace Alritix;
 

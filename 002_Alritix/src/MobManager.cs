@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Alritix.Shared;
 
 public partial class MobManager {
     /// <summary>

@@ -13,7 +13,6 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using System.Linq;
 using Alritix;
-using Voxel;
 
 namespace Alritix;
 

@@ -3,8 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Numerics;
-using Alritix.Shared;
-using Alritix.Agents;
 using Alritix.Plugins;
 using System.Runtime.InteropServices;
 

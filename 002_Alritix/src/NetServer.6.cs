@@ -9,7 +9,6 @@
  */
 using System.Numerics;
 using Alritix.PluginApi;
-using Alritix.Server;
 
 namespace Alritix;
 

@@ -23,7 +23,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Collections.Concurrent;
 using System.Threading;
-using Alritix.Generation;
 
 namespace Alritix;
 

@@ -5,7 +5,6 @@
  * migrates old files once, restores any missing built-in tiers, and saves if anything changed.
  * Every mutating method rewrites the whole file straight away.
  */
-using Alritix.Net;
 
 namespace Alritix;
 

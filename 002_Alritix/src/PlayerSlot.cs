@@ -3,7 +3,6 @@
  * every rule about ranges, timing and transitions lives in the code that reads and writes these
  * fields. Health, Hunger and Breath start at the caps defined by the constants.
  */
-using Alritix.Net;
 
 namespace Alritix;
 

@@ -2,7 +2,7 @@
  * Computes server-side currency awards. It covers fixed wool and carpet prices, herder prices
  * taken from the recipe table, and per-event values for kills, mined blocks and crafted output.
  */
-using System; using Alritix.Shared;
+using System;
 namespace Alritix;
 /// <summary>Server-authored currency reward table.</summary>
 public static class PointEconomy
