@@ -99,6 +99,9 @@ public class Mob
     public Vector3 FollowTarget;
 
     public bool IsNpc;
+    public bool FaceNeedsNpcHealing;
+    public bool FoliageCrop;
+    public bool Rearing;
 }
 
 // A live arrow in flight.

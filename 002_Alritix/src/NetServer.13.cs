@@ -163,7 +163,7 @@ public partial class NetServer : IPluginNpcHost
         // non-finite coordinate or yaw, or reaching MaxPluginNpcs.
         if (!Enum.IsDefined(typeof(Alritix.PluginApi.PluginNpcType), type)) return 0;
         if (!IsFinite(location) || mobs.NpcCount >= MaxPluginNpcs) return 0;
-        var id = mobs.SpawnNpc(new Vector3(location.X, location.Y, location.Z), NpcSpecies(type), location.Yaw);
+        var id = mobs.SpawnNpc(new Vector3(location.X, location.Y, location.Z), NpcSpecies(type), location.Yaw, ItemType.None);
         // Runs even for an empty name, so npcNames gets an entry for every spawned NPC.
         SetNpcNameTag(id, name);
         return id;
