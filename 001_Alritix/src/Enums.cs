@@ -446,8 +446,8 @@ public enum ItemType : ushort
 public enum MobSpecies : byte
 {
     /// <summary>
-    /// Byte-backed and implicitly numbered: Zombie is 0 and MountainEagleNest is 79. That leaves
-    /// 176 more values before the byte limit of 255.
+    /// Byte-backed and implicitly numbered: Zombie is 0, MountainEagleNest is 79 and Player is 126. That leaves
+    /// 129 more values before the byte limit of 255.
     /// </summary>
     Zombie,
     Spider,
@@ -528,7 +528,54 @@ public enum MobSpecies : byte
     Elio,
     Skeleton,
     MountainEagle,
-    MountainEagleNest
+    MountainEagleNest,
+    Marksman,
+    Arsenal,
+    Forger,
+    GlowRig,
+    Umbra,
+    GaslampStalker,
+    Guardian,
+    Bobber,
+    Potato,
+    Pyropith,
+    Lantern,
+    WoodSentry,
+    Golem,
+    Drowned,
+    Slime,
+    Injector,
+    Crowsbeak,
+    Shimmerfox,
+    Inklet,
+    Oxprize,
+    Lanternchick,
+    Voleling,
+    SpringjawToad,
+    Webgill,
+    Brineflit,
+    Rookghost,
+    Pallidfin,
+    Sablespear,
+    Staghart,
+    Gloamnip,
+    Longtusk,
+    Crestram,
+    Tuskgrouse,
+    Tusker,
+    Strider,
+    Sandworm,
+    Camel,
+    Roadrunner,
+    Rabbit,
+    Phoenix,
+    Sapling,
+    MobKeg,
+    RayWyck,
+    Sentry,
+    Shieldbearer,
+    Wispling,
+    Player
 }
 
 /// <summary>

@@ -264,7 +264,7 @@ public partial class MobManager
     }
 
     private static bool SecondWaveIsFarmLivestock(Mob mob) =>
-        mob is not null && !mob.IsNpc && mob.Species is MobSpecies.Chicken
+        mob is not null && !mob.IsNpc && mob.Species is MobSpecies.Sheep
             or MobSpecies.Pig or MobSpecies.Cow;
 
     private Mob SecondWaveNearestLivestock(Vector3 from, float radius)

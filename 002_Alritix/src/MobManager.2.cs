@@ -53,19 +53,19 @@ public partial class MobManager
 			}
 			case WildlifeHabitat.Air:
 				// DrayBeast never uses the open-air path; it spawns only beside a honeycomb block.
-				if (profile.Species == MobSpecies.DrayBeast) return TryHoneycombSpawn(world, wx, wz, out pos);
+				if (profile.Species == MobSpecies.Bee) return TryHoneycombSpawn(world, wx, wz, out pos);
 				if (!TryOpenAirSurfaceSpawn(world, wx, wz, out int surface)) { pos = Vector3.Zero; return false; }
 				// Butterflies and dragonflies hover 2 to 4 blocks above the surface (rng.Next(3)
 				// gives 0..2), other flyers 4 to 9; for example, surface 70 and roost 6 gives
 				// flightY 76.
-				int roost = profile.Species == MobSpecies.Butterfly || profile.Species == MobSpecies.Dragonfly
+				int roost = profile.Species == MobSpecies.Ribbonwing || profile.Species == MobSpecies.GlassDragonfly
 					? 2 + rng.Next(3) : 4 + rng.Next(6);
 				// Capped at 317 so the flyer stays inside the column's height range.
 				int flightY = Math.Min(317, surface + roost);
 				if (!IsBirdCellClear(world, wx + 0.5f, flightY, wz + 0.5f)) { pos = Vector3.Zero; return false; }
 				// Dragonflies need water within 6 blocks sideways and from 2 below to 1 above the
 				// surface.
-				if (profile.Species == MobSpecies.Dragonfly && !HasWaterNearby(world, wx, surface, wz, 6))
+				if (profile.Species == MobSpecies.GlassDragonfly && !HasWaterNearby(world, wx, surface, wz, 6))
 				{ pos = Vector3.Zero; return false; }
 				pos = new Vector3(wx + 0.5f, flightY, wz + 0.5f); return true;
 			case WildlifeHabitat.Shore:
@@ -84,8 +84,8 @@ public partial class MobManager
 				// every other species needs grass-type ground.
 				bool suitable = profile.Species switch
 				{
-					MobSpecies.Camel or MobSpecies.Scorpion => sandGround,
-					MobSpecies.Armadillo or MobSpecies.Roadrunner => grassGround || below == BlockType.RedSand || IsTerracotta(below),
+					MobSpecies.Camel or MobSpecies.EmberScorpion => sandGround,
+					MobSpecies.Dustroller or MobSpecies.Roadrunner => grassGround || below == BlockType.RedSand || IsTerracotta(below),
 					MobSpecies.Rabbit => grassGround || sandGround,
 					_ => grassGround,
 				};
@@ -281,7 +281,7 @@ public partial class MobManager
 			if (!CanPlaceNaturalMob(candidate) || !IsHiddenFromObserver(world, candidate, near)) continue;
 			// Keeps new Reavers at least the hostile spacing from every existing mob.
 			if (mobs.Values.Any(m => Vector3.DistanceSquared(m.Pos, candidate) < HostileSpawnSpacingSq)) continue;
-			Spawn(candidate, MobSpecies.Reaver, HealthFor(MobSpecies.Reaver), true);
+			Spawn(candidate, MobSpecies.Spider, HealthFor(MobSpecies.Spider), true);
 			placed++;
 		}
 	}
@@ -327,7 +327,7 @@ public partial class MobManager
 	public void SpawnAt(Vector3 pos, ItemType held) => Spawn(pos, held, true);
 
 	public void SpawnHollowAt(Vector3 pos) => Spawn(pos, MobSpecies.Hollow, 90, false);
-	public void SpawnSpiderAt(Vector3 pos) => Spawn(pos, MobSpecies.Reaver, HealthFor(MobSpecies.Reaver), true);
+	public void SpawnSpiderAt(Vector3 pos) => Spawn(pos, MobSpecies.Spider, HealthFor(MobSpecies.Spider), true);
 	public void SpawnCatAt(Vector3 pos) => Spawn(pos, MobSpecies.Cat, HealthFor(MobSpecies.Cat), false);
 	public void SpawnSporeProwlerAt(Vector3 pos) => Spawn(pos, MobSpecies.SporeProwler, HealthFor(MobSpecies.SporeProwler), true);
 	public void SpawnShardbackAt(Vector3 pos) => Spawn(pos, MobSpecies.Shardback, HealthFor(MobSpecies.Shardback), true);
@@ -365,7 +365,7 @@ public partial class MobManager
 		// 28 blocks squared; bees within this radius count toward the colony.
 		const float removalRadiusSq = 28f * 28f;
 		int nearby = 0; foreach (var existing in mobs.Values)
-			if (existing.Species == MobSpecies.DrayBeast && Vector3.DistanceSquared(existing.Pos, hivePos) <= removalRadiusSq) nearby++;
+			if (existing.Species == MobSpecies.Bee && Vector3.DistanceSquared(existing.Pos, hivePos) <= removalRadiusSq) nearby++;
 		// The first four docks sit on the four sides of the hive, the last two raised 1.1 blocks
 		// on diagonals.
 		Vector3[] dock = [new(HollowGrabReach, 0.15f, 0), new(-HollowGrabReach, 0.15f, 0), new(0, 0.15f, HollowGrabReach),
@@ -373,11 +373,11 @@ public partial class MobManager
 		// Spawns more DrayBeasts only until 3 are near the hive, stopping early if the natural cap
 		// or the per-species ambient cap is hit or the docks run out.
 		for (int i = 0; nearby < 3 && i < dock.Length && NaturalCount < MaxNaturalMobs &&
-			CountSpecies(MobSpecies.DrayBeast) < MaxAmbientPerSpecies; i++)
+			CountSpecies(MobSpecies.Bee) < MaxAmbientPerSpecies; i++)
 		{
 			var pos = hivePos + dock[i];
 			if (!IsBirdCellClear(world, pos.X, pos.Y, pos.Z)) continue;
-			Spawn(pos, MobSpecies.DrayBeast, HealthFor(MobSpecies.DrayBeast), false); nearby++;
+			Spawn(pos, MobSpecies.Bee, HealthFor(MobSpecies.Bee), false); nearby++;
 		}
 		// Returns how many DrayBeasts were alarmed.
 		return AlarmBeeColony(hivePos, time);
@@ -391,7 +391,7 @@ public partial class MobManager
 		foreach (var bee in mobs.Values)
 		{
 			// Every DrayBeast within 28 blocks of the source joins the alarm.
-			if (bee.Species != MobSpecies.DrayBeast || Vector3.DistanceSquared(bee.Pos, source) > radiusSq) continue;
+			if (bee.Species != MobSpecies.Bee || Vector3.DistanceSquared(bee.Pos, source) > radiusSq) continue;
 			bee.Alarmed = true;
 			// Max keeps a longer alarm that is already running rather than shortening it.
 			bee.AlarmUntil = Math.Max(bee.AlarmUntil, time + BramblehartAngerSeconds);
@@ -490,10 +490,10 @@ public partial class MobManager
 		pos = Vector3.Zero; return false;
 	}
 
-	public void SpawnSnufferAt(Vector3 pos) => Spawn(pos, MobSpecies.SnufferBeetle, HealthFor(MobSpecies.SnufferBeetle), true);
+	public void SpawnSnufferAt(Vector3 pos) => Spawn(pos, MobSpecies.Snuffer, HealthFor(MobSpecies.Snuffer), true);
 	public void SpawnStormcallerAt(Vector3 pos) => Spawn(pos, MobSpecies.Stormcaller, HealthFor(MobSpecies.Stormcaller), true);
-	public void SpawnQuillAt(Vector3 pos) => Spawn(pos, MobSpecies.QuillPorcupine, HealthFor(MobSpecies.QuillPorcupine), false);
-	public void SpawnDraybeastAt(Vector3 pos) => Spawn(pos, MobSpecies.HollowDraybeast, HealthFor(MobSpecies.HollowDraybeast), false);
+	public void SpawnQuillAt(Vector3 pos) => Spawn(pos, MobSpecies.Quill, HealthFor(MobSpecies.Quill), false);
+	public void SpawnDraybeastAt(Vector3 pos) => Spawn(pos, MobSpecies.Draybeast, HealthFor(MobSpecies.Draybeast), false);
 
 	public void SpawnSnuffersNear(World world, Vector3 near, int count, Vector3? preferredDirection = null)
 	{
@@ -571,7 +571,7 @@ public partial class MobManager
 	{
 		// Only one HollowDraybeast may exist, and it needs room under all three caps.
 		if (NaturalCount >= MaxNaturalMobs || CountPassiveMobs() >= MaxPassiveAnimals || CountNonAmbientPassiveMobs() >= MaxLegacyPassiveAnimals) return false;
-		foreach (var m in mobs.Values) if (m.Species == MobSpecies.HollowDraybeast) return false;
+		foreach (var m in mobs.Values) if (m.Species == MobSpecies.Draybeast) return false;
 		for (int tries = 0; tries < 40; tries++)
 		{
 			float radius = SnufferLightSenseRange + (float)rng.NextDouble() * 22f;
@@ -593,7 +593,7 @@ public partial class MobManager
 		int best = -1; float bestSq = radius * radius;
 		foreach (var m in mobs.Values)
 		{
-			if (m.Species != MobSpecies.HollowDraybeast) continue;
+			if (m.Species != MobSpecies.Draybeast) continue;
 			float d = (m.Pos - pos).LengthSquared(); if (d >= bestSq) continue;
 			bestSq = d; best = m.Id;
 		}
@@ -606,7 +606,7 @@ public partial class MobManager
 	public bool TrySaddleDraybeast(int id)
 	{
 		// Fails for unknown ids, other species, or a draybeast that is already saddled.
-		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.HollowDraybeast) return false;
+		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.Draybeast) return false;
 		if (mob.Saddled) return false;
 		mob.Saddled = true; return true;
 	}
@@ -614,14 +614,14 @@ public partial class MobManager
 	public bool ToggleDraybeastCargo(int id)
 	{
 		// Cargo can be toggled only on a saddled draybeast; each call flips Loaded.
-		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.HollowDraybeast || !mob.Saddled)
+		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.Draybeast || !mob.Saddled)
 			return false;
 		mob.Loaded = !mob.Loaded; return true;
 	}
 
 	public void LeadDraybeast(int id, Vector3 target, double time)
 	{
-		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.HollowDraybeast) return;
+		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.Draybeast) return;
 		// Following lasts 3 seconds from time, so leading needs repeated calls to keep the animal
 		// moving.
 		mob.FollowTarget = target; mob.FollowUntil = time + 3;

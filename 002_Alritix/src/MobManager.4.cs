@@ -63,7 +63,7 @@ public partial class MobManager {
         foreach (var m in mobs.Values) {
             if (done.Contains(m.Id) || m.IsNpc) continue;   // NPCs are driven elsewhere
 
-            if (m.Species is MobSpecies.Spark or MobSpecies.Wisp) continue;   // their rules drive them elsewhere
+            if (m.Species is MobSpecies.MountainEagle or MobSpecies.MountainEagleNest) continue;   // their rules drive them elsewhere
             // A detonated creature doesn't walk, drift or find targets any more; it waits for its
             // despawn time.
             if (m.Detonated) {
@@ -129,14 +129,14 @@ public partial class MobManager {
                 // Velocity is split into a unit direction and a speed, so the body moves speed
                 // times dt along it this frame.
                 var dir = m.KnockVel; float spd = dir.Length(); dir /= spd;
-                if (m.Species == MobSpecies.Drake || m.Species == MobSpecies.Brehdik || m.Species == MobSpecies.Frog || m.Species == MobSpecies.Porgy || AmbientWildlife.IsFlying(m.Species) || AmbientWildlife.IsAquatic(m.Species) || IsSecondWaveFlying(m.Species) || IsSecondWaveAquatic(m.Species)) {
+                if (m.Species == MobSpecies.Bird || m.Species == MobSpecies.Rook || m.Species == MobSpecies.Fish || m.Species == MobSpecies.Deepmaw || AmbientWildlife.IsFlying(m.Species) || AmbientWildlife.IsAquatic(m.Species) || IsSecondWaveFlying(m.Species) || IsSecondWaveAquatic(m.Species)) {
                     // flyers and swimmers are borne on the air or the water, so a hit doesn't pile
                     // them into the wall they were standing against
                     var step = m.Pos + dir * (spd * dt);
                     // The whole || chain is the ternary's condition: flyers need a clear air cell,
                     // and the rest of this branch (swimmers) need a water cell. A blocked step
                     // leaves the position unchanged.
-                    if (m.Species == MobSpecies.Drake || m.Species == MobSpecies.Brehdik || AmbientWildlife.IsFlying(m.Species) || IsSecondWaveFlying(m.Species) ? IsBirdCellClear(world, step.X, step.Y, step.Z) : IsWaterCell(world, step))
+                    if (m.Species == MobSpecies.Bird || m.Species == MobSpecies.Rook || AmbientWildlife.IsFlying(m.Species) || IsSecondWaveFlying(m.Species) ? IsBirdCellClear(world, step.X, step.Y, step.Z) : IsWaterCell(world, step))
                         m.Pos = step;
                 } else {
                     // If TryStep fails the body stays put, but the velocity below still decays, so
@@ -155,9 +155,9 @@ public partial class MobManager {
             }
 
             if (m.Lunging) {   // spider lunge / cinder hound charge
-                if (m.Species == MobSpecies.Spider || m.Species == MobSpecies.Cinder) {
+                if (m.Species == MobSpecies.Spider || m.Species == MobSpecies.CinderHound) {
                     // Cinder hounds carry their charge a little further than a spider's lunge.
-                    float friction = m.Species == MobSpecies.Cinder ? 5.2f : 6f;
+                    float friction = m.Species == MobSpecies.CinderHound ? 5.2f : 6f;
                     int lungeDamage = 7;
                     // A bite lands the first time the dash brings a target within reach, and ends it.
                     bool gnaw = false;
@@ -191,7 +191,7 @@ public partial class MobManager {
             if (ambientWildlife) {
                 // TickAngryBee reports whether it drove the bee. When it did not, or the species
                 // is anything else, the ordinary ambient habits run.
-                if (m.Species != MobSpecies.SoftLutollower || !TickAngryBee(world, m, dt, time, targets, hits)) {
+                if (m.Species != MobSpecies.Bee || !TickAngryBee(world, m, dt, time, targets, hits)) {
                     TickAmbientWildlife(world, m, dt, time, wildlifeObservers);
                 }
                 continue;
@@ -199,10 +199,10 @@ public partial class MobManager {
             // Order matters: these species are claimed before TickAddedSpecies and
             // TickSecondWaveSpecies see a mob, and anything none of them claims reaches the shared
             // hunter logic below.
-            if (m.Species == MobSpecies.Drake) { Fly(world, m, dt, time, targets); continue; }
+            if (m.Species == MobSpecies.Bird) { Fly(world, m, dt, time, targets); continue; }
             if (m.Species == MobSpecies.Ashwing) { TickAshwing(world, m, dt, time, targets, hits); continue; }
-            if (m.Species == MobSpecies.Frog) { Swim(world, m, dt, time, targets); continue; }
-            if (m.Species == MobSpecies.Porgy) { TickDeepmaw(world, m, dt, time, targets, hits); continue; }
+            if (m.Species == MobSpecies.Fish) { Swim(world, m, dt, time, targets); continue; }
+            if (m.Species == MobSpecies.Deepmaw) { TickDeepmaw(world, m, dt, time, targets, hits); continue; }
             if (m.Species == MobSpecies.Cat) { TickCat(world, m, dt, time, targets); continue; }
             if (m.Species == MobSpecies.Glimmer) { TickGlimmer(world, m, dt, time, targets); continue; }
             if (m.Species == MobSpecies.Snuffer) { TickSnuffer(world, m, dt, time, targets, hits); continue; }
@@ -215,8 +215,8 @@ public partial class MobManager {
             // outranks every other passive habit.
             if (IsPassive(m.Species)) {
                 if (time < m.UpsetUntil) FleeAfterHit(world, m, dt, time);
-                else if (m.Species == MobSpecies.Spine) TickQuill(world, m, dt, time);
-                else if (m.Species == MobSpecies.Brownstock) TickDraybeast(world, m, dt, time);
+                else if (m.Species == MobSpecies.Quill) TickQuill(world, m, dt, time);
+                else if (m.Species == MobSpecies.Draybeast) TickDraybeast(world, m, dt, time);
                 else if (m.Species == MobSpecies.Pig && m.HerdLeaderId != 0) WanderWithHerd(world, m, dt, time);
                 else Wander(world, m, dt, time);
                 continue;
@@ -264,7 +264,7 @@ public partial class MobManager {
             float keepAt = bow ? DeepmawCircleRadius : 1f;   // a marksman holds off and looses; others close
             // A kin that senses its target with a clear path stands its ground instead of closing
             // in.
-            bool smells = m.Species == MobSpecies.Kin && d2 < BellwetherSense && HasClearAttackPath(world, m.Pos, targets[target]);
+            bool smells = m.Species == MobSpecies.Wayfarer && d2 < BellwetherSense && HasClearAttackPath(world, m.Pos, targets[target]);
             // close in unless already in reach, winding up, or a kin with a clear line to its target
             if (d2 > keepAt && !m.Drawing && !smells) {
                 // to becomes a unit vector here, and d2 is kept as the distance used for the flank
@@ -272,7 +272,7 @@ public partial class MobManager {
                 to /= d2;
                 Vector3 chase = targets[target];
                 // Cinder hounds try to circle in from an angle instead of a straight line
-                if (m.Species == MobSpecies.Cinder && d2 > 6.5f) {
+                if (m.Species == MobSpecies.CinderHound && d2 > 6.5f) {
                     // Id % 3 - 1 spreads hounds over -1, 0 and +1: id 4 gives slot 0 and comes
                     // straight in, while id 5 gives slot +1 and veers by CinderHoundFlankAngle.
                     int slot = (m.Id % 3) - 1;
@@ -291,8 +291,8 @@ public partial class MobManager {
                 float speed = m.Species == MobSpecies.SporeProwler ? SporeProwlerSpeed
                     : m.Species == MobSpecies.Shardback ? ShardbackSpeed
                     : m.Species == MobSpecies.SiegeGnawer ? SiegeGnawerSpeed
-                    : m.Species == MobSpecies.Kin ? 3.8f
-                    : m.Species == MobSpecies.Cinder ? 4.2f
+                    : m.Species == MobSpecies.Wayfarer ? 3.8f
+                    : m.Species == MobSpecies.CinderHound ? 4.2f
                     : m.Species == MobSpecies.Latch ? 2.15f
                     : 2.6f;
                 TryMoveToward(world, m, to, chase, dt, time, speed);
@@ -360,7 +360,7 @@ public partial class MobManager {
                     continue;
                 }
                 // Cinder hound: out of biting reach but within charge range, it winds up and charges.
-                if (m.Species == MobSpecies.Cinder && !(d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot)) {
+                if (m.Species == MobSpecies.CinderHound && !(d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot)) {
                     if (!(d2 <= CinderHoundChargeRange && MathF.Abs(dy) <= 1f && clearShot)) { m.Drawing = false; continue; }
                     if (!m.Drawing && time >= m.NextAttack) { m.Drawing = true; m.DrawUntil = time + 0.45; continue; }
                     if (!m.Drawing || time < m.DrawUntil) continue;
@@ -377,7 +377,7 @@ public partial class MobManager {
                 }
                 // A hound in bite reach nips for 4 every 0.9 s instead of taking the standard
                 // bite.
-                if (m.Species == MobSpecies.Cinder && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
+                if (m.Species == MobSpecies.CinderHound && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
                     m.NextAttack = time + 0.9;
                     m.AttackUntil = time + SpiderLungeTelegraph;
                     hits.Add((target, 4, false, Vector3.Zero, false));
@@ -434,7 +434,7 @@ public partial class MobManager {
                         m.NextAttack = time + 0.85;
                         m.AttackUntil = time + 0.42;
                         hits.Add((target, 6, false, Vector3.Zero, false));
-                    } else if (m.Species == MobSpecies.Kin && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
+                    } else if (m.Species == MobSpecies.Wayfarer && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
                         m.NextAttack = time + 1.6;
                         m.AttackUntil = time + 0.5;
                         hits.Add((target, WayfarerDamage, false, Vector3.Zero, false));
@@ -602,7 +602,7 @@ public partial class MobManager {
         MobSpecies.Sheep => 0.82f,
         MobSpecies.Pig => 0.77f,
         MobSpecies.Cow => 0.88f,
-        MobSpecies.Brownstock => 1.82f,
+        MobSpecies.Draybeast => 1.82f,
         MobSpecies.Tusker => 2f,
         MobSpecies.Strider => 1.32f,
         MobSpecies.Sandworm => 2.13f,
@@ -663,14 +663,14 @@ public partial class MobManager {
     }
 
     static bool IsFlyingCreature(MobSpecies species) =>
-        species == MobSpecies.Drake
+        species == MobSpecies.Bird
         || species == MobSpecies.Ashwing
-        || species == MobSpecies.Brehdik
+        || species == MobSpecies.Rook
         || AmbientWildlife.IsFlying(species)
         || IsSecondWaveFlying(species);
 
     static bool IsAquaticCreature(MobSpecies species) =>
-        species == MobSpecies.Frog || species == MobSpecies.Porgy
+        species == MobSpecies.Fish || species == MobSpecies.Deepmaw
         || species == MobSpecies.Glimmer || AmbientWildlife.IsAquatic(species)
         || IsSecondWaveAquatic(species);
 

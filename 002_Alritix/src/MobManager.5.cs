@@ -380,7 +380,7 @@ public partial class MobManager
             // blast. The HashSet keeps each victim id once even if several blasts reach it in the
             // same tick.
             if (other.Id == m.Id || other.IsNpc || other.Detonated ||
-                other.Species is MobSpecies.Wispling or MobSpecies.SporeWisp)
+                other.Species is MobSpecies.Wispling or MobSpecies.SporeProwler)
                 continue;
             Vector3 aim = other.Pos + new Vector3(0f, 0.75f, 0f);
             if (Vector3.Distance(aim, center) <= 6.5f && !Blocked(world, center, aim))

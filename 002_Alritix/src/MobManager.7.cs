@@ -362,7 +362,7 @@ public partial class MobManager
         // DeepmawCircleTighten plus a ±0.18 sine, Airloom ±0.42 and Pale ±0.22.
         if (m.Species == MobSpecies.Deepmaw) flee.Y += DeepmawCircleTighten + (float)Math.Sin(time * 1.15 + m.Id) * 0.18f;
         else if (m.Species == MobSpecies.Airloom) flee.Y += (float)Math.Sin(time * 1.45 + m.Id * 0.73) * 0.42f;
-        else if (m.Species == MobSpecies.Pale) flee.Y += (float)Math.Sin(time * 0.8 + m.Id * 0.9) * 0.22f;
+        else if (m.Species == MobSpecies.MoonJelly) flee.Y += (float)Math.Sin(time * 0.8 + m.Id * 0.9) * 0.22f;
         // An active detour replaces the heading after the sway, so detours ignore the bobbing.
         if (time < m.DetourUntil) flee = m.DetourDir;
         flee = Vector3.Normalize(flee);
@@ -519,10 +519,10 @@ public partial class MobManager
     private static float AquaticRenderHeight(MobSpecies species) => species switch
     {
         MobSpecies.Airloom => 0.8125f,
-        MobSpecies.Pale => 1.5f,
-        MobSpecies.Jade => 0.46875f,
+        MobSpecies.MoonJelly => 1.5f,
+        MobSpecies.KelpDancer => 0.46875f,
         MobSpecies.Deepmaw => 1.1875f,
-        MobSpecies.RepairMech => 1.075f,
+        MobSpecies.RiverDolphin => 1.075f,
         _ => 0.05f
     };
 

@@ -142,7 +142,7 @@ public partial class MobManager
         foreach (Mob mob in mobs.Values)
         {
             MobSpecies species = mob.Species;
-            if (species is not (MobSpecies.Regular or MobSpecies.Cinderlord)) continue; // only the dead
+            if (species is not (MobSpecies.Zombie or MobSpecies.Skeleton)) continue; // only the dead
             if (mob.Warden || mob.Guard || mob.IsNpc) continue;                         // wardens, guards and townsfolk never burn
             // Sky is checked from one block above the feet upward, so the block the mob stands on
             // does not shade it.
@@ -296,9 +296,9 @@ public partial class MobManager
             }
             // A struck dormant trapdoor is woken before its health drops, so it wakes even from a
             // killing blow.
-            if (m.Species == MobSpecies.Trapdoor && m.Dormant) WakeLatch(m, lastTickTime);
+            if (m.Species == MobSpecies.Latch && m.Dormant) WakeLatch(m, lastTickTime);
             // a struck hive rouses its colony.
-            if (m.Species == MobSpecies.BeeHive) AlarmBeeColony(m.Pos, lastTickTime);
+            if (m.Species == MobSpecies.Bee) AlarmBeeColony(m.Pos, lastTickTime);
             // Species adjustments may change amount by reference, and they apply only to
             // non-environmental harm.
             if (!environmental)
@@ -372,8 +372,8 @@ public partial class MobManager
             {
                 boss.FortressPhase = 1;
                 boss.Held = ItemType.IronSword;
-                SpawnBossMinion(boss.Pos + new Vector3(-3f, 0f, 0f), MobSpecies.Regular, ItemType.Ironpot, brute: true);
-                SpawnBossMinion(boss.Pos + new Vector3(3f, 0f, 0f), MobSpecies.Regular, ItemType.IronSword, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(-3f, 0f, 0f), MobSpecies.Zombie, ItemType.Ironpot, brute: true);
+                SpawnBossMinion(boss.Pos + new Vector3(3f, 0f, 0f), MobSpecies.Zombie, ItemType.IronSword, brute: false);
                 return;
             }
             // Only reachable from phase 1, so phase 2 needs an earlier hit to have set phase 1.
@@ -382,7 +382,7 @@ public partial class MobManager
                 boss.FortressPhase = 2;
                 boss.Held = ItemType.WoodShaft;
                 boss.Brute = true;
-                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -3f), MobSpecies.Regular, ItemType.BloodscaleSpear, brute: true);
+                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -3f), MobSpecies.Zombie, ItemType.BloodscaleSpear, brute: true);
                 SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, 3f), MobSpecies.Guardian, ItemType.Air, brute: false);
             }
             return;
@@ -397,23 +397,23 @@ public partial class MobManager
         {
             case FortressBossKind.BuriedForeman:
                 boss.Held = ItemType.WoodPick;
-                SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 2f), MobSpecies.Regular, ItemType.ClayJug, brute: true);
+                SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 2f), MobSpecies.Zombie, ItemType.ClayJug, brute: true);
                 break;
             case FortressBossKind.GateWarden:
                 boss.Held = ItemType.Ironpot;
-                SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 2f), MobSpecies.Regular, ItemType.IronSword, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 2f), MobSpecies.Zombie, ItemType.IronSword, brute: false);
                 break;
             case FortressBossKind.Drillmaster:
-                SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 0f), MobSpecies.Regular, ItemType.Ironpot, brute: true);
+                SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 0f), MobSpecies.Zombie, ItemType.Ironpot, brute: true);
                 break;
             case FortressBossKind.Jailer:
                 SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 0f), MobSpecies.Bobber, ItemType.Air, brute: false);
                 break;
             case FortressBossKind.FallenStandardBearer:
-                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, 2f), MobSpecies.Regular, ItemType.IronSword, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, 2f), MobSpecies.Zombie, ItemType.IronSword, brute: false);
                 break;
             case FortressBossKind.LivingArsenal:
-                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -2f), MobSpecies.Trapdoor, ItemType.Air, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -2f), MobSpecies.Latch, ItemType.Air, brute: false);
                 break;
             case FortressBossKind.Forgemaster:
                 SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 0f), MobSpecies.Potato, ItemType.Air, brute: false);
@@ -430,8 +430,8 @@ public partial class MobManager
     /// </summary>
     private void SpawnBossMinion(Vector3 pos, MobSpecies species, ItemType held, bool brute)
     {
-        int hp = species == MobSpecies.Regular ? MobHealth + (brute ? BruteHealthBonus : 0) : HealthFor(species);
-        mobs[nextId] = new Mob { Id = nextId, Pos = pos, Health = hp, MaxHealth = hp, Species = species, Held = held, Brute = brute, Dormant = species == MobSpecies.Trapdoor };
+        int hp = species == MobSpecies.Zombie ? MobHealth + (brute ? BruteHealthBonus : 0) : HealthFor(species);
+        mobs[nextId] = new Mob { Id = nextId, Pos = pos, Health = hp, MaxHealth = hp, Species = species, Held = held, Brute = brute, Dormant = species == MobSpecies.Latch };
         nextId++;
     }
 
@@ -581,9 +581,9 @@ public partial class MobManager
     private static bool IsRegionalSpecies(MobSpecies species)
         => species is MobSpecies.DuneSifter or MobSpecies.Bellwether or MobSpecies.Threshhare or
            MobSpecies.Bramblehart or MobSpecies.Rimehorn or MobSpecies.Seamnose or MobSpecies.Rook or
-           MobSpecies.MarshLantern or MobSpecies.Chirrbill or MobSpecies.DewLark or MobSpecies.Pelting or
-           MobSpecies.Mossfoot or MobSpecies.Shelf or MobSpecies.Rootcap or MobSpecies.BoreKite or
-           MobSpecies.ClayFlask or MobSpecies.Codex;
+           MobSpecies.Sunscale or MobSpecies.Kilnback or MobSpecies.Echojaw or MobSpecies.Cairnhand or
+           MobSpecies.Miregraft or MobSpecies.Airloom or MobSpecies.Frostlace or MobSpecies.Tillermoth or
+           MobSpecies.Hushowl or MobSpecies.Broodbloom;
 
     /// <summary>
     /// Tries up to 72 random columns on the same distance ring. Each must match the biome, have an
@@ -763,7 +763,7 @@ public partial class MobManager
                 if ((ally.Pos - bell.Pos).LengthSquared() > radiusSq) continue;
                 ally.Health = Math.Min(ally.MaxHealth, ally.Health + 9);
                 ally.AlertUntil = Math.Max(ally.AlertUntil, time + 5.0);
-                if (ally.Species == MobSpecies.Trapdoor && ally.Dormant) WakeLatch(ally, time);
+                if (ally.Species == MobSpecies.Latch && ally.Dormant) WakeLatch(ally, time);
             }
             return;
         }

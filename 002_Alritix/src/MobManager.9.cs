@@ -652,7 +652,7 @@ public partial class MobManager
     {
         switch (m.Species)
         {
-            case MobSpecies.Stoneglint:
+            case MobSpecies.DuneSifter:
                 if (m.Dormant) { m.Dormant = false; m.Drawing = false; m.AlertUntil = lastTickTime + 2.4; m.NextAttack = lastTickTime + 2.4; }
                 break;
             case MobSpecies.Deepmaw:
@@ -818,7 +818,7 @@ public partial class MobManager
 
     public static bool IsSecondWaveFlying(MobSpecies species) => species == MobSpecies.Echojaw || species == MobSpecies.Tillermoth || species == MobSpecies.Hushowl;
 
-    public static bool IsSecondWaveAquatic(MobSpecies species) => species == MobSpecies.Gullcapper;
+    public static bool IsSecondWaveAquatic(MobSpecies species) => species == MobSpecies.Airloom;
 
     /// <summary>
     /// Checks the natural and second-wave caps first. A point at least 6 below the surface is

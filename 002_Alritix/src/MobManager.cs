@@ -705,25 +705,25 @@ public partial class MobManager {
             if (candidate.FortressBoss == boss && world.IsSameCastle(candidate.Pos, cx, cz))
                 return;
         var profile = boss switch {
-            FortressBossKind.BuriedForeman => (MobSpecies.Warrior, ItemType.Pickaxe, true, 120, 5, 9, MobSpecies.Hollow, ItemType.None),
-            FortressBossKind.GateWarden => (MobSpecies.Warrior, ItemType.IronMace, true, 130, BruteHealthBonus, 5,
-                MobSpecies.Warrior, ItemType.Club),
-            FortressBossKind.Drillmaster => (MobSpecies.Warrior, ItemType.Mace, true, 115, 35, LatchAmbushDamage,
-                MobSpecies.Warrior, ItemType.Sword),
+            FortressBossKind.BuriedForeman => (MobSpecies.Zombie, ItemType.Pickaxe, true, 120, 5, 9, MobSpecies.Hollow, ItemType.None),
+            FortressBossKind.GateWarden => (MobSpecies.Zombie, ItemType.IronMace, true, 130, BruteHealthBonus, 5,
+                MobSpecies.Zombie, ItemType.Club),
+            FortressBossKind.Drillmaster => (MobSpecies.Zombie, ItemType.Mace, true, 115, 35, LatchAmbushDamage,
+                MobSpecies.Zombie, ItemType.Sword),
             FortressBossKind.Jailer => (MobSpecies.Marksman, ItemType.None, false, 125, LatchAmbushDamage, 27,
                 MobSpecies.Hollow, ItemType.None),
-            FortressBossKind.FallenStandardBearer => (MobSpecies.Warrior, ItemType.Club, true, 110,
-                BruteHealthBonus, 25, MobSpecies.Warrior, ItemType.Axe),
+            FortressBossKind.FallenStandardBearer => (MobSpecies.Zombie, ItemType.Club, true, 110,
+                BruteHealthBonus, 25, MobSpecies.Zombie, ItemType.Axe),
             FortressBossKind.LivingArsenal => (MobSpecies.Arsenal, ItemType.None, false, 145,
-                35, 26, MobSpecies.GateAuger, ItemType.None),
+                35, 26, MobSpecies.Latch, ItemType.None),
             FortressBossKind.Forgemaster => (MobSpecies.Forger, ItemType.None, false, 155,
                 5, 41, MobSpecies.GlowRig, ItemType.None),
             FortressBossKind.AshenSeer => (MobSpecies.Umbra, ItemType.None, false, 135,
                 35, 41, MobSpecies.GaslampStalker, ItemType.None),
-            FortressBossKind.KingVarrik => (MobSpecies.Warrior, ItemType.IronAxe, true, 240,
-                BruteHealthBonus, 39, MobSpecies.Warrior, ItemType.IronAxe),
-            _ => (MobSpecies.Warrior, ItemType.Axe, true, 100,
-                BruteHealthBonus, BruteHealthBonus, MobSpecies.Warrior, ItemType.None),
+            FortressBossKind.KingVarrik => (MobSpecies.Zombie, ItemType.IronAxe, true, 240,
+                BruteHealthBonus, 39, MobSpecies.Zombie, ItemType.IronAxe),
+            _ => (MobSpecies.Zombie, ItemType.Axe, true, 100,
+                BruteHealthBonus, BruteHealthBonus, MobSpecies.Zombie, ItemType.None),
         };
         var pos = world.FortressBossPosition(cx, cz, boss);
         // Only KingVarrik is marked Captain, and every boss records its kind in FortressBoss,
@@ -737,12 +737,12 @@ public partial class MobManager {
         // Exactly one guard comes with each boss. A Warrior guard gets a fixed 50 health; other
         // species take HealthFor.
         var guard = world.FortressPosition(cx, cz, profile.Item5, profile.Item6);
-        int guardHp = profile.Item7 == MobSpecies.Warrior ? 50 : HealthFor(profile.Item7);
+        int guardHp = profile.Item7 == MobSpecies.Zombie ? 50 : HealthFor(profile.Item7);
         // A GateAuger guard starts Dormant, and only KingVarrik's guard is a brute.
         mobs[nextId] = new Mob {
             Id = nextId, Pos = guard, Health = guardHp, MaxHealth = guardHp, Species = profile.Item7, Held = profile.Rest.Item1,
             Brute = boss == FortressBossKind.KingVarrik,
-            Dormant = profile.Item7 == MobSpecies.GateAuger
+            Dormant = profile.Item7 == MobSpecies.Latch
         };
         nextId++;
     }

@@ -669,7 +669,7 @@ public partial class NetServer : IPluginNpcHost
         w.Write((byte)(m.Dormant ? 1 : 0));
         // Lantern charge is clamped into a single byte.
         w.Write((byte)Math.Clamp(m.LanternCharge, 0, 255));
-        w.Write((byte)((m.Charging || (m.Species == MobSpecies.Boar && m.Lunging)) ? 1 : 0));
+        w.Write((byte)((m.Charging || (m.Species == MobSpecies.Rimehorn && m.Lunging)) ? 1 : 0));
         w.Write((byte)(m.Alarmed ? 1 : 0));
         w.Write((byte)(m.Saddled ? 1 : 0));
         w.Write((byte)(m.Loaded ? 1 : 0));

@@ -124,12 +124,12 @@ public partial class NetServer : IPluginNpcHost
     {
         Alritix.PluginApi.PluginNpcType.Zombie => MobSpecies.Zombie,
         Alritix.PluginApi.PluginNpcType.Skeleton => MobSpecies.Skeleton,
-        Alritix.PluginApi.PluginNpcType.Creeper => MobSpecies.Creeper,
+        Alritix.PluginApi.PluginNpcType.Creeper => MobSpecies.SporeProwler,
         Alritix.PluginApi.PluginNpcType.Spider => MobSpecies.Spider,
         Alritix.PluginApi.PluginNpcType.Golem => MobSpecies.Golem,
         Alritix.PluginApi.PluginNpcType.Drowned => MobSpecies.Drowned,
         Alritix.PluginApi.PluginNpcType.Slime => MobSpecies.Slime,
-        Alritix.PluginApi.PluginNpcType.Phantom => MobSpecies.Phantom,
+        Alritix.PluginApi.PluginNpcType.Phantom => MobSpecies.Ashwing,
         Alritix.PluginApi.PluginNpcType.Injector => MobSpecies.Injector,
         _ => MobSpecies.Pig,
     };
@@ -138,12 +138,12 @@ public partial class NetServer : IPluginNpcHost
     {
         MobSpecies.Zombie => Alritix.PluginApi.PluginNpcType.Zombie,
         MobSpecies.Skeleton => Alritix.PluginApi.PluginNpcType.Skeleton,
-        MobSpecies.Creeper => Alritix.PluginApi.PluginNpcType.Creeper,
+        MobSpecies.SporeProwler => Alritix.PluginApi.PluginNpcType.Creeper,
         MobSpecies.Spider => Alritix.PluginApi.PluginNpcType.Spider,
         MobSpecies.Golem => Alritix.PluginApi.PluginNpcType.Golem,
         MobSpecies.Drowned => Alritix.PluginApi.PluginNpcType.Drowned,
         MobSpecies.Slime => Alritix.PluginApi.PluginNpcType.Slime,
-        MobSpecies.Phantom => Alritix.PluginApi.PluginNpcType.Phantom,
+        MobSpecies.Ashwing => Alritix.PluginApi.PluginNpcType.Phantom,
         MobSpecies.Injector => Alritix.PluginApi.PluginNpcType.Injector,
         _ => Alritix.PluginApi.PluginNpcType.Pig,
     };
@@ -222,7 +222,7 @@ public partial class NetServer : IPluginNpcHost
     private static Vector3i NpcNameTagPosition(Mob npc)
         => new((int)MathF.Floor(npc.Pos.X), (int)MathF.Floor(npc.Pos.Y) + NpcNameTagYOffset(npc.Species), (int)MathF.Floor(npc.Pos.Z));
 
-    private static int NpcNameTagYOffset(MobSpecies species) => species == MobSpecies.Phantom ? 1 : 2;
+    private static int NpcNameTagYOffset(MobSpecies species) => species == MobSpecies.Ashwing ? 1 : 2;
 
     private void SetNpcNameTag(int npcId, string name)
     {

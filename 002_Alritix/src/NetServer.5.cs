@@ -161,8 +161,8 @@ public partial class NetServer : IPluginNpcHost
         }
         // Second-wave interactions; those that change terrain are checked against permissions
         // and claims before anything is committed.
-        if (mob.Species != MobSpecies.MudMite && mob.Species != MobSpecies.GardenGrain &&
-            mob.Species != MobSpecies.GardenLotus && mob.Species != MobSpecies.GardenLeadwort)
+        if (mob.Species != MobSpecies.Kilnback && mob.Species != MobSpecies.Miregraft &&
+            mob.Species != MobSpecies.Frostlace && mob.Species != MobSpecies.Tillermoth)
         {
             return;
         }
@@ -172,7 +172,7 @@ public partial class NetServer : IPluginNpcHost
         {
             return;
         }
-        if (mob.Species == MobSpecies.GardenLotus || mob.Species == MobSpecies.GardenLeadwort)
+        if (mob.Species == MobSpecies.Frostlace || mob.Species == MobSpecies.Tillermoth)
         {
             // Lotus and leadwort interactions are dry-run first, so their planned block edits can
             // be vetted before TryInteractSecondWave commits anything. MudMite and GardenGrain

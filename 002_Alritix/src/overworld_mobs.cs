@@ -30,7 +30,7 @@ public static class MobInspectionSpawner
     static MobInspectionSpawner()
     {
         // Coverage is tracked as a set because several entries share one species; Undertaker,
-        // Sentinel and Ruined Warden are all MobSpecies.Enemy.
+        // Sentinel and Ruined Warden are all MobSpecies.Zombie.
         var covered = new HashSet<MobSpecies>();
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var target in targets)
@@ -141,15 +141,15 @@ public static class MobInspectionSpawner
     {
         var result = new List<MobInspectionTarget>
         {
-            Target(MobSpecies.Enemy, "undertaker|enemy|zombie", "an Undertaker",
+            Target(MobSpecies.Zombie, "undertaker|enemy|zombie", "an Undertaker",
                 (m, w, p, x, z) => { m.SpawnAt(p, ItemType.None); return true; }),
-            Target(MobSpecies.Enemy, "sentinel|archer|bow", "a Sentinel",
+            Target(MobSpecies.Zombie, "sentinel|archer|bow", "a Sentinel",
                 (m, w, p, x, z) => { m.SpawnAt(p, ItemType.Bow); return true; }),
-            Target(MobSpecies.SkeletonArcher, "skeleton|skeletonarcher", "a Skeleton Archer",
-                (m, w, p, x, z) => { m.SpawnSpeciesAt(p, MobSpecies.SkeletonArcher); return true; }),
+            Target(MobSpecies.Skeleton, "skeleton|skeletonarcher", "a Skeleton Archer",
+                (m, w, p, x, z) => { m.SpawnSpeciesAt(p, MobSpecies.Skeleton); return true; }),
             Target(MobSpecies.Hollow, "hollow", "a Hollow",
                 (m, w, p, x, z) => { m.SpawnHollowAt(p); return true; }),
-            Target(MobSpecies.Enemy, "ruinedwarden|warden", "a Ruined Warden",
+            Target(MobSpecies.Zombie, "ruinedwarden|warden", "a Ruined Warden",
                 (m, w, p, x, z) => { m.SpawnWardenAt(p); return true; }),
             Target(MobSpecies.Spider, "spider", "a Spider",
                 (m, w, p, x, z) => { m.SpawnSpiderAt(p); return true; }),
@@ -224,8 +224,25 @@ public static class MobInspectionSpawner
             Target(MobSpecies.Bird, "bird", "a bird",
                 (m, w, p, x, z) => { m.SpawnSpeciesAt(p + new Vector3(0, 5, 0), MobSpecies.Bird); return true; }),
             Target(MobSpecies.SheepHerder, "sheepherder|herder|shepherd", "a Sheep Herder",
-                (m, w, p, x, z) => { m.SpawnSpeciesAt(p, MobSpecies.SheepHerder); return true; })
+                (m, w, p, x, z) => { m.SpawnSpeciesAt(p, MobSpecies.SheepHerder); return true; }),
+            Target(MobSpecies.Ashwing, "ashwing", "an Ashwing",
+                (m, w, p, x, z) => { m.SpawnSpeciesAt(p + new Vector3(0, 5, 0), MobSpecies.Ashwing); return true; }),
+            Target(MobSpecies.Airloom, "airloom", "an Airloom",
+                (m, w, p, x, z) => m.TrySpawnInWaterColumn(w, x, z, MobSpecies.Airloom, 1), null, "An Airloom needs water — aim at a lake or ocean."),
+            Target(MobSpecies.Elio, "elio", "an Elio",
+                (m, w, p, x, z) => { m.SpawnSpeciesAt(p, MobSpecies.Elio); return true; }),
+            Target(MobSpecies.MountainEagle, "mountaineagle|eagle", "a Mountain Eagle",
+                (m, w, p, x, z) => { m.AddMountainEagleEntity(MobSpecies.MountainEagle, p + new Vector3(0, 5, 0), 100); return true; }),
+            Target(MobSpecies.MountainEagleNest, "mountaineaglenest|nest", "a Mountain Eagle nest",
+                (m, w, p, x, z) => { m.AddMountainEagleEntity(MobSpecies.MountainEagleNest, p, 36); return true; })
         };
+        // Species after the Mountain Eagle nest spawn through SpawnSpeciesAt, Player excepted.
+        for (var species = MobSpecies.MountainEagleNest + 1; species < MobSpecies.Player; species++)
+        {
+            var captured = species;
+            result.Add(Target(captured, captured.ToString().ToLowerInvariant(), ("AEIOU".IndexOf(captured.ToString()[0]) >= 0 ? "an " : "a ") + captured,
+                (m, w, p, x, z) => { m.SpawnSpeciesAt(p, captured); return true; }));
+        }
         // Each profile's AssetName is used as the alias string, so it is split on '|' like the
         // hand-written ones.
         foreach (var profile in AmbientWildlife.Profiles)
