@@ -57,7 +57,7 @@ public partial class MobManager
         MobSpecies.Pig or MobSpecies.Sheep or MobSpecies.Cow or MobSpecies.Bird or MobSpecies.Fish or MobSpecies.Cat
         or MobSpecies.SheepHerder or MobSpecies.Draybeast or MobSpecies.Quill or MobSpecies.Glimmer or MobSpecies.Threshhare
         or MobSpecies.Seamnose or MobSpecies.Rook or MobSpecies.Kilnback or MobSpecies.Miregraft or MobSpecies.Airloom
-        or MobSpecies.Frostlace or MobSpecies.Tillermoth;
+        or MobSpecies.Frostlace or MobSpecies.Tillermoth or MobSpecies.Sapling or MobSpecies.MobKeg or MobSpecies.RayWyck;
 
     private static bool IsTerracotta(BlockType block) => block is >= BlockType.Terracotta and <= BlockType.TerracottaBlack;
 
