@@ -13,5 +13,7 @@ public enum BiomeType
     Jungle, Savanna, SnowyTaiga, FrozenPeaks, BirchGrove, DarkForest,
     FlowerMeadow, MangroveSwamp, Tundra, Steppe,
     RockyCoast, TropicalCoast, VolcanicWastes, MushroomFields,
-    AutumnForest, DeepOcean
+    AutumnForest, DeepOcean,
+    AlpineMeadow, BlockMountains, Canyon, GravellyMountains, HillyPlateau, Lake, LatticeForest,
+    MountainBeech, MountainSpruce, MysticForest, OakTaiga, Sakura, SparkFields, Vineyard
 }

@@ -603,5 +603,12 @@ public enum BlockType : ushort
     NoteBlock = 499,
     ChainlinkFence = 500,
     Pumpkin = 501,
-    Road = 502
+    Road = 502,
+    Bell = 503,
+    Cactus = 504,
+    Waxweed = 505,
+    Watercress = 506,
+    IronDoor = 507,
+    ScribeAltar = 508,
+    CrackedNetherBricks = 509
 }

@@ -439,7 +439,11 @@ public enum ItemType : ushort
     Emerald,
     Bone,
     Acorn,
-    RoyalCrownLost
+    RoyalCrownLost,
+    Ironpot,
+    BloodscaleSpear,
+    ClayJug,
+    WoodShaft
 }
 
 /// <summary>The kinds of mob the world can spawn.</summary>

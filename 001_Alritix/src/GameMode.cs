@@ -8,5 +8,6 @@ public enum GameMode
     Survival = 0,
     Creative = 1,
     Adventure = 2,
-    Spectator = 3
+    Spectator = 3,
+    SpectatorDebug = 4
 }

@@ -13,7 +13,7 @@ namespace Alritix;
 /// <summary>Item definitions (names, placeable blocks, durability, combat, farming, lore items).</summary>
 public static class Items
 {
-    public const int Count = 404;
+    public const int Count = 408;
 
     /// <summary>
     /// Number of pours a full can holds. The fill level is stored in the item type itself: ten

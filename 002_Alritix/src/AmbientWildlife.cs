@@ -128,12 +128,12 @@ public sealed class WildlifeProfile
     /// </summary>
     private static WildlifeBiome BiomeFlag(BiomeType biome) => biome switch
     {
-        BiomeType.Forest or BiomeType.Birch or BiomeType.TemperateRainforest
-        or BiomeType.Mangrove or BiomeType.Jungle or BiomeType.Taiga
+        BiomeType.Forest or BiomeType.BirchGrove or BiomeType.AutumnForest
+        or BiomeType.MangroveSwamp or BiomeType.Jungle or BiomeType.SnowyTaiga
         or BiomeType.DarkForest or BiomeType.SnowyTaiga => WildlifeBiome.Forest,
         BiomeType.Desert or BiomeType.Savanna
-        or BiomeType.MesaPlateau => WildlifeBiome.Desert,
-        BiomeType.ExtremeHills or BiomeType.Canyon or BiomeType.HighPeaks
+        or BiomeType.Badlands => WildlifeBiome.Desert,
+        BiomeType.Highlands or BiomeType.Canyon or BiomeType.FrozenPeaks
         or BiomeType.GravellyMountains or BiomeType.HillyPlateau
         or BiomeType.BlockMountains => WildlifeBiome.Highlands,
         // Any other biome counts as plains.

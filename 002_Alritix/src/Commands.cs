@@ -90,7 +90,7 @@ public static class Commands
         s.Trim().ToLowerInvariant().Replace("_", string.Empty).Replace("-", string.Empty).Replace(" ", string.Empty);
 
     /// <summary>
-    /// A colour's position in this array is the offset added to BlockType.Wool0, so "red" at index
+    /// A colour's position in this array is the offset added to BlockType.WoolWhite, so "red" at index
     /// 14 gives Wool0 + 14. Reordering the array changes which block each colour produces.
     /// </summary>
     private static readonly string[] WoolColors =
@@ -120,7 +120,7 @@ public static class Commands
                 type = BlockType.Stone;
                 return true;
             case "mossy" or "mossycobble":
-                type = BlockType.MossyStone;
+                type = BlockType.MossyCobblestone;
                 return true;
             case "bricks" or "stonebricks" or "stonebrick":
                 type = BlockType.StoneBricks;
@@ -132,7 +132,7 @@ public static class Commands
                 type = BlockType.Wood;
                 return true;
             case "plank" or "planks":
-                type = BlockType.Planks;
+                type = BlockType.FineWood;
                 return true;
             case "leaf":
                 type = BlockType.Leaves;
@@ -150,7 +150,7 @@ public static class Commands
             // falls through to the enum-name lookup, which resolves "wool0" to Wool0.
             if (index >= 0)
             {
-                type = BlockType.Wool0 + (ushort)index;
+                type = BlockType.WoolWhite + (ushort)index;
                 return true;
             }
         }
@@ -182,7 +182,7 @@ public static class Commands
         "rain" or "1" or "r" => WeatherKind.Rain,
         "snow" or "2" or "s" => WeatherKind.Snow,
         "fog" or "3" or "f" => WeatherKind.Fog,
-        "storm" or "thunder" or "thunderstorm" or "4" or "t" => WeatherKind.Storm,
+        "storm" or "thunder" or "thunderstorm" or "4" or "t" => WeatherKind.Thunderstorm,
         _ => null,
     };
 }

@@ -187,7 +187,7 @@ public partial class MobManager
         // normal wandering.
         if (!SecondWaveIsRawOre(kilnback.Held) || kilnback.LanternCharge <= 0)
         {
-            kilnback.Held = ItemType.Air;
+            kilnback.Held = ItemType.None;
             kilnback.LanternCharge = 0;
             kilnback.Charging = false;
             kilnback.Drawing = false;
@@ -310,13 +310,13 @@ public partial class MobManager
             }
             // The held rock is cleared and the 2.8 s cooldown starts whether the throw hit or
             // missed.
-            cairnhand.Drawing = false; cairnhand.Held = ItemType.Air; cairnhand.AttackUntil = time + 0.45; cairnhand.NextAttack = time + 2.8;
+            cairnhand.Drawing = false; cairnhand.Held = ItemType.None; cairnhand.AttackUntil = time + 0.45; cairnhand.NextAttack = time + 2.8;
             return;
         }
         int target = NearestTarget(cairnhand.Pos, targets, CairnhandSense, out float distance);
         if (target < 0)
         {
-            cairnhand.Held = ItemType.Air; Wander(world, cairnhand, dt, time); return;
+            cairnhand.Held = ItemType.None; Wander(world, cairnhand, dt, time); return;
         }
         FaceTarget(cairnhand, targets[target]);
         bool lineClear = HasClearAttackPath(world, cairnhand.Pos, targets[target]);
@@ -326,7 +326,7 @@ public partial class MobManager
         {
             // The shown held item is chosen between two values depending on whether the ammo block
             // is Magneteer.
-            cairnhand.Held = rockType == BlockType.Magneteer ? (ItemType)70 : (ItemType)3;
+            cairnhand.Held = rockType == BlockType.Cobblestone ? (ItemType)70 : (ItemType)3;
             cairnhand.Drawing = true; cairnhand.DrawUntil = time + 1.1; cairnhand.StrikeTarget = targets[target];
             return;
         }
@@ -575,7 +575,7 @@ public partial class MobManager
     {
         if (mob.Species != MobSpecies.Kilnback || !SecondWaveIsRawOre(mob.Held) || mob.LanternCharge <= 0) return baseDrops;
         var stored = (mob.LanternCharge >= 2 ? SecondWaveSmeltResult(mob.Held) : mob.Held);
-        if (stored == ItemType.Air) return baseDrops;
+        if (stored == ItemType.None) return baseDrops;
         var drops = new (ItemType Item, int Count)[baseDrops.Length + 1];
         Array.Copy(baseDrops, drops, baseDrops.Length);
         drops[baseDrops.Length] = (stored, 1);
@@ -590,8 +590,8 @@ public partial class MobManager
         var stored = mob.LanternCharge >= 2 ? SecondWaveSmeltResult(mob.Held) : mob.Held;
         // Cargo bonds the creature to its carried material; removing the creature
         // must not remove that material from the player's numeric accounting.
-        if (stored != ItemType.Air) releasedMobLoot.Enqueue((mob.Pos + new Vector3(0, 0.45f, 0), stored, 1));
-        mob.Held = ItemType.Air; mob.LanternCharge = 0; mob.Charging = false; mob.Drawing = false;
+        if (stored != ItemType.None) releasedMobLoot.Enqueue((mob.Pos + new Vector3(0, 0.45f, 0), stored, 1));
+        mob.Held = ItemType.None; mob.LanternCharge = 0; mob.Charging = false; mob.Drawing = false;
         return true;
     }
 
@@ -599,7 +599,7 @@ public partial class MobManager
     {
         // Every out value is set first, so even a false return leaves the caller with valid, empty
         // results.
-        consume = false; reward = ItemType.Air; message = string.Empty; changes = new List<(int, int, int, BlockType)>();
+        consume = false; reward = ItemType.None; message = string.Empty; changes = new List<(int, int, int, BlockType)>();
         // Returns false for an unknown id, an NPC, a species not handled here, or a player too far
         // away; Aggro is compared with the squared distance. Any other case returns true, even
         // when only a hint message is given.
@@ -609,7 +609,7 @@ public partial class MobManager
             case MobSpecies.Kilnback:
                 // Collecting smelted cargo gives the smelt result and resets the Kilnback to
                 // empty. Here consume stays false, so the offered item is kept.
-                if (SecondWaveIsRawOre(mob.Held) && mob.LanternCharge >= 2) { reward = SecondWaveSmeltResult(mob.Held); mob.Held = ItemType.Air; mob.LanternCharge = 0; mob.Charging = false; mob.Drawing = false; mob.HasLightTarget = false; mob.StrikeAt = 0; mob.TreatInterestUntil = time + 2.0; message = "The Kilnback returns a warm ingot."; return true; }
+                if (SecondWaveIsRawOre(mob.Held) && mob.LanternCharge >= 2) { reward = SecondWaveSmeltResult(mob.Held); mob.Held = ItemType.None; mob.LanternCharge = 0; mob.Charging = false; mob.Drawing = false; mob.HasLightTarget = false; mob.StrikeAt = 0; mob.TreatInterestUntil = time + 2.0; message = "The Kilnback returns a warm ingot."; return true; }
                 // A charge of 1 means the ore is still raw, so the offer is refused while loaded.
                 // The message depends on whether the lava timer is currently running.
                 if (SecondWaveIsRawOre(mob.Held) && mob.LanternCharge == 1) { message = mob.Charging ? "The Kilnback is still smelting its cargo." : "The Kilnback needs to stay close to lava."; return true; }
@@ -639,7 +639,7 @@ public partial class MobManager
                 message = "The Frostlace spins a skin of ice over the water.";
                 return true;
             case MobSpecies.Tillermoth:
-                if (offered != ItemType.BlueWildflower && offered != ItemType.OrangeImpatiens) { message = "The Tillermoth responds to a fresh flower."; return true; }
+                if (offered != ItemType.Dandelion && offered != ItemType.Poppy) { message = "The Tillermoth responds to a fresh flower."; return true; }
                 changes = SecondWaveAdvanceCrops(world, mob.Pos, true);
                 if (changes.Count == 0) { message = "No growing crops are close enough to pollinate."; return true; }
                 // The pollination count and Charging flag stay set until TickTillermoth clears

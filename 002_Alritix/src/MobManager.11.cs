@@ -58,7 +58,7 @@ public partial class MobManager
 
         if (mob.Species == MobSpecies.Tillermoth)
         {
-            if (offered is not (ItemType.WhiteFlower or ItemType.YellowFlower))
+            if (offered is not (ItemType.Poppy or ItemType.Dandelion))
             {
                 message = "The Tillermoth responds to a fresh flower.";
                 return true;
@@ -108,8 +108,8 @@ public partial class MobManager
             // When a write fails the cell is skipped without using a slot, so farther cells can
             // fill it. A preview has no writes, so it always lists the first six cells.
             if (applyChanges && !world.SetBlockRaw(cell.x, cell.y, cell.z,
-                BlockType.FrostlaceIce)) continue;
-            changes.Add((cell.x, cell.y, cell.z, BlockType.FrostlaceIce));
+                BlockType.Ice)) continue;
+            changes.Add((cell.x, cell.y, cell.z, BlockType.Ice));
         }
         // Lighting is recomputed once, over a 45-by-45 column area around the centre, and only
         // after at least one block changed.
@@ -167,32 +167,32 @@ public partial class MobManager
         // full flower block. Any other block returns itself with false.
         switch (block)
         {
-            case BlockType.WheatStage1: next = BlockType.WheatStage2; return true;
-            case BlockType.WheatStage2: next = BlockType.WheatStage3; return true;
-            case BlockType.CarrotStage1: next = BlockType.CarrotStage2; return true;
-            case BlockType.CarrotStage2: next = BlockType.CarrotStage3; return true;
-            case BlockType.PotatoStage1: next = BlockType.PotatoStage2; return true;
-            case BlockType.PotatoStage2: next = BlockType.PotatoStage3; return true;
-            case BlockType.WhiteFlowerStage1: next = BlockType.WhiteFlowerStage2; return true;
-            case BlockType.WhiteFlowerStage2: next = BlockType.WhiteFlower; return true;
-            case BlockType.YellowFlowerStage1: next = BlockType.YellowFlowerStage2; return true;
-            case BlockType.YellowFlowerStage2: next = BlockType.YellowFlower; return true;
+            case BlockType.Wheat0: next = BlockType.Wheat1; return true;
+            case BlockType.Wheat1: next = BlockType.Wheat2; return true;
+            case BlockType.Carrot0: next = BlockType.Carrot1; return true;
+            case BlockType.Carrot1: next = BlockType.Carrot2; return true;
+            case BlockType.Potato0: next = BlockType.Potato1; return true;
+            case BlockType.Potato1: next = BlockType.Potato2; return true;
+            case BlockType.Beet0: next = BlockType.Beet1; return true;
+            case BlockType.Beet1: next = BlockType.Beet2; return true;
+            case BlockType.Watermelon0: next = BlockType.Watermelon1; return true;
+            case BlockType.Watermelon1: next = BlockType.Watermelon2; return true;
             default: next = block; return false;
         }
     }
 
     private static bool SecondWaveIsRawOre(ItemType item) =>
-        item is ItemType.CopperOre or ItemType.IronOre or ItemType.CoalOre;
+        item is ItemType.RawCopper or ItemType.IronRaw or ItemType.RawGold;
 
     /// <summary>
     /// Pairs with SecondWaveIsRawOre. Anything that check rejects maps to Air.
     /// </summary>
     private static ItemType SecondWaveSmeltResult(ItemType raw) => raw switch
     {
-        ItemType.CopperOre => ItemType.Copper,
-        ItemType.IronOre => ItemType.Iron,
-        ItemType.CoalOre => ItemType.Coal,
-        _ => ItemType.Air,
+        ItemType.RawCopper => ItemType.CopperIngot,
+        ItemType.IronRaw => ItemType.IronIngot,
+        ItemType.RawGold => ItemType.GoldIngot,
+        _ => ItemType.None,
     };
 
     private static bool SecondWaveTargetSubmerged(World world, Vector3 target)

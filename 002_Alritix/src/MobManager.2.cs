@@ -76,16 +76,16 @@ public partial class MobManager
 				if (!TryOpenAirSurfaceSpawn(world, wx, wz, out int y)) { pos = Vector3.Zero; return false; }
 				// The block under the open-air cell is the ground the animal would stand on.
 				var below = world.GetBlock(wx, y - 1, wz);
-				bool grassGround = below == BlockType.Grass || below == BlockType.Dirt || below == BlockType.Snow || below == BlockType.Moss;
-				bool sandGround = below is BlockType.Sand or BlockType.Sandstone or BlockType.SmoothSandstone or BlockType.RedSand
-					or BlockType.RedSandstone or BlockType.SmoothRedSandstone;
+				bool grassGround = below == BlockType.Grass || below == BlockType.Dirt || below == BlockType.Snow || below == BlockType.MossyCobblestone;
+				bool sandGround = below is BlockType.Sand or BlockType.Sandstone or BlockType.SmoothSandstone or BlockType.Sand
+					or BlockType.Sandstone or BlockType.SmoothSandstone;
 				// Camels and scorpions need sand-type ground, armadillos and roadrunners accept
 				// grass-type ground, red sand or terracotta, rabbits accept grass or sand, and
 				// every other species needs grass-type ground.
 				bool suitable = profile.Species switch
 				{
 					MobSpecies.Camel or MobSpecies.EmberScorpion => sandGround,
-					MobSpecies.Dustroller or MobSpecies.Roadrunner => grassGround || below == BlockType.RedSand || IsTerracotta(below),
+					MobSpecies.Dustroller or MobSpecies.Roadrunner => grassGround || below == BlockType.Sand || IsTerracotta(below),
 					MobSpecies.Rabbit => grassGround || sandGround,
 					_ => grassGround,
 				};
@@ -115,7 +115,7 @@ public partial class MobManager
 			// Scanning from the top down means the highest comb in a column is tried first.
 			for (int y = maxY; y >= minY; y--)
 			{
-				if (world.GetBlock(x, y, z) != BlockType.HoneyComb) continue;
+				if (world.GetBlock(x, y, z) != BlockType.Honeycomb) continue;
 				for (int k = 0; k < offsets.Length; k++)
 				{
 					// The & 3 wraps the index into 0..3; with start 2 and k 3 it picks offsets[1],
@@ -516,7 +516,7 @@ public partial class MobManager
 	public bool SpawnStormcallerNear(World world, Vector3 near, Vector3? preferredDirection = null)
 	{
 		// Stormcallers appear only in rain or blizzard, and only one at a time.
-		if (world.Weather.Kind != WeatherKind.Rain && world.Weather.Kind != WeatherKind.Blizzard) return false;
+		if (world.Weather.Kind != WeatherKind.Rain && world.Weather.Kind != WeatherKind.Snow) return false;
 		if (HostileRoom <= 0) return false;
 		foreach (var m in mobs.Values) if (m.Species == MobSpecies.Stormcaller) return false;
 		for (int tries = 0; tries < 40; tries++)

@@ -45,7 +45,7 @@ namespace Alritix
         /// marked SpawnValidated directly.
         /// </summary>
         public void SpawnWardenAt(Vector3 pos) => mobs[nextId++] = new Mob { Id = nextId - 1, Pos = pos,
-            Health = 180, MaxHealth = 180, Held = ItemType.Ore, Brute = true, Warden = true, SpawnValidated = true };
+            Health = 180, MaxHealth = 180, Held = ItemType.IronSword, Brute = true, Warden = true, SpawnValidated = true };
 
         /// <summary>
         /// Tries random columns in chunk (cx, cz) and scans each column downward. It returns the
@@ -150,7 +150,7 @@ namespace Alritix
             {
                 BlockType b = world.GetBlock(wx, y, wz);
                 if (b == BlockType.Stone || b == BlockType.Cobblestone || b == BlockType.Grass || b == BlockType.Dirt
-                    || b == BlockType.Gravel || b == BlockType.Sandstone || b == BlockType.Netherrack
+                    || b == BlockType.Gravel || b == BlockType.Sandstone || b == BlockType.Basalt
                     || b == BlockType.CrackedNetherBricks || IsTerracotta(b)) { bed = y; break; }
             }
             if (bed < 0 || sy - (bed + 1) > 2) return false;

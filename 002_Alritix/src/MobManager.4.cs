@@ -258,7 +258,7 @@ public partial class MobManager {
             if (d2 > 0.01f)
                 m.Yaw = MathF.Atan2(to.X, to.Z);
 
-            bool bow = m.Held == ItemType.Drawknife;
+            bool bow = m.Held == ItemType.Bow;
             // A bow-holder stops approaching at DeepmawCircleRadius; every other creature keeps
             // closing until it is within 1.
             float keepAt = bow ? DeepmawCircleRadius : 1f;   // a marksman holds off and looses; others close

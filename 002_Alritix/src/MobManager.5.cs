@@ -19,7 +19,7 @@ public partial class MobManager
     /// The range patterns depend on the declaration order of BlockType, so every member declared
     /// between each pair of bounds also counts as gnawable.
     /// </summary>
-    private static bool IsGnawable(BlockType block) => block is BlockType.Planks or BlockType.Workbench or BlockType.Door or BlockType.TallGrass or BlockType.Leaves or BlockType.SpruceLeaves or BlockType.BirchLeaves or >= BlockType.Wool00 and <= BlockType.Wool15 or BlockType.Glass or >= BlockType.Fence and <= BlockType.GateOpenCool or >= BlockType.Lantern and <= BlockType.SeaLantern or >= BlockType.Chair and <= BlockType.Bed;
+    private static bool IsGnawable(BlockType block) => block is BlockType.FineWood or BlockType.CraftingTable or BlockType.Door or BlockType.TallGrass or BlockType.Leaves or BlockType.AutumnLeaves or BlockType.AutumnLeaves or >= BlockType.WoolWhite and <= BlockType.WoolBlack or BlockType.Glass or >= BlockType.OakFence and <= BlockType.DarkOakFence or >= BlockType.Lantern and <= BlockType.Lantern or >= BlockType.SignNorth and <= BlockType.Bed;
 
     /// <summary>
     /// A flying attacker with three phases: it approaches, then holds still while drawing, then
@@ -662,7 +662,7 @@ public partial class MobManager
         return any;
     }
 
-    private static bool IsEdibleLight(BlockType block) => block is BlockType.TorchLit or BlockType.Glowbud;
+    private static bool IsEdibleLight(BlockType block) => block is BlockType.Torch or BlockType.Glowstone;
 
     /// <summary>
     /// Looks in the 3×3×3 block around LightTarget and eats the first edible light that can be set
@@ -685,7 +685,7 @@ public partial class MobManager
                     brokenBlocks.Add((x, y, z, block));
                     // A glowbud adds 4 charge and a torch adds 1, capped at 12. For example, a
                     // charge of 10 plus a glowbud gives 12.
-                    m.LanternCharge = Math.Min(12, m.LanternCharge + (block == BlockType.Glowbud ? 4 : 1));
+                    m.LanternCharge = Math.Min(12, m.LanternCharge + (block == BlockType.Glowstone ? 4 : 1));
                     return true;
                 }
         return false;

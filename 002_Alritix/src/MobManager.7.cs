@@ -455,13 +455,13 @@ public partial class MobManager
         // Two stacked cells are checked, so a bird needs a clear column two blocks tall.
         switch (world.GetBlock(bx, by, bz))
         {
-            case BlockType.Grass: case BlockType.Deepwater:
+            case BlockType.Grass: case BlockType.Water:
             case var g when Blocks.IsSolidCollision(g):
                 return false;
         }
         switch (world.GetBlock(bx, by + 1, bz))
         {
-            case BlockType.Grass: case BlockType.Deepwater:
+            case BlockType.Grass: case BlockType.Water:
             case var g when Blocks.IsSolidCollision(g):
                 return false;
         }
@@ -509,7 +509,7 @@ public partial class MobManager
     {
         int bx = (int)Math.Floor(pos.X), by = (int)Math.Floor(pos.Y), bz = (int)Math.Floor(pos.Z);
         // The height range is checked before GetBlock, so cells outside −64 to 319 count as dry.
-        return by >= -64 && by <= 319 && world.GetBlock(bx, by, bz) == BlockType.Deepwater;
+        return by >= -64 && by <= 319 && world.GetBlock(bx, by, bz) == BlockType.Water;
     }
 
     /// <summary>

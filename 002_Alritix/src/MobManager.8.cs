@@ -383,7 +383,7 @@ public partial class MobManager
                 boss.Held = ItemType.WoodShaft;
                 boss.Brute = true;
                 SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -3f), MobSpecies.Zombie, ItemType.BloodscaleSpear, brute: true);
-                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, 3f), MobSpecies.Guardian, ItemType.Air, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, 3f), MobSpecies.Guardian, ItemType.None, brute: false);
             }
             return;
         }
@@ -396,7 +396,7 @@ public partial class MobManager
         switch (boss.FortressBoss)
         {
             case FortressBossKind.BuriedForeman:
-                boss.Held = ItemType.WoodPick;
+                boss.Held = ItemType.WoodPickaxe;
                 SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 2f), MobSpecies.Zombie, ItemType.ClayJug, brute: true);
                 break;
             case FortressBossKind.GateWarden:
@@ -407,19 +407,19 @@ public partial class MobManager
                 SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 0f), MobSpecies.Zombie, ItemType.Ironpot, brute: true);
                 break;
             case FortressBossKind.Jailer:
-                SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 0f), MobSpecies.Bobber, ItemType.Air, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 0f), MobSpecies.Bobber, ItemType.None, brute: false);
                 break;
             case FortressBossKind.FallenStandardBearer:
                 SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, 2f), MobSpecies.Zombie, ItemType.IronSword, brute: false);
                 break;
             case FortressBossKind.LivingArsenal:
-                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -2f), MobSpecies.Latch, ItemType.Air, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(0f, 0f, -2f), MobSpecies.Latch, ItemType.None, brute: false);
                 break;
             case FortressBossKind.Forgemaster:
-                SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 0f), MobSpecies.Potato, ItemType.Air, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(-2f, 0f, 0f), MobSpecies.Potato, ItemType.None, brute: false);
                 break;
             case FortressBossKind.AshenSeer:
-                SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 0f), MobSpecies.Pyropith, ItemType.Air, brute: false);
+                SpawnBossMinion(boss.Pos + new Vector3(2f, 0f, 0f), MobSpecies.Pyropith, ItemType.None, brute: false);
                 break;
         }
     }
@@ -527,15 +527,15 @@ public partial class MobManager
         {
             // Desert always yields a Dune Sifter.
             case BiomeType.Desert: SpawnDuneSifterAt(surface); return true;
-            case BiomeType.Acacia:
+            case BiomeType.Savanna:
                 return TrySpawnNaturalRook(world, surface);
             // In these biomes a 58% roll spawns a Bramblehart, otherwise a Rook is tried.
-            case BiomeType.Plains or BiomeType.Orchard or BiomeType.Vineyard or BiomeType.Fungal or
+            case BiomeType.Plains or BiomeType.FlowerMeadow or BiomeType.Vineyard or BiomeType.MushroomFields or
                  BiomeType.Sakura or BiomeType.Swamp or BiomeType.LatticeForest or BiomeType.SparkFields:
                 if (rng.NextDouble() < 0.58) SpawnBramblehartAt(surface);
                 else return TrySpawnNaturalRook(world, surface);
                 return true;
-            case BiomeType.Taiga or BiomeType.OakTaiga or BiomeType.MountainSpruce or BiomeType.MountainBeech or BiomeType.AlpineMeadow:
+            case BiomeType.SnowyTaiga or BiomeType.OakTaiga or BiomeType.MountainSpruce or BiomeType.MountainBeech or BiomeType.AlpineMeadow:
                 // In this group a Rimehorn comes only in a cold biome or while it is snowing;
                 // otherwise a Rook is tried.
                 if (TerrainProfile.IsColdBiome(referenceBiome) || world.Weather.Kind == WeatherKind.Snow) SpawnRimehornAt(surface);
@@ -605,9 +605,9 @@ public partial class MobManager
             BlockType surface = world.GetBlock(x, y - 1, z);
             // The Acacia branch relies on the enum order, treating every value from AcaciaLog to
             // AcaciaBrick as acacia ground.
-            if (biome is BiomeType.Desert or BiomeType.Acacia &&
-                surface is not (BlockType.Sand or >= BlockType.AcaciaLog and <= BlockType.AcaciaBrick)) continue;
-            if (biome is BiomeType.Plains or BiomeType.Orchard or BiomeType.Vineyard or BiomeType.Fungal or
+            if (biome is BiomeType.Desert or BiomeType.Savanna &&
+                surface is not (BlockType.Sand or >= BlockType.AcaciaLog and <= BlockType.AcaciaPlanks)) continue;
+            if (biome is BiomeType.Plains or BiomeType.FlowerMeadow or BiomeType.Vineyard or BiomeType.MushroomFields or
                 BiomeType.Sakura or BiomeType.Swamp or BiomeType.LatticeForest or BiomeType.SparkFields)
             {
                 if (surface != BlockType.Grass && surface != BlockType.Dirt && surface != BlockType.Watercress) continue;

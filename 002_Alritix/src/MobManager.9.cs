@@ -436,8 +436,8 @@ public partial class MobManager
         // The first listed type with a positive count wins, whatever the pile's other counts. The
         // bounds check lets piles with a shorter Counts array be searched safely.
         ReadOnlySpan<ItemType> preference =
-            [ItemType.Diamond, ItemType.Ruby, ItemType.Gold, ItemType.Iron, ItemType.Copper,
-             ItemType.MetalScrap, ItemType.Coal, ItemType.Silver];
+            [ItemType.Diamond, ItemType.RawGold, ItemType.GoldIngot, ItemType.IronIngot, ItemType.CopperIngot,
+             ItemType.IronRaw, ItemType.Coal, ItemType.RawCopper];
         foreach (ItemType candidate in preference)
         {
             int index = (int)candidate;
@@ -509,11 +509,11 @@ public partial class MobManager
         item = ItemType.None; count = 0;
         switch (crop)
         {
-            case BlockType.Wheat: item = ItemType.Bread; count = 2; return true;
-            case BlockType.Potato: item = ItemType.RoastPotato; count = 2; return true;
-            case BlockType.Carrot: item = ItemType.HoneyCarrot; count = 2; return true;
-            case BlockType.Corn: item = ItemType.RoastedMaize; count = 2; return true;
-            case BlockType.Tomato: item = ItemType.StewedTomato; count = 1; return true;
+            case BlockType.Wheat2: item = ItemType.Bread; count = 2; return true;
+            case BlockType.Potato2: item = ItemType.Potato; count = 2; return true;
+            case BlockType.Carrot2: item = ItemType.Carrot; count = 2; return true;
+            case BlockType.Beet2: item = ItemType.Beetroot; count = 2; return true;
+            case BlockType.Watermelon2: item = ItemType.Watermelon; count = 1; return true;
             default: return false;
         }
     }
@@ -634,11 +634,11 @@ public partial class MobManager
     /// </summary>
     static int OreTier(BlockType block) => block switch
     {
-        BlockType.Coal => 1,
-        BlockType.Copper => 2,
-        BlockType.Iron => 3,
-        BlockType.Gold => 4,
-        BlockType.Diamond => 5,
+        BlockType.CoalOre => 1,
+        BlockType.CopperOre => 2,
+        BlockType.IronOre => 3,
+        BlockType.GoldOre => 4,
+        BlockType.DiamondOre => 5,
         _ => 0,
     };
 
@@ -841,7 +841,7 @@ public partial class MobManager
         if (!TryFindRegionalSurface(world, near, biome, preferredDirection, out Vector3 pos)) return false;
         Vector3 airPos;
         // The weather Hushowl path requires HostileRoom and skips the passive check.
-        if ((world.Weather.Kind == WeatherKind.Rain || world.Weather.Kind == WeatherKind.Storm) &&
+        if ((world.Weather.Kind == WeatherKind.Rain || world.Weather.Kind == WeatherKind.Thunderstorm) &&
             HostileRoom > 0 && (TerrainProfile.IsColdBiome(biome) || biome == BiomeType.Swamp))
         {
             airPos = ToAirSpawn(world, pos);
@@ -852,14 +852,14 @@ public partial class MobManager
 
         MobSpecies species = biome switch
         {
-            BiomeType.Desert or BiomeType.Plains or BiomeType.Grassland or BiomeType.Savanna => MobSpecies.Sunscale,
-            BiomeType.Volcanic => SecondWaveHasNearbyBlock(world, pos, BlockType.Lava, 5) ? MobSpecies.Kilnback : MobSpecies.Sunscale,
-            BiomeType.Mountain or BiomeType.SnowyMountains => MobSpecies.Cairnhand,
+            BiomeType.Desert or BiomeType.Plains or BiomeType.Steppe or BiomeType.Savanna => MobSpecies.Sunscale,
+            BiomeType.VolcanicWastes => SecondWaveHasNearbyBlock(world, pos, BlockType.Lava, 5) ? MobSpecies.Kilnback : MobSpecies.Sunscale,
+            BiomeType.Highlands or BiomeType.FrozenPeaks => MobSpecies.Cairnhand,
             BiomeType.Lake or BiomeType.Tundra or BiomeType.Swamp => MobSpecies.Frostlace,
-            BiomeType.Marsh or BiomeType.Forest => MobSpecies.Miregraft,
-            BiomeType.MysticForest or BiomeType.DarkForest or BiomeType.BirchForest => rng.NextDouble() < 0.48 ? MobSpecies.Miregraft : MobSpecies.Broodbloom,
-            BiomeType.CoralReef => MobSpecies.Tillermoth,
-            BiomeType.Jungle or BiomeType.Ocean => rng.NextDouble() < 0.65 ? MobSpecies.Tillermoth : MobSpecies.Broodbloom,
+            BiomeType.MangroveSwamp or BiomeType.Forest => MobSpecies.Miregraft,
+            BiomeType.MysticForest or BiomeType.DarkForest or BiomeType.BirchGrove => rng.NextDouble() < 0.48 ? MobSpecies.Miregraft : MobSpecies.Broodbloom,
+            BiomeType.TropicalCoast => MobSpecies.Tillermoth,
+            BiomeType.Jungle or BiomeType.DeepOcean => rng.NextDouble() < 0.65 ? MobSpecies.Tillermoth : MobSpecies.Broodbloom,
             _ => rng.NextDouble() < EchojawTelegraph ? MobSpecies.Tillermoth : MobSpecies.Sunscale,
         };
         if (IsPassive(species))

@@ -654,7 +654,7 @@ public partial class MobManager {
             MaxHealth = health,
             Species = species,
             NightSpawn = nightSpawn,
-            Held = species == MobSpecies.Spider ? ItemType.Club : ItemType.None,
+            Held = species == MobSpecies.Spider ? ItemType.WoodSword : ItemType.None,
         };
         nextId++;
         return t;
@@ -675,7 +675,7 @@ public partial class MobManager {
             Pos = pos,
             Health = 180,
             MaxHealth = 180,
-            Held = ItemType.Mace,
+            Held = ItemType.IronSword,
             Brute = true,
             Warden = true,
         };
@@ -705,15 +705,15 @@ public partial class MobManager {
             if (candidate.FortressBoss == boss && world.IsSameCastle(candidate.Pos, cx, cz))
                 return;
         var profile = boss switch {
-            FortressBossKind.BuriedForeman => (MobSpecies.Zombie, ItemType.Pickaxe, true, 120, 5, 9, MobSpecies.Hollow, ItemType.None),
-            FortressBossKind.GateWarden => (MobSpecies.Zombie, ItemType.IronMace, true, 130, BruteHealthBonus, 5,
-                MobSpecies.Zombie, ItemType.Club),
-            FortressBossKind.Drillmaster => (MobSpecies.Zombie, ItemType.Mace, true, 115, 35, LatchAmbushDamage,
-                MobSpecies.Zombie, ItemType.Sword),
+            FortressBossKind.BuriedForeman => (MobSpecies.Zombie, ItemType.IronPickaxe, true, 120, 5, 9, MobSpecies.Hollow, ItemType.None),
+            FortressBossKind.GateWarden => (MobSpecies.Zombie, ItemType.IronAxe, true, 130, BruteHealthBonus, 5,
+                MobSpecies.Zombie, ItemType.WoodSword),
+            FortressBossKind.Drillmaster => (MobSpecies.Zombie, ItemType.IronSword, true, 115, 35, LatchAmbushDamage,
+                MobSpecies.Zombie, ItemType.IronSword),
             FortressBossKind.Jailer => (MobSpecies.Marksman, ItemType.None, false, 125, LatchAmbushDamage, 27,
                 MobSpecies.Hollow, ItemType.None),
-            FortressBossKind.FallenStandardBearer => (MobSpecies.Zombie, ItemType.Club, true, 110,
-                BruteHealthBonus, 25, MobSpecies.Zombie, ItemType.Axe),
+            FortressBossKind.FallenStandardBearer => (MobSpecies.Zombie, ItemType.WoodSword, true, 110,
+                BruteHealthBonus, 25, MobSpecies.Zombie, ItemType.StoneAxe),
             FortressBossKind.LivingArsenal => (MobSpecies.Arsenal, ItemType.None, false, 145,
                 35, 26, MobSpecies.Latch, ItemType.None),
             FortressBossKind.Forgemaster => (MobSpecies.Forger, ItemType.None, false, 155,
@@ -722,7 +722,7 @@ public partial class MobManager {
                 35, 41, MobSpecies.GaslampStalker, ItemType.None),
             FortressBossKind.KingVarrik => (MobSpecies.Zombie, ItemType.IronAxe, true, 240,
                 BruteHealthBonus, 39, MobSpecies.Zombie, ItemType.IronAxe),
-            _ => (MobSpecies.Zombie, ItemType.Axe, true, 100,
+            _ => (MobSpecies.Zombie, ItemType.StoneAxe, true, 100,
                 BruteHealthBonus, BruteHealthBonus, MobSpecies.Zombie, ItemType.None),
         };
         var pos = world.FortressBossPosition(cx, cz, boss);
@@ -766,9 +766,9 @@ public partial class MobManager {
         // Each level adds two reserves at fixed castle positions. Level 0 never reaches this
         // switch, because the recorded level is at least 0 and the check above returns first.
         var reserves = level switch {
-            1 => new (int x, int z, ItemType held)[] { (12, 8, ItemType.Axe), (6, LatchAmbushDamage, ItemType.Club) },
-            2 => new (int x, int z, ItemType held)[] { (BruteHealthBonus, BruteHealthBonus, ItemType.Club), (28, 26, ItemType.Mace) },
-            _ => new (int x, int z, ItemType held)[] { (12, 39, ItemType.Axe), (36, 39, ItemType.Club) }
+            1 => new (int x, int z, ItemType held)[] { (12, 8, ItemType.StoneAxe), (6, LatchAmbushDamage, ItemType.WoodSword) },
+            2 => new (int x, int z, ItemType held)[] { (BruteHealthBonus, BruteHealthBonus, ItemType.WoodSword), (28, 26, ItemType.IronSword) },
+            _ => new (int x, int z, ItemType held)[] { (12, 39, ItemType.StoneAxe), (36, 39, ItemType.WoodSword) }
         };
         foreach (var std in reserves) {
             var pos = world.FortressPosition(ax, az, std.x, std.z);
@@ -776,7 +776,7 @@ public partial class MobManager {
             // brings one brute with an Axe and one plain mob with a Club.
             mobs[nextId] = new Mob {
                 Id = nextId, Pos = pos, Held = std.held,
-                Health = 55, MaxHealth = 55, Brute = std.held != ItemType.Club
+                Health = 55, MaxHealth = 55, Brute = std.held != ItemType.WoodSword
             };
             nextId++;
         }

@@ -129,7 +129,7 @@ namespace Alritix
         {
             var mode = (GameMode)c.Mode;
             // Only y values from -63 to 319 are accepted for beds.
-            if (!c.Joined || mode is GameMode.Spectator or GameMode.Guest || y is <= -64 or > 319) return;
+            if (!c.Joined || mode is GameMode.Spectator or GameMode.Adventure || y is <= -64 or > 319) return;
 
             bool creative = mode == GameMode.Creative;
             float reach = creative ? 15f : 7f;
@@ -213,7 +213,7 @@ namespace Alritix
                 return;
             // Survival requires holding at least one ButcherBlock, but rotating does not use it
             // up.
-            if (c.Held != ItemType.ButcherBlock || (mode == GameMode.Survival && c.Inventory[(int)ItemType.ButcherBlock] <= 0))
+            if (c.Held != ItemType.ArchitectsChisel || (mode == GameMode.Survival && c.Inventory[(int)ItemType.ArchitectsChisel] <= 0))
                 return;
             if (!WorldBorder.ContainsBlock(x, z) || y is < -64 or > 319)
                 return;
@@ -291,7 +291,7 @@ namespace Alritix
             BlockType authoritativeBlockType = world.GetBlock(x, y, z);
             // Farmland cannot be made wet by a plain edit. The request only passes when the block
             // is already wet farmland.
-            if (type == BlockType.WetFarmland && authoritativeBlockType != type)
+            if (type == BlockType.MoistFarmland && authoritativeBlockType != type)
             {
                 RejectEdit(c, x, y, z, authoritativeBlockType, "Use a watering can to water farmland.");
                 return;
@@ -315,7 +315,7 @@ namespace Alritix
             // an existing filter basket. Outside creative, the player must hold at least one of
             // that item in a valid inventory slot.
             ItemType sampledItem = Blocks.FilterBasketSample(type);
-            if (sampledItem != ItemType.AirItem &&
+            if (sampledItem != ItemType.None &&
                 (!Blocks.IsFilterBasket(authoritativeBlockType) ||
                  (mode != GameMode.Creative && (c.Inventory == null || (int)sampledItem >= c.Inventory.Length ||
                                                 c.Inventory[(int)sampledItem] <= 0))))
@@ -324,14 +324,14 @@ namespace Alritix
                 return;
             }
             // Other values must be defined BlockType members.
-            if ((sampledItem == ItemType.AirItem && !Enum.IsDefined(typeof(BlockType), type)) ||
+            if ((sampledItem == ItemType.None && !Enum.IsDefined(typeof(BlockType), type)) ||
                 Blocks.IsBedHalf(type)) // paired by BedEdit; irregular single halves are invalid.
             {
                 RejectEdit(c, x, y, z, authoritativeBlockType, "The plugin supplied an invalid block.");
                 return;
             }
             // Guests and spectators stop here with no message and no restore frame.
-            if (mode is GameMode.Guest or GameMode.Spectator) return;
+            if (mode is GameMode.Adventure or GameMode.Spectator) return;
             BlockType cur = world.GetBlock(x, y, z);
             // Any change that produces a mushroom must be a mushroom start placed into air where
             // CanPlantMushroom allows it. Grown mushrooms can never be placed directly.
@@ -343,14 +343,14 @@ namespace Alritix
             }
             // Pressure plates need air in the target cell and a supporting block below. Heights of
             // -64 and below are refused before the block below is read.
-            if (type == BlockType.DoorPressurePlate && cur != type &&
+            if (type == BlockType.PressurePlate && cur != type &&
                 (cur != BlockType.Air || y <= -64 ||
                  !DoorPressurePlates.CanSupport(world.GetBlock(x, y - 1, z))))
             {
                 RejectEdit(c, x, y, z, cur, "Place the pressure plate on solid ground.");
                 return;
             }
-            if (type == BlockType.CargoCart && cur != type && world.GetBlock(x, y - 1, z) != BlockType.CargoRailEnd)
+            if (type == BlockType.CargoCart && cur != type && world.GetBlock(x, y - 1, z) != BlockType.RailTerminal)
             {
                 RejectEdit(c, x, y, z, cur, "Place the cargo cart on a rail terminal.");
                 return;
@@ -373,7 +373,7 @@ namespace Alritix
             }
             // Any change from water to something else needs the held water bucket, even placing a
             // solid block into the water.
-            if (cur == BlockType.Water && type != BlockType.Water && c.Held != ItemType.WaterBucket)
+            if (cur == BlockType.Water && type != BlockType.Water && c.Held != ItemType.Water)
             {
                 // Never scoop water without the bucket.
                 RejectEdit(c, x, y, z, cur, "Use a water bucket to collect water.");
@@ -407,19 +407,19 @@ namespace Alritix
             }
             // A refused claim edit ends here with no message.
             if (!ok) return;
-            if (config.Mobs && cur == BlockType.BeeNestHoneycomb && type != cur)
+            if (config.Mobs && cur == BlockType.Honeycomb && type != cur)
                 mobs.NotifyHoneycombRemoved(world, new Vector3(x + .5f, y + .5f, z + .5f), totalSeconds);
             Broadcast(BlockFrame(x, y, z, type));
             // Sluice gate sounds only play when switching between two gate states. The last
             // argument tells whether the gate is now open.
             if (cur != type && Blocks.IsSluiceGate(cur) && Blocks.IsSluiceGate(type))
-                BroadcastDoorGateSound(x, y, z, true, type == BlockType.OpenSluiceGate);
+                BroadcastDoorGateSound(x, y, z, true, type == BlockType.SluiceGateOpen);
             // Dislodge a plant whose support was removed.
             BlockType above = world.GetBlock(x, y + 1, z);
             // Crops lose their support when farmland is replaced, and desert grass when sand is
             // replaced. The plant above is removed and broadcast separately.
             if ((Blocks.IsFarmland(cur) && !Blocks.IsFarmland(type) && Blocks.IsCrop(above)) ||
-                (cur == BlockType.Sand && type != BlockType.Sand && above == BlockType.DesertGrass))
+                (cur == BlockType.Sand && type != BlockType.Sand && above == BlockType.TallGrass))
             {
                 if (world.ForceEdit(x, y + 1, z, BlockType.Air))
                     Broadcast(BlockFrame(x, y + 1, z, BlockType.Air));
@@ -500,7 +500,7 @@ namespace Alritix
         void OnSignEdit(Conn c, int x, int y, int z, string[] lines)
         {
             var mode = (GameMode)c.Mode;
-            if (mode is GameMode.Guest or GameMode.Spectator) return;
+            if (mode is GameMode.Adventure or GameMode.Spectator) return;
             var pos = new Vector3i(x, y, z);
             Vector3 center = new(x + .5f, y + .5f, z + .5f);
             if (Vector3.DistanceSquared(c.Pos + Vector3.UnitY * 1.62f, center) > 49f ||

@@ -333,7 +333,7 @@ public partial class NetServer : IPluginNpcHost
         {
             var t = targets[targetIndex];
             // A raised wooden shield blocks a mob's hit entirely: no damage and no push.
-            if (id && t.Blocking && t.Armor is { Length: > 4 } && t.Armor[4] == ItemType.ShieldWood)
+            if (id && t.Blocking && t.Armor is { Length: > 4 } && t.Armor[4] == ItemType.Shield)
                 continue;   // blocked, no damage
             // Impulses shorter than about 0.03 (squared length 0.001) are not sent.
             if (impulse.LengthSquared() > 0.001f)
@@ -553,7 +553,7 @@ public partial class NetServer : IPluginNpcHost
                 {
                     // One stone arrow is dropped on the ground beneath the stopping point.
                     var pile = new DropPile { Id = nextDropId++, Pos = ArrowLootPosition(arrow.Pos), SpawnDay = gameDay };
-                    pile.Counts[(int)ItemType.ArrowStone] = 1;
+                    pile.Counts[(int)ItemType.Arrow] = 1;
                     drops.Add(pile);
                     Broadcast(PileFrame(pile));
                 }

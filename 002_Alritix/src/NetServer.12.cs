@@ -31,7 +31,7 @@ public partial class NetServer : IPluginNpcHost
         // With factions disabled no contract is ever started, so the daily update never sees a
         // StartedDay of zero or more.
         if (!config.Factions) return;
-        var contract = factions.Contract(c.Uid, FactionContractKind.PurifyMaliceAtClaimBorder);
+        var contract = factions.Contract(c.Uid, FactionContractKind.HoldBorder);
         // A missing or finished contract keeps its old origin; restarting resets Progress so days
         // are counted from this call's gameDay.
         if (contract is null || contract.Complete) return;
@@ -47,7 +47,7 @@ public partial class NetServer : IPluginNpcHost
     {
         foreach (var faction in factions.All)
         {
-            var contract = faction.Contracts.Find(x => x.Kind == FactionContractKind.PurifyMaliceAtClaimBorder);
+            var contract = faction.Contracts.Find(x => x.Kind == FactionContractKind.HoldBorder);
             // A negative StartedDay marks a contract that has no active origin, either never
             // started or reset below.
             if (contract is null || contract.Complete || contract.StartedDay < 0) continue;
@@ -85,7 +85,7 @@ public partial class NetServer : IPluginNpcHost
     {
         if (!config.Factions) return;
         var faction = factions.For(c.Uid);
-        var contract = factions.Contract(c.Uid, FactionContractKind.InspectRiftKeepsOftenEnough);
+        var contract = factions.Contract(c.Uid, FactionContractKind.AlliedRoad);
         // A faction with no allies can never touch an allied claim, so the neighbour scan is
         // skipped.
         if (faction is null || contract is null || contract.Complete || faction.Allies.Count == 0) return;
@@ -101,7 +101,7 @@ public partial class NetServer : IPluginNpcHost
         if (!touchesAlly) return;
         // Announcement and save happen only when Advance reports true; the contract object read
         // above is passed for the announcement text.
-        if (factions.Advance(c.Uid, FactionContractKind.InspectRiftKeepsOftenEnough, 1))
+        if (factions.Advance(c.Uid, FactionContractKind.AlliedRoad, 1))
         {
             AnnounceContractProgress(faction, contract, true);
             SaveWorld();
@@ -303,7 +303,7 @@ public partial class NetServer : IPluginNpcHost
             Name = p.Name, Uid = p.Uid ?? "",
             Held = p.Held, Vehicle = p.Vehicle, Disguise = p.Disguise, Sneaking = p.Sneaking,
             Seated = p.Seated,
-            ShieldEquipped = p.Armor?.Length > 4 && p.Armor[4] == ItemType.IronShield,
+            ShieldEquipped = p.Armor?.Length > 4 && p.Armor[4] == ItemType.Shield,
             ShieldRaised = p.Blocking,
             SleepPose = p.SleepPose,
         };

@@ -24,7 +24,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // Returns false without touching chests unless the block at this position is a container.
         var pos = new Vector3i(position.X, position.Y, position.Z);
-        if (world.GetBlock(pos.X, pos.Y, pos.Z) != BlockType.Container) return false;
+        if (world.GetBlock(pos.X, pos.Y, pos.Z) != BlockType.Chest) return false;
         // A container with no stored slots gets a fresh zero-filled array; one that has slots is
         // zeroed in place. Either way every client receives the emptied contents.
         if (!chests.TryGetValue(pos, out var slots))

@@ -27,7 +27,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // Nodes that are not standalone load only when a map file is configured, and a configured
         // map file always takes precedence over SavePath.
-        if (config.Role != ServerRole.Standalone && string.IsNullOrWhiteSpace(config.MapFile)) return;
+        if (config.Role != ServerRole.Survival && string.IsNullOrWhiteSpace(config.MapFile)) return;
         string path = !string.IsNullOrEmpty(config.MapFile) ? config.MapFile : SavePath;  // each node has its own file
         if (!File.Exists(path)) return;       // keep the generated world
         try
@@ -74,7 +74,7 @@ public partial class NetServer : IPluginNpcHost
                         // that index. Slot 4 keeps only ChunkPet, and any other entry is read and
                         // dropped.
                         if ((k < 4 && Items.IsArmor(piece) && (int)Items.ArmorSlotFor(piece) == k)
-                            || (k == 4 && piece == ItemType.ChunkPet)) idn.Armor[k] = piece;
+                            || (k == 4 && piece == ItemType.Shield)) idn.Armor[k] = piece;
                     }
                 // This reads and discards the saved pairs of integers so that the next field
                 // starts at the right offset.
@@ -506,10 +506,10 @@ public partial class NetServer : IPluginNpcHost
         // so FindTrip sees real blocks there.
         LoadResidentChunk(chunkX, chunkZ);
         BlockType controlBlock = LiftBlockAt(control);
-        if (controlBlock is not (BlockType.PulleyUp or BlockType.PulleyDown)) return;
+        if (controlBlock is not (BlockType.LiftStop or BlockType.LiftPlatform)) return;
         // The shaft is the column one block east of a PulleyUp control block and one block west of
         // a PulleyDown one.
-        int shaftX = control.X + (controlBlock == BlockType.PulleyUp ? 1 : -1);
+        int shaftX = control.X + (controlBlock == BlockType.LiftStop ? 1 : -1);
         if (!WorldBorder.ContainsBlock(shaftX, control.Z)) return;
         var (shaftChunkX, shaftChunkZ) = world.ChunkOf(shaftX, control.Z);
         LoadResidentChunk(shaftChunkX, shaftChunkZ);
@@ -530,8 +530,8 @@ public partial class NetServer : IPluginNpcHost
     {
         // Each step needs permission to break the platform block at its current cell and to build
         // it at the next cell.
-        if (CanMoveBlockAt(caller, trip.Platform, BlockType.PulleyDown, BlockType.Air, "break")
-            && CanMoveBlockAt(caller, trip.Next, BlockType.Air, BlockType.PulleyDown, "build")) return true;
+        if (CanMoveBlockAt(caller, trip.Platform, BlockType.LiftPlatform, BlockType.Air, "break")
+            && CanMoveBlockAt(caller, trip.Next, BlockType.Air, BlockType.LiftPlatform, "build")) return true;
         SendServerMsg(caller, "You need permission to move the lift platform in this shaft.");
         return false;
     }

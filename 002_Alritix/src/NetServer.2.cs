@@ -181,7 +181,7 @@ public partial class NetServer : IPluginNpcHost {
         ConfigureWorldweaverPreload(); worldId = LoadOrCreateWorldId();
         // Settlements are generated only for Perlin survival worlds that are not plugin worlds.
         if (config.Role == ServerRole.Survival && !IsPersistentPluginWorld
-            && config.Generator == TerrainGeneratorKind.Perlin)
+            && config.Generator == TerrainGeneratorKind.Classic)
             settlements.AddRange(world.EnsureSettlements());
         // The castle keep has a warden until it is captured; after that its opened dungeon
         // holds the captain and the guards.

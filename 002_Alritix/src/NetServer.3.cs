@@ -336,19 +336,19 @@ public partial class NetServer : IPluginNpcHost {
             // Action values outside the listed ones are ignored. Only the watering, picking and
             // placing actions carry target coordinates.
             switch (action) {
-            case BucketAction.None:
-            case BucketAction.Refill:
-            case BucketAction.Empty:
+            case BucketAction.Probe:
+            case BucketAction.ProbeLava:
+            case BucketAction.ProbeWateringCan:
                 if (c.Joined) SendBucketReply(c, action);
                 break;
-            case BucketAction.GrowCrop:
-            case BucketAction.ShrinkTree:
+            case BucketAction.Sprinkle:
+            case BucketAction.FillWateringCan:
                 OnWateringAction(c, action, r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
                 break;
-            case BucketAction.PickWater:
-            case BucketAction.PickLava:
-            case BucketAction.PlaceWater:
-            case BucketAction.PlaceLava:
+            case BucketAction.Fill:
+            case BucketAction.FillLava:
+            case BucketAction.Pour:
+            case BucketAction.PourLava:
                 OnBucketAction(c, action, r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
                 break;
             }

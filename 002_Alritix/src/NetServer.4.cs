@@ -63,7 +63,7 @@ verifiedAuthoritativeTiles.Add((job.TileX, job.TileZ));
 
 bool EnsureAuthoritativeTerrainForChunk(int chunkX, int chunkZ)
 {
-if (config.Generator != TerrainGeneratorKind.Worldweaver) return true;
+if (config.Generator != TerrainGeneratorKind.Diffusion) return true;
 int chunkOriginX = chunkX * 16;
 int chunkOriginZ = chunkZ * 16;
 const int tileSpan = ChunkOfferBudgetPerScan;
@@ -90,7 +90,7 @@ return cached;
 void QueueContinuousWorldweaverJobs()
 {
 if (!config.WorldweaverContinuous || worldweaverContinuousComplete ||
-config.Generator != TerrainGeneratorKind.Worldweaver) return;
+config.Generator != TerrainGeneratorKind.Diffusion) return;
 const int maximumScans = 4096;
 int scans = 0;
 while (worldweaver.PendingJobCount < config.WorldweaverQueuedTiles && scans++ < maximumScans)
@@ -139,7 +139,7 @@ return ((int)ring, (int)(ring - distanceFromCorner));
 
 void ConfigureWorldweaverPreload()
 {
-if (config.Role != RealmRole.Standalone || config.Generator != TerrainGeneratorKind.Worldweaver ||
+if (config.Role != RealmRole.Standalone || config.Generator != TerrainGeneratorKind.Diffusion ||
 config.WorldweaverPreloadChunksAcross <= 0) return;
 var terrain = WorldweaverPreloadPlan.CenteredSquare(config.WorldweaverPreloadChunksAcross);
 worldweaverPreloadTotalChunks = terrain.Count;
@@ -207,7 +207,7 @@ worldweaverPreloadGeneration = GenerateChunkAtLowPriority(chunkX, chunkZ);
 // position are authoritative.
 bool PrepareTerrainForHello(string uid)
 {
-if (config.Role != RealmRole.Standalone || config.Generator != TerrainGeneratorKind.Worldweaver) return true;
+if (config.Role != RealmRole.Standalone || config.Generator != TerrainGeneratorKind.Diffusion) return true;
 if (!worldweaverPreloadComplete) return false;
 if (identities.TryGetValue(uid, out var id))
 {
@@ -225,7 +225,7 @@ return EnsureAuthoritativeTerrainForChunk(chunkX, chunkZ);
 
 void ResumeTerrainWaiters()
 {
-if (config.Generator != TerrainGeneratorKind.Worldweaver) return;
+if (config.Generator != TerrainGeneratorKind.Diffusion) return;
 foreach (var waiting in conns.Values)
 if (waiting.Alive && waiting.WaitingForTerrain && PrepareTerrainForHello(waiting.Uid))
 {
@@ -255,18 +255,18 @@ FurnaceAction action = (FurnaceAction)reader.ReadByte();
 byte produced = 0;
 switch (action)
 {
-case FurnaceAction.Open:
+case FurnaceAction.Probe:
 c.FurnaceReady = true;
 break;
 case FurnaceAction.Start:
 if (!c.FurnaceReady) return;
 StartFurnace(c, reader);
 break;
-case FurnaceAction.Heartbeat:
+case FurnaceAction.Advance:
 if (!c.FurnaceReady) return;
 produced = AdvanceFurnace(c);
 break;
-case FurnaceAction.Close:
+case FurnaceAction.Cancel:
 if (!c.FurnaceReady) return;
 c.Idn.Furnace = null;
 break;
@@ -294,7 +294,7 @@ int x = reader.ReadInt32(), y = reader.ReadInt32(), z = reader.ReadInt32();
 Recipe? recipe = FurnaceJobState.StartRecipeFor((ItemType)reader.ReadUInt16());
 int count = reader.ReadByte();
 FurnaceFuel fuel = reader.BaseStream.Position < reader.BaseStream.Length
-? (FurnaceFuel)reader.ReadByte() : FurnaceFuel.Automatic;
+? (FurnaceFuel)reader.ReadByte() : FurnaceFuel.CoalFirst;
 if (c.Idn!.Furnace is not null || recipe is null ||
 !FurnaceJobState.ValidFuel(fuel) ||
 c.Mode == (byte)GameMode.Spectator || !WorldBorder.ContainsBlock(x, z) || y is < -64 or > 319) return;
@@ -322,11 +322,11 @@ var fuelInput = furnace.LavaHeat == 0
 ? FurnaceJobState.NextSolidFuel(items, furnace.Fuel, recipe.Output) : ItemType.None;
 if (furnace.LavaHeat > 0) furnace.LavaHeat--;
 else if (fuelInput != ItemType.None) items[(int)fuelInput]--;
-else if (FurnaceJobState.AvailableLavaBuckets(items) > 0) { items[(int)ItemType.LavaBucket]--; items[(int)ItemType.Bucket]++; furnace.LavaHeat = 7; }
+else if (FurnaceJobState.AvailableLavaBuckets(items) > 0) { items[(int)ItemType.LavaBucket]--; items[(int)ItemType.EmptyBucket]++; furnace.LavaHeat = 7; }
 else items[(int)ItemType.Coal]--;
 if (recipe.Output == ItemType.Charcoal) items[(int)FurnaceJobState.CharcoalWoodFor(items)]--;
 else foreach ((ItemType input, int needed) in recipe.Inputs)
-if (input != ItemType.WaterBucket) items[(int)input] -= needed;
+if (input != ItemType.Water) items[(int)input] -= needed;
 items[(int)recipe.Output] += recipe.OutCount;
 if (--furnace.Remaining == 0 || FurnaceRuns(items, recipe, furnace.LavaHeat, furnace.Fuel) == 0) c.Idn.Furnace = null;
 else furnace.SecondsLeft = 4f;
@@ -341,7 +341,7 @@ int runs = Math.Min(FurnaceJobState.FuelRuns(items, heat, fuel, recipe.Output, t
 if (recipe.Output == ItemType.Charcoal)
 return Math.Min(runs, FurnaceJobState.CharcoalWoodCount(items));
 foreach ((ItemType input, int needed) in recipe.Inputs)
-if (input != ItemType.WaterBucket) runs = Math.Min(runs, items[(int)input] / needed);
+if (input != ItemType.Water) runs = Math.Min(runs, items[(int)input] / needed);
 return runs;
 }
 
@@ -350,7 +350,7 @@ void OnArmorSync(Conn c, System.IO.BinaryReader r)
 ItemType[] loaded = PlayerResourceCodec.ReadArmor(r);
 for (int i = 0; i < loaded.Length; i++) {
     ItemType kind = loaded[i];
-    bool validArmor = i < 4 ? Items.IsArmor(kind) && (int)Items.ArmorSlotFor(kind) == i : kind == ItemType.TowerShield;
+    bool validArmor = i < 4 ? Items.IsArmor(kind) && (int)Items.ArmorSlotFor(kind) == i : kind == ItemType.Shield;
     c.Armor[i] = validArmor ? kind : ItemType.None;
 }
 }
@@ -363,7 +363,7 @@ void AwardPoints(Conn c, int amount)
     if (amount <= 0 || c?.Idn is null || (GameMode)c.Mode != GameMode.Survival && (GameMode)c.Mode != GameMode.Adventure) return;
     c.Idn.Points = Math.Max(0, c.Idn.Points + amount); SendPoints(c);
 }
-static int MobPointValue(Mob m) { int value = 5; if (m.Held == ItemType.Anvil) value += 10; else if (Items.IsTool(m.Held)) value += Items.Tier(m.Held) * 5; return value; }
+static int MobPointValue(Mob m) { int value = 5; if (m.Held == ItemType.IronSword) value += 10; else if (Items.IsTool(m.Held)) value += Items.Tier(m.Held) * 5; return value; }
 void DamageMob(Conn? c, int mobId, int dmg, string verb, bool gliderShot = false)
 {
 if (!mobs.Mobs.TryGetValue(mobId, out var damaged) || c != null && (damaged.Guard || damaged.IsNpc)) return;
@@ -404,8 +404,8 @@ void DefeatCastleWarden(Conn c, Mob warden)
 {
     var (chunkX,chunkZ) = world.ChunkOf(warden.Pos.X,warden.Pos.Z);
     if (!world.CaptureCastle(chunkX,chunkZ,c.OwnerId)) return;
-    CompleteFactionContract(c, FactionContractKind.DefeatCastleWarden);
-    var reward = new int[Items.Count]; reward[(int)ItemType.TowerShield] = 1; reward[(int)ItemType.Gold] = 6; reward[(int)ItemType.CopperBar] = 2; reward[(int)ItemType.Diamond] = 1; DropLoot(warden.Pos, reward);
+    CompleteFactionContract(c, FactionContractKind.ClearRuin);
+    var reward = new int[Items.Count]; reward[(int)ItemType.Shield] = 1; reward[(int)ItemType.GoldIngot] = 6; reward[(int)ItemType.CopperIngot] = 2; reward[(int)ItemType.Diamond] = 1; DropLoot(warden.Pos, reward);
     if (world.IsCastleKeepChunk(chunkX,chunkZ)) // repaint the 3x3 keep area once ownership changes
         for (int ncx = chunkX - 1; ncx <= chunkX + 1; ncx++)
             for (int ncz = chunkZ - 1; ncz <= chunkZ + 1; ncz++) BroadcastOwner(ncx,ncz,c.OwnerId,force: true);
@@ -448,14 +448,14 @@ bool SpendStamina(Conn c, float amount)
 }
 int AdvanceCombo(Conn c, ItemType held, CombatMove move)
 {
-    if (move == CombatMove.Lunge || Items.Kind(held) != ToolKind.Sword) { c.ComboStep = 0; c.ComboExpires = 0; return 0; }
+    if (move == CombatMove.Heavy || Items.Kind(held) != ToolKind.Sword) { c.ComboStep = 0; c.ComboExpires = 0; return 0; }
     c.ComboStep = totalSeconds <= c.ComboExpires ? (c.ComboStep + 1) % 3 : 0;
     c.ComboExpires = totalSeconds + 0.72f; return c.ComboStep;
 }
 void SetBlocking(Conn c, bool blocking)
 {
     UpdateStamina(c);
-    bool canBlock = c.Armor?.Length > 4 && c.Armor[4] == ItemType.TowerShield;
+    bool canBlock = c.Armor?.Length > 4 && c.Armor[4] == ItemType.Shield;
     c.Blocking = blocking && canBlock && c.Stamina > 0;
     if (c.Blocking) c.BlockRaisedTime = totalSeconds;
     SendCombatState(c);
@@ -469,9 +469,9 @@ void OnCombatDodge(Conn c)
 bool BeginAttack(Conn c, ItemType held, CombatMove move, out int comboStep)
 {
     comboStep = 0;
-    if (held != c.Held || (move != CombatMove.Attack && move != CombatMove.Lunge)) return false;
+    if (held != c.Held || (move != CombatMove.Light && move != CombatMove.Heavy)) return false;
     // Verify the server-observed charge before spending stamina or arming the cooldown.
-    if (move == CombatMove.Lunge && (c.CombatChargeItem != held ||
+    if (move == CombatMove.Heavy && (c.CombatChargeItem != held ||
         totalSeconds - c.CombatChargeStartedAt < 0.357f)) return false;
     if (c.Blocking || totalSeconds < c.NextAttackTime || !SpendStamina(c, Items.AttackStaminaCost(held, move))) return false;
     comboStep = AdvanceCombo(c, held, move);

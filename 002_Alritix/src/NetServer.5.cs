@@ -85,7 +85,7 @@ public partial class NetServer : IPluginNpcHost
         }
         // Cargo toggles only with an empty hand; if ToggleDraybeastCargo refuses, control falls
         // through to the hint message.
-        if (held == ItemType.Air && mobs.ToggleDraybeastCargo(beast.Id))
+        if (held == ItemType.None && mobs.ToggleDraybeastCargo(beast.Id))
         {
             // Loaded is read after the toggle, so the message reports the new state.
             SendServerMsg(c, beast.Loaded ? "Crates strapped to the Draybeast." : "Crates removed from the Draybeast.");
@@ -120,7 +120,7 @@ public partial class NetServer : IPluginNpcHost
         int heldCount = (ushort)held;
         // Outside creative, a non-empty hand must name a valid inventory slot holding at least one
         // item, so a later decrement of that slot starts from a positive count.
-        if (!creative && (ushort)held != (ushort)ItemType.Air)
+        if (!creative && (ushort)held != (ushort)ItemType.None)
         {
             if (heldCount <= 0 || heldCount >= c.Inventory.Length || c.Inventory[heldCount] <= 0)
             {
@@ -205,7 +205,7 @@ public partial class NetServer : IPluginNpcHost
             c.Inventory[heldCount]--;
             sent = true;
         }
-        if ((ushort)returned != (ushort)ItemType.Air)
+        if ((ushort)returned != (ushort)ItemType.None)
         {
             int returnCount = (ushort)returned;
             // A returned item whose id falls outside the inventory's index range is not added.
@@ -340,7 +340,7 @@ public partial class NetServer : IPluginNpcHost
             return existing;
         }
         // One count per ItemType up to Count, indexed by item id.
-        var counts = new int[(int)ItemType.Count];
+        var counts = new int[(int)Items.Count];
         int x = key.X;
         int y = key.Y;
         int z = key.Z;
@@ -385,7 +385,7 @@ public partial class NetServer : IPluginNpcHost
         }
         // A dungeon chest may require and consume a key before GetOrSeedChest creates its
         // contents; a refusal leaves the chest unopened.
-        if (world.GetBlock(x, y, z) == BlockType.DungeonChest && !UnlockDungeonVault(c, key)) return;
+        if (world.GetBlock(x, y, z) == BlockType.Chest && !UnlockDungeonVault(c, key)) return;
         int[] counts = GetOrSeedChest(key);
         c.OpenChestPos = key;
         // A chest opened with live updates is watched so it receives changes made by other
@@ -485,13 +485,13 @@ public partial class NetServer : IPluginNpcHost
 
     void OnChestMove(Conn c, int x, int y, int z, bool fromChest, ItemType item, int requestedCount, bool mergeOnly)
     {
-        if (!CanUseChest(c, x, y, z) || item == ItemType.Air) return;
+        if (!CanUseChest(c, x, y, z) || item == ItemType.None) return;
         int index = (int)item;
         // The item id doubles as the slot index; ids outside 1 to Count-1 are rejected.
-        if (index <= 0 || index >= (int)ItemType.Count) return;
+        if (index <= 0 || index >= (int)Items.Count) return;
         var pos = new Vector3i(x, y, z);
         if (!CanAccessShopStock(c, pos)) return;
-        if (world.GetBlock(x, y, z) == BlockType.DungeonChest && !UnlockDungeonVault(c, pos)) return;
+        if (world.GetBlock(x, y, z) == BlockType.Chest && !UnlockDungeonVault(c, pos)) return;
         int[] counts = GetOrSeedChest(pos);
         // Direction picks which array is drained; both are the live arrays, so the arithmetic
         // below mutates the chest and the inventory directly.
@@ -676,12 +676,12 @@ public partial class NetServer : IPluginNpcHost
             FishingCast active = c.Fishing;
             FishingEvent fishingEvent = active.IsValid(origin, SampleFishingBlock)
                 ? active.Reel(origin, totalSeconds, SampleFishingBlock) : FishingEvent.Cancelled;
-            if (fishingEvent == FishingEvent.AlreadyOut) return;
+            if (fishingEvent == FishingEvent.None) return;
             if (FishingCast.EndsCast(fishingEvent)) c.Fishing = null;
-            if (fishingEvent == FishingEvent.Landed)
+            if (fishingEvent == FishingEvent.Caught)
             {
                 // A landed catch always gives one cooked route fish, capped at int.MaxValue.
-                const int loot = (int)ItemType.CookedRouteFish;
+                const int loot = (int)ItemType.CookedRiverFish;
                 if (c.Inventory[loot] < int.MaxValue) c.Inventory[loot]++;
                 SendInventory(c);
             }
@@ -694,8 +694,8 @@ public partial class NetServer : IPluginNpcHost
         // The cast takes two random draws from rng; a null result means a miss.
         c.Fishing = FishingCast.TryCast(origin, dir, SampleFishingBlock, totalSeconds,
             rng.NextDouble(), rng.Next());
-        if (c.Fishing == null) { SendFishingUpdate(c, FishingEvent.Missed, default); return; }
-        SendFishingUpdate(c, FishingEvent.Started, c.Fishing.Position);
+        if (c.Fishing == null) { SendFishingUpdate(c, FishingEvent.Dry, default); return; }
+        SendFishingUpdate(c, FishingEvent.Cast, c.Fishing.Position);
     }
 
     // Advances every active cast, cancelling those whose player can no longer fish or whose
@@ -711,7 +711,7 @@ public partial class NetServer : IPluginNpcHost
             // losing the ability to fish cancels the cast on the next tick.
             FishingEvent fishingEvent = CanFish(c) && cast.IsValid(origin, SampleFishingBlock)
                 ? cast.Tick(origin, totalSeconds, SampleFishingBlock) : FishingEvent.Cancelled;
-            if (fishingEvent == FishingEvent.AlreadyOut) continue;
+            if (fishingEvent == FishingEvent.None) continue;
             if (FishingCast.EndsCast(fishingEvent)) c.Fishing = null;
             SendFishingUpdate(c, fishingEvent, cast.Position);
         }

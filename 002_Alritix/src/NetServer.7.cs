@@ -47,7 +47,7 @@ public partial class NetServer : IPluginNpcHost
 
         // Hold the wand (item 18) to use //pos1 and //pos2 like every other
         // command — no permission check, since holding *is* the permission.
-        bool wandPos = (cmd == "pos1" || cmd == "pos2") && c.Held == ItemType.Wand;
+        bool wandPos = (cmd == "pos1" || cmd == "pos2") && c.Held == ItemType.WoodAxe;
         if (!wandPos && !perms.Has(c.Name, info.Node))
         { SendServerMsg(c, "You don't have permission to use /" + cmd + "."); return; }
         // When the rule is on, every command that passed the check is logged, except those whose
@@ -495,7 +495,7 @@ public partial class NetServer : IPluginNpcHost
         // Only deliver changes anything. Every other form lists the faction's contracts.
         if (parts.Length >= 3 && parts[2].Equals("deliver", StringComparison.OrdinalIgnoreCase))
         {
-            FactionContract? stone = factions.Contract(c.Uid, FactionContractKind.StoneDelivery);
+            FactionContract? stone = factions.Contract(c.Uid, FactionContractKind.DeliverStone);
             if (stone is null || stone.Complete)
             {
                 SendServerMsg(c, "The stone contract is already complete.");
@@ -503,7 +503,7 @@ public partial class NetServer : IPluginNpcHost
             }
             // The amount is the smaller of the remaining target and the cobblestone held. For
             // example, target 200, progress 150 and 80 held gives 50.
-            int amount = Math.Min(stone.Target - stone.Progress, c.Inventory[(int)ItemType.Cobblestone]);
+            int amount = Math.Min(stone.Target - stone.Progress, c.Inventory[(int)ItemType.Stone]);
             // A given amount can only lower that figure. A negative number becomes 0, and an
             // unparseable one is ignored.
             if (parts.Length >= 4 && int.TryParse(parts[3], out int requested))
@@ -516,8 +516,8 @@ public partial class NetServer : IPluginNpcHost
             }
             // Items are taken before Advance. The inventory is resent and the world saved before
             // the progress broadcast.
-            c.Inventory[(int)ItemType.Cobblestone] -= amount;
-            bool completed = factions.Advance(c.Uid, FactionContractKind.StoneDelivery, amount);
+            c.Inventory[(int)ItemType.Stone] -= amount;
+            bool completed = factions.Advance(c.Uid, FactionContractKind.DeliverStone, amount);
             SendInventory(c);
             SaveWorld();
             AnnounceContractProgress(faction, stone, completed);
@@ -584,7 +584,7 @@ public partial class NetServer : IPluginNpcHost
         // A farm upgrade advances the FarmRestoration contract by one. An armory upgrade respawns
         // the guards for this chunk.
         if (parts[2].Equals("farm", StringComparison.OrdinalIgnoreCase))
-            CompleteFactionContract(c, FactionContractKind.FarmRestoration);
+            CompleteFactionContract(c, FactionContractKind.FarmingProvince);
         if (parts[2].Equals("armory", StringComparison.OrdinalIgnoreCase))
             mobs.SpawnCastleGuards(world, cx, cz, respawn: true);
         // Refresh all restored-courtyard chunks that any player already has loaded.

@@ -190,7 +190,7 @@ public partial class NetServer : IPluginNpcHost
         // OwnerId and home; the home chunk is loaded and, when ChunkClaims is on, marked again as
         // owned and as a home. A new player gets the next OwnerId and a newly allocated chunk,
         // which is recorded in homes.
-        if (config.Role == ServerRole.Settlements)
+        if (config.Role == ServerRole.Survival)
         {
             if (identities.TryGetValue(uid, out idn))
             {
@@ -318,7 +318,7 @@ public partial class NetServer : IPluginNpcHost
         SendAllHolograms(c);
         // A Hub-role server forces the connection into Hub mode and tells the client. In Hub mode
         // the watering, bucket and door handlers below reject every request from this player.
-        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Hub; Send(c, Net.Frame(w => { w.Write((byte)MsgType.GameMode); w.Write((byte)GameMode.Hub); })); }
+        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write((byte)MsgType.GameMode); w.Write((byte)GameMode.Adventure); })); }
 
         // Make sure the chunk the player stands on is present before the
         // push list is built.
@@ -326,7 +326,7 @@ public partial class NetServer : IPluginNpcHost
         // Only the Settlements role loads the standing chunk on demand; elsewhere a null chunk is
         // simply not pushed. Sent.Add returns false for a chunk that was already sent, which
         // prevents a duplicate.
-        if (config.Role == ServerRole.Settlements) EnsureChunkLoaded(scx, scz);
+        if (config.Role == ServerRole.Survival) EnsureChunkLoaded(scx, scz);
         var standChunk = world.GetChunk(scx, scz);
         if (standChunk != null && c.Sent.Add((scx, scz))) SendChunk(c, standChunk);
         // Every drop pile is sent regardless of distance. Other players are sent only if they are
@@ -340,7 +340,7 @@ public partial class NetServer : IPluginNpcHost
         SendServerMsg(c, "Welcome, " + c.Name + "! Type /help for commands.");
         if (serverAuthorization is not null)
             SendServerMsg(c, "Safety notice: /report submits your reason and limited recent chat context to Alritix administrators for human review.");
-        var desc = config.Role == ServerRole.Settlements ? $"home ({c.HomeCX},{c.HomeCZ})" : config.Role.ToString();
+        var desc = config.Role == ServerRole.Survival ? $"home ({c.HomeCX},{c.HomeCZ})" : config.Role.ToString();
         Console.WriteLine($"{c.Name} (#{c.OwnerId}) connected at {desc}. {CountJoined()} online.");
         // Plugins are told about the join last, after the client has received all of its starting
         // state.
@@ -380,15 +380,15 @@ public partial class NetServer : IPluginNpcHost
         float reach = bypass ? 15f : 7f;
         Vector3 center = new(x + .5f, y + .5f, z + .5f);
         int held = Items.WateringCanPours(c.Held);
-        bool filling = action == BucketAction.WateringCanFill;
+        bool filling = action == BucketAction.FillWateringCan;
         // Distance is compared squared, from a point 1.62 above the player position to the block
         // centre, which avoids a square root. Example: a Creative player 14 blocks away passes
         // because 196 is at most 225.
-        if (mode is GameMode.Hub or GameMode.Spectator || held < 0 || (filling ? held >= 10 : held == 0) ||
+        if (mode is GameMode.Adventure or GameMode.Spectator || held < 0 || (filling ? held >= 10 : held == 0) ||
             !WorldBorder.ContainsBlock(x, z) || y <= -64 || y > 319 ||
             Vector3.DistanceSquared(c.Pos + Vector3.UnitY * 1.62f, center) > reach * reach)
         {
-            SendBucketReply(c, BucketAction.WateringCanDenied);
+            SendBucketReply(c, BucketAction.WateringRejected);
             return;
         }
         // This is the can the player holds after the action: a fill always gives the 10-pour can,
@@ -398,7 +398,7 @@ public partial class NetServer : IPluginNpcHost
         // must be below int.MaxValue because it is incremented below.
         if (!bypass && (c.Inventory[(ushort)c.Held] <= 0 || c.Inventory[(ushort)completedCan] == int.MaxValue))
         {
-            SendBucketReply(c, BucketAction.WateringCanDenied);
+            SendBucketReply(c, BucketAction.WateringRejected);
             return;
         }
         BlockType targetBlock = world.GetBlock(x, y, z);
@@ -407,9 +407,9 @@ public partial class NetServer : IPluginNpcHost
             FluidState targetFluid = world.GetFluidState(x, y, z);
             // Only a water source that is not falling can fill the can; flowing water and falls
             // are refused.
-            if (targetBlock != Blocks.Water || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Falling)
+            if (targetBlock != Blocks.Water || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down)
             {
-                SendBucketReply(c, BucketAction.WateringCanDenied);
+                SendBucketReply(c, BucketAction.WateringRejected);
                 return;
             }
         }
@@ -421,7 +421,7 @@ public partial class NetServer : IPluginNpcHost
             if (!Blocks.IsFarmland(targetBlock) || !CanApplyTerrainChanges(c, wateringChanges, out _) ||
                 !world.WaterFarmland(x, y, z))
             {
-                SendBucketReply(c, BucketAction.WateringCanDenied);
+                SendBucketReply(c, BucketAction.WateringRejected);
                 return;
             }
             // If WaterFarmland accepts farmland that is already wet, the charge is still spent but
@@ -477,34 +477,34 @@ public partial class NetServer : IPluginNpcHost
         bool bypass = mode == GameMode.Creative;
         float reach = bypass ? 15f : 7f;
         var center = new Vector3(x + .5f, y + .5f, z + .5f);
-        if (mode is GameMode.Hub or GameMode.Spectator || !WorldBorder.ContainsBlock(x, z) || y <= -64 || y > 319
+        if (mode is GameMode.Adventure or GameMode.Spectator || !WorldBorder.ContainsBlock(x, z) || y <= -64 || y > 319
             || Vector3.DistanceSquared(c.Pos + Vector3.UnitY * 1.62f, center) > reach * reach)
-        { SendBucketReply(c, BucketAction.Denied); return; }
-        bool take = action is BucketAction.TakeWater or BucketAction.TakeOil;
-        bool oil = action is BucketAction.TakeOil or BucketAction.PlaceOil;
-        var filled = oil ? ItemType.CrudeOilFluid : ItemType.WaterFluid;
-        var got = take ? filled : ItemType.Bucket;   // what the player gets back
-        var given = take ? ItemType.Bucket : filled; // what the player hands in
+        { SendBucketReply(c, BucketAction.Rejected); return; }
+        bool take = action is BucketAction.Fill or BucketAction.FillLava;
+        bool oil = action is BucketAction.FillLava or BucketAction.PourLava;
+        var filled = oil ? ItemType.LavaBucket : ItemType.Water;
+        var got = take ? filled : ItemType.EmptyBucket;   // what the player gets back
+        var given = take ? ItemType.EmptyBucket : filled; // what the player hands in
         var fluid = oil ? Blocks.CrudeOil : Blocks.Water;
         BlockType block = world.GetBlock(x, y, z);
         FluidState targetFluid = take ? world.GetFluidState(x, y, z) : default;
         // Taking needs a non-falling source of the matching fluid, and placing needs plain air, so
         // fluid cannot be placed into water or into any other block.
         if (c.Held != given || (!bypass && (c.Inventory[(ushort)given] <= 0 || c.Inventory[(ushort)got] == int.MaxValue))
-            || (take ? block != fluid || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Falling
+            || (take ? block != fluid || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down
                 : block != Blocks.Air))
-        { SendBucketReply(c, BucketAction.Denied); return; }
+        { SendBucketReply(c, BucketAction.Rejected); return; }
         BlockType setTo = take ? Blocks.Air : fluid;
         var changes = new[] { (x, y, z, setTo) };
         if (!CanApplyTerrainChanges(c, changes, out var denialReason))
         {
             SendServerMsg(c, denialReason);
-            SendBucketReply(c, BucketAction.Denied);
+            SendBucketReply(c, BucketAction.Rejected);
             return;
         }
         // ForceEdit runs only after the claim check passes. If it fails, the inventory has not
         // been touched yet, so the denial leaves the player as before.
-        if (!world.ForceEdit(x, y, z, setTo)) { SendBucketReply(c, BucketAction.Denied); return; }
+        if (!world.ForceEdit(x, y, z, setTo)) { SendBucketReply(c, BucketAction.Rejected); return; }
         if (!bypass)
         {
             c.Inventory[(ushort)given]--; c.Inventory[(ushort)got]++;
@@ -522,7 +522,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // Door requests that fail return silently, with no reply to the client, unlike bucket
         // actions.
-        if (!c.Joined || c.Mode is (int)GameMode.Hub or (int)GameMode.Spectator
+        if (!c.Joined || c.Mode is (int)GameMode.Adventure or (int)GameMode.Spectator
             || !WorldBorder.ContainsBlock(x, z) || y <= -64 || y > 319) return;
         bool bypass = c.Mode == (int)GameMode.Creative;
         float reach = bypass ? 15f : 7f;
@@ -533,7 +533,7 @@ public partial class NetServer : IPluginNpcHost
         // gateY is the Y of the lower half, whether the top or the bottom half was clicked.
         int gateY = Blocks.IsDoorTop(clickedBlock) ? y - 1 : y;
         var changes = new List<(int, int, int, BlockType)>(4);
-        int doorItem = (int)ItemType.OakDoor;
+        int doorItem = (int)ItemType.Door;
         if (action == DoorAction.Place)
         {
             // Placing needs: an OakDoor held and, outside Creative, in stock; two empty cells
@@ -541,7 +541,7 @@ public partial class NetServer : IPluginNpcHost
             // top half fits. It also refuses when the player's box overlaps the door column,
             // meaning within 0.78 on both X and Z and a 1.8-tall body overlapping the span from y
             // to y+2.
-            if (c.Held != ItemType.OakDoor || !bypass && c.Inventory[doorItem] <= 0 ||
+            if (c.Held != ItemType.Door || !bypass && c.Inventory[doorItem] <= 0 ||
                 (ushort)clickedBlock != 0 || y >= 319 || (ushort)world.GetBlock(x, y + 1, z) != 0 ||
                 !Blocks.IsSolidCollision(world.GetBlock(x, y - 1, z)) ||
                 Math.Abs(c.Pos.X - clicked.X) < .78f && Math.Abs(c.Pos.Z - clicked.Z) < .78f &&
@@ -557,8 +557,8 @@ public partial class NetServer : IPluginNpcHost
             // is switched to mirrored to pair with the new one.
             bool mirrored = TryGetDoorHalf(x - dx, y, z - dz, vertical, out var backLower, out _) &&
                             !Blocks.IsDoorMirror(backLower);
-            changes.Add((x, y, z, Blocks.DoorWithMirror(vertical ? BlockType.OakDoorZLower : BlockType.OakDoorXLower, mirrored)));
-            changes.Add((x, y + 1, z, Blocks.DoorWithMirror(vertical ? BlockType.OakDoorZUpper : BlockType.OakDoorXUpper, mirrored)));
+            changes.Add((x, y, z, Blocks.DoorWithMirror(vertical ? BlockType.DoorSide : BlockType.Door, mirrored)));
+            changes.Add((x, y + 1, z, Blocks.DoorWithMirror(vertical ? BlockType.DoorSideTop : BlockType.DoorTop, mirrored)));
             if (!mirrored && TryGetDoorHalf(x + dx, y, z + dz, vertical, out var sideLower, out var sideUpper) &&
                     !Blocks.IsDoorMirror(sideLower))
             {
@@ -566,7 +566,7 @@ public partial class NetServer : IPluginNpcHost
                 changes.Add((x + dx, y + 1, z + dz, Blocks.DoorWithMirror(sideUpper, true)));
             }
         }
-        else if ((action == DoorAction.Open || action == DoorAction.Break) && Blocks.IsDoor(clickedBlock))
+        else if ((action == DoorAction.Toggle || action == DoorAction.Break) && Blocks.IsDoor(clickedBlock))
         {
             // The new state is the opposite of the clicked half's open state and is applied to
             // every leaf touched; Break writes the closed state instead.
@@ -604,8 +604,8 @@ public partial class NetServer : IPluginNpcHost
                 world.GetChunk(world.ChunkOf(change.Item1, change.Item3).cx, world.ChunkOf(change.Item1, change.Item3).cz) == null) return;
         // Opening also requires every target cell to pass CanPlaceObject with the door item's
         // deltas.
-        if (action == DoorAction.Open && changes.Exists(c =>
-                !world.CanPlaceObject(c.Item1, c.Item2, c.Item3, Items.ItemDeltas[(int)ItemType.OakDoor])))
+        if (action == DoorAction.Toggle && changes.Exists(c =>
+                !world.CanPlaceObject(c.Item1, c.Item2, c.Item3, Items.ItemDeltas[(int)ItemType.Door])))
             return;
         if (!CanApplyTerrainChanges(c, changes, out var denialReason))
         {
@@ -620,7 +620,7 @@ public partial class NetServer : IPluginNpcHost
         BroadcastEdits(changes);
         // The sound reports the new state: clickedBlock still holds the value from before the
         // edit, so its state is inverted.
-        if (action == DoorAction.Open)
+        if (action == DoorAction.Toggle)
             BroadcastDoorGateSound(x, gateY, z, false, !Blocks.IsDoorOpen(clickedBlock));
         // Loot for Break is spawned at the lower half's position from the clicked block; Creative
         // players get none.
@@ -657,7 +657,7 @@ public partial class NetServer : IPluginNpcHost
     void StartBedSleep(Conn player, int x, int y, int z)
     {
         if (!CountsForSleep(player) || player.Health <= 0 || player.SleepPose.HasValue) return;
-        bool allowed = IsSleepTime, canSetSpawn = config.Role == ServerRole.Settlements && player.Idn != null;
+        bool allowed = IsSleepTime, canSetSpawn = config.Role == ServerRole.Survival && player.Idn != null;
         if (!allowed && !canSetSpawn)
         {
             SendBedSleep(player, "You can sleep at night while the daylight cycle is running.");

@@ -52,7 +52,7 @@ public partial class NetServer
         }
 
         // The new platform cell is written first, so if this write fails nothing has changed.
-        if (!world.ForceEdit(next.X, next.Y, next.Z, BlockType.PulleyPlatform))
+        if (!world.ForceEdit(next.X, next.Y, next.Z, BlockType.LiftPlatform))
             return false;
         if (!world.ForceEdit(platform.X, platform.Y, platform.Z, BlockType.Air))
         {
@@ -66,7 +66,7 @@ public partial class NetServer
         BroadcastEdits(new[]
         {
             (platform.X, platform.Y, platform.Z, BlockType.Air),
-            (next.X, next.Y, next.Z, BlockType.PulleyPlatform),
+            (next.X, next.Y, next.Z, BlockType.LiftPlatform),
         });
 
         foreach (Conn rider in riders)

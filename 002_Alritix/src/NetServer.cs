@@ -372,7 +372,7 @@ public partial class NetServer : IPluginNpcHost
                     !EagleFloorNear(player.Pos, 2);
                 if (flight.Target != 0)
                 {
-                    if (player.ConnId != flight.Target || (flight.State == MountainEagleEncounter.Flight.Carrying &&
+                    if (player.ConnId != flight.Target || (flight.State == MountainEagleEncounter.Flight.Carry &&
                         player.EagleCarrier != territory.Adult.Id)) continue;
                     target = player;
                     rider = highRider;
@@ -398,7 +398,7 @@ public partial class NetServer : IPluginNpcHost
 
             // Captured before Tick because Tick can change both the state and the target, and a
             // carry that ended this tick must still be found below.
-            bool wasCarrying = flight.State == MountainEagleEncounter.Flight.Carrying;
+            bool wasCarrying = flight.State == MountainEagleEncounter.Flight.Carry;
             int previousTarget = flight.Target;
             MountainEagleEncounter.Event ev = flight.Tick(dt, totalSeconds,
                 target?.ConnId ?? 0, target?.Pos ?? default, rider, EagleFlightClear);
@@ -407,17 +407,17 @@ public partial class NetServer : IPluginNpcHost
             Mob mount = territory.Adult;
             mount.Pos = flight.Position;
             mount.Yaw = flight.Yaw;
-            mount.Drawing = flight.State == MountainEagleEncounter.Flight.Hovering;
-            mount.AttackUntil = flight.State == MountainEagleEncounter.Flight.Diving ? totalSeconds + .2 : 0;
+            mount.Drawing = flight.State == MountainEagleEncounter.Flight.Windup;
+            mount.AttackUntil = flight.State == MountainEagleEncounter.Flight.Dive ? totalSeconds + .2 : 0;
 
-            if (ev == MountainEagleEncounter.Event.Screamed && target != null)
+            if (ev == MountainEagleEncounter.Event.Warning && target != null)
             {
                 Send(target, Net.Frame(w => w.Write((byte)140)));
                 SendServerMsg(target, rider
                     ? "A mountain eagle screeches and banks toward your glider!"
                     : "A mountain eagle screeches overhead!");
             }
-            if (ev == MountainEagleEncounter.Event.GliderHit && target != null)
+            if (ev == MountainEagleEncounter.Event.GliderStrike && target != null)
             {
                 // The bare one-byte frame and the message follow only if the player is still on a
                 // glider after taking the 8 damage.
@@ -428,7 +428,7 @@ public partial class NetServer : IPluginNpcHost
                     SendServerMsg(target, "The mountain eagle struck your glider!");
                 }
             }
-            if (ev == MountainEagleEncounter.Event.Grabbed && target != null)
+            if (ev == MountainEagleEncounter.Event.Grab && target != null)
             {
                 target.EagleCarrier = mount.Id;
                 target.Seated = false;
@@ -436,10 +436,10 @@ public partial class NetServer : IPluginNpcHost
             }
             // The passenger's position is pinned every tick, but carry frames go out at once on a
             // grab and then at most every 75 ms, about 13 per second.
-            if (target != null && flight.State == MountainEagleEncounter.Flight.Carrying)
+            if (target != null && flight.State == MountainEagleEncounter.Flight.Carry)
             {
                 SetEaglePassengerPosition(target, flight.Passenger);
-                if (ev == MountainEagleEncounter.Event.Grabbed ||
+                if (ev == MountainEagleEncounter.Event.Grab ||
                     totalSeconds >= target.NextEagleCarryUpdate)
                 {
                     target.NextEagleCarryUpdate = totalSeconds + 0.075;
@@ -452,10 +452,10 @@ public partial class NetServer : IPluginNpcHost
             {
                 // The nest position is set before the release because SendEagleCarry reports
                 // player.Pos, so the release frame places the player in the nest.
-                if (ev == MountainEagleEncounter.Event.Dropped)
+                if (ev == MountainEagleEncounter.Event.NestDrop)
                     SetEaglePassengerPosition(released, flight.Nest + Vector3.UnitY * 1.05f);
                 ReleaseEaglePassenger(released);
-                if (ev == MountainEagleEncounter.Event.Dropped)
+                if (ev == MountainEagleEncounter.Event.NestDrop)
                 {
                     // Gives the dropped player one second before the eaglets start biting.
                     released.NextEagletBite = totalSeconds + 1;
@@ -519,7 +519,7 @@ public partial class NetServer : IPluginNpcHost
         // be found.
         int previousTarget = territory.Flight.Target;
         if (territory.Flight.Hit(attacker.ConnId, gliderShot, died, totalSeconds) ==
-                MountainEagleEncounter.Event.Released &&
+                MountainEagleEncounter.Event.Drop &&
             conns.TryGetValue(previousTarget, out Conn carried))
             ReleaseEaglePassenger(carried);
         if (died)
@@ -639,7 +639,7 @@ public partial class NetServer : IPluginNpcHost
         // connection into snapshots.
         if (!c.Joined || !c.Alive || reader.BaseStream.Position == reader.BaseStream.Length) return;
         var action = (BoatAction)reader.ReadByte();
-        if (action == BoatAction.Request) { c.BoatReady = true; SendBoat(c); return; }
+        if (action == BoatAction.Probe) { c.BoatReady = true; SendBoat(c); return; }
         if (!c.BoatReady || c.AwaitingLiftRide || c.EagleCarrier != 0 || c.Health <= 0 || c.SleepPose.HasValue || c.Mode == GameMode.Spectator) return;
         if (action == BoatAction.Steer)
         {
@@ -652,7 +652,7 @@ public partial class NetServer : IPluginNpcHost
             boatInputUntil = totalSeconds + .25;
             return;
         }
-        if (action == BoatAction.Disembark)
+        if (action == BoatAction.Leave)
         {
             if (boatPilot != c) return;
             Vector3 exit = default;
@@ -688,7 +688,7 @@ public partial class NetServer : IPluginNpcHost
         if (riverBoat == null && action == BoatAction.Launch)
         {
             if (reader.BaseStream.Length - reader.BaseStream.Position != 12) return;
-            if (c.Mode != GameMode.Creative && c.Inventory[(int)BlockType.RiverSkiff] <= 0)
+            if (c.Mode != GameMode.Creative && c.Inventory[(int)ItemType.Boat] <= 0)
             { SendServerMsg(c, "Craft a river skiff at a crafting table first."); return; }
             Vector3 aim = BoatSnapshot.ReadVector(reader);
             var candidate = new RiverBoat(BoatBlock, BoatWater);

@@ -242,7 +242,7 @@ public class Player
             { Direction: FluidDirection.NegativeX } => new Vector3(-strength, 0f, 0f),
             { Direction: FluidDirection.PositiveZ } => new Vector3(0f, 0f, strength),
             { Direction: FluidDirection.NegativeZ } => new Vector3(0f, 0f, -strength),
-            { Direction: FluidDirection.Falling } => new Vector3(0f, -0.22f, 0f),
+            { Direction: FluidDirection.Down } => new Vector3(0f, -0.22f, 0f),
             _ => Vector3.Zero
         };
     }

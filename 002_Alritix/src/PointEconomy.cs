@@ -20,11 +20,11 @@ public static class PointEconomy
         if (mob == null || mob.Species == MobSpecies.Sheep) return 0;
         int value = 5;
         if (mob.Warden) value += 30; if (mob.Captain) value += 20;
-        if (mob.Held == ItemType.Sword) value += 10;
+        if (mob.Held == ItemType.IronSword) value += 10;
         else if (Items.IsTool(mob.Held)) value += Items.Tier(mob.Held) * 5;
         return value;
     }
-    public static int MiningValue(BlockType block) => block switch { BlockType.BedBlock=>8, BlockType.Bookshelf=>5, BlockType.Furnace or BlockType.Hopper=>3, BlockType.Oak or BlockType.OakLeaves=>2, BlockType.IronDoor=>4, BlockType.Air or BlockType.Stone or BlockType.Bedrock or BlockType.Water or BlockType.ScribeAltar => 0, _ => Blocks.IsCrop(block) ? 1 : 1 };
+    public static int MiningValue(BlockType block) => block switch { BlockType.Bed=>8, BlockType.Bookshelf=>5, BlockType.Furnace or BlockType.Hopper=>3, BlockType.Wood or BlockType.Leaves=>2, BlockType.IronDoor=>4, BlockType.Air or BlockType.Stone or BlockType.Bedrock or BlockType.Water or BlockType.ScribeAltar => 0, _ => Blocks.IsCrop(block) ? 1 : 1 };
     /// <summary>
     /// Tools and armor earn 3 per unit, other items 1, clamped to 1..40: 20 crafted tools give 60,
     /// capped to 40.

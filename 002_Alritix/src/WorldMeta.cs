@@ -177,7 +177,7 @@ public class WorldMeta
     {
         "plainsurvival" or "plain" or "freeroam" => WorldType.PlainSurvival,
         "flat" or "superflat" => WorldType.Flat,
-        _ => WorldType.Survival,
+        _ => WorldType.Alritix,
     };
 
     /// <summary>
@@ -186,7 +186,7 @@ public class WorldMeta
     private static TerrainGeneratorKind ParseGenerator(string v) =>
         v.Trim().Equals("diffusion", StringComparison.OrdinalIgnoreCase)
             ? TerrainGeneratorKind.Diffusion
-            : TerrainGeneratorKind.Noise;
+            : TerrainGeneratorKind.Classic;
 
     private static GameMode ParseMode(string v) => v.Trim().ToLowerInvariant() switch
     {
