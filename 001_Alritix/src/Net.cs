@@ -136,6 +136,8 @@ public static class Net {
     public const byte RotateBuildingPiece = 139;
     public const byte EagleCarry = 141;
     public const byte EagleGliderStrike = 142;
+    /// <summary>Server -> client: bare frame, a mountain eagle screeches at the player.</summary>
+    public const byte EagleWarning = 143;
     public const byte PlayerKnockback = 140;
     public const byte DoorGateSound = 138;
     /// <summary>
@@ -143,6 +145,8 @@ public static class Net {
     /// </summary>
     public const float DoorGateSoundRange = 24f;
     public const byte ShopPurchase = 122;
+    /// <summary>Server -> client: chunk-formed notices, each followed by the chunk's int x and z.</summary>
+    public const byte CaveNetwork = 112, ChunkHazard = 113, ChunkHazardMobs = 114;
 
     /// <summary>
     /// The write delegate receives a BinaryWriter over a fresh MemoryStream. leaveOpen stops the
@@ -160,6 +164,11 @@ public static class Net {
         BitConverter.GetBytes(body.Length).CopyTo(framed, 0);
         body.CopyTo(framed, 4);
         return framed;
+    }
+
+    /// <summary>Writes MobSoundCue, the species byte and the cue byte (ambient 0 to break 6).</summary>
+    public static void WriteMobSound(BinaryWriter w, MobSpecies species, int cue) {
+        w.Write(MobSoundCue); w.Write((byte)species); w.Write((byte)cue);
     }
 
     /// <summary>Blocking read of one framed payload; null on EOF or a bad length.</summary>

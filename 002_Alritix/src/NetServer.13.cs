@@ -111,7 +111,7 @@ public partial class NetServer : IPluginNpcHost
         { message = "Unknown sound cue."; return false; }
         // The cue is sent only to the requesting player's connection, not broadcast. The codes run
         // from ambient 0 to break 6, in the order of the check above.
-        Send(conn, Net.Frame(w => Net.WriteMobSound(w, target.Mob, cue switch { "move" => 1, "warn" => 2, "hurt" => 3, "attack" => 4, "death" => 5, "break" => 6, _ => 0 })));
+        Send(conn, Net.Frame(w => Net.WriteMobSound(w, target.Species, cue switch { "move" => 1, "warn" => 2, "hurt" => 3, "attack" => 4, "death" => 5, "break" => 6, _ => 0 })));
         message = $"Played {target.Name} {cue} sound.";
         return true;
     }
@@ -331,7 +331,7 @@ public partial class NetServer : IPluginNpcHost
 
     private byte[] WeatherFrame() => Net.Frame(w =>
     {
-        w.Write((byte)18);
+        w.Write(Net.Weather);
         w.Write((byte)config.CurrentWeather());
         w.Write(config.WeatherClock);
         w.Write(config.CycleTicks);

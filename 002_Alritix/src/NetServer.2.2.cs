@@ -114,7 +114,7 @@ public partial class NetServer : IPluginNpcHost {
         c.WorldweaverEnabled = true; c.WorldweaverRevision = capability.ModelRevision;
         worldweaver.SetCapability(uid, capability);
         Send(c, Net.Frame(writer => {
-            writer.Write(MessageTypes.WeaverAgentWelcome);
+            writer.Write(Net.WorldweaverAgentWelcome);
             WorldweaverCodec.WriteAgentWelcome(writer, new WorldweaverAgentWelcome(uid, c.Name, WorldweaverPointTotal(uid), WorldweaverPointsPerTile));
         }));
         Console.WriteLine($"Worldweaver agent connected for {c.Name} ({c.WorldweaverAgentInstanceId}).");
@@ -143,7 +143,7 @@ public partial class NetServer : IPluginNpcHost {
             if (worldweaver.TryLease(account, now, out var job)) {
                 connection.WorldweaverJobId = job.JobId;
                 connection.WorldweaverLeaseUntil = now + worldweaver.LeaseMilliseconds;
-                Send(connection, Net.Frame(writer => WorldweaverCodec.WriteJob(writer, job)));
+                Send(connection, Net.Frame(writer => { writer.Write(Net.WorldweaverJob); WorldweaverCodec.WriteJob(writer, job); }));
             }
         }
     }

@@ -176,7 +176,7 @@ public partial class NetServer : IPluginNpcHost {
             dayBeat = 0;
             if (config.Factions) UpdateFactionBorderContracts();
             Broadcast(Net.Frame(w => {
-                w.Write((byte)MessageTypes.Day);
+                w.Write((byte)Net.Day);
                 w.Write(gameDay);
             }));
         }
@@ -218,14 +218,14 @@ public partial class NetServer : IPluginNpcHost {
         byte type = r.ReadByte();
         // An agent connection may send only results. Any other type, including a second challenge,
         // kicks it and marks it dead.
-        if (c.IsWorldweaverAgent && type != MessageTypes.WeaverResult) {
+        if (c.IsWorldweaverAgent && type != Net.WorldweaverResult) {
             SendKick(c, "Worldweaver agents may submit only assigned terrain results.");
             c.Alive = false;
             return;
         }
         switch (type) {
-        case MessageTypes.StatusQuery: OnStatusQuery(c); break;
-        case MessageTypes.Hello: {
+        case Net.StatusQuery: OnStatusQuery(c); break;
+        case Net.Hello: {
             LogJoin(c, "hello_processing");
             var h = HandshakeCodec.ReadHello(r);
             // The display name takes 16 characters starting at index 4 of the verified uid, so
@@ -233,16 +233,16 @@ public partial class NetServer : IPluginNpcHost {
             OnHello(c, h.Uid, "Player-" + c.VerifiedUid.Substring(4, 16), h.ColorIndex, h.VersionMajor, h.VersionMinor, h.VersionPatch, h.BlockTypeCount);
             break;
         }
-        case MessageTypes.WeaverAgentChallenge:
+        case Net.WorldweaverAgentChallengeRequest:
             OnWorldweaverAgentChallengeRequest(c);
             break;
-        case MessageTypes.WeaverAgentHello:
+        case Net.WorldweaverAgentHello:
             OnWorldweaverAgentHello(c, WorldweaverCodec.ReadAgentHello(r));
             break;
-        case MessageTypes.BoatSeat:
+        case Net.BoatAction:
             OnBoatAction(c, r);
             break;
-        case MessageTypes.Pos: {
+        case Net.Move: {
             // While a lift ride is waiting for its arrival acknowledgement, position frames are
             // ignored entirely.
             if (c.AwaitingLiftRide) break;
@@ -319,7 +319,7 @@ public partial class NetServer : IPluginNpcHost {
             }
             break;
         }
-        case MessageTypes.Edit: {
+        case Net.Edit: {
             int ex = r.ReadInt32(), ey = r.ReadInt32(), ez = r.ReadInt32();
             var bt = (BlockType)r.ReadUInt16();
             // The crop-below flag is optional; a frame that ends after the block type reads it as
@@ -328,10 +328,10 @@ public partial class NetServer : IPluginNpcHost {
             OnEdit(c, ex, ey, ez, bt, cropBelow);
             break;
         }
-        case MessageTypes.RotateBuildingPiece:
+        case Net.RotateBuildingPiece:
             OnRotateBuildingPiece(c, r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), (BlockType)r.ReadUInt16());
             break;
-        case MessageTypes.Bucket: {
+        case Net.BucketAction: {
             var action = (BucketAction)r.ReadByte();
             // Action values outside the listed ones are ignored. Only the watering, picking and
             // placing actions carry target coordinates.
@@ -354,25 +354,25 @@ public partial class NetServer : IPluginNpcHost {
             }
             break;
         }
-        case MessageTypes.Furnace:
+        case Net.FurnaceJob:
             OnFurnaceAction(c, r);
             break;
-        case MessageTypes.Breath:
+        case Net.BreathSync:
             // The breath state is created once per connection, on the first request after joining.
             if (c.Joined && c.Breath == null) {
                 c.Breath = new SurvivalBreath();
                 SendBreath(c);
             }
             break;
-        case MessageTypes.Bed:
+        case Net.BedSleep:
             // The coordinates follow only when entering a bed.
             if (r.ReadBoolean()) StartBedSleep(c, r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
             else WakeFromBed(c, "You left the bed.");
             break;
-        case MessageTypes.Door:
+        case Net.DoorAction:
             OnDoorAction(c, (DoorAction)r.ReadByte(), r.ReadInt32(), r.ReadInt32(), r.ReadInt32());
             break;
-        case MessageTypes.ChunkReq: {
+        case Net.ChunkRequest: {
             // Re-queue only chunks this connection was already sent.
             foreach (var (cx, cz) in ChunkNetworkCodec.ReadRequest(r)) {
                 // Add returns false for a chunk that is already pending, so repeated requests
@@ -381,44 +381,44 @@ public partial class NetServer : IPluginNpcHost {
             }
             break;
         }
-        case MessageTypes.DistantTerrainRequest:
+        case Net.DistantTerrainRequest:
             OnDistantTerrainRequest(c, r.ReadInt32());
             break;
-        case MessageTypes.ViewRadius:
+        case Net.ViewDistance:
             // An out-of-range radius is clamped to 2..MaxViewRadius rather than rejected.
             c.ViewRadius = Math.Clamp(r.ReadInt32(), 2, MaxViewRadius);
             break;
-        case MessageTypes.WeaverCapability:
+        case Net.WorldweaverCapability:
             OnWorldweaverCapability(c, WorldweaverCodec.ReadCapability(r));
             break;
-        case MessageTypes.WeaverResult:
+        case Net.WorldweaverResult:
             OnWorldweaverResult(c, WorldweaverCodec.ReadResult(r));
             break;
-        case MessageTypes.SetMode:
+        case Net.SetMode:
             OnSetMode(c, r.ReadByte());
             break;
-        case MessageTypes.Chat:
+        case Net.Chat:
             OnChat(c, r.ReadString());
             break;
-        case MessageTypes.Attack:
+        case Net.Attack:
             OnAttack(c, r.ReadInt32(), (ItemType)r.ReadUInt16(), (CombatMove)r.ReadByte());
             break;
-        case MessageTypes.Fall:
+        case Net.Hurt:
             Hurt(c, r.ReadInt32(), "the world");
             break;
-        case MessageTypes.Cmd:
+        case Net.Command:
             OnCommand(c, r.ReadString());
             break;
-        case MessageTypes.AdminRequest:
+        case Net.AdminRequest:
             OnAdminRequest(c, r.ReadString(), r.ReadString(), r.ReadString());
             break;
-        case MessageTypes.AttackMob:
+        case Net.AttackMob:
             OnAttackMob(c, r.ReadInt32(), (ItemType)r.ReadUInt16(), (CombatMove)r.ReadByte());
             break;
-        case MessageTypes.MobInteract:
+        case Net.MobInteract:
             OnMobInteract(c, r.ReadInt32(), (ItemType)r.ReadUInt16());
             break;
-        case MessageTypes.AttackSweep: {
+        case Net.AttackSweep: {
             ItemType weapon = (ItemType)r.ReadUInt16();
             CombatMove move = (CombatMove)r.ReadByte();
             int n = r.ReadInt32();
@@ -431,31 +431,31 @@ public partial class NetServer : IPluginNpcHost {
             OnAttackSweep(c, weapon, move, ids);
             break;
         }
-        case MessageTypes.Block:
+        case Net.SetBlocking:
             SetBlocking(c, r.ReadByte() != 0);
             break;
-        case MessageTypes.CombatDodge:
+        case Net.CombatDodge:
             OnCombatDodge(c);
             break;
-        case MessageTypes.CombatChargeStart:
+        case Net.CombatCharge:
             c.CombatChargeItem = (ItemType)r.ReadUInt16();
             c.CombatChargeStartedAt = totalSeconds;
             break;
-        case MessageTypes.ThrowItem:
+        case Net.ThrowItem:
             OnThrowItem(c, r.ReadInt32(), (ItemType)r.ReadUInt16(), r.ReadInt32());
             break;
-        case MessageTypes.InvSync:
+        case Net.InvSync:
             OnInvSync(c, r);
             break;
-        case MessageTypes.ArmorSync:
+        case Net.ArmorSync:
             OnArmorSync(c, r);
             break;
-        case MessageTypes.OpenChestRw:
+        case Net.OpenChest:
             // C# evaluates arguments left to right, so the reads follow wire order. The two
             // trailing flags are optional and read as false when the frame ends early.
             OnOpenChest(c, r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.BaseStream.Position < r.BaseStream.Length && r.ReadBoolean(), r.BaseStream.Position < r.BaseStream.Length && r.ReadBoolean());
             break;
-        case MessageTypes.ShopPurchase:
+        case Net.ShopPurchase:
             OnShopPurchase(
                 c,
                 new Vector3i(r.ReadInt32(), r.ReadInt32(), r.ReadInt32()),
@@ -464,7 +464,7 @@ public partial class NetServer : IPluginNpcHost {
                 r.ReadInt32(),
                 r.ReadInt32());
             break;
-        case MessageTypes.OpenSign: {
+        case Net.SignEdit: {
             int sx = r.ReadInt32(), sy = r.ReadInt32(), sz = r.ReadInt32();
             // The line count is a single byte, so one sign edit carries at most 255 lines.
             int lineCount = r.ReadByte();
@@ -473,37 +473,37 @@ public partial class NetServer : IPluginNpcHost {
             OnSignEdit(c, sx, sy, sz, lines);
             break;
         }
-        case MessageTypes.CallPulleyLift:
+        case Net.CallPulleyLift:
             OnCallPulleyLift(c, new Vector3i(r.ReadInt32(), r.ReadInt32(), r.ReadInt32()));
             break;
-        case MessageTypes.LiftArrived:
+        case Net.PulleyLiftRide:
             // Close the rider-pose gate only for the send the server
             // recorded; a stale ack from a previous send cannot reopen it.
             if (r.ReadInt32() == c.LiftSequence) c.AwaitingLiftRide = false;
             break;
-        case MessageTypes.HerderDispatch:
+        case Net.DispatchCargoCart:
             OnDispatchCargoCart(c, new Vector3i(r.ReadInt32(), r.ReadInt32(), r.ReadInt32()));
             break;
-        case MessageTypes.ChestMove:
+        case Net.ChestMove:
             // The final flag is optional and reads as false when absent.
             OnChestMove(c, r.ReadInt32(), r.ReadInt32(), r.ReadInt32(), r.ReadByte() != 0, (ItemType)r.ReadUInt16(), r.ReadInt32(), ms.Position < ms.Length && r.ReadBoolean());
             break;
-        case MessageTypes.GliderArrow:
+        case Net.ShootGliderArrow:
             OnShootGliderArrow(c);
             break;
-        case MessageTypes.Shoot:
+        case Net.ShootArrow:
             OnShootArrow(c, new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), r.ReadSingle());
             break;
-        case MessageTypes.FishingAction:
+        case Net.FishingAction:
             OnFishingAction(c, r.ReadBoolean());
             break;
-        case MessageTypes.EatFood:
+        case Net.EatFood:
             OnEatFood(c, (ItemType)r.ReadUInt16());
             break;
-        case MessageTypes.CraftPoints:
+        case Net.CraftPoints:
             OnCraftPoints(c, (ItemType)r.ReadUInt16(), r.ReadInt32());
             break;
-        case MessageTypes.HerderPurchase:
+        case Net.HerderPurchase:
             OnHerderPurchase(c, r.ReadInt32(), (ItemType)r.ReadUInt16(), r.ReadInt32());
             break;
         }
@@ -546,7 +546,7 @@ public partial class NetServer : IPluginNpcHost {
                             if (!DistantTileIntersectsRadius(tileX, tileZ, playerX, playerZ, radiusBlocks)) continue;
                             var response = world.BuildDistantTerrainTile(tileX, tileZ);
                             Send(requester, Net.Frame(w => {
-                                w.Write(MessageTypes.DistantTerrainResponse);
+                                w.Write(Net.DistantTerrainTile);
                                 DistantTerrainCodec.Write(w, response);
                             }));
                         }

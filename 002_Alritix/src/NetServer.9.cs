@@ -27,7 +27,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.AdminState);
+            w.Write((byte)Net.AdminState);
             w.Write(canPerms);
             w.Write(canBan);
             // The command nodes are merged with build, break and the wildcard, and Distinct
@@ -72,7 +72,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.Status);
+            w.Write((byte)Net.StatusReply);
             ConnectionControlCodec.WriteStatus(w, new ServerStatusData(CountJoined(), config.MaxPlayers, GameVersion.Display));
         }));
         c.Alive = false; // status is one-shot
@@ -176,7 +176,7 @@ public partial class NetServer : IPluginNpcHost
                 : $"the startup world preload ({worldweaverPreloadCompletedChunks}/{worldweaverPreloadTotalChunks} chunks)";
             Send(c, Net.Frame(w =>
             {
-                w.Write((byte)MsgType.QueueStatus);
+                w.Write((byte)Net.QueueUpdate);
                 ConnectionControlCodec.WriteQueueStatus(
                     w, new QueueStatusData(1, 1, 0));
             }));
@@ -279,13 +279,13 @@ public partial class NetServer : IPluginNpcHost
         bool adminAccess = perms.Has(c.Name, "permissions") || perms.Has(c.Name, "ban");
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.AdminAccess);
+            w.Write((byte)Net.AdminAccess);
             w.Write(adminAccess);
         }));
         LogJoin(c, "welcome_sending");
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.Welcome);
+            w.Write((byte)Net.Welcome);
             // SaveWorld is true only when claims are active and the world is not a persistent
             // plugin world.
             HandshakeCodec.WriteWelcome(w, new WelcomeData(
@@ -318,7 +318,7 @@ public partial class NetServer : IPluginNpcHost
         SendAllHolograms(c);
         // A Hub-role server forces the connection into Hub mode and tells the client. In Hub mode
         // the watering, bucket and door handlers below reject every request from this player.
-        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write((byte)MsgType.GameMode); w.Write((byte)GameMode.Adventure); })); }
+        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write((byte)Net.ForceMode); w.Write((byte)GameMode.Adventure); })); }
 
         // Make sure the chunk the player stands on is present before the
         // push list is built.
@@ -364,7 +364,7 @@ public partial class NetServer : IPluginNpcHost
     // ---- Watering can ------------------------------------------------------
 
     void SendBucketReply(Conn c, BucketAction action) =>
-        Send(c, Net.Frame(w => { w.Write((byte)MsgType.BucketReply); w.Write((byte)action); }));
+        Send(c, Net.Frame(w => { w.Write((byte)Net.BucketAction); w.Write((byte)action); }));
 
     /// <summary>
     /// Either fills a can from still water or pours one charge onto farmland. The held can's pour
@@ -456,7 +456,7 @@ public partial class NetServer : IPluginNpcHost
                 Vector3.DistanceSquared(recipient.Pos, center) >= 24f * 24f) continue;
             frame ??= Net.Frame(w =>
             {
-                w.Write((byte)MsgType.WateringSpray);
+                w.Write((byte)Net.WateringSpray);
                 w.Write(source.Pos.X); w.Write(source.Pos.Y + 1.62f); w.Write(source.Pos.Z);
                 w.Write(source.Yaw); w.Write(x); w.Write(y); w.Write(z);
             });

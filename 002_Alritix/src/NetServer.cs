@@ -412,7 +412,7 @@ public partial class NetServer : IPluginNpcHost
 
             if (ev == MountainEagleEncounter.Event.Warning && target != null)
             {
-                Send(target, Net.Frame(w => w.Write((byte)140)));
+                Send(target, Net.Frame(w => w.Write(Net.EagleWarning)));
                 SendServerMsg(target, rider
                     ? "A mountain eagle screeches and banks toward your glider!"
                     : "A mountain eagle screeches overhead!");
@@ -424,7 +424,7 @@ public partial class NetServer : IPluginNpcHost
                 Hurt(target, 8, "a mountain eagle");
                 if (target.Vehicle == Vehicle.Glider)
                 {
-                    Send(target, Net.Frame(w => w.Write((byte)141)));
+                    Send(target, Net.Frame(w => w.Write(Net.EagleGliderStrike)));
                     SendServerMsg(target, "The mountain eagle struck your glider!");
                 }
             }
@@ -610,7 +610,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(player, Net.Frame(w =>
         {
-            w.Write((byte)141); w.Write(active);
+            w.Write(Net.EagleCarry); w.Write(active);
             w.Write(player.Pos.X); w.Write(player.Pos.Y); w.Write(player.Pos.Z);
         }));
     }
