@@ -84,8 +84,8 @@ public partial class MobManager
         var cells = new List<(float distance, int x, int y, int z)>();
         // The top bound stays two below MaxY because each cell also reads the block above it. The
         // box spans 3 blocks vertically and 6 horizontally.
-        for (int y = Math.Max(WorldSettings.MinY, cy - 3);
-             y <= Math.Min(WorldSettings.MaxY - 2, cy + 3); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - 3);
+             y <= Math.Min(VoxelDimensions.MaxY - 2, cy + 3); y++)
             for (int x = cx - 6; x <= cx + 6; x++)
                 for (int z = cz - 6; z <= cz + 6; z++)
                 {
@@ -129,8 +129,8 @@ public partial class MobManager
         // The candidate search covers the same 13-by-13 horizontal box as the freeze scan, 3
         // blocks up and down, but it only reads the cell itself, so the top bound is MaxY minus
         // one.
-        for (int y = Math.Max(WorldSettings.MinY, cy - 3);
-             y <= Math.Min(WorldSettings.MaxY - 1, cy + 3); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - 3);
+             y <= Math.Min(VoxelDimensions.MaxY - 1, cy + 3); y++)
             for (int x = cx - 6; x <= cx + 6; x++)
                 for (int z = cz - 6; z <= cz + 6; z++)
                 {
@@ -209,8 +209,8 @@ public partial class MobManager
         // origin cell.
         int cx = (int)MathF.Floor(from.X), cy = (int)MathF.Floor(from.Y),
             cz = (int)MathF.Floor(from.Z), r2 = radius * radius;
-        for (int y = Math.Max(WorldSettings.MinY, cy - radius);
-             y <= Math.Min(WorldSettings.MaxY - 1, cy + radius); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - radius);
+             y <= Math.Min(VoxelDimensions.MaxY - 1, cy + radius); y++)
             for (int x = cx - radius; x <= cx + radius; x++)
                 for (int z = cz - radius; z <= cz + radius; z++)
                 {
@@ -247,8 +247,8 @@ public partial class MobManager
         float bestSq = radius * radius;
         ammo = BlockType.Air;
         int n = (int)MathF.Ceiling(radius);
-        for (int y = Math.Max(WorldSettings.MinY, cy - 3);
-             y <= Math.Min(WorldSettings.MaxY - 1, cy + 3); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - 3);
+             y <= Math.Min(VoxelDimensions.MaxY - 1, cy + 3); y++)
             for (int x = cx - n; x <= cx + n; x++)
                 for (int z = cz - n; z <= cz + n; z++)
                 {
@@ -299,7 +299,7 @@ public partial class MobManager
         int x = (int)MathF.Floor(pos.X), y = (int)MathF.Floor(pos.Y), z = (int)MathF.Floor(pos.Z);
         // The y bound keeps y + 1 inside the world. A surface cell is water whose upper neighbour
         // is neither water nor solid for collision.
-        if (y < WorldSettings.MinY || y >= WorldSettings.MaxY - 1
+        if (y < VoxelDimensions.MinY || y >= VoxelDimensions.MaxY - 1
             || world.GetBlock(x, y, z) != BlockType.Water) return false;
         BlockType above = world.GetBlock(x, y + 1, z);
         return above != BlockType.Water && !Blocks.IsSolidCollision(above);
@@ -414,7 +414,7 @@ public partial class MobManager
         // above it, capped at MaxY minus 3.
         int lookX = (int)MathF.Floor(mob.Pos.X + mob.WanderDir.X * 2);
         int lookZ = (int)MathF.Floor(mob.Pos.Z + mob.WanderDir.Z * 2);
-        float desiredY = Math.Min(WorldSettings.MaxY - 3,
+        float desiredY = Math.Min(VoxelDimensions.MaxY - 3,
             world.GetSurfaceHeight(lookX, lookZ) + 5f);
         Vector3 target = mob.WanderDir;
         // The climb rate is 0.16 per block of error, clamped to ±0.55. For example, at Y 70 over

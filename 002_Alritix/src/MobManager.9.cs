@@ -800,15 +800,15 @@ public partial class MobManager
 
     // ---- New species ---------------------------------------------------------------
 
-    public void SpawnSunscaleAt(Vector3 pos) => Spawn(pos, MobSpecies.Sunscale, HealthFor(MobSpecies.Sunscale), isNpc: false);
-    public void SpawnKilnbackAt(Vector3 pos) => Spawn(pos, MobSpecies.Kilnback, HealthFor(MobSpecies.Kilnback), isNpc: false);
-    public void SpawnEchojawAt(Vector3 pos) => Spawn(pos, MobSpecies.Echojaw, HealthFor(MobSpecies.Echojaw), isNpc: false);
-    public void SpawnCairnhandAt(Vector3 pos) => Spawn(pos, MobSpecies.Cairnhand, HealthFor(MobSpecies.Cairnhand), isNpc: false);
-    public void SpawnMiregraftAt(Vector3 pos) => Spawn(pos, MobSpecies.Miregraft, HealthFor(MobSpecies.Miregraft), isNpc: false);
-    public void SpawnFrostlaceAt(Vector3 pos) => Spawn(pos, MobSpecies.Frostlace, HealthFor(MobSpecies.Frostlace), isNpc: false);
-    public void SpawnTillermothAt(Vector3 pos) => Spawn(pos, MobSpecies.Tillermoth, HealthFor(MobSpecies.Tillermoth), isNpc: false);
-    public void SpawnHushowlAt(Vector3 pos) => Spawn(pos, MobSpecies.Hushowl, HealthFor(MobSpecies.Hushowl), isNpc: false);
-    public void SpawnBroodbloomAt(Vector3 pos) => Spawn(pos, MobSpecies.Broodbloom, HealthFor(MobSpecies.Broodbloom), isNpc: false);
+    public void SpawnSunscaleAt(Vector3 pos) => Spawn(pos, MobSpecies.Sunscale, HealthFor(MobSpecies.Sunscale), nightSpawn: false);
+    public void SpawnKilnbackAt(Vector3 pos) => Spawn(pos, MobSpecies.Kilnback, HealthFor(MobSpecies.Kilnback), nightSpawn: false);
+    public void SpawnEchojawAt(Vector3 pos) => Spawn(pos, MobSpecies.Echojaw, HealthFor(MobSpecies.Echojaw), nightSpawn: false);
+    public void SpawnCairnhandAt(Vector3 pos) => Spawn(pos, MobSpecies.Cairnhand, HealthFor(MobSpecies.Cairnhand), nightSpawn: false);
+    public void SpawnMiregraftAt(Vector3 pos) => Spawn(pos, MobSpecies.Miregraft, HealthFor(MobSpecies.Miregraft), nightSpawn: false);
+    public void SpawnFrostlaceAt(Vector3 pos) => Spawn(pos, MobSpecies.Frostlace, HealthFor(MobSpecies.Frostlace), nightSpawn: false);
+    public void SpawnTillermothAt(Vector3 pos) => Spawn(pos, MobSpecies.Tillermoth, HealthFor(MobSpecies.Tillermoth), nightSpawn: false);
+    public void SpawnHushowlAt(Vector3 pos) => Spawn(pos, MobSpecies.Hushowl, HealthFor(MobSpecies.Hushowl), nightSpawn: false);
+    public void SpawnBroodbloomAt(Vector3 pos) => Spawn(pos, MobSpecies.Broodbloom, HealthFor(MobSpecies.Broodbloom), nightSpawn: false);
 
     /// <summary>
     /// This depends on enum order: every species declared between Sunscale and Broodbloom counts,

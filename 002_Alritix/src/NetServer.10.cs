@@ -721,7 +721,7 @@ namespace Alritix
             StartBorderContract(c, ncx, ncz);
             c.NextFormTime = totalSeconds + config.ChunkFormDelaySeconds;
             Send(c, Net.Frame(w => { w.Write((byte)Net.FormCooldown); w.Write(ncx); w.Write(ncz); }));
-            BroadcastOwner(ncx, ncz, c.OwnerId);
+            BroadcastOwner(ncx, ncz, c.OwnerId, world.IsHomeChunk(ncx, ncz));
 
             bool isRuinedCastle = world.IsRuinedCastleChunk(ncx, ncz);
             bool isWatchtower = world.IsGeneratedWatchtowerChunk(ncx, ncz);
@@ -799,7 +799,7 @@ namespace Alritix
             {
                 world.TransferChunk(ccx, ccz, c.OwnerId);
                 c.Sieging = false;
-                BroadcastOwner(ccx, ccz, c.OwnerId);
+                BroadcastOwner(ccx, ccz, c.OwnerId, world.IsHomeChunk(ccx, ccz));
                 Console.WriteLine($"{c.Name} captured chunk ({ccx}, {ccz}) from #{owner}!");
             }
         }

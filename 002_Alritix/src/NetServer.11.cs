@@ -759,7 +759,7 @@ public partial class NetServer : IPluginNpcHost
                     if (Math.Max(Math.Abs(x), Math.Abs(z)) != ring) continue;
                     bool near = false;
                     foreach (var h in homes)
-                        if (Math.Max(Math.Abs(x - h.x), Math.Abs(z - h.z)) < MinChunkSpacing) { near = true; break; }
+                        if (Math.Max(Math.Abs(x - h.cx), Math.Abs(z - h.cz)) < MinChunkSpacing) { near = true; break; }
                     // Regions may also contain ordinary player builds and fixtures without a
                     // server Home. Keep new anchors from landing inside those occupied footprints too.
                     if (!near) foreach (var ch in world.AllChunks())

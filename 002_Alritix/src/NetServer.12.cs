@@ -74,7 +74,7 @@ public partial class NetServer : IPluginNpcHost
                 contract.Complete = true;
                 // Completion is announced and saved once, because the Complete check above skips
                 // the contract on every later tick.
-                AnnounceContractProgress(faction, contract, announceTribute: true);
+                AnnounceContractProgress(faction, contract, completed: true);
                 SaveWorld();
             }
         }
@@ -328,7 +328,7 @@ public partial class NetServer : IPluginNpcHost
         // SavePath, and every other case uses MapFile; the config path is the last fallback when
         // the choice is blank.
         var storagePath = IsPersistentPluginWorld && !string.IsNullOrWhiteSpace(config.MapFile) ? config.MapFile
-            : config.Role == GameRole.Standalone ? SavePath
+            : config.Role == ServerRole.Survival ? SavePath
             : config.MapFile;
         if (string.IsNullOrWhiteSpace(storagePath)) storagePath = configPath;
         var path = storagePath + ".worldid";

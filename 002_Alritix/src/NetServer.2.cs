@@ -70,7 +70,7 @@ public partial class NetServer : IPluginNpcHost {
     Queue<ReportChatLine> reportChat = new();
     readonly object reportChatLock = new();
     Dictionary<Vector3i, int[]> chests = new();
-    Dictionary<Vector3i, (int owner, string[] lines)> signs = new();
+    Dictionary<Vector3i, (int Owner, string[] Lines)> signs = new();
     Dictionary<Vector3i, string> holograms = new();
     Dictionary<int, string> npcNames = new();
     Dictionary<int, Vector3i> npcNameTags = new();
@@ -91,8 +91,8 @@ public partial class NetServer : IPluginNpcHost {
     /// </summary>
     long[] perfTickBuckets = new long[9];
     List<(Task<Chunk> task, int x, int z)> freeRoamGenerations = new();
-    Dictionary<(int,int),(Chunk chunk, long revision, ulong hash)> chunkHashes = new();
-    Dictionary<(int,int),(Chunk chunk, long revision, int count, bool compressed, byte[] packet)> chunkFrames = new();
+    Dictionary<(int,int),(Chunk ch, long rev, ulong hash)> chunkHashes = new();
+    Dictionary<(int,int),(Chunk ch, long rev, int owner, bool home, byte[] frame)> chunkFrames = new();
     Dictionary<Vector3i, ShopListing> shops = new();
     List<(Conn conn, PulleyLift.Trip trip)> pulleyLiftTrips=new();
 
@@ -322,7 +322,7 @@ public partial class NetServer : IPluginNpcHost {
                         // in.
                         connection.Stream?.Close(); connection.Tcp?.Close();
                     }
-                    plugins.UnloadAll();
+                    plugins.Dispose();
                     // Set inside finally, so a shutdown that threw is not attempted again.
                     stopped = true;
                 }

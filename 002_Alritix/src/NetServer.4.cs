@@ -80,7 +80,7 @@ if (authoritativeTerrainCache.TryRead(config.Seed, tileX, tileZ, worldweaverMode
 verifiedAuthoritativeTiles.Add((tileX, tileZ));
 else
 {
-worldweaver.Enqueue(config.Seed, tileX, tileZ, ChunkOfferBudgetPerScan, requiredVerifications: 1, worldweaverModelRevision);
+worldweaver.Enqueue(config.Seed, tileX, tileZ, ChunkOfferBudgetPerScan, tileSchema: 1, worldweaverModelRevision);
 cached = false;
 }
 }
@@ -108,7 +108,7 @@ if (radiusBlocks > 0 && !TileIntersectsRadius(position.x, position.z, radiusBloc
 if (verifiedAuthoritativeTiles.Contains(position)) continue;
 if (authoritativeTerrainCache.TryRead(config.Seed, position.x, position.z, worldweaverModelRevision, out _))
 verifiedAuthoritativeTiles.Add(position);
-else worldweaver.Enqueue(config.Seed, position.x, position.z, ChunkOfferBudgetPerScan, requiredVerifications: 1, worldweaverModelRevision);
+else worldweaver.Enqueue(config.Seed, position.x, position.z, ChunkOfferBudgetPerScan, tileSchema: 1, worldweaverModelRevision);
 }
 }
 
@@ -139,7 +139,7 @@ return ((int)ring, (int)(ring - distanceFromCorner));
 
 void ConfigureWorldweaverPreload()
 {
-if (config.Role != RealmRole.Standalone || config.Generator != TerrainGeneratorKind.Diffusion ||
+if (config.Role != ServerRole.Survival || config.Generator != TerrainGeneratorKind.Diffusion ||
 config.WorldweaverPreloadChunksAcross <= 0) return;
 var terrain = WorldweaverPreloadPlan.CenteredSquare(config.WorldweaverPreloadChunksAcross);
 worldweaverPreloadTotalChunks = terrain.Count;
@@ -207,7 +207,7 @@ worldweaverPreloadGeneration = GenerateChunkAtLowPriority(chunkX, chunkZ);
 // position are authoritative.
 bool PrepareTerrainForHello(string uid)
 {
-if (config.Role != RealmRole.Standalone || config.Generator != TerrainGeneratorKind.Diffusion) return true;
+if (config.Role != ServerRole.Survival || config.Generator != TerrainGeneratorKind.Diffusion) return true;
 if (!worldweaverPreloadComplete) return false;
 if (identities.TryGetValue(uid, out var id))
 {
@@ -408,7 +408,7 @@ void DefeatCastleWarden(Conn c, Mob warden)
     var reward = new int[Items.Count]; reward[(int)ItemType.Shield] = 1; reward[(int)ItemType.GoldIngot] = 6; reward[(int)ItemType.CopperIngot] = 2; reward[(int)ItemType.Diamond] = 1; DropLoot(warden.Pos, reward);
     if (world.IsCastleKeepChunk(chunkX,chunkZ)) // repaint the 3x3 keep area once ownership changes
         for (int ncx = chunkX - 1; ncx <= chunkX + 1; ncx++)
-            for (int ncz = chunkZ - 1; ncz <= chunkZ + 1; ncz++) BroadcastOwner(ncx,ncz,c.OwnerId,force: true);
+            for (int ncz = chunkZ - 1; ncz <= chunkZ + 1; ncz++) BroadcastOwner(ncx,ncz,c.OwnerId,world.IsHomeChunk(ncx,ncz));
     mobs.SpawnDungeonCaptain(world, chunkX, chunkZ);
     SendServerMsg(c, "Underground Fortress: descend through the Collapsed Mine and defeat the Buried Foreman.");
     Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write("★ " + c.Name + " defeated the Ruined Warden and claimed the castle!"); }));

@@ -37,7 +37,7 @@ public partial class NetServer : IPluginNpcHost
         if (!BeginAttack(c, held, move, out int missPenalty)) return;
         // The time since the attacker's previous accepted swing goes into CombatHit, so the
         // spacing of swings changes the damage.
-        int damage = Items.CombatHit(held, totalSeconds - c.LastAttackTime, move, missPenalty).Damage;
+        int damage = Items.CombatHit(held, totalSeconds - c.LastAttackTime, move, missPenalty).Dmg;
         c.LastAttackTime = totalSeconds;
         // A swing into a raised front shield moves LastAttackTime back by 30% of the held item's
         // cooldown. With a 1.0 s cooldown the next swing sees a gap 0.3 s longer than real time.
@@ -688,7 +688,7 @@ public partial class NetServer : IPluginNpcHost
         // Dead players skip both hunger and regeneration. When a starving player takes hunger
         // damage, the method returns early, so that tick gives no regeneration.
         if (c.Health <= 0) return;
-        if (config.Role == PersistenceRole.Local &&
+        if (config.Role == ServerRole.Survival &&
             (c.Mode == (byte)GameMode.Survival || c.Mode == (byte)GameMode.Adventure))
         {
             c.HungerTimer += dt;

@@ -286,15 +286,15 @@ public partial class NetServer : IPluginNpcHost
         Send(c, Net.Frame(w =>
         {
             w.Write((byte)Net.Welcome);
-            // SaveWorld is true only when claims are active and the world is not a persistent
+            // The territory UI is on only when claims are active and the world is not a persistent
             // plugin world.
             HandshakeCodec.WriteWelcome(w, new WelcomeData(
                 c.OwnerId, gameDay, c.Pos.X, c.Pos.Y, c.Pos.Z,
-                ClaimsActive: config.ClaimsActive,
-                SaveWorld: config.ClaimsActive && !IsPersistentPluginWorld,
-                FlatWorld: world.SolidFloor, WorldId: worldId,
-                DynamicLighting: true, PhysicalLighting: true,
-                DynamicChunkLighting: true, true));
+                config.ClaimsActive,
+                config.ClaimsActive && !IsPersistentPluginWorld,
+                world.SolidFloor, worldId,
+                true, true,
+                true, true));
         }));
         // Logs welcome_failed if the connection's Alive flag is false after the welcome send; the
         // state frames below are sent either way.
@@ -407,7 +407,7 @@ public partial class NetServer : IPluginNpcHost
             FluidState targetFluid = world.GetFluidState(x, y, z);
             // Only a water source that is not falling can fill the can; flowing water and falls
             // are refused.
-            if (targetBlock != Blocks.Water || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down)
+            if (targetBlock != BlockType.Water || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down)
             {
                 SendBucketReply(c, BucketAction.WateringRejected);
                 return;
@@ -417,7 +417,7 @@ public partial class NetServer : IPluginNpcHost
         {
             // The claim rules are checked as though the block became WetFarmland, even when it
             // already is wet.
-            var wateringChanges = new[] { (x, y, z, Blocks.WetFarmland) };
+            var wateringChanges = new[] { (x, y, z, BlockType.MoistFarmland) };
             if (!Blocks.IsFarmland(targetBlock) || !CanApplyTerrainChanges(c, wateringChanges, out _) ||
                 !world.WaterFarmland(x, y, z))
             {
@@ -426,7 +426,7 @@ public partial class NetServer : IPluginNpcHost
             }
             // If WaterFarmland accepts farmland that is already wet, the charge is still spent but
             // no edit is broadcast, because the block itself does not change.
-            if (targetBlock != Blocks.WetFarmland) BroadcastEdits(wateringChanges);
+            if (targetBlock != BlockType.MoistFarmland) BroadcastEdits(wateringChanges);
         }
         if (!bypass)
         {
@@ -485,16 +485,16 @@ public partial class NetServer : IPluginNpcHost
         var filled = oil ? ItemType.LavaBucket : ItemType.Water;
         var got = take ? filled : ItemType.EmptyBucket;   // what the player gets back
         var given = take ? ItemType.EmptyBucket : filled; // what the player hands in
-        var fluid = oil ? Blocks.CrudeOil : Blocks.Water;
+        var fluid = oil ? BlockType.Lava : BlockType.Water;
         BlockType block = world.GetBlock(x, y, z);
         FluidState targetFluid = take ? world.GetFluidState(x, y, z) : default;
         // Taking needs a non-falling source of the matching fluid, and placing needs plain air, so
         // fluid cannot be placed into water or into any other block.
         if (c.Held != given || (!bypass && (c.Inventory[(ushort)given] <= 0 || c.Inventory[(ushort)got] == int.MaxValue))
             || (take ? block != fluid || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down
-                : block != Blocks.Air))
+                : block != BlockType.Air))
         { SendBucketReply(c, BucketAction.Rejected); return; }
-        BlockType setTo = take ? Blocks.Air : fluid;
+        BlockType setTo = take ? BlockType.Air : fluid;
         var changes = new[] { (x, y, z, setTo) };
         if (!CanApplyTerrainChanges(c, changes, out var denialReason))
         {
@@ -573,7 +573,7 @@ public partial class NetServer : IPluginNpcHost
             var desiredOpen = !Blocks.IsDoorOpen(clickedBlock);
             void addHalf(int ax, int ay, int az, BlockType half, bool upper)
             {
-                changes.Add((ax, ay, az, Blocks.DoorWithState(half, action != DoorAction.Break && desiredOpen)));
+                changes.Add((ax, ay, az, Blocks.DoorWithOpen(half, action != DoorAction.Break && desiredOpen)));
             }
             addHalf(x, gateY, z, clickedBlock, false);
             addHalf(x, gateY + 1, z, clickedBlock, true);

@@ -299,7 +299,7 @@ public partial class NetServer : IPluginNpcHost
                 if (!eagleTerritories.Exists(territory => territory.Flight.Target == player.ConnId &&
                         Math.Abs(territory.Flight.Position.X - player.Pos.X) <= 145 &&
                         Math.Abs(territory.Flight.Position.Z - player.Pos.Z) <= 145) &&
-                    MountainEagleEncounter.TryFindNest(player.Pos, MountainNestSurface, ref nest) &&
+                    MountainEagleEncounter.TryFindNest(player.Pos, MountainNestSurface, out nest) &&
                     !eagleTerritories.Exists(territory => (territory.Flight.Nest - nest).Length() < 145))
                 {
                     EagleTerritory territory = new() { Flight = new MountainEagleEncounter(nest) };
@@ -579,8 +579,8 @@ public partial class NetServer : IPluginNpcHost
         foreach (var pending in MountainEagleEncounter.ReadNestRebuilds(reader))
             eagleTerritories.Add(new EagleTerritory
             {
-                Flight = new MountainEagleEncounter(pending.Position),
-                RebuildDay = pending.RebuildDay
+                Flight = new MountainEagleEncounter(pending.Origin),
+                RebuildDay = pending.RebuildAt
             });
     }
 
@@ -640,7 +640,7 @@ public partial class NetServer : IPluginNpcHost
         if (!c.Joined || !c.Alive || reader.BaseStream.Position == reader.BaseStream.Length) return;
         var action = (BoatAction)reader.ReadByte();
         if (action == BoatAction.Probe) { c.BoatReady = true; SendBoat(c); return; }
-        if (!c.BoatReady || c.AwaitingLiftRide || c.EagleCarrier != 0 || c.Health <= 0 || c.SleepPose.HasValue || c.Mode == GameMode.Spectator) return;
+        if (!c.BoatReady || c.AwaitingLiftRide || c.EagleCarrier != 0 || c.Health <= 0 || c.SleepPose.HasValue || c.Mode == (int)GameMode.Spectator) return;
         if (action == BoatAction.Steer)
         {
             // Steering comes only from the pilot and must be exactly two finite floats, each
@@ -658,7 +658,7 @@ public partial class NetServer : IPluginNpcHost
             Vector3 exit = default;
             // On success the exit position is saved and passed on, so only this pilot's snapshot
             // carries it.
-            if (!riverBoat.TryLeave(c.Pos, ref exit))
+            if (!riverBoat.TryLeave(c.Pos, out exit))
             { SendServerMsg(c, "No clear place to dismount. Move the skiff into open water or beside a dock."); return; }
             c.Pos = exit;
             SaveBoatPilotPosition(c);
@@ -688,7 +688,7 @@ public partial class NetServer : IPluginNpcHost
         if (riverBoat == null && action == BoatAction.Launch)
         {
             if (reader.BaseStream.Length - reader.BaseStream.Position != 12) return;
-            if (c.Mode != GameMode.Creative && c.Inventory[(int)ItemType.Boat] <= 0)
+            if (c.Mode != (int)GameMode.Creative && c.Inventory[(int)ItemType.Boat] <= 0)
             { SendServerMsg(c, "Craft a river skiff at a crafting table first."); return; }
             Vector3 aim = BoatSnapshot.ReadVector(reader);
             var candidate = new RiverBoat(BoatBlock, BoatWater);
@@ -718,7 +718,7 @@ public partial class NetServer : IPluginNpcHost
         // The ride ends when the pilot becomes ineligible or their position no longer equals the
         // seat or deck point, so anything else that moves the pilot also dismounts them.
         if (!pilot.Alive || !pilot.Joined || pilot.Health <= 0 || pilot.SleepPose.HasValue ||
-            pilot.Mode == GameMode.Spectator || pilot.Pos != (pilot.Seated ? riverBoat.Seat : riverBoat.DeckFeet))
+            pilot.Mode == (int)GameMode.Spectator || pilot.Pos != (pilot.Seated ? riverBoat.Seat : riverBoat.DeckFeet))
         { ReleaseBoat(pilot); return; }
         // The skiff moves only with fresh, non-zero input; when seated the boat is rowed,
         // otherwise the pilot walks the deck.
