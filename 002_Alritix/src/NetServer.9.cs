@@ -27,7 +27,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.AdminState);
+            w.Write((byte)Net.AdminState);
             w.Write(canPerms);
             w.Write(canBan);
             // The command nodes are merged with build, break and the wildcard, and Distinct
@@ -72,7 +72,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.Status);
+            w.Write((byte)Net.StatusReply);
             ConnectionControlCodec.WriteStatus(w, new ServerStatusData(CountJoined(), config.MaxPlayers, GameVersion.Display));
         }));
         c.Alive = false; // status is one-shot
@@ -176,7 +176,7 @@ public partial class NetServer : IPluginNpcHost
                 : $"the startup world preload ({worldweaverPreloadCompletedChunks}/{worldweaverPreloadTotalChunks} chunks)";
             Send(c, Net.Frame(w =>
             {
-                w.Write((byte)MsgType.QueueStatus);
+                w.Write((byte)Net.QueueUpdate);
                 ConnectionControlCodec.WriteQueueStatus(
                     w, new QueueStatusData(1, 1, 0));
             }));
@@ -279,22 +279,22 @@ public partial class NetServer : IPluginNpcHost
         bool adminAccess = perms.Has(c.Name, "permissions") || perms.Has(c.Name, "ban");
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.AdminAccess);
+            w.Write((byte)Net.AdminAccess);
             w.Write(adminAccess);
         }));
         LogJoin(c, "welcome_sending");
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MsgType.Welcome);
-            // SaveWorld is true only when claims are active and the world is not a persistent
+            w.Write((byte)Net.Welcome);
+            // The territory UI is on only when claims are active and the world is not a persistent
             // plugin world.
             HandshakeCodec.WriteWelcome(w, new WelcomeData(
                 c.OwnerId, gameDay, c.Pos.X, c.Pos.Y, c.Pos.Z,
-                ClaimsActive: config.ClaimsActive,
-                SaveWorld: config.ClaimsActive && !IsPersistentPluginWorld,
-                FlatWorld: world.SolidFloor, WorldId: worldId,
-                DynamicLighting: true, PhysicalLighting: true,
-                DynamicChunkLighting: true, true));
+                config.ClaimsActive,
+                config.ClaimsActive && !IsPersistentPluginWorld,
+                world.SolidFloor, worldId,
+                true, true,
+                true, true));
         }));
         // Logs welcome_failed if the connection's Alive flag is false after the welcome send; the
         // state frames below are sent either way.
@@ -318,7 +318,7 @@ public partial class NetServer : IPluginNpcHost
         SendAllHolograms(c);
         // A Hub-role server forces the connection into Hub mode and tells the client. In Hub mode
         // the watering, bucket and door handlers below reject every request from this player.
-        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write((byte)MsgType.GameMode); w.Write((byte)GameMode.Adventure); })); }
+        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write((byte)Net.ForceMode); w.Write((byte)GameMode.Adventure); })); }
 
         // Make sure the chunk the player stands on is present before the
         // push list is built.
@@ -364,7 +364,7 @@ public partial class NetServer : IPluginNpcHost
     // ---- Watering can ------------------------------------------------------
 
     void SendBucketReply(Conn c, BucketAction action) =>
-        Send(c, Net.Frame(w => { w.Write((byte)MsgType.BucketReply); w.Write((byte)action); }));
+        Send(c, Net.Frame(w => { w.Write((byte)Net.BucketAction); w.Write((byte)action); }));
 
     /// <summary>
     /// Either fills a can from still water or pours one charge onto farmland. The held can's pour
@@ -407,7 +407,7 @@ public partial class NetServer : IPluginNpcHost
             FluidState targetFluid = world.GetFluidState(x, y, z);
             // Only a water source that is not falling can fill the can; flowing water and falls
             // are refused.
-            if (targetBlock != Blocks.Water || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down)
+            if (targetBlock != BlockType.Water || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down)
             {
                 SendBucketReply(c, BucketAction.WateringRejected);
                 return;
@@ -417,7 +417,7 @@ public partial class NetServer : IPluginNpcHost
         {
             // The claim rules are checked as though the block became WetFarmland, even when it
             // already is wet.
-            var wateringChanges = new[] { (x, y, z, Blocks.WetFarmland) };
+            var wateringChanges = new[] { (x, y, z, BlockType.MoistFarmland) };
             if (!Blocks.IsFarmland(targetBlock) || !CanApplyTerrainChanges(c, wateringChanges, out _) ||
                 !world.WaterFarmland(x, y, z))
             {
@@ -426,7 +426,7 @@ public partial class NetServer : IPluginNpcHost
             }
             // If WaterFarmland accepts farmland that is already wet, the charge is still spent but
             // no edit is broadcast, because the block itself does not change.
-            if (targetBlock != Blocks.WetFarmland) BroadcastEdits(wateringChanges);
+            if (targetBlock != BlockType.MoistFarmland) BroadcastEdits(wateringChanges);
         }
         if (!bypass)
         {
@@ -456,7 +456,7 @@ public partial class NetServer : IPluginNpcHost
                 Vector3.DistanceSquared(recipient.Pos, center) >= 24f * 24f) continue;
             frame ??= Net.Frame(w =>
             {
-                w.Write((byte)MsgType.WateringSpray);
+                w.Write((byte)Net.WateringSpray);
                 w.Write(source.Pos.X); w.Write(source.Pos.Y + 1.62f); w.Write(source.Pos.Z);
                 w.Write(source.Yaw); w.Write(x); w.Write(y); w.Write(z);
             });
@@ -485,16 +485,16 @@ public partial class NetServer : IPluginNpcHost
         var filled = oil ? ItemType.LavaBucket : ItemType.Water;
         var got = take ? filled : ItemType.EmptyBucket;   // what the player gets back
         var given = take ? ItemType.EmptyBucket : filled; // what the player hands in
-        var fluid = oil ? Blocks.CrudeOil : Blocks.Water;
+        var fluid = oil ? BlockType.Lava : BlockType.Water;
         BlockType block = world.GetBlock(x, y, z);
         FluidState targetFluid = take ? world.GetFluidState(x, y, z) : default;
         // Taking needs a non-falling source of the matching fluid, and placing needs plain air, so
         // fluid cannot be placed into water or into any other block.
         if (c.Held != given || (!bypass && (c.Inventory[(ushort)given] <= 0 || c.Inventory[(ushort)got] == int.MaxValue))
             || (take ? block != fluid || !targetFluid.IsSource || targetFluid.Direction == FluidDirection.Down
-                : block != Blocks.Air))
+                : block != BlockType.Air))
         { SendBucketReply(c, BucketAction.Rejected); return; }
-        BlockType setTo = take ? Blocks.Air : fluid;
+        BlockType setTo = take ? BlockType.Air : fluid;
         var changes = new[] { (x, y, z, setTo) };
         if (!CanApplyTerrainChanges(c, changes, out var denialReason))
         {
@@ -573,7 +573,7 @@ public partial class NetServer : IPluginNpcHost
             var desiredOpen = !Blocks.IsDoorOpen(clickedBlock);
             void addHalf(int ax, int ay, int az, BlockType half, bool upper)
             {
-                changes.Add((ax, ay, az, Blocks.DoorWithState(half, action != DoorAction.Break && desiredOpen)));
+                changes.Add((ax, ay, az, Blocks.DoorWithOpen(half, action != DoorAction.Break && desiredOpen)));
             }
             addHalf(x, gateY, z, clickedBlock, false);
             addHalf(x, gateY + 1, z, clickedBlock, true);

@@ -6,7 +6,6 @@
  * installs it. Crops, hazards and settlements are in World.Farming.cs, castles, the fortress and
  * chest loot in World.Castles.cs, and chunk generation in World.Generation.cs.
  */
-using System.Diagnostics;
 using System.Numerics;
 
 namespace Alritix;
@@ -176,8 +175,6 @@ public sealed partial class World : IBlockWorld
 
     /// <summary>The resident chunk or null; never generates or loads.</summary>
     public Chunk GetChunk(int chunkX, int chunkZ) => store.Get(chunkX, chunkZ);
-
-    public bool ChunkExists(int chunkX, int chunkZ) => store.Get(chunkX, chunkZ) != null;
 
     public IEnumerable<Chunk> AllChunks() => store.Chunks;
 
