@@ -58,7 +58,7 @@ public partial class MobManager
 
         if (mob.Species == MobSpecies.Tillermoth)
         {
-            if (offered is not (ItemType.WhiteFlower or ItemType.YellowFlower))
+            if (offered is not (ItemType.Poppy or ItemType.Dandelion))
             {
                 message = "The Tillermoth responds to a fresh flower.";
                 return true;
@@ -84,8 +84,8 @@ public partial class MobManager
         var cells = new List<(float distance, int x, int y, int z)>();
         // The top bound stays two below MaxY because each cell also reads the block above it. The
         // box spans 3 blocks vertically and 6 horizontally.
-        for (int y = Math.Max(WorldSettings.MinY, cy - 3);
-             y <= Math.Min(WorldSettings.MaxY - 2, cy + 3); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - 3);
+             y <= Math.Min(VoxelDimensions.MaxY - 2, cy + 3); y++)
             for (int x = cx - 6; x <= cx + 6; x++)
                 for (int z = cz - 6; z <= cz + 6; z++)
                 {
@@ -108,8 +108,8 @@ public partial class MobManager
             // When a write fails the cell is skipped without using a slot, so farther cells can
             // fill it. A preview has no writes, so it always lists the first six cells.
             if (applyChanges && !world.SetBlockRaw(cell.x, cell.y, cell.z,
-                BlockType.FrostlaceIce)) continue;
-            changes.Add((cell.x, cell.y, cell.z, BlockType.FrostlaceIce));
+                BlockType.Ice)) continue;
+            changes.Add((cell.x, cell.y, cell.z, BlockType.Ice));
         }
         // Lighting is recomputed once, over a 45-by-45 column area around the centre, and only
         // after at least one block changed.
@@ -129,8 +129,8 @@ public partial class MobManager
         // The candidate search covers the same 13-by-13 horizontal box as the freeze scan, 3
         // blocks up and down, but it only reads the cell itself, so the top bound is MaxY minus
         // one.
-        for (int y = Math.Max(WorldSettings.MinY, cy - 3);
-             y <= Math.Min(WorldSettings.MaxY - 1, cy + 3); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - 3);
+             y <= Math.Min(VoxelDimensions.MaxY - 1, cy + 3); y++)
             for (int x = cx - 6; x <= cx + 6; x++)
                 for (int z = cz - 6; z <= cz + 6; z++)
                 {
@@ -167,32 +167,32 @@ public partial class MobManager
         // full flower block. Any other block returns itself with false.
         switch (block)
         {
-            case BlockType.WheatStage1: next = BlockType.WheatStage2; return true;
-            case BlockType.WheatStage2: next = BlockType.WheatStage3; return true;
-            case BlockType.CarrotStage1: next = BlockType.CarrotStage2; return true;
-            case BlockType.CarrotStage2: next = BlockType.CarrotStage3; return true;
-            case BlockType.PotatoStage1: next = BlockType.PotatoStage2; return true;
-            case BlockType.PotatoStage2: next = BlockType.PotatoStage3; return true;
-            case BlockType.WhiteFlowerStage1: next = BlockType.WhiteFlowerStage2; return true;
-            case BlockType.WhiteFlowerStage2: next = BlockType.WhiteFlower; return true;
-            case BlockType.YellowFlowerStage1: next = BlockType.YellowFlowerStage2; return true;
-            case BlockType.YellowFlowerStage2: next = BlockType.YellowFlower; return true;
+            case BlockType.Wheat0: next = BlockType.Wheat1; return true;
+            case BlockType.Wheat1: next = BlockType.Wheat2; return true;
+            case BlockType.Carrot0: next = BlockType.Carrot1; return true;
+            case BlockType.Carrot1: next = BlockType.Carrot2; return true;
+            case BlockType.Potato0: next = BlockType.Potato1; return true;
+            case BlockType.Potato1: next = BlockType.Potato2; return true;
+            case BlockType.Beet0: next = BlockType.Beet1; return true;
+            case BlockType.Beet1: next = BlockType.Beet2; return true;
+            case BlockType.Watermelon0: next = BlockType.Watermelon1; return true;
+            case BlockType.Watermelon1: next = BlockType.Watermelon2; return true;
             default: next = block; return false;
         }
     }
 
     private static bool SecondWaveIsRawOre(ItemType item) =>
-        item is ItemType.CopperOre or ItemType.IronOre or ItemType.CoalOre;
+        item is ItemType.RawCopper or ItemType.IronRaw or ItemType.RawGold;
 
     /// <summary>
     /// Pairs with SecondWaveIsRawOre. Anything that check rejects maps to Air.
     /// </summary>
     private static ItemType SecondWaveSmeltResult(ItemType raw) => raw switch
     {
-        ItemType.CopperOre => ItemType.Copper,
-        ItemType.IronOre => ItemType.Iron,
-        ItemType.CoalOre => ItemType.Coal,
-        _ => ItemType.Air,
+        ItemType.RawCopper => ItemType.CopperIngot,
+        ItemType.IronRaw => ItemType.IronIngot,
+        ItemType.RawGold => ItemType.GoldIngot,
+        _ => ItemType.None,
     };
 
     private static bool SecondWaveTargetSubmerged(World world, Vector3 target)
@@ -209,8 +209,8 @@ public partial class MobManager
         // origin cell.
         int cx = (int)MathF.Floor(from.X), cy = (int)MathF.Floor(from.Y),
             cz = (int)MathF.Floor(from.Z), r2 = radius * radius;
-        for (int y = Math.Max(WorldSettings.MinY, cy - radius);
-             y <= Math.Min(WorldSettings.MaxY - 1, cy + radius); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - radius);
+             y <= Math.Min(VoxelDimensions.MaxY - 1, cy + radius); y++)
             for (int x = cx - radius; x <= cx + radius; x++)
                 for (int z = cz - radius; z <= cz + radius; z++)
                 {
@@ -247,8 +247,8 @@ public partial class MobManager
         float bestSq = radius * radius;
         ammo = BlockType.Air;
         int n = (int)MathF.Ceiling(radius);
-        for (int y = Math.Max(WorldSettings.MinY, cy - 3);
-             y <= Math.Min(WorldSettings.MaxY - 1, cy + 3); y++)
+        for (int y = Math.Max(VoxelDimensions.MinY, cy - 3);
+             y <= Math.Min(VoxelDimensions.MaxY - 1, cy + 3); y++)
             for (int x = cx - n; x <= cx + n; x++)
                 for (int z = cz - n; z <= cz + n; z++)
                 {
@@ -264,7 +264,7 @@ public partial class MobManager
     }
 
     private static bool SecondWaveIsFarmLivestock(Mob mob) =>
-        mob is not null && !mob.IsNpc && mob.Species is MobSpecies.Chicken
+        mob is not null && !mob.IsNpc && mob.Species is MobSpecies.Sheep
             or MobSpecies.Pig or MobSpecies.Cow;
 
     private Mob SecondWaveNearestLivestock(Vector3 from, float radius)
@@ -299,7 +299,7 @@ public partial class MobManager
         int x = (int)MathF.Floor(pos.X), y = (int)MathF.Floor(pos.Y), z = (int)MathF.Floor(pos.Z);
         // The y bound keeps y + 1 inside the world. A surface cell is water whose upper neighbour
         // is neither water nor solid for collision.
-        if (y < WorldSettings.MinY || y >= WorldSettings.MaxY - 1
+        if (y < VoxelDimensions.MinY || y >= VoxelDimensions.MaxY - 1
             || world.GetBlock(x, y, z) != BlockType.Water) return false;
         BlockType above = world.GetBlock(x, y + 1, z);
         return above != BlockType.Water && !Blocks.IsSolidCollision(above);
@@ -414,7 +414,7 @@ public partial class MobManager
         // above it, capped at MaxY minus 3.
         int lookX = (int)MathF.Floor(mob.Pos.X + mob.WanderDir.X * 2);
         int lookZ = (int)MathF.Floor(mob.Pos.Z + mob.WanderDir.Z * 2);
-        float desiredY = Math.Min(WorldSettings.MaxY - 3,
+        float desiredY = Math.Min(VoxelDimensions.MaxY - 3,
             world.GetSurfaceHeight(lookX, lookZ) + 5f);
         Vector3 target = mob.WanderDir;
         // The climb rate is 0.16 per block of error, clamped to ±0.55. For example, at Y 70 over

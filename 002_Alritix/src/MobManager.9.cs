@@ -436,8 +436,8 @@ public partial class MobManager
         // The first listed type with a positive count wins, whatever the pile's other counts. The
         // bounds check lets piles with a shorter Counts array be searched safely.
         ReadOnlySpan<ItemType> preference =
-            [ItemType.Diamond, ItemType.Ruby, ItemType.Gold, ItemType.Iron, ItemType.Copper,
-             ItemType.MetalScrap, ItemType.Coal, ItemType.Silver];
+            [ItemType.Diamond, ItemType.RawGold, ItemType.GoldIngot, ItemType.IronIngot, ItemType.CopperIngot,
+             ItemType.IronRaw, ItemType.Coal, ItemType.RawCopper];
         foreach (ItemType candidate in preference)
         {
             int index = (int)candidate;
@@ -509,11 +509,11 @@ public partial class MobManager
         item = ItemType.None; count = 0;
         switch (crop)
         {
-            case BlockType.Wheat: item = ItemType.Bread; count = 2; return true;
-            case BlockType.Potato: item = ItemType.RoastPotato; count = 2; return true;
-            case BlockType.Carrot: item = ItemType.HoneyCarrot; count = 2; return true;
-            case BlockType.Corn: item = ItemType.RoastedMaize; count = 2; return true;
-            case BlockType.Tomato: item = ItemType.StewedTomato; count = 1; return true;
+            case BlockType.Wheat2: item = ItemType.Bread; count = 2; return true;
+            case BlockType.Potato2: item = ItemType.Potato; count = 2; return true;
+            case BlockType.Carrot2: item = ItemType.Carrot; count = 2; return true;
+            case BlockType.Beet2: item = ItemType.Beetroot; count = 2; return true;
+            case BlockType.Watermelon2: item = ItemType.Watermelon; count = 1; return true;
             default: return false;
         }
     }
@@ -634,11 +634,11 @@ public partial class MobManager
     /// </summary>
     static int OreTier(BlockType block) => block switch
     {
-        BlockType.Coal => 1,
-        BlockType.Copper => 2,
-        BlockType.Iron => 3,
-        BlockType.Gold => 4,
-        BlockType.Diamond => 5,
+        BlockType.CoalOre => 1,
+        BlockType.CopperOre => 2,
+        BlockType.IronOre => 3,
+        BlockType.GoldOre => 4,
+        BlockType.DiamondOre => 5,
         _ => 0,
     };
 
@@ -652,7 +652,7 @@ public partial class MobManager
     {
         switch (m.Species)
         {
-            case MobSpecies.Stoneglint:
+            case MobSpecies.DuneSifter:
                 if (m.Dormant) { m.Dormant = false; m.Drawing = false; m.AlertUntil = lastTickTime + 2.4; m.NextAttack = lastTickTime + 2.4; }
                 break;
             case MobSpecies.Deepmaw:
@@ -800,15 +800,15 @@ public partial class MobManager
 
     // ---- New species ---------------------------------------------------------------
 
-    public void SpawnSunscaleAt(Vector3 pos) => Spawn(pos, MobSpecies.Sunscale, HealthFor(MobSpecies.Sunscale), isNpc: false);
-    public void SpawnKilnbackAt(Vector3 pos) => Spawn(pos, MobSpecies.Kilnback, HealthFor(MobSpecies.Kilnback), isNpc: false);
-    public void SpawnEchojawAt(Vector3 pos) => Spawn(pos, MobSpecies.Echojaw, HealthFor(MobSpecies.Echojaw), isNpc: false);
-    public void SpawnCairnhandAt(Vector3 pos) => Spawn(pos, MobSpecies.Cairnhand, HealthFor(MobSpecies.Cairnhand), isNpc: false);
-    public void SpawnMiregraftAt(Vector3 pos) => Spawn(pos, MobSpecies.Miregraft, HealthFor(MobSpecies.Miregraft), isNpc: false);
-    public void SpawnFrostlaceAt(Vector3 pos) => Spawn(pos, MobSpecies.Frostlace, HealthFor(MobSpecies.Frostlace), isNpc: false);
-    public void SpawnTillermothAt(Vector3 pos) => Spawn(pos, MobSpecies.Tillermoth, HealthFor(MobSpecies.Tillermoth), isNpc: false);
-    public void SpawnHushowlAt(Vector3 pos) => Spawn(pos, MobSpecies.Hushowl, HealthFor(MobSpecies.Hushowl), isNpc: false);
-    public void SpawnBroodbloomAt(Vector3 pos) => Spawn(pos, MobSpecies.Broodbloom, HealthFor(MobSpecies.Broodbloom), isNpc: false);
+    public void SpawnSunscaleAt(Vector3 pos) => Spawn(pos, MobSpecies.Sunscale, HealthFor(MobSpecies.Sunscale), nightSpawn: false);
+    public void SpawnKilnbackAt(Vector3 pos) => Spawn(pos, MobSpecies.Kilnback, HealthFor(MobSpecies.Kilnback), nightSpawn: false);
+    public void SpawnEchojawAt(Vector3 pos) => Spawn(pos, MobSpecies.Echojaw, HealthFor(MobSpecies.Echojaw), nightSpawn: false);
+    public void SpawnCairnhandAt(Vector3 pos) => Spawn(pos, MobSpecies.Cairnhand, HealthFor(MobSpecies.Cairnhand), nightSpawn: false);
+    public void SpawnMiregraftAt(Vector3 pos) => Spawn(pos, MobSpecies.Miregraft, HealthFor(MobSpecies.Miregraft), nightSpawn: false);
+    public void SpawnFrostlaceAt(Vector3 pos) => Spawn(pos, MobSpecies.Frostlace, HealthFor(MobSpecies.Frostlace), nightSpawn: false);
+    public void SpawnTillermothAt(Vector3 pos) => Spawn(pos, MobSpecies.Tillermoth, HealthFor(MobSpecies.Tillermoth), nightSpawn: false);
+    public void SpawnHushowlAt(Vector3 pos) => Spawn(pos, MobSpecies.Hushowl, HealthFor(MobSpecies.Hushowl), nightSpawn: false);
+    public void SpawnBroodbloomAt(Vector3 pos) => Spawn(pos, MobSpecies.Broodbloom, HealthFor(MobSpecies.Broodbloom), nightSpawn: false);
 
     /// <summary>
     /// This depends on enum order: every species declared between Sunscale and Broodbloom counts,
@@ -818,7 +818,7 @@ public partial class MobManager
 
     public static bool IsSecondWaveFlying(MobSpecies species) => species == MobSpecies.Echojaw || species == MobSpecies.Tillermoth || species == MobSpecies.Hushowl;
 
-    public static bool IsSecondWaveAquatic(MobSpecies species) => species == MobSpecies.Gullcapper;
+    public static bool IsSecondWaveAquatic(MobSpecies species) => species == MobSpecies.Airloom;
 
     /// <summary>
     /// Checks the natural and second-wave caps first. A point at least 6 below the surface is
@@ -841,7 +841,7 @@ public partial class MobManager
         if (!TryFindRegionalSurface(world, near, biome, preferredDirection, out Vector3 pos)) return false;
         Vector3 airPos;
         // The weather Hushowl path requires HostileRoom and skips the passive check.
-        if ((world.Weather.Kind == WeatherKind.Rain || world.Weather.Kind == WeatherKind.Storm) &&
+        if ((world.Weather.Kind == WeatherKind.Rain || world.Weather.Kind == WeatherKind.Thunderstorm) &&
             HostileRoom > 0 && (TerrainProfile.IsColdBiome(biome) || biome == BiomeType.Swamp))
         {
             airPos = ToAirSpawn(world, pos);
@@ -852,14 +852,14 @@ public partial class MobManager
 
         MobSpecies species = biome switch
         {
-            BiomeType.Desert or BiomeType.Plains or BiomeType.Grassland or BiomeType.Savanna => MobSpecies.Sunscale,
-            BiomeType.Volcanic => SecondWaveHasNearbyBlock(world, pos, BlockType.Lava, 5) ? MobSpecies.Kilnback : MobSpecies.Sunscale,
-            BiomeType.Mountain or BiomeType.SnowyMountains => MobSpecies.Cairnhand,
+            BiomeType.Desert or BiomeType.Plains or BiomeType.Steppe or BiomeType.Savanna => MobSpecies.Sunscale,
+            BiomeType.VolcanicWastes => SecondWaveHasNearbyBlock(world, pos, BlockType.Lava, 5) ? MobSpecies.Kilnback : MobSpecies.Sunscale,
+            BiomeType.Highlands or BiomeType.FrozenPeaks => MobSpecies.Cairnhand,
             BiomeType.Lake or BiomeType.Tundra or BiomeType.Swamp => MobSpecies.Frostlace,
-            BiomeType.Marsh or BiomeType.Forest => MobSpecies.Miregraft,
-            BiomeType.MysticForest or BiomeType.DarkForest or BiomeType.BirchForest => rng.NextDouble() < 0.48 ? MobSpecies.Miregraft : MobSpecies.Broodbloom,
-            BiomeType.CoralReef => MobSpecies.Tillermoth,
-            BiomeType.Jungle or BiomeType.Ocean => rng.NextDouble() < 0.65 ? MobSpecies.Tillermoth : MobSpecies.Broodbloom,
+            BiomeType.MangroveSwamp or BiomeType.Forest => MobSpecies.Miregraft,
+            BiomeType.MysticForest or BiomeType.DarkForest or BiomeType.BirchGrove => rng.NextDouble() < 0.48 ? MobSpecies.Miregraft : MobSpecies.Broodbloom,
+            BiomeType.TropicalCoast => MobSpecies.Tillermoth,
+            BiomeType.Jungle or BiomeType.DeepOcean => rng.NextDouble() < 0.65 ? MobSpecies.Tillermoth : MobSpecies.Broodbloom,
             _ => rng.NextDouble() < EchojawTelegraph ? MobSpecies.Tillermoth : MobSpecies.Sunscale,
         };
         if (IsPassive(species))

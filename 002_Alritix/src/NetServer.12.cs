@@ -13,7 +13,6 @@ using System.Collections.Concurrent;
 using System.Numerics;
 using System.Linq;
 using Alritix;
-using Voxel;
 
 namespace Alritix;
 
@@ -32,7 +31,7 @@ public partial class NetServer : IPluginNpcHost
         // With factions disabled no contract is ever started, so the daily update never sees a
         // StartedDay of zero or more.
         if (!config.Factions) return;
-        var contract = factions.Contract(c.Uid, FactionContractKind.PurifyMaliceAtClaimBorder);
+        var contract = factions.Contract(c.Uid, FactionContractKind.HoldBorder);
         // A missing or finished contract keeps its old origin; restarting resets Progress so days
         // are counted from this call's gameDay.
         if (contract is null || contract.Complete) return;
@@ -48,7 +47,7 @@ public partial class NetServer : IPluginNpcHost
     {
         foreach (var faction in factions.All)
         {
-            var contract = faction.Contracts.Find(x => x.Kind == FactionContractKind.PurifyMaliceAtClaimBorder);
+            var contract = faction.Contracts.Find(x => x.Kind == FactionContractKind.HoldBorder);
             // A negative StartedDay marks a contract that has no active origin, either never
             // started or reset below.
             if (contract is null || contract.Complete || contract.StartedDay < 0) continue;
@@ -75,7 +74,7 @@ public partial class NetServer : IPluginNpcHost
                 contract.Complete = true;
                 // Completion is announced and saved once, because the Complete check above skips
                 // the contract on every later tick.
-                AnnounceContractProgress(faction, contract, announceTribute: true);
+                AnnounceContractProgress(faction, contract, completed: true);
                 SaveWorld();
             }
         }
@@ -86,7 +85,7 @@ public partial class NetServer : IPluginNpcHost
     {
         if (!config.Factions) return;
         var faction = factions.For(c.Uid);
-        var contract = factions.Contract(c.Uid, FactionContractKind.InspectRiftKeepsOftenEnough);
+        var contract = factions.Contract(c.Uid, FactionContractKind.AlliedRoad);
         // A faction with no allies can never touch an allied claim, so the neighbour scan is
         // skipped.
         if (faction is null || contract is null || contract.Complete || faction.Allies.Count == 0) return;
@@ -102,7 +101,7 @@ public partial class NetServer : IPluginNpcHost
         if (!touchesAlly) return;
         // Announcement and save happen only when Advance reports true; the contract object read
         // above is passed for the announcement text.
-        if (factions.Advance(c.Uid, FactionContractKind.InspectRiftKeepsOftenEnough, 1))
+        if (factions.Advance(c.Uid, FactionContractKind.AlliedRoad, 1))
         {
             AnnounceContractProgress(faction, contract, true);
             SaveWorld();
@@ -122,7 +121,7 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     void SendOwnerUids(Conn c) => Send(c, Net.Frame(w =>
     {
-        w.Write((byte)MessageCodec.OwnerUids);
+        w.Write((byte)Net.OwnerUids);
         w.Write(identities.Count);
         foreach (var id in identities.Values) { w.Write(id.OwnerId); w.Write(id.Uid); }
     }));
@@ -158,14 +157,14 @@ public partial class NetServer : IPluginNpcHost
         if (!c.Idn.Explored.Add(key)) return;
         // The trailing flag is true for the finder's own discovery and false for the copies sent
         // to faction members.
-        Send(c, Net.Frame(w => { w.Write((byte)MessageCodec.ExploredChunk); w.Write(cx); w.Write(cz); w.Write(true); }));
+        Send(c, Net.Frame(w => { w.Write((byte)Net.MapDiscovery); w.Write(cx); w.Write(cz); w.Write(true); }));
         var faction = config.Factions ? factions.For(c.Uid) : null;
         if (faction is null) return;
         // Only other live, joined members of the same faction receive it; offline members see it
         // later through SendMapState.
         foreach (var other in conns.Values)
             if (!ReferenceEquals(other, c) && other.Alive && other.Joined && factions.For(other.Uid)?.Id == faction.Id)
-                Send(other, Net.Frame(w => { w.Write((byte)MessageCodec.ExploredChunk); w.Write(cx); w.Write(cz); w.Write(false); }));
+                Send(other, Net.Frame(w => { w.Write((byte)Net.MapDiscovery); w.Write(cx); w.Write(cz); w.Write(false); }));
     }
 
     void SendMapState(Conn c)
@@ -182,7 +181,7 @@ public partial class NetServer : IPluginNpcHost
         shared.ExceptWith(personal);
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MessageCodec.MapState);
+            w.Write((byte)Net.MapState);
             w.Write(personal.Count);
             foreach (var key in personal) { w.Write(MapX(key)); w.Write(MapZ(key)); }
             w.Write(shared.Count);
@@ -197,7 +196,7 @@ public partial class NetServer : IPluginNpcHost
         var invitation = config.Factions ? factions.PendingInvitation(c.Uid) : null;
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MessageCodec.FactionManagement);
+            w.Write((byte)Net.FactionManagement);
             w.Write(config.Factions);
             // An empty role string stands for no faction.
             w.Write(own is null ? "" : factions.RoleOf(c.Uid).ToString());
@@ -235,7 +234,7 @@ public partial class NetServer : IPluginNpcHost
             }
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MessageCodec.FactionState);
+            w.Write((byte)Net.FactionState);
             w.Write(own?.Name ?? "");
             w.Write(own?.Tag ?? "");
             w.Write(friendly.Count); foreach (var x in friendly) w.Write(x);
@@ -255,7 +254,7 @@ public partial class NetServer : IPluginNpcHost
 
     void SendPlayerLeft(Conn dest, int ownerId) => Send(dest, Net.Frame(w =>
     {
-        w.Write((byte)MessageCodec.PlayerLeft);
+        w.Write((byte)Net.PlayerLeft);
         w.Write(ownerId);
     }));
 
@@ -293,7 +292,7 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     byte[] BuildPlayerState(Conn p) => Net.Frame(w =>
     {
-        w.Write((byte)MessageCodec.PlayerState);
+        w.Write((byte)Net.PlayerState);
         // The shield reads armor slot 4 and needs an array longer than 4; slots 0 to 3 are copied
         // below and a null Armor writes zeros.
         var state = new PlayerStateData
@@ -304,7 +303,7 @@ public partial class NetServer : IPluginNpcHost
             Name = p.Name, Uid = p.Uid ?? "",
             Held = p.Held, Vehicle = p.Vehicle, Disguise = p.Disguise, Sneaking = p.Sneaking,
             Seated = p.Seated,
-            ShieldEquipped = p.Armor?.Length > 4 && p.Armor[4] == ItemType.IronShield,
+            ShieldEquipped = p.Armor?.Length > 4 && p.Armor[4] == ItemType.Shield,
             ShieldRaised = p.Blocking,
             SleepPose = p.SleepPose,
         };
@@ -319,7 +318,7 @@ public partial class NetServer : IPluginNpcHost
     void SendSettlements(Conn dest) => Send(dest, Net.Frame(w =>
     {
         // The whole settlements collection is encoded on every send.
-        w.Write((byte)MessageCodec.SettlementState);
+        w.Write((byte)Net.Settlements);
         SettlementCodec.Write(w, settlements);
     }));
 
@@ -329,7 +328,7 @@ public partial class NetServer : IPluginNpcHost
         // SavePath, and every other case uses MapFile; the config path is the last fallback when
         // the choice is blank.
         var storagePath = IsPersistentPluginWorld && !string.IsNullOrWhiteSpace(config.MapFile) ? config.MapFile
-            : config.Role == GameRole.Standalone ? SavePath
+            : config.Role == ServerRole.Survival ? SavePath
             : config.MapFile;
         if (string.IsNullOrWhiteSpace(storagePath)) storagePath = configPath;
         var path = storagePath + ".worldid";
@@ -385,7 +384,7 @@ public partial class NetServer : IPluginNpcHost
         bool home = world.IsHomeChunk(ch.ChunkX, ch.ChunkZ);
         if (chunkFrames.TryGetValue(key, out var c) && ReferenceEquals(c.ch, ch) && c.rev == ch.BlockRevision
             && c.owner == owner && c.home == home) return c.frame;
-        var f = Net.Frame(w => { w.Write((byte)MessageCodec.ChunkData);
+        var f = Net.Frame(w => { w.Write((byte)Net.AddChunk);
             // CopyBlocks encodes a snapshot of the blocks.
             ChunkNetworkCodec.WriteChunk(w, new ChunkNetworkData(ch.ChunkX, ch.ChunkZ, owner, home, ch.CopyBlocks())); });
         chunkFrames[key] = (ch, ch.BlockRevision, owner, home, f);
@@ -406,7 +405,7 @@ public partial class NetServer : IPluginNpcHost
         RemoveInvalidShops(cx, cz, owner);
         Broadcast(Net.Frame(w =>
         {
-            w.Write((byte)MessageCodec.OwnershipUpdate);
+            w.Write((byte)Net.Owner);
             ChunkNetworkCodec.WriteOwnership(w, new ChunkOwnershipData(cx, cz, owner, home));
         }));
     }
@@ -427,7 +426,7 @@ public partial class NetServer : IPluginNpcHost
                 foreach (var o in conns.Values) o.RemotePlayers.Remove(c.OwnerId);
                 plugins.PlayerLeft(ToPluginPlayer(c));
                 // Everyone still joined is told, regardless of view distance.
-                Broadcast(Net.Frame(w => { w.Write((byte)MessageCodec.PlayerLeft); w.Write(c.OwnerId); }));
+                Broadcast(Net.Frame(w => { w.Write((byte)Net.PlayerLeft); w.Write(c.OwnerId); }));
                 Console.WriteLine($"{c.Name} left. {CountJoined()} online.");
             }
         }
@@ -464,7 +463,7 @@ public partial class NetServer : IPluginNpcHost
         conns.Values.Where(c => c.Alive && c.Joined).Select(ToPluginPlayer).ToArray();
 
     void PluginBroadcast(string message) =>
-        Broadcast(Net.Frame(w => { w.Write((byte)MessageCodec.PluginMessage); w.Write(message ?? ""); }));
+        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(message ?? ""); }));
 
     /// <summary>
     /// False means no live, joined player matched; a null message is sent as empty text.
@@ -591,7 +590,7 @@ public partial class NetServer : IPluginNpcHost
         c.Pitch = location.Pitch;
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)MessageCodec.PlayerTeleport);
+            w.Write((byte)Net.Teleport);
             w.Write(location.X); w.Write(location.Y); w.Write(location.Z);
         }));
         return true;
@@ -604,7 +603,7 @@ public partial class NetServer : IPluginNpcHost
         if (c is null || !Enum.IsDefined(typeof(Alritix.PluginApi.PluginGameMode), gameMode)) return false;
         var mode = (GameMode)gameMode;
         c.Mode = (int)mode;
-        Send(c, Net.Frame(w => { w.Write((byte)MessageCodec.GameMode); w.Write((byte)mode); }));
+        Send(c, Net.Frame(w => { w.Write((byte)Net.ForceMode); w.Write((byte)mode); }));
         return true;
     }
 

@@ -24,7 +24,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // Returns false without touching chests unless the block at this position is a container.
         var pos = new Vector3i(position.X, position.Y, position.Z);
-        if (world.GetBlock(pos.X, pos.Y, pos.Z) != BlockType.Container) return false;
+        if (world.GetBlock(pos.X, pos.Y, pos.Z) != BlockType.Chest) return false;
         // A container with no stored slots gets a fresh zero-filled array; one that has slots is
         // zeroed in place. Either way every client receives the emptied contents.
         if (!chests.TryGetValue(pos, out var slots))
@@ -111,7 +111,7 @@ public partial class NetServer : IPluginNpcHost
         { message = "Unknown sound cue."; return false; }
         // The cue is sent only to the requesting player's connection, not broadcast. The codes run
         // from ambient 0 to break 6, in the order of the check above.
-        Send(conn, Net.Frame(w => Net.WriteMobSound(w, target.Mob, cue switch { "move" => 1, "warn" => 2, "hurt" => 3, "attack" => 4, "death" => 5, "break" => 6, _ => 0 })));
+        Send(conn, Net.Frame(w => Net.WriteMobSound(w, target.Species, cue switch { "move" => 1, "warn" => 2, "hurt" => 3, "attack" => 4, "death" => 5, "break" => 6, _ => 0 })));
         message = $"Played {target.Name} {cue} sound.";
         return true;
     }
@@ -124,12 +124,12 @@ public partial class NetServer : IPluginNpcHost
     {
         Alritix.PluginApi.PluginNpcType.Zombie => MobSpecies.Zombie,
         Alritix.PluginApi.PluginNpcType.Skeleton => MobSpecies.Skeleton,
-        Alritix.PluginApi.PluginNpcType.Creeper => MobSpecies.Creeper,
+        Alritix.PluginApi.PluginNpcType.Creeper => MobSpecies.SporeProwler,
         Alritix.PluginApi.PluginNpcType.Spider => MobSpecies.Spider,
         Alritix.PluginApi.PluginNpcType.Golem => MobSpecies.Golem,
         Alritix.PluginApi.PluginNpcType.Drowned => MobSpecies.Drowned,
         Alritix.PluginApi.PluginNpcType.Slime => MobSpecies.Slime,
-        Alritix.PluginApi.PluginNpcType.Phantom => MobSpecies.Phantom,
+        Alritix.PluginApi.PluginNpcType.Phantom => MobSpecies.Ashwing,
         Alritix.PluginApi.PluginNpcType.Injector => MobSpecies.Injector,
         _ => MobSpecies.Pig,
     };
@@ -138,12 +138,12 @@ public partial class NetServer : IPluginNpcHost
     {
         MobSpecies.Zombie => Alritix.PluginApi.PluginNpcType.Zombie,
         MobSpecies.Skeleton => Alritix.PluginApi.PluginNpcType.Skeleton,
-        MobSpecies.Creeper => Alritix.PluginApi.PluginNpcType.Creeper,
+        MobSpecies.SporeProwler => Alritix.PluginApi.PluginNpcType.Creeper,
         MobSpecies.Spider => Alritix.PluginApi.PluginNpcType.Spider,
         MobSpecies.Golem => Alritix.PluginApi.PluginNpcType.Golem,
         MobSpecies.Drowned => Alritix.PluginApi.PluginNpcType.Drowned,
         MobSpecies.Slime => Alritix.PluginApi.PluginNpcType.Slime,
-        MobSpecies.Phantom => Alritix.PluginApi.PluginNpcType.Phantom,
+        MobSpecies.Ashwing => Alritix.PluginApi.PluginNpcType.Phantom,
         MobSpecies.Injector => Alritix.PluginApi.PluginNpcType.Injector,
         _ => Alritix.PluginApi.PluginNpcType.Pig,
     };
@@ -163,7 +163,7 @@ public partial class NetServer : IPluginNpcHost
         // non-finite coordinate or yaw, or reaching MaxPluginNpcs.
         if (!Enum.IsDefined(typeof(Alritix.PluginApi.PluginNpcType), type)) return 0;
         if (!IsFinite(location) || mobs.NpcCount >= MaxPluginNpcs) return 0;
-        var id = mobs.SpawnNpc(new Vector3(location.X, location.Y, location.Z), NpcSpecies(type), location.Yaw);
+        var id = mobs.SpawnNpc(new Vector3(location.X, location.Y, location.Z), NpcSpecies(type), location.Yaw, ItemType.None);
         // Runs even for an empty name, so npcNames gets an entry for every spawned NPC.
         SetNpcNameTag(id, name);
         return id;
@@ -222,7 +222,7 @@ public partial class NetServer : IPluginNpcHost
     private static Vector3i NpcNameTagPosition(Mob npc)
         => new((int)MathF.Floor(npc.Pos.X), (int)MathF.Floor(npc.Pos.Y) + NpcNameTagYOffset(npc.Species), (int)MathF.Floor(npc.Pos.Z));
 
-    private static int NpcNameTagYOffset(MobSpecies species) => species == MobSpecies.Phantom ? 1 : 2;
+    private static int NpcNameTagYOffset(MobSpecies species) => species == MobSpecies.Ashwing ? 1 : 2;
 
     private void SetNpcNameTag(int npcId, string name)
     {
@@ -331,7 +331,7 @@ public partial class NetServer : IPluginNpcHost
 
     private byte[] WeatherFrame() => Net.Frame(w =>
     {
-        w.Write((byte)18);
+        w.Write(Net.Weather);
         w.Write((byte)config.CurrentWeather());
         w.Write(config.WeatherClock);
         w.Write(config.CycleTicks);

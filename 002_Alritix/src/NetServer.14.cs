@@ -27,7 +27,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // Nodes that are not standalone load only when a map file is configured, and a configured
         // map file always takes precedence over SavePath.
-        if (config.Role != ServerRole.Standalone && string.IsNullOrWhiteSpace(config.MapFile)) return;
+        if (config.Role != ServerRole.Survival && string.IsNullOrWhiteSpace(config.MapFile)) return;
         string path = !string.IsNullOrEmpty(config.MapFile) ? config.MapFile : SavePath;  // each node has its own file
         if (!File.Exists(path)) return;       // keep the generated world
         try
@@ -74,7 +74,7 @@ public partial class NetServer : IPluginNpcHost
                         // that index. Slot 4 keeps only ChunkPet, and any other entry is read and
                         // dropped.
                         if ((k < 4 && Items.IsArmor(piece) && (int)Items.ArmorSlotFor(piece) == k)
-                            || (k == 4 && piece == ItemType.ChunkPet)) idn.Armor[k] = piece;
+                            || (k == 4 && piece == ItemType.Shield)) idn.Armor[k] = piece;
                     }
                 // This reads and discards the saved pairs of integers so that the next field
                 // starts at the right offset.
@@ -251,7 +251,7 @@ public partial class NetServer : IPluginNpcHost
         // 576) is found, and the same bytes are then reused for every later client.
         foreach (var client in conns.Values)
             if (client.Alive && client.Joined && Vector3.DistanceSquared(client.Pos, pos) < 24f * 24f)
-                Send(client, frame ??= Net.Frame(w => { w.Write((byte)Proto.SDoorGateSound); w.Write(metal); w.Write(opening); w.Write(x); w.Write(y); w.Write(z); }));
+                Send(client, frame ??= Net.Frame(w => { w.Write((byte)Net.DoorGateSound); w.Write(metal); w.Write(opening); w.Write(x); w.Write(y); w.Write(z); }));
     }
 
     ushort[] CopyPersistentBlocks(Chunk chunk)
@@ -449,7 +449,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // The offer carries the seller id, item and price that the client must send back in
         // OnShopPurchase for the purchase to be accepted.
-        Send(c, Net.Frame(w => { w.Write((byte)Proto.SMarketOffer); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(shop.Seller.OwnerId); w.Write(shop.Seller.Name); w.Write((ushort)shop.Item); w.Write(shop.Price); w.Write(ShopStock(pos, shop)); }));
+        Send(c, Net.Frame(w => { w.Write((byte)Net.ShopOffer); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(shop.Seller.OwnerId); w.Write(shop.Seller.Name); w.Write((ushort)shop.Item); w.Write(shop.Price); w.Write(ShopStock(pos, shop)); }));
     }
 
     /// <summary>Stores the buyer's consulted listing identity server-side instead of trusting a block coordinate alone.</summary>
@@ -506,10 +506,10 @@ public partial class NetServer : IPluginNpcHost
         // so FindTrip sees real blocks there.
         LoadResidentChunk(chunkX, chunkZ);
         BlockType controlBlock = LiftBlockAt(control);
-        if (controlBlock is not (BlockType.PulleyUp or BlockType.PulleyDown)) return;
+        if (controlBlock is not (BlockType.LiftStop or BlockType.LiftPlatform)) return;
         // The shaft is the column one block east of a PulleyUp control block and one block west of
         // a PulleyDown one.
-        int shaftX = control.X + (controlBlock == BlockType.PulleyUp ? 1 : -1);
+        int shaftX = control.X + (controlBlock == BlockType.LiftStop ? 1 : -1);
         if (!WorldBorder.ContainsBlock(shaftX, control.Z)) return;
         var (shaftChunkX, shaftChunkZ) = world.ChunkOf(shaftX, control.Z);
         LoadResidentChunk(shaftChunkX, shaftChunkZ);
@@ -530,8 +530,8 @@ public partial class NetServer : IPluginNpcHost
     {
         // Each step needs permission to break the platform block at its current cell and to build
         // it at the next cell.
-        if (CanMoveBlockAt(caller, trip.Platform, BlockType.PulleyDown, BlockType.Air, "break")
-            && CanMoveBlockAt(caller, trip.Next, BlockType.Air, BlockType.PulleyDown, "build")) return true;
+        if (CanMoveBlockAt(caller, trip.Platform, BlockType.LiftPlatform, BlockType.Air, "break")
+            && CanMoveBlockAt(caller, trip.Next, BlockType.Air, BlockType.LiftPlatform, "build")) return true;
         SendServerMsg(caller, "You need permission to move the lift platform in this shaft.");
         return false;
     }

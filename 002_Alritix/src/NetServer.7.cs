@@ -47,7 +47,7 @@ public partial class NetServer : IPluginNpcHost
 
         // Hold the wand (item 18) to use //pos1 and //pos2 like every other
         // command — no permission check, since holding *is* the permission.
-        bool wandPos = (cmd == "pos1" || cmd == "pos2") && c.Held == ItemType.Wand;
+        bool wandPos = (cmd == "pos1" || cmd == "pos2") && c.Held == ItemType.WoodAxe;
         if (!wandPos && !perms.Has(c.Name, info.Node))
         { SendServerMsg(c, "You don't have permission to use /" + cmd + "."); return; }
         // When the rule is on, every command that passed the check is logged, except those whose
@@ -471,7 +471,7 @@ public partial class NetServer : IPluginNpcHost
         // The frame holds the project count, followed by each project in board order.
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Op.FactionBoard); w.Write(faction.Projects.Count);
+            w.Write((byte)Net.FactionProjectBoard); w.Write(faction.Projects.Count);
             foreach (var p in faction.Projects.OrderBy(p => p.Complete).ThenByDescending(p => p.Id))
             {
                 w.Write(p.Id); w.Write(p.Title); w.Write(p.Update);
@@ -495,7 +495,7 @@ public partial class NetServer : IPluginNpcHost
         // Only deliver changes anything. Every other form lists the faction's contracts.
         if (parts.Length >= 3 && parts[2].Equals("deliver", StringComparison.OrdinalIgnoreCase))
         {
-            FactionContract? stone = factions.Contract(c.Uid, FactionContractKind.StoneDelivery);
+            FactionContract? stone = factions.Contract(c.Uid, FactionContractKind.DeliverStone);
             if (stone is null || stone.Complete)
             {
                 SendServerMsg(c, "The stone contract is already complete.");
@@ -503,7 +503,7 @@ public partial class NetServer : IPluginNpcHost
             }
             // The amount is the smaller of the remaining target and the cobblestone held. For
             // example, target 200, progress 150 and 80 held gives 50.
-            int amount = Math.Min(stone.Target - stone.Progress, c.Inventory[(int)ItemType.Cobblestone]);
+            int amount = Math.Min(stone.Target - stone.Progress, c.Inventory[(int)ItemType.Stone]);
             // A given amount can only lower that figure. A negative number becomes 0, and an
             // unparseable one is ignored.
             if (parts.Length >= 4 && int.TryParse(parts[3], out int requested))
@@ -516,8 +516,8 @@ public partial class NetServer : IPluginNpcHost
             }
             // Items are taken before Advance. The inventory is resent and the world saved before
             // the progress broadcast.
-            c.Inventory[(int)ItemType.Cobblestone] -= amount;
-            bool completed = factions.Advance(c.Uid, FactionContractKind.StoneDelivery, amount);
+            c.Inventory[(int)ItemType.Stone] -= amount;
+            bool completed = factions.Advance(c.Uid, FactionContractKind.DeliverStone, amount);
             SendInventory(c);
             SaveWorld();
             AnnounceContractProgress(faction, stone, completed);
@@ -539,7 +539,7 @@ public partial class NetServer : IPluginNpcHost
             ? $"★ [{faction.Tag}] completed: {contract.Description}!"
             : $"[{faction.Tag}] {contract.Description}: {contract.Progress}/{contract.Target}";
         // The message goes to every connection, not only to members of the faction.
-        Broadcast(Net.Frame(w => { w.Write((byte)Op.Msg); w.Write(message); }));
+        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(message); }));
     }
 
     private void CompleteFactionContract(Conn c, FactionContractKind kind)
@@ -584,7 +584,7 @@ public partial class NetServer : IPluginNpcHost
         // A farm upgrade advances the FarmRestoration contract by one. An armory upgrade respawns
         // the guards for this chunk.
         if (parts[2].Equals("farm", StringComparison.OrdinalIgnoreCase))
-            CompleteFactionContract(c, FactionContractKind.FarmRestoration);
+            CompleteFactionContract(c, FactionContractKind.FarmingProvince);
         if (parts[2].Equals("armory", StringComparison.OrdinalIgnoreCase))
             mobs.SpawnCastleGuards(world, cx, cz, respawn: true);
         // Refresh all restored-courtyard chunks that any player already has loaded.
@@ -600,7 +600,7 @@ public partial class NetServer : IPluginNpcHost
             }
 
         // The success message goes to every player, prefixed with the restorer's name.
-        Broadcast(Net.Frame(w => { w.Write((byte)Op.Msg); w.Write("★ " + c.Name + ": " + message); }));
+        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write("★ " + c.Name + ": " + message); }));
     }
 
     private bool AimedBlock(Conn c, out Vector3i hit)
@@ -627,7 +627,7 @@ public partial class NetServer : IPluginNpcHost
         // the block's current fluid.
         foreach (var c in changes) packed.Add(new BlockChange(c.x, c.y, c.z, c.type,
             world.GetFluidState(c.x, c.y, c.z)));
-        Broadcast(Net.Frame(w => { w.Write((byte)Op.Blocks); BlockChangeCodec.WriteBatch(w, packed); }));
+        Broadcast(Net.Frame(w => { w.Write((byte)Net.SetBlocks); BlockChangeCodec.WriteBatch(w, packed); }));
         // After the broadcast, the sign at every changed position is cleared, with the new block
         // type passed along.
         foreach (var c in changes) ClearSign(new Vector3i(c.x, c.y, c.z), c.type);
@@ -635,7 +635,7 @@ public partial class NetServer : IPluginNpcHost
 
     private static byte[] BlockFrame(int x, int y, int z, BlockType type, bool leafDecay = false) => Net.Frame(w =>
     {
-        w.Write((byte)Op.Block);
+        w.Write((byte)Net.SetBlock);
         BlockChangeCodec.Write(w, new BlockChange(x, y, z, type));
         // The leaf-decay flag is appended only when true, so ordinary frames end right after the
         // block change.
@@ -682,7 +682,7 @@ public partial class NetServer : IPluginNpcHost
     }
 
     private static byte[] HologramFrame(Vector3i pos, string value) => Net.Frame(w =>
-    { w.Write((byte)Op.Hologram); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(value ?? ""); });
+    { w.Write((byte)Net.HologramText); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(value ?? ""); });
 
     private void SendAllHolograms(Conn c)
     {
