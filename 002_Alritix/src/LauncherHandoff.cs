@@ -6,6 +6,8 @@
  * launcher-cache, and an executable beside the running program. Every public method reports
  * failure by returning false rather than throwing, and TryStart also gives a readable error.
  */
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Alritix.Tests")]
+
 namespace Alritix;
 
 // Hands the required protocol version and server address to the launcher.
