@@ -13,7 +13,7 @@ namespace Alritix;
 /// <summary>Item definitions (names, placeable blocks, durability, combat, farming, lore items).</summary>
 public static class Items
 {
-    public const int Count = 404;
+    public const int Count = 408;
 
     /// <summary>
     /// Cells the object an item places covers, as offsets from its target cell, indexed by
