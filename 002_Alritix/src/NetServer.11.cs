@@ -597,7 +597,7 @@ public partial class NetServer : IPluginNpcHost
     /// under the glider's footprint.</summary>
     private void CrashScoutGlider(Conn pilot)
     {
-        pilot.Vehicle = (byte)VehicleType.None;
+        pilot.Vehicle = Vehicle.None;
         var center = pilot.Pos;
         // landing stays -64 when nothing solid is found, and the player is then placed at -63.99.
         // A real landing is always at least -63.
@@ -633,7 +633,7 @@ public partial class NetServer : IPluginNpcHost
             if (!c.Alive || !c.Joined || c == shooter || c.Mode == 1 || c.Mode == 3) continue;
             // The glider is tested first, so a hit on a wing counts even outside the player's own
             // box.
-            if (c.Vehicle == (byte)VehicleType.Glider && HitsGlider(c, p)) return c;
+            if (c.Vehicle == Vehicle.Glider && HitsGlider(c, p)) return c;
             // The player box is 0.7 wide and 1.9 tall from the feet.
             if (p.X >= c.Pos.X - 0.35f && p.X <= c.Pos.X + 0.35f
                 && p.Y >= c.Pos.Y && p.Y <= c.Pos.Y + 1.9f

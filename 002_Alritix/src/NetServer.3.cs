@@ -255,7 +255,7 @@ public partial class NetServer : IPluginNpcHost {
             // A frame whose respawn sequence differs from the current one was sent before the
             // latest respawn, so the whole frame is dropped.
             if (hasSpawnCamera && ms.Length - ms.Position >= 4 && r.ReadUInt32() != c.RespawnSequence) break;
-            if (boatPilot == c || movement.Vehicle == PlayerNetworkCodec.Vehicle.Boat) {
+            if (boatPilot == c || movement.Vehicle == Vehicle.Boat) {
                 // The rider never authors boat world location; only the
                 // pilot's rotation and held item are taken.
                 if (boatPilot == c && float.IsFinite(movement.Yaw) && float.IsFinite(movement.Pitch)) {
@@ -305,10 +305,10 @@ public partial class NetServer : IPluginNpcHost {
                 c.Held = (ItemType)movement.Held;
                 RefreshDraybeastLead(c);
                 // Only vehicle value 3 is kept from the client; any other value is stored as none.
-                c.Vehicle = movement.Vehicle == 3 ? (byte)3 : PlayerNetworkCodec.Vehicle.None;
+                c.Vehicle = movement.Vehicle == 3 ? (byte)3 : Vehicle.None;
                 c.Sneaking = movement.Sneaking;
                 // Seated counts only when no vehicle is set.
-                c.Seated = movement.Seated && c.Vehicle == PlayerNetworkCodec.Vehicle.None;
+                c.Seated = movement.Seated && c.Vehicle == Vehicle.None;
                 if (c.Idn != null) {
                     c.Idn.HasPos = true;
                     c.Idn.PosX = c.Pos.X; c.Idn.PosY = c.Pos.Y; c.Idn.PosZ = c.Pos.Z;

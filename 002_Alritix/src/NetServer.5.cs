@@ -607,7 +607,7 @@ public partial class NetServer : IPluginNpcHost
 
     void OnShootGliderArrow(Conn c)
     {
-        if (!c.Joined || c.Vehicle != (int)VehicleType.Glider || c.Mode == (int)GameMode.Spectator ||
+        if (!c.Joined || c.Vehicle != Vehicle.Glider || c.Mode == (int)GameMode.Spectator ||
             c.Inventory == null || totalSeconds < c.NextAttackTime || c.Inventory[(int)ItemType.Arrow] <= 0 ||
             !float.IsFinite(c.Yaw) || !float.IsFinite(c.Pitch)) return;
         // Rotates +Z by the negated pitch about X and then by yaw about Y; for example, yaw 0 and

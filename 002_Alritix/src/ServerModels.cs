@@ -17,6 +17,12 @@ public enum ServerRole
 	Minigame
 }
 
+/// <summary>Vehicle codes carried in movement and kept in Conn.Vehicle: only the glider code comes from the client.</summary>
+public static class Vehicle
+{
+	public const byte None = 0, Glider = 3, Boat = RiverBoat.Vehicle;
+}
+
 public enum WildlifeHabitat : byte
 {
 	Ground,
