@@ -165,3 +165,13 @@ public sealed class FurnaceJobState
         return job;
     }
 }
+
+/// <summary>The furnace state frame: the job as FurnaceJobState writes it, then the items produced.</summary>
+public static class FurnaceCodec
+{
+    public static void WriteState(BinaryWriter writer, FurnaceJobState? job, byte produced)
+    {
+        FurnaceJobState.Write(writer, job);
+        writer.Write(produced);
+    }
+}

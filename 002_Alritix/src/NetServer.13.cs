@@ -332,12 +332,13 @@ public partial class NetServer : IPluginNpcHost
     private byte[] WeatherFrame() => Net.Frame(w =>
     {
         w.Write(Net.Weather);
-        w.Write((byte)config.CurrentWeather());
-        w.Write(config.WeatherClock);
-        w.Write(config.CycleTicks);
-        w.Write(config.StormTicks);
-        w.Write(config.ClearTicks);
-        w.Write(config.StrikeTicks);
+        w.Write((byte)world.Weather.Kind);
+        w.Write(world.Weather.Intensity);
+        w.Write(totalSeconds);
+        w.Write(world.Weather.NextChangeAt);
+        w.Write(world.Weather.ThunderFlashUntil);
+        w.Write(world.Weather.NextThunderAt);
+        w.Write(world.Weather.LightningSequence);
     });
 
     private void BroadcastNaturalLightning()
@@ -388,6 +389,14 @@ public partial class NetServer : IPluginNpcHost
 
     private Chunk EnsureChunkLoaded(int chunkX, int chunkZ)
         => LoadResidentChunk(chunkX, chunkZ) ?? world.EnsureChunk(chunkX, chunkZ);
+
+    /// <summary>Loads the chunk holding block column (x, z); false when it cannot be had.</summary>
+    private bool LoadBedAuthorityChunk(int x, int z)
+        => EnsureChunkLoaded(world.ChunkOf(x, z).Cx, world.ChunkOf(x, z).Cz) != null;
+
+    /// <summary>The same for the column a bed half goes into, which must lie inside the border.</summary>
+    private bool EnsureBedSpaceLoaded(int x, int z, BlockType half)
+        => WorldBorder.ContainsBlock(x, z) && LoadBedAuthorityChunk(x, z);
 
     private void SaveResidentChunk(Chunk chunk)
     {

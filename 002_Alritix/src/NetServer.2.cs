@@ -317,7 +317,6 @@ public partial class NetServer : IPluginNpcHost {
                     // and plugins unloaded on any failure.
                     performanceLog.CompleteAdding();
                     foreach (Conn connection in conns.Values) {
-                        connection.Outgoing.CompleteAdding();
                         // Closing the stream and socket ends any read that a ReadLoop is blocked
                         // in.
                         connection.Stream?.Close(); connection.Tcp?.Close();

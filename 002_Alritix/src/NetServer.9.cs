@@ -68,12 +68,16 @@ public partial class NetServer : IPluginNpcHost
     /// Answers a status probe with the joined count, the configured maximum and the version display
     /// string, then drops the connection.
     /// </summary>
+    ServerStatusData PublicStatusSnapshot() => new(CountJoined(), config.MaxPlayers, GameVersion.Display);
+    string PublicStatusFavicon() => config.ServerDescription;
+    StatusCustomization PublicStatusCustomization() => statusCustomization;
+
     void OnStatusQuery(Conn c)
     {
         Send(c, Net.Frame(w =>
         {
             w.Write((byte)Net.StatusReply);
-            ConnectionControlCodec.WriteStatus(w, new ServerStatusData(CountJoined(), config.MaxPlayers, GameVersion.Display));
+            ConnectionControlCodec.WriteStatus(w, PublicStatusSnapshot());
         }));
         c.Alive = false; // status is one-shot
     }
@@ -518,6 +522,17 @@ public partial class NetServer : IPluginNpcHost
 
     // ---- Doors (full 2x2 placement, whole-door opening, and item return) ----
 
+    /// <summary>
+    /// True when (x, y, z) holds a door's lower half facing the given way; returns it and the block
+    /// above it.
+    /// </summary>
+    bool TryGetDoorHalf(int x, int y, int z, bool vertical, out BlockType lower, out BlockType upper)
+    {
+        lower = world.GetBlock(x, y, z);
+        upper = world.GetBlock(x, y + 1, z);
+        return Blocks.IsDoor(lower) && !Blocks.IsDoorTop(lower) && Blocks.IsDoorSide(lower) == vertical;
+    }
+
     void OnDoorAction(Conn c, DoorAction action, int x, int y, int z)
     {
         // Door requests that fail return silently, with no reply to the client, unlike bucket
@@ -601,7 +616,7 @@ public partial class NetServer : IPluginNpcHost
         // applied halfway.
         foreach (var change in changes)
             if (!WorldBorder.ContainsBlock(change.Item1, change.Item3) || change.Item2 <= -64 || change.Item2 > 319 ||
-                world.GetChunk(world.ChunkOf(change.Item1, change.Item3).cx, world.ChunkOf(change.Item1, change.Item3).cz) == null) return;
+                world.GetChunk(world.ChunkOf(change.Item1, change.Item3).Cx, world.ChunkOf(change.Item1, change.Item3).Cz) == null) return;
         // Opening also requires every target cell to pass CanPlaceObject with the door item's
         // deltas.
         if (action == DoorAction.Toggle && changes.Exists(c =>
