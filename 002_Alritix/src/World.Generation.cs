@@ -29,6 +29,7 @@ public sealed partial class World
                 || landmarks.TryGenerateRiverCrossing(chunk, WaterLevel, IsLandmarkReserved)
                 || !IsLandmarkReserved(chunkX, chunkZ) && landmarks.TryGenerateUnderwaterRuin(chunk, WaterLevel);
         }
+        PlaceDistantStructureChest(chunk);
         ChunkGeneratedTicks?.Invoke(Stopwatch.GetTimestamp() - start);
         return chunk;
     }

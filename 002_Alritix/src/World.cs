@@ -244,6 +244,7 @@ public sealed partial class World : IBlockWorld
     /// <summary>Lights a newly resident chunk with its neighbours' edges and resumes its flowing fluids.</summary>
     void Settle(Chunk chunk)
     {
+        ApplyCastleState(chunk);
         int x0 = chunk.ChunkX * 16, z0 = chunk.ChunkZ * 16;
         RelightRegion(x0 - 1, x0 + 16, z0 - 1, z0 + 16);
         chunk.InvalidateMeshSectionsForRange(VoxelDimensions.MinY, VoxelDimensions.MaxY);
