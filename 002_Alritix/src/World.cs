@@ -115,6 +115,7 @@ public sealed partial class World : IBlockWorld
         {
             if (previous == BlockType.Chest) ChestRemoved?.Invoke(new Vector3i(x, y, z));
             if (Blocks.IsBed(previous)) BedRemoved?.Invoke(new Vector3i(x, y, z), previous);
+            TrackFarming(x, y, z, FluidState.BlockOf(packed));
         }
         return true;
     }
