@@ -95,6 +95,32 @@ public class WorldFarmingTests
     }
 
     [Fact]
+    public void AHazardIsWrittenIntoTheSurfaceOfTheChunk()
+    {
+        static int Count(Chunk chunk, BlockType type, int fromY)
+        {
+            int count = 0;
+            for (int x = 0; x < 16; x++)
+            for (int z = 0; z < 16; z++)
+            for (int y = fromY; y <= VoxelDimensions.MaxY; y++)
+                if (chunk.GetLocal(x, y, z) == type) count++;
+            return count;
+        }
+        foreach (var (hazard, block) in new[] { (HazardType.Lava, BlockType.Lava), (HazardType.Fire, BlockType.Fire), (HazardType.Parkour, BlockType.Lava) })
+        {
+            World world = NewWorld();
+            Chunk chunk = world.EnsureChunk(-3, 1);
+            int before = Count(chunk, block, World.WaterLevel - 8);
+            long revision = chunk.BlockRevision;
+
+            world.ApplyHazard(-3, 1, hazard);
+
+            Assert.True(Count(chunk, block, World.WaterLevel - 8) > before, hazard.ToString());
+            Assert.True(chunk.BlockRevision > revision);
+        }
+    }
+
+    [Fact]
     public void SettlementsAreTheSameForTheSeedSkipPlayerChunksAndAreHeldByTheNeutralOwner()
     {
         World world = NewWorld();
