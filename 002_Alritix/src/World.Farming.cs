@@ -4,7 +4,8 @@
  * Every block write passes TrackFarming, so a planted crop, a sapling or watered farmland is
  * tracked from the moment it appears, under whatever edit path placed it. Crop and farmland
  * timers count game days (a new entry starts at the next TickCrops' day); sapling timers count
- * seconds. Both tables outlive chunk eviction and persist through SaveFarming/LoadFarming.
+ * seconds. Both tables outlive chunk eviction and persist through SaveFarming/LoadFarming, world's
+ * one blob in world.sav, which also carries the castle state (SaveCastles/LoadCastles) at its end.
  */
 namespace Alritix;
 
@@ -154,6 +155,7 @@ public sealed partial class World
                 writer.Write(cell.X); writer.Write(cell.Y); writer.Write(cell.Z); writer.Write(value);
             }
         }
+        SaveCastles(writer);
     }
 
     public void LoadFarming(BinaryReader reader)
@@ -164,6 +166,7 @@ public sealed partial class World
             for (int i = 0; i < count; i++)
                 table[new Vector3i(reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32())] = reader.ReadDouble();
         }
+        LoadCastles(reader);
     }
 
     /// <summary>
