@@ -674,16 +674,16 @@ public partial class NetServer : IPluginNpcHost
         w.Write((byte)(m.Saddled ? 1 : 0));
         w.Write((byte)(m.Loaded ? 1 : 0));
         // The first match wins: FoliageCrop gives 2, Rearing 3, and a natural spawn under one
-        // second old gives 4. Otherwise the value is 0.
+        // second old gives the codec's natural-spawn marker. Otherwise the value is 0.
         byte moveSpeed = m.FoliageCrop ? (byte)2
             : m.Rearing ? (byte)3
-            : (m.NaturalSpawnTime.HasValue && totalSeconds - m.NaturalSpawnTime.Value < 1) ? (byte)4
+            : (m.NaturalSpawnTime.HasValue && totalSeconds - m.NaturalSpawnTime.Value < 1) ? MobSnapshotCodec.NaturalSpawnMarker
             : (byte)0;
         if (m.IsNpc) moveSpeed = 0;
-        // NPCs send their face in this slot instead of the movement code, followed by one extra
-        // byte.
+        // NPCs send their face in this slot instead of the movement code; the last byte marks an
+        // NPC, so every record has the codec's fixed size.
         w.Write(m.IsNpc ? m.NpcFace : moveSpeed);
-        if (m.IsNpc) w.Write((byte)1);
+        w.Write((byte)(m.IsNpc ? 1 : 0));
     }
 
     /// <summary>
