@@ -49,6 +49,24 @@ public class MobManagerTests
     }
 
     [Fact]
+    public void CastleGuardsStandAtTheirPostsAndComeBackAfterDeath()
+    {
+        var world = new World(7, chunkRadius: 1) { SolidFloor = true };
+        Assert.True(world.TryFindNearestRuinedCastle(0, 0, out int keepX, out int keepZ));
+        var mobs = new MobManager(3);
+        mobs.SpawnCastleGuards(world, keepX, keepZ);
+        var posts = mobs.Mobs.Values.Where(m => m.Guard).Select(m => m.GuardHome).ToList();
+        Assert.NotEmpty(posts);
+        Assert.All(mobs.Mobs.Values, m => Assert.Equal(m.GuardHome, m.Pos));
+
+        mobs.Damage(mobs.Mobs.Values.First().Id, 1000);
+        mobs.SpawnCastleGuards(world, keepX, keepZ);
+        Assert.Equal(posts.Count - 1, mobs.Mobs.Values.Count(m => m.Guard));
+        mobs.MaintainCastleGuards(world, 1000);
+        Assert.Equal(posts.OrderBy(p => p.X), mobs.Mobs.Values.Where(m => m.Guard).Select(m => m.GuardHome).OrderBy(p => p.X));
+    }
+
+    [Fact]
     public void KilledMobsDropWhatTheyCarried()
     {
         var world = FlatWorld();
