@@ -101,7 +101,10 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     private static string Redeem(string binding, string ticket)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://join.example/api/join/redeem");
+        // JOIN_SERVICE_URL points the redeem at another join service (trailing slashes stripped).
+        string joinServiceUrl = Environment.GetEnvironmentVariable("JOIN_SERVICE_URL");
+        string baseUrl = string.IsNullOrWhiteSpace(joinServiceUrl) ? "https://join.example" : joinServiceUrl.Trim().TrimEnd('/');
+        using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl + "/api/join/redeem");
         request.Headers.Add("X-Join-Binding", binding);
         request.Content = new StringContent(ticket, System.Text.Encoding.UTF8, "text/plain");
         using HttpResponseMessage response = JoinService.Send(request);
