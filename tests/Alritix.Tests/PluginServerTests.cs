@@ -32,6 +32,7 @@ public class PluginServerTests
         server.WaitFor(@"\[plugins\] Installed Example v1\.0 from Example\.zip");
         server.WaitFor(@"\[plugins\] Enabled Example v1\.0");
         server.WaitFor(@"Could not load .*requires API 3\.0");
+        server.WaitFor(@"server v1\.15\.0 on port " + server.Port);
         Assert.True(File.Exists(Path.Combine(plugins, "Example", "ExamplePlugin.dll")));
 
         using var client = new JoinClient(server, accounts, certificate);
