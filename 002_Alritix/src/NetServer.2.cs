@@ -446,12 +446,15 @@ public partial class NetServer : IPluginNpcHost {
     /// Reads frames until the stream ends, a frame breaks the rules or the server stops, then marks
     /// the connection not alive. Peers that are neither verified nor Worldweaver agents may send
     /// frames of only 4096 bytes, and only hello (type 1) or types 40, 42, 79 and 81. Pings are
-    /// answered here, off the tick thread; every other accepted frame goes to inbox.
+    /// answered here, off the tick thread; every other accepted frame goes to inbox. After an
+    /// agent hello (81) the next read already takes large frames, since the tick thread marks the
+    /// agent only after this read has started.
     /// </summary>
     void ReadLoop(Conn c) {
+        bool agentHelloSent = false;
         while (running && c.Alive) {
             // Unknown peers use a small first-frame limit; gameplay frames may be larger.
-            byte[] pkt = c.VerifiedUid == null && !c.IsWorldweaverAgent ? Net.ReadFrame(c.Stream, 4096) : Net.ReadFrame(c.Stream, 16 * 1024 * 1024);
+            byte[] pkt = c.VerifiedUid == null && !c.IsWorldweaverAgent && !agentHelloSent ? Net.ReadFrame(c.Stream, 4096) : Net.ReadFrame(c.Stream, 16 * 1024 * 1024);
             if (pkt == null) break;
             if (pkt[0] == 1) {
                 // Hello must be a single byte and is refused once the connection is verified; the
@@ -468,6 +471,7 @@ public partial class NetServer : IPluginNpcHost {
                 && pkt[0] != 40 && pkt[0] != 42
                 && pkt[0] != 79 && pkt[0] != 81)
                 break;
+            agentHelloSent |= pkt[0] == 81;
             // Counts four bytes per frame on top of the payload length.
             if (perfEnabled) { Interlocked.Increment(ref perfInboundFrames); Interlocked.Add(ref perfInboundBytes, pkt.Length + 4); }
             // Logged only when the packet returned by the handshake still starts with type 1.

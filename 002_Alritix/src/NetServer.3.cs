@@ -107,7 +107,7 @@ public partial class NetServer : IPluginNpcHost {
         if (publicStatusEnabled && totalSeconds >= nextStatusRefresh) {
             nextStatusRefresh = totalSeconds + 1.0;
             var pluginStatus = plugins.BuildServerStatus(CountJoined(), config.MaxPlayers);
-            statusCustomization = new StatusCustomization(pluginStatus.Description, pluginStatus.HoverLines?.Take(12).ToArray(), 0);
+            statusCustomization = new StatusCustomization(pluginStatus.Description, pluginStatus.HoverLines is { Count: > 0 } hover ? hover.Take(12).ToArray() : null, 0);
         }
         while (inbox.TryDequeue(out var m)) if (conns.TryGetValue(m.Item1, out var c)) Handle(c, m.Item2);
 
