@@ -320,7 +320,17 @@ public sealed partial class World : IBlockWorld
     public int GetSurfaceHeight(int x, int z)
     {
         if (TryGetSurfaceHeight(x, z, out int y)) return y;
-        return Math.Max(fields.SampleAt(x, z, WaterLevel).SurfaceHeight, WaterLevel) + 1;
+        return Math.Max(QuerySample(x, z).SurfaceHeight, WaterLevel) + 1;
+    }
+
+    /// <summary>
+    /// The fields at a column for a query; where a Diffusion tile has not been accepted yet, the
+    /// seed's own profile answers instead of failing the caller's tick.
+    /// </summary>
+    TerrainFieldSample QuerySample(int x, int z)
+    {
+        try { return fields.SampleAt(x, z, WaterLevel); }
+        catch (AuthoritativeTerrainTileMissingException) { return terrain.SampleAt(x, z, WaterLevel); }
     }
 
     /// <summary>The same measurement for a loaded, non-empty column only.</summary>
@@ -339,7 +349,7 @@ public sealed partial class World : IBlockWorld
         return false;
     }
 
-    public BiomeType GetBiomeAt(int x, int z) => fields.SampleAt(x, z, WaterLevel).Biome;
+    public BiomeType GetBiomeAt(int x, int z) => QuerySample(x, z).Biome;
 
     public bool IsMajorCavernAt(int x, int y, int z) => terrain.IsMajorCavernAt(x, y, z);
 
