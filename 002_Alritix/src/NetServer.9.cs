@@ -278,6 +278,8 @@ public partial class NetServer : IPluginNpcHost
         // Joined is set before any welcome frame goes out, so from here on this connection counts
         // in every check that reads Joined, including the online flag in admin state.
         c.Joined = true;
+        // The first player to join becomes admin (permissions.cfg says so).
+        if (!perms.AnyAdminExists()) perms.SetUserGroup(c.Name, Permissions.AdminGroup);
         // Admin access is looked up by display name, not uid, and is granted when either the
         // permissions node or the ban node is held.
         bool adminAccess = perms.Has(c.Name, "permissions") || perms.Has(c.Name, "ban");
@@ -588,7 +590,7 @@ public partial class NetServer : IPluginNpcHost
             var desiredOpen = !Blocks.IsDoorOpen(clickedBlock);
             void addHalf(int ax, int ay, int az, BlockType half, bool upper)
             {
-                changes.Add((ax, ay, az, Blocks.DoorWithOpen(half, action != DoorAction.Break && desiredOpen)));
+                changes.Add((ax, ay, az, Blocks.DoorWithOpen(world.GetBlock(ax, ay, az), action != DoorAction.Break && desiredOpen)));
             }
             addHalf(x, gateY, z, clickedBlock, false);
             addHalf(x, gateY + 1, z, clickedBlock, true);

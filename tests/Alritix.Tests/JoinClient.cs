@@ -47,9 +47,9 @@ sealed class JoinClient : IDisposable
     /// Connects and sends the hello with a fresh ticket. bindingForTicket may change the binding the
     /// ticket is issued for (to test a refused one); the certificate is pinned to the hash the server printed.
     /// </summary>
-    public JoinClient(ServerProcess server, ServerProcess accountService, string certificateHash, Func<string, string> bindingForTicket = null)
+    public JoinClient(ServerProcess server, ServerProcess accountService, string certificateHash, Func<string, string> bindingForTicket = null, string productUserId = null)
     {
-        ProductUserId = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        ProductUserId = productUserId ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
         tcp = new TcpClient("127.0.0.1", server.Port) { NoDelay = true };
         tcp.GetStream().Write(Net.Frame(w => w.Write(Net.Hello)));
         tls = new SslStream(tcp.GetStream(), false, (_, certificate, _, _) =>
@@ -70,6 +70,9 @@ sealed class JoinClient : IDisposable
     }
 
     public bool Closed { get; private set; }
+
+    /// <summary>Places (or breaks, with Air) a block as the client's Edit request does.</summary>
+    public void Edit(int x, int y, int z, BlockType type) => Send(Net.Edit, w => { w.Write(x); w.Write(y); w.Write(z); w.Write((ushort)type); });
 
     public void Send(byte type, Action<BinaryWriter> write = null)
     {
@@ -100,7 +103,7 @@ sealed class JoinClient : IDisposable
             }
     }
 
-    /// <summary>Waits for a server message (ServerMsg or ChatMsg text) containing the text.</summary>
+    /// <summary>Waits for a ServerMsg frame whose text contains the given text.</summary>
     public string WaitForMessage(string text, int seconds = 30)
     {
         string found = null;

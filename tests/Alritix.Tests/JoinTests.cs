@@ -17,6 +17,14 @@ public sealed class JoinedServer : IDisposable
 
     internal JoinClient Join(Func<string, string> bindingForTicket = null) => new(Server, AccountService, CertificateHash, bindingForTicket);
 
+    /// <summary>Joins a client and waits for its Welcome.</summary>
+    internal JoinClient Joined()
+    {
+        var client = Join();
+        Assert.NotNull(client.WaitForFrame(Net.Welcome));
+        return client;
+    }
+
     public void Dispose()
     {
         Server.Dispose();
@@ -38,6 +46,28 @@ public class JoinTests : IClassFixture<JoinedServer>
         Assert.True(PlayerResourceCodec.ReadInventory(client.WaitForFrame(Net.SetInventory)).Length >= 361);
         var chunk = ChunkNetworkCodec.ReadChunk(client.WaitForFrame(Net.AddChunk));
         Assert.Equal(((int)MathF.Floor(welcome.SpawnX / 16), (int)MathF.Floor(welcome.SpawnZ / 16)), (chunk.ChunkX, chunk.ChunkZ));
+        // The mob list a joined client receives reads with the library's codec.
+        Assert.NotNull(MobSnapshotCodec.ReadList(client.WaitForFrame(Net.MobList)));
+    }
+
+    [Fact]
+    public void ABlockPlacedByOneClientIsBroadcastToASecondJoinedClient()
+    {
+        using var placer = fixture.Joined();
+        using var watcher = fixture.Joined();
+        placer.Edit(3, 120, 3, BlockType.Stone);
+        var change = BlockChangeCodec.Read(watcher.WaitForFrame(Net.SetBlock, r => BlockChangeCodec.Read(r).Y == 120));
+        Assert.Equal((3, 120, 3, BlockType.Stone), (change.X, change.Y, change.Z, change.Type));
+    }
+
+    [Fact]
+    public void APlayerWithoutTheNodeIsRefusedAnAdminCommand()
+    {
+        // Whoever joined first is admin; the second of two is a plain player.
+        using var first = fixture.Joined();
+        using var player = fixture.Joined();
+        player.Send(Net.Command, w => w.Write("/gamemode creative"));
+        Assert.Equal("You don't have permission to use /gamemode.", player.WaitForMessage("permission"));
     }
 
     [Fact]
@@ -45,5 +75,39 @@ public class JoinTests : IClassFixture<JoinedServer>
     {
         using var client = fixture.Join(binding => binding[..64] + new string('0', 64));
         Assert.Null(client.WaitForFrame(Net.Welcome));
+    }
+}
+
+public class JoinPersistenceTests
+{
+    [Fact]
+    public void TheFirstPlayerIsAdminAndAPlacedBlockOutlastsAQuitAndANewStartInTheSameFolder()
+    {
+        using var accountService = JoinClient.StartAccountService();
+        string directory, productUserId;
+        using (var server = ServerProcess.StartServer(environment: JoinClient.ServerEnvironment(accountService)))
+        {
+            directory = server.Directory;
+            string hash = server.WaitFor("Server certificate SHA-256: ").Split(": ")[1].Trim();
+            server.WaitFor(@"server v1\.15\.0 on port ");
+            using var first = new JoinClient(server, accountService, hash);
+            productUserId = first.ProductUserId;
+            Assert.True(first.WaitForFrame(Net.AdminAccess).ReadBoolean());
+            first.WaitForFrame(Net.Welcome);
+            first.Edit(9, 100, 9, BlockType.Stone);
+            first.WaitForFrame(Net.SetBlock);
+            server.Type("quit");
+            Assert.Equal(0, server.WaitForExit());
+        }
+        using (var server = ServerProcess.StartServer(directory, JoinClient.ServerEnvironment(accountService)))
+        {
+            string hash = server.WaitFor("Server certificate SHA-256: ").Split(": ")[1].Trim();
+            server.WaitFor(@"server v1\.15\.0 on port ");
+            using var again = new JoinClient(server, accountService, hash, productUserId: productUserId);
+            var chunk = ChunkNetworkCodec.ReadChunk(again.WaitForFrame(Net.AddChunk, r => ChunkNetworkCodec.ReadChunk(r) is { ChunkX: 0, ChunkZ: 0 }));
+            Assert.Equal(BlockType.Stone, FluidState.BlockOf(chunk.Blocks[((100 - VoxelDimensions.MinY) * 16 + 9) * 16 + 9]));
+            using var second = new JoinClient(server, accountService, hash);
+            Assert.False(second.WaitForFrame(Net.AdminAccess).ReadBoolean());
+        }
     }
 }
