@@ -179,7 +179,7 @@ public partial class NetServer : IPluginNpcHost {
         LoadWorld();
         world.ChestRemoved += OnShopChestRemoved; world.BedRemoved += OnRespawnBedRemoved;
         ConfigureWorldweaverPreload(); worldId = LoadOrCreateWorldId();
-        // Settlements are generated only for Perlin survival worlds that are not plugin worlds.
+        // Settlements are generated only for classic survival worlds that are not plugin worlds.
         if (config.Role == ServerRole.Survival && !IsPersistentPluginWorld
             && config.Generator == TerrainGeneratorKind.Classic)
             settlements.AddRange(world.EnsureSettlements());
