@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using Alritix;
@@ -26,26 +23,14 @@ public class AuthClientTests
     [Fact]
     public async Task SignsInAgainstTheAccountServiceStandIn()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        string config = Path.Combine(Path.GetTempPath(), $"alritix-accounts-{port}.json");
-        File.WriteAllText(config, """
+        var stub = JoinClient.StartAccountService("""
             {"accounts": [{"username": "alice", "password": "alice-password", "name": "Alice"}],
              "microsoftAccount": "alice", "autoApproveDevice": true}
             """);
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false };
-        foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "AccountService.dll"), "--config", config, "--port", port.ToString() })
-            start.ArgumentList.Add(arg);
-        using var stub = Process.Start(start);
+        string url = JoinClient.Url(stub) + "/";
         try
         {
-            string url = $"http://127.0.0.1:{port}/";
-            AuthResult wrong = default;
-            for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until && !stub.HasExited; await Task.Delay(250))
-                if ((wrong = await AuthClient.LoginAsync(url, "alice", "not-her-password")).Outcome != AuthOutcome.Unreachable) break;
-            Assert.Equal(AuthOutcome.BadCredentials, wrong.Outcome);
+            Assert.Equal(AuthOutcome.BadCredentials, (await AuthClient.LoginAsync(url, "alice", "not-her-password")).Outcome);
 
             var password = await AuthClient.LoginAsync(url, "alice", "alice-password");
             Assert.Equal((AuthOutcome.Success, "alice", "Alice"), (password.Outcome, password.Tag, password.Name));
@@ -58,16 +43,12 @@ public class AuthClientTests
             var token = await AuthClient.LoginWithTokenAsync(url, microsoft.Token);
             Assert.Equal((AuthOutcome.Success, "alice", "Alice"), (token.Outcome, token.Tag, token.Name));
             Assert.Equal(AuthOutcome.BadCredentials, (await AuthClient.LoginWithTokenAsync(url, "forged")).Outcome);
-
-            stub.Kill();
-            stub.WaitForExit();
-            Assert.Equal(AuthOutcome.Unreachable, (await AuthClient.LoginAsync(url, "alice", "alice-password")).Outcome);
         }
         finally
         {
-            if (!stub.HasExited) stub.Kill(true);
-            File.Delete(config);
+            stub.Dispose();
         }
+        Assert.Equal(AuthOutcome.Unreachable, (await AuthClient.LoginAsync(url, "alice", "alice-password")).Outcome);
     }
 }
 

@@ -72,7 +72,7 @@ sealed class ServerProcess : IDisposable
 
     public void Dispose()
     {
-        if (!process.HasExited) process.Kill(true);
+        if (!process.HasExited) { process.Kill(true); process.WaitForExit(); }
         process.Dispose();
     }
 }
