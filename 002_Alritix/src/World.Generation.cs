@@ -70,6 +70,7 @@ public sealed partial class World
     {
         int baseX = chunk.ChunkX * 16, baseZ = chunk.ChunkZ * 16;
         var heights = new int[16, 16];
+        var biomes = new BiomeType[16, 16];
         var rock = UndergroundRock(baseX, baseZ);
         for (int lx = 0; lx < 16; lx++)
         for (int lz = 0; lz < 16; lz++)
@@ -78,6 +79,7 @@ public sealed partial class World
             TerrainFieldSample sample = fields.SampleAt(x, z, WaterLevel);
             int height = sample.SurfaceHeight;
             heights[lx, lz] = height;
+            biomes[lx, lz] = sample.Biome;
             bool wet = height < WaterLevel + 2;
             if (SolidFloor) chunk.SetLocal(lx, VoxelDimensions.MinY, lz, BlockType.Bedrock);
             int soil = SoilDepth(sample.Biome, height);
@@ -95,7 +97,7 @@ public sealed partial class World
         }
         for (int lx = 0; lx < 16; lx++)
         for (int lz = 0; lz < 16; lz++)
-            Decorate(chunk, lx, lz, heights[lx, lz]);
+            Decorate(chunk, lx, lz, heights[lx, lz], biomes[lx, lz]);
         AddUndergroundCache(chunk, heights);
     }
 
@@ -184,12 +186,11 @@ public sealed partial class World
     }
 
     /// <summary>Trees, flowers and mushrooms on dry grass; trees keep their canopy inside the chunk.</summary>
-    void Decorate(Chunk chunk, int lx, int lz, int height)
+    void Decorate(Chunk chunk, int lx, int lz, int height, BiomeType biome)
     {
         if (height < WaterLevel || chunk.GetLocal(lx, height, lz) != BlockType.Grass
             || chunk.GetLocal(lx, height + 1, lz) != BlockType.Air) return;
         int x = chunk.ChunkX * 16 + lx, z = chunk.ChunkZ * 16 + lz;
-        BiomeType biome = fields.SampleAt(x, z, WaterLevel).Biome;
         int treeSpacing = biome switch
         {
             BiomeType.Forest or BiomeType.DarkForest or BiomeType.BirchGrove or BiomeType.AutumnForest
