@@ -11,6 +11,10 @@ public sealed record PluginCommand(string Name, string Description, Action<Comma
     IReadOnlyList<string>? Aliases = null, string? Permission = null)
 {
     public IReadOnlyList<string> Aliases { get; init; } = Aliases ?? [];
+    /// <summary>
+    /// Without a usage text, /help lists the command under its name.
+    /// </summary>
+    public string Usage { get; init; } = string.IsNullOrEmpty(Usage) ? "/" + Name : Usage;
 }
 
 public sealed class CommandContext(PluginPlayer player, IReadOnlyList<string> arguments, string rawInput, Action<string> reply)

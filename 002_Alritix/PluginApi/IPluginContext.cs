@@ -94,5 +94,8 @@ public interface IPluginClientMods
 {
     int GamePort { get; }
     IDisposable RegisterClientMod(PluginClientMod mod);
+    /// <summary>
+    /// The id is the player's uid; a name reaches no one and returns false.
+    /// </summary>
     bool SendModMessage(string id, string channel, byte[] payload);
 }

@@ -339,7 +339,7 @@ public partial class NetServer : IPluginNpcHost
             if (impulse.LengthSquared() > 0.001f)
                 Send(t, Net.Frame(w => { w.Write((byte)(blast ? Net.MobBlast : Net.MobThrow)); w.Write(impulse.X); w.Write(impulse.Y); w.Write(impulse.Z); }));
             if (amount > 0)
-                Hurt(t, amount, blast ? "a Spore Prowler blast" : "a mob");
+                Hurt(t, amount, blast ? "a Spore Prowler blast" : "a mob", mobAttack: true);
         }
         TickMountainEagles(dt, targets);
         // Breath restores use the same target indexes. An index outside this tick's list is

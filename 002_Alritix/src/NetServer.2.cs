@@ -435,7 +435,7 @@ public partial class NetServer : IPluginNpcHost {
             try { tc = listener.AcceptTcpClient(); } catch { break; }
             // Turns off Nagle's algorithm, so small frames are sent without delay.
             tc.NoDelay = true;
-            int cid = Interlocked.Increment(ref nextConnId) - 1;
+            int cid = Interlocked.Increment(ref nextConnId);
             Conn c = new Conn { ConnId = cid, Tcp = tc, Stream = tc.GetStream() };
             conns[cid] = c;
             new Thread(() => ReadLoop(c)) { IsBackground = true }.Start();

@@ -111,3 +111,22 @@ public class JoinPersistenceTests
         }
     }
 }
+
+public class CombatTests
+{
+    [Fact]
+    public void AMobHitOnTheFirstPlayersArmourWearsIt()
+    {
+        using var accountService = JoinClient.StartAccountService();
+        using var server = ServerProcess.StartServer(environment: JoinClient.ServerEnvironment(accountService));
+        string hash = server.WaitFor("Server certificate SHA-256: ").Split(": ")[1].Trim();
+        server.WaitFor(@"server v1\.15\.0 on port ");
+        using var player = new JoinClient(server, accountService, hash);
+        player.WaitForFrame(Net.Welcome);
+        player.Send(Net.ArmorSync, w => PlayerResourceCodec.WriteArmor(w, [ItemType.IronHelmet, ItemType.IronChestplate, ItemType.IronLeggings, ItemType.IronBoots]));
+        player.Send(Net.Command, w => w.Write("/spawn zombie"));
+        player.WaitForMessage("Spawned");
+        // The join sends unworn armour; a hit sends wear.
+        Assert.NotNull(player.WaitForFrame(Net.ArmorWear, r => PlayerResourceCodec.ReadInventory(r).Any(wear => wear > 0)));
+    }
+}

@@ -39,6 +39,8 @@ public class PluginServerTests
         string name = Regex.Match(client.WaitForMessage("! Try /hello."), "Welcome, (.+)! Try /hello").Groups[1].Value;
         client.Send(Net.Command, w => w.Write("/hello"));
         Assert.Equal($"Hello, {name}! 1 player(s) online.", client.WaitForMessage("Hello, "));
+        client.Send(Net.Command, w => w.Write("/help"));
+        Assert.Equal("/hello  -  Says hello", client.WaitForMessage("Says hello"));
         client.Send(Net.Chat, w => w.Write("!shout quiet words"));
         client.WaitForFrame(Net.ChatMsg, r => r.ReadString() == name + ": QUIET WORDS");
 
