@@ -175,12 +175,12 @@ public sealed partial class World
             if (column.TryBlock(y, out ushort packed))
                 chunk.SetPackedLocal(lx, y, lz, packed);
         if (!NaturalLava.IsCaveSpring(x, z)) return;
-        // The spring pours from the roof of the highest cave under the surface.
+        // The spring is a still source in the roof of the highest cave under the surface; it
+        // pours once something next to it changes.
         for (int y = height - CaveSeal - 1; y > LavaLakeLevel; y--)
             if (chunk.GetLocal(lx, y, lz) == BlockType.Air && chunk.GetLocal(lx, y + 1, lz) != BlockType.Air)
             {
                 chunk.SetLocal(lx, y + 1, lz, BlockType.Lava);
-                chunk.SetPackedLocal(lx, y, lz, FluidState.Pack(BlockType.Lava, NaturalLava.Falling));
                 return;
             }
     }

@@ -126,6 +126,29 @@ public class WorldTests
     }
 
     [Fact]
+    public void AGeneratedCaveSpringStaysStillUntilSomethingNextToItChanges()
+    {
+        World world = NewWorld();
+        int x = 0, z = 0, roof = int.MinValue;
+        for (int i = 1; roof == int.MinValue; i++)
+        {
+            (x, z) = (i % 4096, i / 4096);
+            if (!NaturalLava.IsCaveSpring(x, z) || (x & 15) is 0 or 15) continue;
+            Chunk chunk = world.EnsureChunk(x >> 4, z >> 4);
+            for (int y = TopY(chunk, x & 15, z & 15) - 8; y > VoxelDimensions.MinY && roof == int.MinValue; y--)
+                if (chunk.GetLocal(x & 15, y, z & 15) == BlockType.Lava) roof = y;
+        }
+        // Generated chunks bring nothing that flows on its own.
+        Assert.Empty(world.TickFluids(1f));
+
+        world.ForceEdit(x + 1, roof, z, BlockType.Air);
+        var changes = new List<(int x, int y, int z, BlockType type)>();
+        for (int i = 0; i < 3; i++) changes.AddRange(world.TickFluids(1f));
+
+        Assert.Contains(changes, c => (c.x, c.z, c.type) == (x, z, BlockType.Lava) && c.y < roof);
+    }
+
+    [Fact]
     public void AChunkCopiedOutAndInstalledAgainKeepsItsBlocksAndOwnership()
     {
         World world = NewWorld();
