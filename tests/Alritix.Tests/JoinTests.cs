@@ -129,4 +129,25 @@ public class CombatTests
         // The join sends unworn armour; a hit sends wear.
         Assert.NotNull(player.WaitForFrame(Net.ArmorWear, r => PlayerResourceCodec.ReadInventory(r).Any(wear => wear > 0)));
     }
+
+    [Fact]
+    public void AMountainEagleWarnsTheFirstPlayerToConnect()
+    {
+        var profile = new TerrainProfile(1337);
+        (int x, int z) mountain = Enumerable.Range(0, 4000).Select(i => (x: i % 64 * 8 - 256, z: i / 64 * 8 - 256))
+            .Where(c => profile.SampleAt(c.x, c.z, World.WaterLevel) is var s && TerrainProfile.IsMountainBiome(s.Biome) && s.SurfaceHeight >= 90)
+            .MinBy(c => c.x * c.x + c.z * c.z);
+        using var accountService = JoinClient.StartAccountService();
+        using var server = ServerProcess.StartServer(environment: JoinClient.ServerEnvironment(accountService));
+        string hash = server.WaitFor("Server certificate SHA-256: ").Split(": ")[1].Trim();
+        server.WaitFor(@"server v1\.15\.0 on port ");
+        using var player = new JoinClient(server, accountService, hash);
+        player.WaitForFrame(Net.Welcome);
+        player.Send(Net.Command, w => w.Write($"/tp {mountain.x} {profile.SampleAt(mountain.x, mountain.z, World.WaterLevel).SurfaceHeight + 1} {mountain.z}"));
+        // The eagle patrols from a nest near the mountain; meeting it under its path is what a player does.
+        MobSnapshot eagle = default;
+        player.WaitForFrame(Net.MobList, r => (eagle = MobSnapshotCodec.ReadList(r).FirstOrDefault(m => m.Species == MobSpecies.MountainEagle)).Species == MobSpecies.MountainEagle);
+        player.Send(Net.Command, w => w.Write($"/tp {eagle.X:0} {eagle.Y - 20:0} {eagle.Z:0}"));
+        Assert.NotNull(player.WaitForFrame(Net.EagleWarning));
+    }
 }
