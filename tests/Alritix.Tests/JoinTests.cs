@@ -117,12 +117,9 @@ public class CombatTests
     [Fact]
     public void AMobHitOnTheFirstPlayersArmourWearsIt()
     {
-        using var accountService = JoinClient.StartAccountService();
-        using var server = ServerProcess.StartServer(environment: JoinClient.ServerEnvironment(accountService));
-        string hash = server.WaitFor("Server certificate SHA-256: ").Split(": ")[1].Trim();
-        server.WaitFor(@"server v1\.15\.0 on port ");
-        using var player = new JoinClient(server, accountService, hash);
-        player.WaitForFrame(Net.Welcome);
+        // A server of its own, so this player is the first to connect.
+        using var server = new JoinedServer();
+        using var player = server.Joined();
         player.Send(Net.ArmorSync, w => PlayerResourceCodec.WriteArmor(w, [ItemType.IronHelmet, ItemType.IronChestplate, ItemType.IronLeggings, ItemType.IronBoots]));
         player.Send(Net.Command, w => w.Write("/spawn zombie"));
         player.WaitForMessage("Spawned");
@@ -137,12 +134,9 @@ public class CombatTests
         (int x, int z) mountain = Enumerable.Range(0, 4000).Select(i => (x: i % 64 * 8 - 256, z: i / 64 * 8 - 256))
             .Where(c => profile.SampleAt(c.x, c.z, World.WaterLevel) is var s && TerrainProfile.IsMountainBiome(s.Biome) && s.SurfaceHeight >= 90)
             .MinBy(c => c.x * c.x + c.z * c.z);
-        using var accountService = JoinClient.StartAccountService();
-        using var server = ServerProcess.StartServer(environment: JoinClient.ServerEnvironment(accountService));
-        string hash = server.WaitFor("Server certificate SHA-256: ").Split(": ")[1].Trim();
-        server.WaitFor(@"server v1\.15\.0 on port ");
-        using var player = new JoinClient(server, accountService, hash);
-        player.WaitForFrame(Net.Welcome);
+        // A server of its own, so this player is the first to connect.
+        using var server = new JoinedServer();
+        using var player = server.Joined();
         player.Send(Net.Command, w => w.Write($"/tp {mountain.x} {profile.SampleAt(mountain.x, mountain.z, World.WaterLevel).SurfaceHeight + 1} {mountain.z}"));
         // The eagle patrols from a nest near the mountain; meeting it under its path is what a player does.
         MobSnapshot eagle = default;
