@@ -68,6 +68,7 @@ public sealed class AuthoritativeTerrainTileCache
         try { tile = Read(seed, tileX, tileZ, revision); return true; }
         catch (IOException) { return false; }
         catch (InvalidDataException) { return false; }
+        catch (UnauthorizedAccessException) { return false; }
     }
 
     /// <summary>
