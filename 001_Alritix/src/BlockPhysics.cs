@@ -25,7 +25,12 @@ public static class BlockPhysics
 
             // If clearing the old cell fails, the block stays where it is and nothing is recorded.
             if (!world.SetBlockRaw(worldX, y, worldZ, BlockType.Air)) continue;
-            world.SetBlockRaw(worldX, landY, worldZ, block);
+            if (!world.SetBlockRaw(worldX, landY, worldZ, block))
+            {
+                // Placement failed, so the block goes back to its old cell and nothing is recorded.
+                world.SetBlockRaw(worldX, y, worldZ, block);
+                continue;
+            }
             // Each move records the removal before the placement.
             changes.Add((worldX, y, worldZ, BlockType.Air));
             changes.Add((worldX, landY, worldZ, block));
