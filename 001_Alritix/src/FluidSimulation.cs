@@ -334,10 +334,12 @@ public sealed class FluidSimulation(IBlockWorld world, int fluidBudget = 192)
         if (current == other)
             return current == BlockType.Lava ? CoolLava(target, changes) :
                 Set(target, BlockType.Stone, null, changes); // Lava and Water meeting makes Stone.
-        // An existing flow is re-tagged only by a lower level, or for lava by a different source;
-        // a source or still fluid is never overwritten.
+        // An existing flow is re-tagged only by a lower level, or for lava by a different source
+        // when its recorded source no longer holds lava; a source or still fluid is never
+        // overwritten.
         if (current == fluid && flowing.TryGetValue(target, out FlowState existing) &&
-            (level < existing.Level || fluid == BlockType.Lava && !existing.Source.Equals(source)))
+            (level < existing.Level || fluid == BlockType.Lava && !existing.Source.Equals(source) &&
+             world.GetBlock(existing.Source.X, existing.Source.Y, existing.Source.Z) != fluid))
         {
             flowing[target] = new FlowState(level, source);
             if (world.SetFluidStateRaw(target.X, target.Y, target.Z, new FluidState(level, direction)))

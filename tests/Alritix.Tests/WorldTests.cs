@@ -149,6 +149,22 @@ public class WorldTests
     }
 
     [Fact]
+    public void TwoLavaFlowsThatMeetSettle()
+    {
+        World world = NewWorld();
+        world.EnsureChunk(0, 0);
+        for (int x = 0; x < 16; x++)
+        for (int z = 0; z < 16; z++)
+            world.SetBlockRaw(x, 199, z, BlockType.Stone);
+        world.ForceEdit(3, 200, 8, BlockType.Lava);
+        world.ForceEdit(10, 200, 8, BlockType.Lava);
+
+        for (int i = 0; i < 40; i++) world.TickFluids(1f);
+
+        Assert.Empty(world.TickFluids(1f));
+    }
+
+    [Fact]
     public void AChunkCopiedOutAndInstalledAgainKeepsItsBlocksAndOwnership()
     {
         World world = NewWorld();
