@@ -28,7 +28,7 @@ public static class GreenrowVillage
         // An east-west road with a gravel verge, crossed by a north-south road.
         for (int i = 0; i < 16; i++)
         {
-            set(x + i, ground, z + 7, BlockType.Gravel);
+            if (i != 8) set(x + i, ground, z + 7, BlockType.Gravel);
             set(x + i, ground, z + 8, BlockType.Road);
             set(x + 8, ground, z + i, BlockType.Road);
         }
