@@ -533,7 +533,8 @@ public sealed class LandmarkGenerator(
         var startZ = anchorZ + (first - 1) * dz;
         var endX = anchorX + (last + 1) * dx;
         var endZ = anchorZ + (last + 1) * dz;
-        if (!InsideChunk(startX, startZ) || !InsideChunk(endX, endZ))
+        if (!InsideChunk(startX, startZ) || !InsideChunk(endX, endZ)
+         || IsRiverWater(chunk, startX, startZ, waterLevel) || IsRiverWater(chunk, endX, endZ, waterLevel))
             return false;
 
         var startRise = TerrainSurface(chunk, startX, startZ) - waterLevel;
