@@ -595,10 +595,10 @@ public static class Mining
         {
             return 0.1f;
         }
-        // WoolWhite is checked before the general wool rule, so it takes 0.005 instead of 0.8.
+        // WoolWhite is checked before the general wool rule and takes the same 0.8.
         if (b == BlockType.WoolWhite)
         {
-            return 0.005f;
+            return 0.8f;
         }
         // Ids 84 through 87 take 1.0 here, ahead of the wool test below.
         if ((ushort)b >= 84 && (ushort)b <= 87)
