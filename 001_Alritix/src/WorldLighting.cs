@@ -51,8 +51,7 @@ public sealed class WorldLighting
     public byte GetSkyLight(int worldX, int y, int worldZ)
     {
         // Above the build height counts as open sky and below it as dark; an unloaded chunk also
-        // reports full sky light, so SeedBoundary queues edge cells beside unloaded columns at
-        // level 15.
+        // reports full sky light, though SeedBoundary skips edge cells beside unloaded columns.
         if (y > 319) return 15;
         if (y < -64) return 0;
         // Example: worldX = -1 gives chunkX = -1 and local x = -1 - (-16) = 15, so negative
@@ -107,6 +106,11 @@ public sealed class WorldLighting
 
         var queue = lightQueue;
         queue.Clear();
+        // The lowest open cell of each loaded column, and -65 for a column that is not loaded.
+        var depth = z1 - z0 + 1;
+        var openFloor = new int[(x1 - x0 + 1) * depth];
+        Array.Fill(openFloor, -65);
+        int OpenFloorAt(int x, int z) => x < x0 || x > x1 || z < z0 || z > z1 ? -65 : openFloor[(x - x0) * depth + z - z0];
         // Sky light enters from open sky: 15 in every column from the sky down to the first opaque block.
         for (var x = x0; x <= x1; x++)
         for (var z = z0; z <= z1; z++)
@@ -127,6 +131,18 @@ public sealed class WorldLighting
             }
             // Only the lowest open cell of the run is queued as the column's seed.
             queue.Enqueue(Pack(x, lowestOpen, z));
+            openFloor[(x - x0) * depth + z - z0] = lowestOpen;
+        }
+        // Open cells beside a neighbour column whose open run ends higher face an overhang, so
+        // they are queued too and light spreads in under it.
+        for (var x = x0; x <= x1; x++)
+        for (var z = z0; z <= z1; z++)
+        {
+            var lowestOpen = OpenFloorAt(x, z);
+            if (lowestOpen < -64) continue;
+            var overhang = Math.Max(Math.Max(OpenFloorAt(x - 1, z), OpenFloorAt(x + 1, z)),
+                Math.Max(OpenFloorAt(x, z - 1), OpenFloorAt(x, z + 1)));
+            for (var y = lowestOpen + 1; y < overhang; y++) queue.Enqueue(Pack(x, y, z));
         }
         // Boundary seeds join the column seeds in one flood, so the brighter source wins at each
         // cell.
@@ -204,7 +220,9 @@ public sealed class WorldLighting
         }
     }
 
-    private byte BoundaryLight(int x, int y, int z, bool sky) => sky ? GetSkyLight(x, y, z) : GetBlockLight(x, y, z);
+    private byte BoundaryLight(int x, int y, int z, bool sky) => getChunk(FloorDiv(x, 16), FloorDiv(z, 16)) is null
+        ? (byte)0
+        : sky ? GetSkyLight(x, y, z) : GetBlockLight(x, y, z);
 
     private void Flood(Queue<int> queue, bool sky)
     {

@@ -165,6 +165,23 @@ public class WorldTests
     }
 
     [Fact]
+    public void SkyLightReachesUnderAnOverhangButNotFromAnUnloadedNeighbour()
+    {
+        World world = NewWorld();
+        Chunk chunk = world.EnsureChunk(0, 0);
+        for (int x = 4; x <= 8; x++)
+        for (int z = 4; z <= 8; z++)
+            world.SetBlockRaw(x, 250, z, BlockType.Stone);
+        int cave = TopY(chunk, 0, 5) - 20;
+        world.SetBlockRaw(0, cave, 5, BlockType.Air);
+
+        world.RelightRegion(0, 15, 0, 15);
+
+        Assert.Equal(14, world.GetSkyLight(4, 249, 6));
+        Assert.Equal(0, world.GetSkyLight(0, cave, 5));
+    }
+
+    [Fact]
     public void AChunkCopiedOutAndInstalledAgainKeepsItsBlocksAndOwnership()
     {
         World world = NewWorld();
