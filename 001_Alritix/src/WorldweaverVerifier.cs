@@ -88,7 +88,7 @@ public static class WorldweaverTileVerifier
             info = new WorldweaverTileEnvelopeInfo(schema, seed, tileX, tileZ, width, height, revision, digest);
             return true;
         }
-        catch (Exception exception) when (exception is IOException or InvalidDataException or OverflowException or CryptographicException)
+        catch (Exception exception) when (exception is IOException or InvalidDataException or OverflowException or CryptographicException or FormatException)
         {
             error = exception.Message;
             return false;
