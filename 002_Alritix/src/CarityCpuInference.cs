@@ -77,7 +77,16 @@ internal static class CarityCpuInference
                 if (weights is null || !string.Equals(loadedPath, modelPath, StringComparison.OrdinalIgnoreCase))
                 {
                     weights?.Dispose();
-                    weights = LLamaWeights.LoadFromFile(parameters);
+                    weights = null;
+                    loadedPath = null;
+                    try
+                    {
+                        weights = LLamaWeights.LoadFromFile(parameters);
+                    }
+                    catch (Exception)
+                    {
+                        return null;
+                    }
                     loadedPath = modelPath;
                 }
 
