@@ -129,7 +129,7 @@ public partial class MobManager
             if (time >= m.WanderUntil || !canDraw)
             {
                 m.Drawing = false;
-                m.WanderUntil = 0;
+                m.WanderUntil = time + 0.8;
                 m.WanderDir = new Vector3(
                     (float)Math.Sin(m.Yaw), 0.8f, (float)Math.Cos(m.Yaw));
             }
