@@ -100,6 +100,7 @@ public partial class MobManager
         // The Manhattan cell distance plus one bounds the walk, so float drift cannot make it loop
         // past the goal.
         int steps = Math.Abs(gx - x) + Math.Abs(gy - y) + Math.Abs(gz - z) + 1;
+        if (x == gx && y == gy && z == gz) return false;
         for (int i = 0; i < steps; i++)
         {
             // Advances the axis whose face is nearest; on ties X is stepped before Y, and Y before
@@ -193,8 +194,8 @@ public partial class MobManager
         int id = nextId++;
         int hp = HealthFor(species);
         mobs[id] = new Mob { Id = id, Pos = pos, Yaw = yaw, Species = species, Held = held, Health = hp, MaxHealth = hp, IsNpc = true };
-        // npcCount rises here and falls only in RemoveNpc, keeping it equal to the number of IsNpc
-        // entries added this way.
+        // npcCount rises here and falls in RemoveNpc or when a settler dies of damage, keeping it
+        // equal to the number of IsNpc entries added this way.
         npcCount++;
         return id;
     }
@@ -318,6 +319,7 @@ public partial class MobManager
                 // A dead mob leaves at once, skipping the flee, upset and knockback reactions
                 // below.
                 mobs.Remove(id);
+                if (m.IsNpc) npcCount--;
                 return true;
             }
             if (m.Species == MobSpecies.Cat)

@@ -49,6 +49,17 @@ public class MobManagerTests
     }
 
     [Fact]
+    public void ASettlerThatDiesOfTheEnvironmentIsNoLongerCounted()
+    {
+        var mobs = new MobManager(3);
+        int settler = mobs.SpawnNpc(new Vector3(0.5f, GrassY + 1, 0.5f), MobSpecies.Golem, 0f, ItemType.None);
+
+        Assert.False(mobs.Damage(settler, 1000));
+        Assert.True(mobs.Damage(settler, 1000, Vector3.Zero, environmental: true));
+        Assert.Equal(0, mobs.NpcCount);
+    }
+
+    [Fact]
     public void CastleGuardsStandAtTheirPostsAndComeBackAfterDeath()
     {
         var world = new World(7, chunkRadius: 1) { SolidFloor = true };
