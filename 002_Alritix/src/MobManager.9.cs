@@ -373,7 +373,11 @@ public partial class MobManager
                 ClearBlockedDirection(rook);
             }
             else if (BlockedDirectionReadyToReplan(rook, dir, time))
-                rook.HerdLeaderId = 0;    // walled off — drop this one and find another
+            {
+                // walled off — drop this one and find another
+                DropPile? other = FindRookTargetPile(looseDrops, rook.Pos, pile.Id);
+                rook.HerdLeaderId = other != null ? other.Id : 0;
+            }
             if (dir.X * dir.X + dir.Z * dir.Z > 0.001f)
                 rook.Yaw = MathF.Atan2(dir.X, dir.Z);
         }
@@ -388,8 +392,8 @@ public partial class MobManager
         return null;
     }
 
-    // The nearest loose pile the rook would actually carry something off.
-    static DropPile? FindRookTargetPile(IList<DropPile> piles, Vector3 from)
+    // The nearest loose pile the rook would actually carry something off, other than skipId.
+    static DropPile? FindRookTargetPile(IList<DropPile> piles, Vector3 from, int skipId = 0)
     {
         // 196 is 14 squared, so only piles strictly within 14 blocks are considered. Piles holding
         // nothing from BestRookItem's list are skipped.
@@ -398,7 +402,7 @@ public partial class MobManager
         for (int i = 0; i < piles.Count; i++)
         {
             DropPile pile = piles[i];
-            if (BestRookItem(pile) == ItemType.None) continue;
+            if (pile.Id == skipId || BestRookItem(pile) == ItemType.None) continue;
             float dist = (pile.Pos - from).LengthSquared();
             if (dist >= best) continue;
             best = dist; found = pile;
