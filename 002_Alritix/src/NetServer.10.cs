@@ -442,7 +442,7 @@ namespace Alritix
                 }
             }
             // Removing a chest or dismantling a Cargo Cart spills its stored contents.
-            if ((cur == BlockType.Chest && type == BlockType.Air) ||
+            if ((cur == BlockType.Chest && type != cur) ||
                 (cur == BlockType.CargoCart && type != cur))
                 DropChestContents(new Vector3i(x, y, z));
             // ClearSign keeps the text when the new block is also a sign. A newly placed sign
@@ -717,6 +717,8 @@ namespace Alritix
 
             // Form the neighbour chunk
             EnsureChunkLoaded(ncx, ncz);
+            if (world.TryGetOwner(ncx, ncz, out _))
+                return;
             world.SetOwner(ncx, ncz, c.OwnerId);
             StartBorderContract(c, ncx, ncz);
             c.NextFormTime = totalSeconds + config.ChunkFormDelaySeconds;
