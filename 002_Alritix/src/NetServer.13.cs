@@ -279,6 +279,11 @@ public partial class NetServer : IPluginNpcHost
         if (snapshot is null) throw new ArgumentNullException(nameof(snapshot));
         var region = snapshot.Region.Normalize();
         if (region.Volume > 1_000_000) throw new ArgumentOutOfRangeException(nameof(snapshot), "Region snapshots are limited to 1,000,000 blocks.");
+        // Every entry is checked before any cell is written, so a short snapshot or an ID that
+        // isn't a defined BlockType raises InvalidDataException and leaves the world untouched.
+        if (snapshot.Blocks.Length < region.Volume) throw new InvalidDataException("Snapshot has fewer block entries than its region.");
+        foreach (var id in snapshot.Blocks.AsSpan(0, (int)region.Volume))
+            if (!Enum.IsDefined(typeof(BlockType), (BlockType)id)) throw new InvalidDataException($"Snapshot contains invalid block ID {id}.");
         // The list collects only cells whose block actually changed, so clients are sent the real
         // differences.
         var changed = new List<(int X, int Y, int Z, BlockType Type)>((int)region.Volume);
@@ -287,10 +292,7 @@ public partial class NetServer : IPluginNpcHost
         for (int y = region.Min.Y; y <= region.Max.Y; y++)
         for (int z = region.Min.Z; z <= region.Max.Z; z++)
         {
-            // Each stored ID is checked as it is read. Any value that isn't a defined BlockType
-            // raises InvalidDataException.
             var type = (BlockType)snapshot.Blocks[index++];
-            if (!Enum.IsDefined(typeof(BlockType), type)) throw new InvalidDataException($"Snapshot contains invalid block ID {(ushort)type}.");
             if (world.SetBlockRaw(x, y, z, type)) changed.Add((x, y, z, type));
         }
         // Lighting is recomputed once over the region's x/z extent after all raw writes, rather
