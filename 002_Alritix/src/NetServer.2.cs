@@ -546,7 +546,8 @@ public partial class NetServer : IPluginNpcHost {
     /// Stamps each line with the UTC time in round-trip ISO 8601 form.
     /// </summary>
     void QueuePerformanceLog(string message) {
-        performanceLog.TryAdd($"{DateTimeOffset.UtcNow:O} {message}");
+        try { performanceLog.TryAdd($"{DateTimeOffset.UtcNow:O} {message}"); }
+        catch (InvalidOperationException) { }
     }
     /// <summary>
     /// Keeps writing after running clears until the queue is empty. The 200 ms take timeout lets it
