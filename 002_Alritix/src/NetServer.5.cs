@@ -310,8 +310,10 @@ public partial class NetServer : IPluginNpcHost
         // Facing is the horizontal unit vector from yaw; pitch is ignored, so targets are judged
         // only by horizontal direction.
         Vector3 look = new((float)Math.Sin(c.Yaw), 0f, (float)Math.Cos(c.Yaw));
+        var struck = new HashSet<int>();
         foreach (int id in mobIds)
         {
+            if (!struck.Add(id)) continue;
             if (!mobs.Mobs.TryGetValue(id, out Mob mob)) continue;
             Vector3 to = mob.Pos - c.Pos;
             if (to.Length() > reach) continue;
@@ -594,8 +596,8 @@ public partial class NetServer : IPluginNpcHost
         c.Inventory[(int)ItemType.Arrow]--;
         c.NextAttackTime = totalSeconds + 0.8; // bow can't be spammed
         SendInventory(c);
-        // A near-zero direction cannot be normalized, so no arrow spawns.
-        if (dir.LengthSquared() < 1e-6f) return;
+        // A near-zero or non-finite direction cannot be normalized, so no arrow spawns.
+        if (dir.LengthSquared() < 1e-6f || !float.IsFinite(dir.LengthSquared())) return;
         // The shot is only audible when the direction is finite.
         bool originNearby = float.IsFinite(dir.LengthSquared());
         dir = Vector3.Normalize(dir);
@@ -753,6 +755,7 @@ public partial class NetServer : IPluginNpcHost
         float bestDist = reach;
         foreach (Mob mob in mobs.Mobs.Values)
         {
+            if (mob.Health <= 0) continue;
             MobManager.TargetDimensions(mob.Species, out float halfW, out float height);
             // The box stands on the mob's position, extending half-width in X and Z and height
             // upward.
