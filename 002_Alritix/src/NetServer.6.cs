@@ -243,7 +243,7 @@ public partial class NetServer : IPluginNpcHost
             }
             else { rcx = c.HomeCX; rcz = c.HomeCZ; }
             EnsureChunkLoaded(rcx, rcz);
-            if (remote)
+            if (remote && !world.TryGetOwner(rcx, rcz, out _))
             {
                 world.SetOwner(rcx, rcz, c.OwnerId);
                 BroadcastOwner(rcx, rcz, c.OwnerId, false);
@@ -701,7 +701,7 @@ public partial class NetServer : IPluginNpcHost
                     if (c.Idn is not null) c.Idn.Hunger = c.Hunger;
                     SendHunger(c);
                 }
-                else { Hurt(c, 1, "hunger"); return; }
+                else { Hurt(c, 1, "hunger", ignoreArmor: true); return; }
             }
         }
 
