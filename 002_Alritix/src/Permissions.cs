@@ -232,8 +232,8 @@ public class Permissions
         }
         // HashSet.Add returns false when plotme.use is already present, so this marks a change
         // only for group sets that lacked it.
-        if (groups[DefaultGroup].Add("plotme.use")) created = true;
-        if (groups["moderator"].Add("plotme.use")) created = true;
+        if (migrated && groups[DefaultGroup].Add("plotme.use")) created = true;
+        if (migrated && groups["moderator"].Add("plotme.use")) created = true;
         if (created || migrated) Save(); // group set changed - persist it
     }
 
