@@ -138,6 +138,7 @@ public class Player
         }
         else
         {
+            LastFallImpact = 0f;
             // Jumping needs OnGround from the previous frame's MoveY contact.
             if (jump && OnGround)
                 Velocity.Y = JumpSpeed;
