@@ -817,6 +817,13 @@ sealed class PluginManager:IDisposable
         // Lookup matches any registered name or alias without case; false means no plugin owns the
         // name, leaving it to the caller.
         if (!commands.TryGetValue(name, out var registration)) return false;
+        // A command that declares a permission runs only for players that hold it.
+        var permission = registration.Command.Permission ?? "";
+        if (permission.Length > 0 && !hasPermission(player.Id, permission))
+        {
+            reply("You don't have permission to use /" + name + ".");
+            return true;
+        }
         // A command's exception is logged in full to the console while the player gets only a
         // generic reply; the call still returns true as handled.
         try { registration.Command.Execute(new CommandContext(player, arguments, raw, reply)); }

@@ -12,6 +12,7 @@ public sealed class EchoPlugin : GamePlugin
     public override void OnEnable()
     {
         Server.RegisterCommand(new("echo", "Repeats the words", c => c.Reply(string.Join(' ', c.Arguments)), Aliases: [" /Parrot"]));
+        Server.RegisterCommand(new("mute", "Stops the echo", c => c.Reply("muted"), Permission: "echo.mute"));
         Server.RegisterListener<ChatEventArgs>(e => e.Cancelled = e.Message.Contains("spam"));
     }
 }
@@ -43,7 +44,7 @@ public class PluginManagerTests
         Directory.CreateDirectory(Path.Combine(root, "Echo"));
         File.WriteAllText(Path.Combine(root, "Echo", "plugin.yml"),
             "name: Echo\nversion: 1.0\n" + (manifest.Contains("main:") ? "" : "main: " + typeof(EchoPlugin).Assembly.Location + "\n") + manifest);
-        var manager = new PluginManager(root, root, "survival", "", () => [], null, null, null, null, null, null, null, null,
+        var manager = new PluginManager(root, root, "survival", "", () => [], null, null, (player, node) => false, null, null, null, null, null,
             null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null, new NoNpcs());
         manager.LoadAll();
@@ -64,6 +65,7 @@ public class PluginManagerTests
         Assert.Equal("hi there", Run(manager, "echo hi there"));
         Assert.Equal("again", Run(manager, "PARROT again"));
         Assert.Equal("echo", Assert.Single(manager.GetHelpCommands("Ann")).Name);
+        Assert.Equal("You don't have permission to use /mute.", Run(manager, "mute"));
     }
 
     [Theory]
