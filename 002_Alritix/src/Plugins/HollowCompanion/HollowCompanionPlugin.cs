@@ -226,10 +226,10 @@ public sealed class HollowCompanionPlugin : GamePlugin
             answer ??= Fallback(question);
             answer = StripFaceTag(answer, out var moodHint);
             var mood = moodHint ?? PickMood(question, answer);
-            memory.Add(new("assistant", answer));
-            TrimMemory();
             Server.RunTask(() =>
             {
+                memory.Add(new("assistant", answer));
+                TrimMemory();
                 phase = mood;
                 ApplyAppearance();
                 Server.SendMessage(player.Id, $"[{Label}] {answer}");
@@ -538,6 +538,7 @@ public sealed class HollowCompanionPlugin : GamePlugin
 
     private void Toggle(CommandContext command)
     {
+        if (!CanUse(command.Player, "worldedit", out var permissionResult)) { command.Reply(permissionResult); return; }
         var feature = command.Arguments.Skip(1).FirstOrDefault()?.ToLowerInvariant() ?? "";
         var enabled = command.Arguments.Skip(2).FirstOrDefault()?.ToLowerInvariant() is "on" or "true" or "yes";
         switch (feature)
@@ -633,7 +634,8 @@ public sealed class HollowCompanionPlugin : GamePlugin
                 if (!CanUse(player, "worldedit", out var permissionResult)) Server.SendMessage(player.Id, "[Carity] " + permissionResult);
                 else
                 {
-                    var changed = Server.SetBlock(wantedPosition.X, wantedPosition.Y, wantedPosition.Z, blockId);
+                    var changed = (config.AllowDestruction || Server.GetBlock(wantedPosition.X, wantedPosition.Y, wantedPosition.Z) == 0)
+                        && Server.SetBlock(wantedPosition.X, wantedPosition.Y, wantedPosition.Z, blockId);
                     Server.SendMessage(player.Id, "[Carity] " + (changed ? $"Set ({wantedPosition.X}, {wantedPosition.Y}, {wantedPosition.Z}) to {blockName}." : "I could not place that block there."));
                 }
                 return true;
@@ -661,7 +663,9 @@ public sealed class HollowCompanionPlugin : GamePlugin
         if (command.Arguments.Count >= 5 && int.TryParse(command.Arguments[2], out var x) && int.TryParse(command.Arguments[3], out var y) && int.TryParse(command.Arguments[4], out var z))
             position = new BlockPosition(x, y, z);
         else position = PositionInFrontOf(command.Player);
-        command.Reply(Server.SetBlock(position.X, position.Y, position.Z, blockId) ? $"Carity set ({position.X}, {position.Y}, {position.Z}) to {name}." : "Carity could not place that block there.");
+        var changed = (config.AllowDestruction || Server.GetBlock(position.X, position.Y, position.Z) == 0)
+            && Server.SetBlock(position.X, position.Y, position.Z, blockId);
+        command.Reply(changed ? $"Carity set ({position.X}, {position.Y}, {position.Z}) to {name}." : "Carity could not place that block there.");
     }
 
     private void Summon(CommandContext command)
