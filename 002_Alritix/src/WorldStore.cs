@@ -559,6 +559,13 @@ public static class WorldStore
             // moved.
             writer.Dispose();
             File.Move(tmp, destination, overwrite: true);
+            // The imported file replaces the whole world, so an older chunk folder for this id
+            // is removed and cannot be layered over it on load.
+            lock (IncrementalIoLock)
+            {
+                string chunksDir = IncrementalDir(tag, worldId);
+                if (Directory.Exists(chunksDir)) Directory.Delete(chunksDir, true);
+            }
         }
         catch
         {

@@ -40,6 +40,10 @@ public class LocalWorldTests
 
         string map = Path.Combine(TestGameData.Home, "export", "map.sav");
         WorldStore.ExportServerSave("clientlib", "alpha", map);
+        // An older chunk folder of the same world gives way to the import.
+        var older = SmallWorld();
+        older.SetBlockRaw(33, 70, -11, BlockType.Air);
+        WorldStore.SaveIncremental("clientlib", "beta", WorldStore.Capture(older));
         WorldStore.ImportServerSave(map, "clientlib", "beta");
         var imported = new World(0, persistent: true, templatePath: null, seed: 5);
         var importedChests = new Dictionary<Vector3i, int[]>();
