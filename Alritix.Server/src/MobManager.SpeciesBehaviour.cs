@@ -118,7 +118,7 @@ public partial class MobManager
             // restarts from circling rather than resuming a lunge.
             m.Drawing = false;
             m.Lunging = false;
-            DeepmawPatrol_(world, m, dt, time);
+            WanderDeepmaw(world, m, dt, time);
             return;
         }
         Vector3 aim = targets[nearest] + new Vector3(0f, 0.9f, 0f);
@@ -189,7 +189,7 @@ public partial class MobManager
     /// Open-water wandering. A new heading is chosen when its timer runs out or when the stored
     /// direction is effectively zero. A zero direction would make SwimStep fail on every tick.
     /// </summary>
-    private void DeepmawPatrol_(World world, Mob m, float dt, double time)
+    private void WanderDeepmaw(World world, Mob m, float dt, double time)
     {
         if (time >= m.WanderUntil || m.WanderDir.LengthSquared() < 0.001f)
         {
@@ -201,7 +201,7 @@ public partial class MobManager
         }
         // When a step fails, the mob turns around for one second. It does so at once if no blocked
         // state was recorded, or after the direction has stayed blocked for 2 seconds.
-        if (!SwimStep(world, m, m.WanderDir, 1.8f, dt, time) && (!m.DirectionBlocked || time - m.DirectionBlockedSince >= 2.0))
+        if (!SwimStep(world, m, m.WanderDir, DeepmawPatrol, dt, time) && (!m.DirectionBlocked || time - m.DirectionBlockedSince >= 2.0))
         {
             m.WanderDir = -m.WanderDir;
             m.WanderUntil = time + 1.0;
