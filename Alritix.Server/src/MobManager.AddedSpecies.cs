@@ -21,9 +21,9 @@ public partial class MobManager
     void TickThreshhare(World world, Mob hare, float dt, double time,
                         IReadOnlyList<Vector3> targets)
     {
-        if (TryFindNearestSpecies(hare.Pos, MobSpecies.Cat, 9f, out Mob catPred))
+        if (TryFindNearestSpecies(hare.Pos, MobSpecies.Cat, ThreshhareCatSense, out Mob catPred))
         {
-            FleeFrom(world, hare, catPred.Pos, dt, time, 3.8f);
+            FleeFrom(world, hare, catPred.Pos, dt, time, ThreshhareSpeed);
             return;
         }
         if (time < hare.UpsetUntil) { FleeAfterHit(world, hare, dt, time); return; }
@@ -35,7 +35,7 @@ public partial class MobManager
             // a bite; once that passes, the food is dropped where the hare stands.
             if (time >= hare.AlertUntil) { ReleaseCarriedLoot(hare); return; }
             int hareTarget = NearestTarget(hare.Pos, targets, 9f, out _);
-            if (hareTarget >= 0) FleeFrom(world, hare, targets[hareTarget], dt, time, 3.8f);
+            if (hareTarget >= 0) FleeFrom(world, hare, targets[hareTarget], dt, time, ThreshhareSpeed);
             else WanderFast(world, hare, dt, time, 2.4699998f);
             return;
         }
@@ -44,7 +44,7 @@ public partial class MobManager
         // targeted until the hare arrives, where TryEatCrop fails and the target is cleared.
         if (time >= hare.NextLightScan)
         {
-            hare.NextLightScan = time + 1.0;
+            hare.NextLightScan = time + ThreshhareScanInterval;
             // LatchAmbushDamage is used here as the search radius in blocks.
             hare.HasLightTarget = TryFindNearestMatureCrop(world, hare.Pos, LatchAmbushDamage, out hare.LightTarget);
         }
@@ -63,7 +63,7 @@ public partial class MobManager
                 // AttackUntil marks a short eating window, and AlertUntil starts the 18 second
                 // carry timer that the carrying branch above checks.
                 hare.AttackUntil = time + BeeStingStagger;
-                hare.AlertUntil = time + 18.0;
+                hare.AlertUntil = time + ThreshhareCarrySeconds;
             }
             // The target is cleared whether or not the bite worked, and the next scan waits
             // BroodbloomWindup, so a failed bite does not retry every tick.
@@ -76,7 +76,7 @@ public partial class MobManager
             // Yaw follows the Atan2(x, z) convention used throughout: yaw 0 faces +Z, and an
             // offset of (1, 0, 0) gives π/2.
             hare.Yaw = MathF.Atan2(offset.X, offset.Z);
-            TryMoveToward(world, hare, Vector3.Normalize(offset), hare.LightTarget, dt, time, 3.8f);
+            TryMoveToward(world, hare, Vector3.Normalize(offset), hare.LightTarget, dt, time, ThreshhareSpeed);
         }
         SettleOnFloor(world, hare);
     }
@@ -137,14 +137,14 @@ public partial class MobManager
                 // is zero.
                 Vector3 knock = offset.LengthSquared() > 0.001f
                     ? Vector3.Normalize(offset) * LatchSleepRange : Vector3.Zero;
-                hits.Add((target, 8, false, knock, false));
+                hits.Add((target, BramblehartDamage, false, knock, false));
             }
             return;
         }
-        else if (distance <= 2.6f && time >= hart.NextAttack)
+        else if (distance <= BramblehartSlamRange && time >= hart.NextAttack)
         {
             hart.Drawing = true;
-            hart.DrawUntil = time + 0.9;
+            hart.DrawUntil = time + BramblehartSlamWindup;
             return;
         }
         else
@@ -184,7 +184,7 @@ public partial class MobManager
                 // so the upward lift is never scaled by the normalization.
                 if (direction.LengthSquared() > 0.001f) direction = Vector3.Normalize(direction) * BellwetherSense;
                 direction.Y = 2.5f;
-                hits.Add((hit, 7, false, direction, false));
+                hits.Add((hit, RimehornDamage, false, direction, false));
                 StopRimehornCharge(horn, time, false);
                 return;
             }
@@ -272,7 +272,7 @@ public partial class MobManager
         horn.LungeVel = Vector3.Zero;
         horn.AttackUntil = time + 0.45;
         horn.NextAttack = time + (stunned ? DeepmawChargeCooldown : DeepmawChargeTimeout);
-        if (stunned) horn.UpsetUntil = time + 1.35;
+        if (stunned) horn.UpsetUntil = time + RimehornStunSeconds;
     }
 
     /// <summary>
@@ -332,7 +332,7 @@ public partial class MobManager
         // A rescan happens only when no remembered pile is found and the throttle allows it.
         if (pile == null && time >= rook.NextLightScan)
         {
-            rook.NextLightScan = time + 1.1;
+            rook.NextLightScan = time + RookScanInterval;
             pile = FindRookTargetPile(looseDrops, rook.Pos);
             rook.HerdLeaderId = pile != null ? pile.Id : 0;
         }
@@ -586,7 +586,7 @@ public partial class MobManager
         if (Vector3.DistanceSquared(playerPos, nose.Pos) > Aggro) return false;
         // Ore is searched within 12 of the seamnose, not of the player; if none is found, nothing
         // changes.
-        if (!TryFindNearestOre(world, nose.Pos, 12f, out Vector3 found, out oreTier)) return false;
+        if (!TryFindNearestOre(world, nose.Pos, SeamnoseOreSense, out Vector3 found, out oreTier)) return false;
         nose.LightTarget = found;
         nose.HasLightTarget = true;
         nose.LanternCharge = oreTier;
@@ -657,7 +657,7 @@ public partial class MobManager
         switch (m.Species)
         {
             case MobSpecies.DuneSifter:
-                if (m.Dormant) { m.Dormant = false; m.Drawing = false; m.AlertUntil = lastTickTime + 2.4; m.NextAttack = lastTickTime + 2.4; }
+                if (m.Dormant) { m.Dormant = false; m.Drawing = false; m.AlertUntil = lastTickTime + DuneSifterExposedSeconds; m.NextAttack = lastTickTime + 2.4; }
                 break;
             case MobSpecies.Deepmaw:
                 if (m.Charging) { m.Charging = false; m.Drawing = false; m.StrikeAt = 0; m.NextAttack = lastTickTime + 2.0; }

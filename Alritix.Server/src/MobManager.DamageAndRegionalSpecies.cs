@@ -151,7 +151,7 @@ public partial class MobManager
             if (!HasOpenSky(world, x, y, z)) { mob.Burning = false; continue; }
             // The ten-second timer starts on the first exposed call; shade clears Burning, so
             // stepping back into the sun restarts the full ten seconds.
-            if (!mob.Burning) { mob.Burning = true; mob.BurnUntil = time + 10D; }
+            if (!mob.Burning) { mob.Burning = true; mob.BurnUntil = time + BurnSeconds; }
             // Example: first exposed at time 100 gives BurnUntil 110, and the mob is removed on
             // the first call at or after 110 while still exposed.
             if (time >= mob.BurnUntil) dead.Add(mob.Id);
@@ -344,7 +344,7 @@ public partial class MobManager
                     m.WanderDir = new Vector3(-(float)Math.Sin(m.Yaw), 0f, -(float)Math.Cos(m.Yaw));
                 // Fleeing and wandering both last 1.6 seconds, and any detour is dropped so the
                 // flee direction takes over.
-                m.UpsetUntil = lastTickTime + 1.6;
+                m.UpsetUntil = lastTickTime + AnimalFleeSeconds;
                 m.WanderUntil = m.UpsetUntil;
                 m.DetourUntil = 0D;
             }
@@ -353,7 +353,7 @@ public partial class MobManager
             // Knockback is flattened to horizontal at speed 10; a blow with no horizontal
             // direction leaves KnockVel unchanged.
             knockDir.Y = 0f;
-            if (knockDir.LengthSquared() > 1e-6f) { knockDir = Vector3.Normalize(knockDir); m.KnockVel = knockDir * 10f; }
+            if (knockDir.LengthSquared() > 1e-6f) { knockDir = Vector3.Normalize(knockDir); m.KnockVel = knockDir * KnockbackSpeed; }
         }
         // False also covers unknown ids, detonated mobs and blows a settler or sentry ignores.
         return false;
@@ -490,8 +490,8 @@ public partial class MobManager
         // gets the cave path only.
         if (near.Y <= referenceSurface - 6f)
         {
-            float minDistance = preferredDirection.HasValue ? 30f : 14f;
-            float maxDistance = preferredDirection.HasValue ? PlayerRegionalSpawnMaxDistance : 30f;
+            float minDistance = preferredDirection.HasValue ? PlayerRegionalSpawnMinDistance : RegionalSpawnMinDistance;
+            float maxDistance = preferredDirection.HasValue ? PlayerRegionalSpawnMaxDistance : RegionalSpawnMaxDistance;
             float distance = minDistance + (float)rng.NextDouble() * (maxDistance - minDistance);
             PickSpawnColumn(near, distance, out int x, out int z);
             // All three attempts search the single chunk chosen here; the out arguments overwrite
@@ -598,8 +598,8 @@ public partial class MobManager
         for (int attempt = 0; attempt < 72; attempt++)
         {
             // with a preferred direction the spawn ring lies farther out.
-            float minDistance = preferredDirection.HasValue ? 30f : 14f;
-            float maxDistance = preferredDirection.HasValue ? PlayerRegionalSpawnMaxDistance : 30f;
+            float minDistance = preferredDirection.HasValue ? PlayerRegionalSpawnMinDistance : RegionalSpawnMinDistance;
+            float maxDistance = preferredDirection.HasValue ? PlayerRegionalSpawnMaxDistance : RegionalSpawnMaxDistance;
             float distance = minDistance + (float)rng.NextDouble() * (maxDistance - minDistance);
             PickSpawnColumn(near, distance, out int x, out int z);
             // y is the spawn height, so the ground block is the one at y - 1.
@@ -676,7 +676,7 @@ public partial class MobManager
                                 List<(int mobId, int dmg, bool knock, Vector3 dir, bool blast)> hits)
     {
         // Only targets within 23 blocks are sensed.
-        int ti = NearestTarget(m.Pos, targets, 23f, out float dist);
+        int ti = NearestTarget(m.Pos, targets, DuneSifterSense, out float dist);
         if (ti < 0)
         {
             // Losing every target cancels a draw and pushes the next attack at least half a second
@@ -698,7 +698,7 @@ public partial class MobManager
                 if (time < m.DrawUntil) return;
                 // Erupting surfaces it, starts 2.4 s of alert, 0.55 s of attack pose and a 4 s
                 // cooldown.
-                m.Drawing = false; m.Dormant = false; m.AlertUntil = time + 2.4;
+                m.Drawing = false; m.Dormant = false; m.AlertUntil = time + DuneSifterExposedSeconds;
                 m.AttackUntil = time + 0.55; m.NextAttack = time + 4.0;
                 // The distance is measured again because the target may have moved during the
                 // draw.
@@ -711,7 +711,7 @@ public partial class MobManager
                     Vector3 impulse = target - m.Pos; impulse.Y = 0f;
                     if (impulse.LengthSquared() > 0.001f) impulse = Vector3.Normalize(impulse) * 8f;
                     impulse.Y = 8.5f;
-                    hits.Add((ti, 8, false, impulse, false));
+                    hits.Add((ti, DuneSifterDamage, false, impulse, false));
                 }
                 return;
             }
@@ -756,14 +756,14 @@ public partial class MobManager
             if (time < bell.StrikeAt) return;
             bell.Charging = false; bell.Drawing = false; bell.AttackUntil = time + 0.6; bell.NextAttack = time + BellwetherCooldown;
             // Allies within 11 blocks are affected, compared as squared distances.
-            float radiusSq = 11f * 11f;
+            float radiusSq = BellwetherPulseRadius * BellwetherPulseRadius;
             foreach (Mob ally in mobs.Values)
             {
                 // Settlers, passive kinds and the Bellwether itself are skipped; every other mob
                 // in range gains 9 health up to its maximum and stays alert at least 5 s.
                 if (ally == bell || ally.IsNpc || IsPassive(ally.Species)) continue;
                 if ((ally.Pos - bell.Pos).LengthSquared() > radiusSq) continue;
-                ally.Health = Math.Min(ally.MaxHealth, ally.Health + 9);
+                ally.Health = Math.Min(ally.MaxHealth, ally.Health + BellwetherHealing);
                 ally.AlertUntil = Math.Max(ally.AlertUntil, time + 5.0);
                 if (ally.Species == MobSpecies.Latch && ally.Dormant) WakeLatch(ally, time);
             }
@@ -773,7 +773,7 @@ public partial class MobManager
         FaceTarget(bell, targets[ti]);
         if (time >= bell.NextAttack && dist <= BellwetherSense)
         {
-            bell.Charging = true; bell.Drawing = true; bell.StrikeAt = time + 1.35; bell.DrawUntil = bell.StrikeAt;
+            bell.Charging = true; bell.Drawing = true; bell.StrikeAt = time + BellwetherWindup; bell.DrawUntil = bell.StrikeAt;
             return;
         }
         Vector3 delta = targets[ti] - bell.Pos; delta.Y = 0f;

@@ -574,7 +574,7 @@ public partial class MobManager
             Id = nextArrowId,
             Pos = origin,
             Vel = aim * 17f,
-            DieAt = time + 3.0,
+            DieAt = time + ArrowMaxLife,
         };
         nextArrowId++;
     }
@@ -769,7 +769,7 @@ public partial class MobManager
         }
         // For the same heading, replanning is allowed once two seconds have passed since the
         // record began.
-        return time - mob.DirectionBlockedSince >= 2.0;
+        return time - mob.DirectionBlockedSince >= BlockedDirectionRetrySeconds;
     }
 
     private static void StartBlockedDirection(Mob mob, Vector3 direction, double time)

@@ -31,7 +31,7 @@ namespace Alritix
                 // HostileRoom 2 yields a Latch. Rolls from 0.28 to 0.44 give a Lantern, and the
                 // remaining 56% split evenly among Snuffer, Latch and WoodSentry.
                 double roll = rng.NextDouble();
-                if (roll < 0.16 && HostileRoom >= 3) { SpawnCinderHoundPackAt(pos); return; }
+                if (roll < 0.16 && HostileRoom >= CinderHoundPackSize) { SpawnCinderHoundPackAt(pos); return; }
                 if (roll < 0.28) { SpawnLatchAt(pos); return; }
                 if (roll < 0.44) { SpawnSpeciesAt(pos, MobSpecies.Lantern); return; }
                 var species = rng.Next(3) switch { 0 => MobSpecies.Snuffer, 1 => MobSpecies.Latch, _ => MobSpecies.WoodSentry };

@@ -51,8 +51,8 @@ public partial class MobManager
     {
         // Only whether preferredDirection is null matters here. Without it the spawn ring is 14 to
         // 30 blocks; with it the ring is 30 to PlayerRegionalSpawnMaxDistance.
-        float minDistance = preferredDirection is null ? 14f : 30f;
-        float maxDistance = preferredDirection is null ? 30f : PlayerRegionalSpawnMaxDistance;
+        float minDistance = preferredDirection is null ? SecondWaveSpawnMinDistance : PlayerRegionalSpawnMinDistance;
+        float maxDistance = preferredDirection is null ? SecondWaveSpawnMaxDistance : PlayerRegionalSpawnMaxDistance;
         // Uniform pick inside the ring. For example, with no direction and NextDouble returning
         // 0.5, the distance is 14 + 0.5 * 16 = 22.
         float distance = minDistance + (float)rng.NextDouble() * (maxDistance - minDistance);
@@ -141,7 +141,7 @@ public partial class MobManager
             if (time < sunscale.StrikeAt) return;
             // The clamp keeps the level between 1 and 5. For example, LanternCharge 3 gives level
             // 3 and a range of DuneSifterPrimeRange + 3 * DeepmawCircleTighten.
-            int level = Math.Clamp((int)sunscale.LanternCharge, 1, 5);
+            int level = Math.Clamp((int)sunscale.LanternCharge, 1, SunscaleMaxCharge);
             float range = DuneSifterPrimeRange + level * DeepmawCircleTighten;
             // The burst hits every target in range with a clear attack path, not just one, and
             // deals 2 damage to each.
@@ -155,7 +155,7 @@ public partial class MobManager
                 away.Y = 0;
                 if (away.LengthSquared() > 0.001f) away = Vector3.Normalize(away) * (9f + level * QuillWalkSpeed);
                 away.Y = BruteKnockbackMul + level * 0.35f;
-                hits.Add((i, 2, false, away, false));
+                hits.Add((i, SunscaleFlashDamage, false, away, false));
             }
             // The burst spends all stored charge, so the Sunscale must collect sunlight again
             // before another hit can set off a burst.
@@ -170,9 +170,9 @@ public partial class MobManager
         // Charge grows by at most one per 4-second scan, up to 5. Full charge therefore needs at
         // least 20 seconds of clear daylight (0.65 or more) with sky light of 13 or more at the
         // cell just above its head.
-        if (sunscale.LanternCharge < 5 && time >= sunscale.NextLightScan)
+        if (sunscale.LanternCharge < SunscaleMaxCharge && time >= sunscale.NextLightScan)
         {
-            sunscale.NextLightScan = time + 4.0;
+            sunscale.NextLightScan = time + SunscaleChargeInterval;
             int sx = (int)MathF.Floor(sunscale.Pos.X), sy = (int)MathF.Floor(sunscale.Pos.Y + 1.1f), sz = (int)MathF.Floor(sunscale.Pos.Z);
             if (world.Daylight >= 0.65f && world.Weather.Kind == WeatherKind.Clear && world.GetSkyLight(sx, sy, sz) >= 13)
                 sunscale.LanternCharge++;
@@ -207,7 +207,7 @@ public partial class MobManager
         if (!kilnback.HasLightTarget) { kilnback.Charging = false; kilnback.Drawing = false; kilnback.StrikeAt = 0; Wander(world, kilnback, dt, time); return; }
         // The timer starts only on the first tick with lava, so later ticks do not push StrikeAt
         // further out.
-        if (!kilnback.Charging) { kilnback.Charging = true; kilnback.Drawing = true; kilnback.StrikeAt = time + 6; }
+        if (!kilnback.Charging) { kilnback.Charging = true; kilnback.Drawing = true; kilnback.StrikeAt = time + KilnbackSmeltSeconds; }
         if (time >= kilnback.StrikeAt) { kilnback.LanternCharge = 2; kilnback.Charging = false; kilnback.Drawing = false; kilnback.AttackUntil = time + 0.6; }
         // While smelting the Kilnback does not wander; it only stays settled on the floor.
         SettleOnFloor(world, kilnback);
@@ -236,7 +236,7 @@ public partial class MobManager
             if (hit >= 0)
             {
                 var impulse = dir * 7f; impulse.Y = SnufferEatRange;
-                hits.Add((hit, 7, false, impulse, false));
+                hits.Add((hit, EchojawDamage, false, impulse, false));
                 echojaw.AttackUntil = time + 0.4;
                 SecondWaveStopLunge(echojaw, time, CinderHoundChargeCooldown);
             }
@@ -258,7 +258,7 @@ public partial class MobManager
         // The Echojaw senses only movement. It alerts on the nearest target within 22 only when
         // that target moved at least the square root of EchojawMotionThresholdSq between two
         // samples.
-        int leaderIndex = NearestTarget(echojaw.Pos, targets, 22f, out _);
+        int leaderIndex = NearestTarget(echojaw.Pos, targets, EchojawSense, out _);
         if (leaderIndex >= 0)
         {
             // A different nearest index restarts sampling from the new position without raising an
@@ -275,7 +275,7 @@ public partial class MobManager
                 echojaw.TreatTarget = targets[leaderIndex]; echojaw.NextLightScan = time + EchojawSampleInterval;
                 // An alert lasts 1.25 s and fixes LightTarget at the position seen at that sample;
                 // a still target lets the alert run out.
-                if (movement.LengthSquared() >= EchojawMotionThresholdSq) { echojaw.LightTarget = targets[leaderIndex]; echojaw.HasLightTarget = true; echojaw.AlertUntil = time + 1.25; }
+                if (movement.LengthSquared() >= EchojawMotionThresholdSq) { echojaw.LightTarget = targets[leaderIndex]; echojaw.HasLightTarget = true; echojaw.AlertUntil = time + EchojawMotionMemory; }
             }
         }
         else echojaw.HerdLeaderId = 0;
@@ -306,7 +306,7 @@ public partial class MobManager
                 // A hit deals 6 damage with the knock flag set, a horizontal push of 10 away from
                 // the Cairnhand, and a vertical part of BruteKnockbackMul.
                 var impulse = targets[index] - cairnhand.Pos; impulse.Y = 0; if (impulse.LengthSquared() > 0.001f) impulse = Vector3.Normalize(impulse) * 10f; impulse.Y = BruteKnockbackMul;
-                hits.Add((index, 6, true, impulse, false));
+                hits.Add((index, CairnhandRockDamage, true, impulse, false));
             }
             // The held rock is cleared and the 2.8 s cooldown starts whether the throw hit or
             // missed.
@@ -327,7 +327,7 @@ public partial class MobManager
             // The shown held item is chosen between two values depending on whether the ammo block
             // is Magneteer.
             cairnhand.Held = rockType == BlockType.Cobblestone ? (ItemType)70 : (ItemType)3;
-            cairnhand.Drawing = true; cairnhand.DrawUntil = time + 1.1; cairnhand.StrikeTarget = targets[target];
+            cairnhand.Drawing = true; cairnhand.DrawUntil = time + CairnhandWindup; cairnhand.StrikeTarget = targets[target];
             return;
         }
         var toward = targets[target] - cairnhand.Pos; toward.Y = 0;
@@ -364,11 +364,11 @@ public partial class MobManager
             graft.Yaw = host.Yaw;
             if (time >= graft.NextAttack)
             {
-                graft.NextAttack = time + 2.0;
+                graft.NextAttack = time + MiregraftDrainInterval;
                 // Drains 2 health every 2 s but never brings the host below 1. For example, a host
                 // at 2 goes to 1, the drain is 1 and the graft heals 1; a host at 1 gives a drain
                 // of 0, with no heal and no attack animation.
-                int before = host.Health; host.Health = Math.Max(1, host.Health - 2);
+                int before = host.Health; host.Health = Math.Max(1, host.Health - MiregraftDrain);
                 int drained = before - host.Health;
                 if (drained > 0)
                 {
@@ -384,12 +384,12 @@ public partial class MobManager
         // Within the window set by a mushroom hand-off, it runs around fast instead of looking for
         // a new host.
         if (time < graft.TreatInterestUntil) { WanderFast(world, graft, dt, time, RimehornApproachSpeed); return; }
-        var host2 = SecondWaveNearestLivestock(graft.Pos, 14f);
+        var host2 = SecondWaveNearestLivestock(graft.Pos, MiregraftLivestockSense);
         if (host2 == null) { Wander(world, graft, dt, time); return; }
         var toward = host2.Pos - graft.Pos; toward.Y = 0;
         // It latches when the horizontal distance is 1.05 or less, snapping straight onto the host
         // and starting the 2-second drain timer.
-        if (toward.Length() <= 1.05f) { graft.HerdLeaderId = host2.Id; graft.Charging = true; graft.NextAttack = time + 2.0; graft.Pos = host2.Pos + new Vector3(0, 0.95f, 0); return; }
+        if (toward.Length() <= 1.05f) { graft.HerdLeaderId = host2.Id; graft.Charging = true; graft.NextAttack = time + MiregraftDrainInterval; graft.Pos = host2.Pos + new Vector3(0, 0.95f, 0); return; }
         else if (toward.LengthSquared() > 0.001f) { FaceTarget(graft, host2.Pos); TryMoveToward(world, graft, Vector3.Normalize(toward), host2.Pos, dt, time, 2.75f); }
         SettleOnFloor(world, graft);
     }
@@ -399,7 +399,7 @@ public partial class MobManager
         // Charge is gained only at the water surface: one per AirloomSurfaceChargeInterval, up to
         // 5. Below the surface it swims straight up at 1.9.
         bool atSurface = SecondWaveAtWaterSurface(world, airloom.Pos);
-        if (airloom.LanternCharge < 5)
+        if (airloom.LanternCharge < AirloomMaxCharge)
         {
             if (atSurface)
             {
@@ -423,7 +423,7 @@ public partial class MobManager
             {
                 if (distance <= 3.1f && time >= airloom.NextAttack)
                 {
-                    airloomBreaths.Enqueue((target, 6f)); airloom.LanternCharge--; airloom.NextAttack = time + 4.0; airloom.AttackUntil = time + 0.55; airloom.Drawing = false;
+                    airloomBreaths.Enqueue((target, AirloomBreathAmount)); airloom.LanternCharge--; airloom.NextAttack = time + AirloomTransferCooldown; airloom.AttackUntil = time + 0.55; airloom.Drawing = false;
                 }
                 else
                 {
@@ -437,7 +437,7 @@ public partial class MobManager
         }
         // A partly charged Airloom resting at the surface stays there through KeepAtWaterSurface
         // and does not swim.
-        if (!atSurface || airloom.LanternCharge >= 5) Swim(world, airloom, dt, time, targets);
+        if (!atSurface || airloom.LanternCharge >= AirloomMaxCharge) Swim(world, airloom, dt, time, targets);
     }
 
     private void TickFrostlace(World world, Mob frostlace, float dt, double time)
@@ -482,19 +482,19 @@ public partial class MobManager
                 // Each hit deals 1 damage. The push has a horizontal length of
                 // SnufferLightSenseRange plus 3 upward.
                 away = Vector3.Normalize(away) * SnufferLightSenseRange; away.Y = 3f;
-                hits.Add((i, 1, false, away, false));
+                hits.Add((i, HushowlDamage, false, away, false));
             }
-            owl.Charging = false; owl.Drawing = false; owl.AttackUntil = time + 0.5; owl.NextAttack = time + 4.2;
+            owl.Charging = false; owl.Drawing = false; owl.AttackUntil = time + 0.5; owl.NextAttack = time + HushowlCooldown;
             return;
         }
-        int target = NearestTarget(owl.Pos, targets, 23f, out float dist);
+        int target = NearestTarget(owl.Pos, targets, HushowlSense, out float dist);
         if (target < 0) { SecondWaveSurfaceAirWander(world, owl, dt, time, 3.8f); return; }
         var toward = targets[target];
         // It starts a 0.9 s windup when the nearest target within 23 is also within 17, off
         // cooldown, and not blocked.
         if (dist <= 17f && time >= owl.NextAttack && !Blocked(world, owl.Pos + new Vector3(0, 0.8f, 0), toward + new Vector3(0, 0.9f, 0)))
         {
-            owl.Charging = true; owl.Drawing = true; owl.StrikeAt = time + 0.9; owl.StrikeTarget = toward; FaceTarget(owl, toward);
+            owl.Charging = true; owl.Drawing = true; owl.StrikeAt = time + HushowlWindup; owl.StrikeTarget = toward; FaceTarget(owl, toward);
             return;
         }
         // Flight aims at a point 4 above the target. Nearer than 7 it reverses with a small lift;
@@ -518,12 +518,12 @@ public partial class MobManager
             if (time < brood.StrikeAt) return;
             // A finished windup queues two hatchlings, one on each side, and sets a 10-second
             // cooldown.
-            brood.Charging = false; brood.Drawing = false; brood.AttackUntil = time + 0.75; brood.NextAttack = time + 10.0;
+            brood.Charging = false; brood.Drawing = false; brood.AttackUntil = time + 0.75; brood.NextAttack = time + BroodbloomCooldown;
             SecondWaveQueueHatchling(world, brood, -1f);
             SecondWaveQueueHatchling(world, brood, 1f);
             return;
         }
-        int target = NearestTarget(brood.Pos, targets, 22f, out float distance);
+        int target = NearestTarget(brood.Pos, targets, BroodbloomSense, out float distance);
         if (target < 0) { Wander(world, brood, dt, time); return; }
         var creature = targets[target]; FaceTarget(brood, creature);
         bool clear = HasClearAttackPath(world, brood.Pos, creature);
@@ -542,7 +542,7 @@ public partial class MobManager
         if (distance <= DraybeastWalkSpeed && clear && time >= brood.NextAttack)
         {
             brood.NextAttack = time + 1.3; brood.AttackUntil = time + 0.4;
-            hits.Add((target, 4, false, Vector3.Zero, false));
+            hits.Add((target, BroodbloomMeleeDamage, false, Vector3.Zero, false));
         }
     }
 
@@ -557,7 +557,7 @@ public partial class MobManager
             case MobSpecies.Sunscale:
                 // A hit on a charged Sunscale sets off its burst 0.8 s later, centred on itself. A
                 // mob with no charge, or one already charging, is unaffected.
-                if (mob.LanternCharge > 0 && !mob.Charging) { mob.Charging = true; mob.Drawing = true; mob.Alarmed = true; mob.StrikeAt = lastTickTime + 0.8; mob.StrikeTarget = mob.Pos; }
+                if (mob.LanternCharge > 0 && !mob.Charging) { mob.Charging = true; mob.Drawing = true; mob.Alarmed = true; mob.StrikeAt = lastTickTime + SunscaleFlashWindup; mob.StrikeTarget = mob.Pos; }
                 break;
             case MobSpecies.Miregraft:
                 SecondWaveDetachMiregraft(mob, lastTickTime);

@@ -104,7 +104,7 @@ public partial class MobManager
         cells.Sort((a, b) => a.distance.CompareTo(b.distance));
         foreach (var cell in cells)
         {
-            if (changes.Count >= 6) break;
+            if (changes.Count >= FrostlaceFreezeLimit) break;
             // When a write fails the cell is skipped without using a slot, so farther cells can
             // fill it. A preview has no writes, so it always lists the first six cells.
             if (applyChanges && !world.SetBlockRaw(cell.x, cell.y, cell.z,
@@ -151,7 +151,7 @@ public partial class MobManager
         {
             // At most eight crops advance, nearest first. As with freezing, a failed write frees
             // its slot for the next candidate.
-            if (changes.Count >= 8) break;
+            if (changes.Count >= TillermothGrowthLimit) break;
             if (applyChanges && !world.SetBlockRaw(candidate.x, candidate.y, candidate.z,
                 candidate.next)) continue;
             changes.Add((candidate.x, candidate.y, candidate.z, candidate.next));
@@ -243,7 +243,7 @@ public partial class MobManager
             cz = (int)MathF.Floor(from.Z);
         // Horizontally the scan reaches 5 cells, but vertically only 3. Candidates must also be
         // within 5 blocks, measured from block centres.
-        const float radius = 5f;
+        const float radius = CairnhandAmmoSense;
         float bestSq = radius * radius;
         ammo = BlockType.Air;
         int n = (int)MathF.Ceiling(radius);

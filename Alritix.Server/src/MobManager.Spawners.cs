@@ -338,10 +338,10 @@ public partial class MobManager
 		// The first hound's id becomes the pack leader, and the leader records itself as its own
 		// HerdLeaderId.
 		int leader = 0;
-		for (int index = 0; index < 3; index++)
+		for (int index = 0; index < CinderHoundPackSize; index++)
 		{
 			// Three hounds sit 120 degrees apart on a circle of radius SnufferEatRange around pos.
-			double angle = Math.PI * 2 * index / 3;
+			double angle = Math.PI * 2 * index / CinderHoundPackSize;
 			var offset = new Vector3((float)Math.Cos(angle) * SnufferEatRange, 0, (float)Math.Sin(angle) * SnufferEatRange);
 			int id = SpawnTracked(pos + offset, MobSpecies.CinderHound, HealthFor(MobSpecies.CinderHound), true);
 			if (index == 0) leader = id;
@@ -399,7 +399,7 @@ public partial class MobManager
 			bee.UpsetUntil = 0; bee.Drawing = false; bee.WanderUntil = 0;
 			// First stings are spread by Id % 6; Id 13 gives 1, so it waits 0.5 seconds plus one
 			// BeeStingStagger.
-			bee.NextAttack = Math.Max(bee.NextAttack, time + 0.5 + (bee.Id % 6) * BeeStingStagger);
+			bee.NextAttack = Math.Max(bee.NextAttack, time + BeeFirstStingDelay + (bee.Id % 6) * BeeStingStagger);
 			alarmed++;
 		}
 		return alarmed;
@@ -448,7 +448,7 @@ public partial class MobManager
 		int capacity = MaxNaturalMobs - NaturalCount;
 		// School size is capped at 6 and by every remaining cap; with room for only 4 more natural
 		// mobs it is 4, and below 3 no school spawns.
-		int size = Math.Min(6, Math.Min(animalCap, Math.Min(passiveCap, capacity)));
+		int size = Math.Min(GlimmerSchoolSize, Math.Min(animalCap, Math.Min(passiveCap, capacity)));
 		if (size < 3) return false;
 		int existing = 0; foreach (var m in mobs.Values) if (m.Species == MobSpecies.Glimmer) existing++;
 		// Species cap of 18 Glimmers, checked before the school is placed.
@@ -478,7 +478,7 @@ public partial class MobManager
 	{
 		// Starts 9 below 63, at y 54, and scans down to -62 so the cell below stays at -63 or
 		// higher.
-		int top = Math.Min(63, 319 - 1) - 9;
+		int top = Math.Min(63, 319 - 1) - GlimmerMinDepth;
 		for (int y = top; y >= -62; y--)
 		{
 			// Needs water above and below too, so the school sits fully submerged.
@@ -624,6 +624,6 @@ public partial class MobManager
 		if (!mobs.TryGetValue(id, out var mob) || mob.Species != MobSpecies.Draybeast) return;
 		// Following lasts 3 seconds from time, so leading needs repeated calls to keep the animal
 		// moving.
-		mob.FollowTarget = target; mob.FollowUntil = time + 3;
+		mob.FollowTarget = target; mob.FollowUntil = time + DraybeastLeadSeconds;
 	}
 }

@@ -71,7 +71,7 @@ public partial class MobManager
                 knockback.Y = 0f;
                 if (knockback.LengthSquared() > 0.001f)
                     knockback = Vector3.Normalize(knockback) * 10f;
-                hits.Add((nearest, 8, false, knockback, false));
+                hits.Add((nearest, AshwingDamage, false, knockback, false));
                 m.Lunging = false;
                 m.NextAttack = time + 3.2;
                 m.AttackUntil = time + 0.4;
@@ -100,7 +100,7 @@ public partial class MobManager
         IReadOnlyList<Vector3> targets, List<(int Index, int Damage, bool Mining, Vector3 Knockback, bool FromLight)> hits)
     {
         int nearest = -1;
-        float nearestDist = 26f;
+        float nearestDist = DeepmawAggro;
         for (int i = 0; i < targets.Count; i++)
         {
             if (!IsWaterCell(world, targets[i] + new Vector3(0f, 0.9f, 0f)))
@@ -131,13 +131,13 @@ public partial class MobManager
             {
                 Vector3 knockback = aim - m.Pos;
                 if (knockback.LengthSquared() > 0.001f)
-                    knockback = Vector3.Normalize(knockback) * 12f;
-                hits.Add((nearest, 9, false, knockback, false));
+                    knockback = Vector3.Normalize(knockback) * DeepmawShove;
+                hits.Add((nearest, DeepmawDamage, false, knockback, false));
                 m.Lunging = false;
                 m.AttackUntil = time + 0.45;
                 m.NextAttack = time + 4.6;
             }
-            else if (time >= m.DrawUntil + DeepmawChargeTimeout || !SwimStep(world, m, m.LungeVel, 14f, dt, time, false))
+            else if (time >= m.DrawUntil + DeepmawChargeTimeout || !SwimStep(world, m, m.LungeVel, DeepmawChargeSpeed, dt, time, false))
             {
                 m.Lunging = false;
                 m.NextAttack = time + 4.6;
@@ -176,12 +176,12 @@ public partial class MobManager
         // The vertical part follows the height difference, scaled by 0.8 and clamped to ±1. A
         // target 3 units above gives +1.
         circleDir.Y = Math.Clamp((aim.Y - m.Pos.Y) * 0.8f, -1f, 1f);
-        SwimStep(world, m, circleDir, 3.4f, dt, time);
+        SwimStep(world, m, circleDir, DeepmawCruise, dt, time);
         FaceAlong(m, circleDir);
-        if (time >= m.NextAttack && nearestDist <= 12f)
+        if (time >= m.NextAttack && nearestDist <= DeepmawStrikeRange)
         {
             m.Drawing = true;
-            m.DrawUntil = time + 0.7;
+            m.DrawUntil = time + DeepmawWindup;
         }
     }
 
@@ -201,7 +201,7 @@ public partial class MobManager
         }
         // When a step fails, the mob turns around for one second. It does so at once if no blocked
         // state was recorded, or after the direction has stayed blocked for 2 seconds.
-        if (!SwimStep(world, m, m.WanderDir, DeepmawPatrol, dt, time) && (!m.DirectionBlocked || time - m.DirectionBlockedSince >= 2.0))
+        if (!SwimStep(world, m, m.WanderDir, DeepmawPatrol, dt, time) && (!m.DirectionBlocked || time - m.DirectionBlockedSince >= BlockedDirectionRetrySeconds))
         {
             m.WanderDir = -m.WanderDir;
             m.WanderUntil = time + 1.0;
@@ -285,7 +285,7 @@ public partial class MobManager
             floor--;
             depth++;
         }
-        if (depth < 6)
+        if (depth < DeepmawSpawnDepth)
             return false;
         // The feet are placed a quarter of the depth above the floor. Water from 63 down to 50
         // ends with floor 49 and depth 14, giving feetY 49+1+3 = 53 and a spawn height of 53.5.
@@ -345,7 +345,7 @@ public partial class MobManager
     {
         m.Drawing = false;
         m.Detonated = true;
-        m.AttackUntil = time + 0.45;
+        m.AttackUntil = time + SporeBlastVisualSeconds;
         m.DespawnAt = m.AttackUntil;
         Vector3 center = m.Pos + new Vector3(0f, 0.75f, 0f);
         explosions.Add(center);
@@ -356,12 +356,12 @@ public partial class MobManager
             float d = delta.Length();
             // A target is hit only if its body point is within 6.5 units of the blast centre,
             // which sits 0.75 above the mob, and nothing blocks the line between them.
-            if (d > 6.5f || Blocked(world, center, aim))
+            if (d > SporeBlastRadius || Blocked(world, center, aim))
                 continue;
-            float falloff = 1f - d / 6.5f;
+            float falloff = 1f - d / SporeBlastRadius;
             // Damage falls off linearly, with a minimum of 4. At 3.25 units the falloff is 0.5,
             // giving round(11) = 11. At 6 units the computed 2 is raised to 4.
-            int damage = Math.Max(4, (int)Math.Round(22f * falloff));
+            int damage = Math.Max(4, (int)Math.Round(SporeBlastMaxDamage * falloff));
             Vector3 away = delta;
             away.Y = 0f;
             if (away.LengthSquared() > 1e-6f)
@@ -383,7 +383,7 @@ public partial class MobManager
                 other.Species is MobSpecies.Wispling or MobSpecies.SporeProwler)
                 continue;
             Vector3 aim = other.Pos + new Vector3(0f, 0.75f, 0f);
-            if (Vector3.Distance(aim, center) <= 6.5f && !Blocked(world, center, aim))
+            if (Vector3.Distance(aim, center) <= SporeBlastRadius && !Blocked(world, center, aim))
                 blastVictims.Add(other.Id);
         }
         if (allowMobBlockBreak)
@@ -399,7 +399,7 @@ public partial class MobManager
     {
         var salvage = new MobExplosionSalvage { Pos = center };
         var drops = new List<ItemType>();
-        const float radius = 4.25f;
+        const float radius = SporeBlockBlastRadius;
         // ceil(4.25) = 5, so a cube of ±5 blocks is scanned. The distance test below trims it to
         // the sphere, measured from block centres. Y is limited to the world's −64..319 range.
         int minRadius = (int)MathF.Ceiling(radius);
@@ -477,7 +477,7 @@ public partial class MobManager
         float west = lx, east = chunk - lx, north = lz, south = chunk - lz;
         float min = MathF.Min(MathF.Min(west, east), MathF.Min(north, south));
         Vector3 outward = min == west ? new Vector3(-1f, 0f, 0f) : min == east ? new Vector3(1f, 0f, 0f) : min == north ? new Vector3(0f, 0f, -1f) : new Vector3(0f, 0f, 1f);
-        return outward * 26f + new Vector3(0f, 40f, 0f);
+        return outward * HollowThrowSpeed + new Vector3(0f, HollowThrowLift, 0f);
     }
 
     /// <summary>
@@ -540,8 +540,8 @@ public partial class MobManager
     {
         if (time >= m.NextLightScan)
         {
-            m.NextLightScan = time + 1.1;
-            m.HasLightTarget = TryFindNearestLight(world, m.Pos, 11f, out m.LightTarget);
+            m.NextLightScan = time + GlimmerLightScanInterval;
+            m.HasLightTarget = TryFindNearestLight(world, m.Pos, GlimmerLightFleeRange, out m.LightTarget);
         }
         if (m.HasLightTarget)
         {
@@ -569,7 +569,7 @@ public partial class MobManager
     {
         if (time >= m.NextLightScan)
         {
-            m.NextLightScan = time + 0.8;
+            m.NextLightScan = time + SnufferScanInterval;
             m.HasLightTarget = TryFindNearestLight(world, m.Pos, out m.LightTarget);
         }
         float nearestDist = float.MaxValue;
@@ -581,9 +581,9 @@ public partial class MobManager
         }
         // A bite needs the nearest target within 1 unit in 3D, no more than 1 unit apart in
         // height, and NextAttack reached. It deals 4 damage with no knockback.
-        if (nearest >= 0 && nearestDist <= 1f && Math.Abs(targets[nearest].Y - m.Pos.Y) <= 1f && time >= m.NextAttack)
+        if (nearest >= 0 && nearestDist <= 1f && Math.Abs(targets[nearest].Y - m.Pos.Y) <= ReachY && time >= m.NextAttack)
         {
-            hits.Add((nearest, 4, false, Vector3.Zero, false));
+            hits.Add((nearest, SnufferDamage, false, Vector3.Zero, false));
             m.NextAttack = time + LatchAmbushWindow;
             m.AttackUntil = time + 0.3;
         }
@@ -602,14 +602,14 @@ public partial class MobManager
                 // On success, a rescan is forced 0.2 seconds later to find the next light.
                 if (time >= m.NextAttack && TrySwallowLight(world, m))
                 {
-                    m.NextAttack = time + 1.1;
+                    m.NextAttack = time + SnufferEatCooldown;
                     m.AttackUntil = time + 0.3;
                     m.HasLightTarget = false;
                     m.NextLightScan = time + 0.2;
                 }
             }
             else if (to.LengthSquared() > 0.0001f)
-                TryMoveToward(world, m, Vector3.Normalize(to), m.LightTarget, dt, time, 2.35f);
+                TryMoveToward(world, m, Vector3.Normalize(to), m.LightTarget, dt, time, SnufferSpeed);
             SettleOnFloor(world, m);
             return;
         }
@@ -622,7 +622,7 @@ public partial class MobManager
                 m.Yaw = MathF.Atan2(chase.X, chase.Z);
             // The chase stops at 1 horizontal unit, which matches the bite range above.
             if (hd > 1f)
-                TryMoveToward(world, m, chase / Math.Max(hd, 0.0001f), targets[nearest], dt, time, 2.35f);
+                TryMoveToward(world, m, chase / Math.Max(hd, 0.0001f), targets[nearest], dt, time, SnufferSpeed);
             SettleOnFloor(world, m);
         }
         else
@@ -685,7 +685,7 @@ public partial class MobManager
                     brokenBlocks.Add((x, y, z, block));
                     // A glowbud adds 4 charge and a torch adds 1, capped at 12. For example, a
                     // charge of 10 plus a glowbud gives 12.
-                    m.LanternCharge = Math.Min(12, m.LanternCharge + (block == BlockType.Glowstone ? 4 : 1));
+                    m.LanternCharge = Math.Min(SnufferMaxCharge, m.LanternCharge + (block == BlockType.Glowstone ? 4 : 1));
                     return true;
                 }
         return false;
@@ -705,8 +705,8 @@ public partial class MobManager
             m.Charging = false;
             if (time >= m.MeltTickAt)
             {
-                m.MeltTickAt = time + 0.5;
-                m.Health -= 6;
+                m.MeltTickAt = time + StormcallerMeltInterval;
+                m.Health -= StormcallerMeltDamage;
                 if (m.Health <= 0)
                     dying.Add(m.Id);
             }
@@ -740,9 +740,9 @@ public partial class MobManager
         {
             Vector3 dir = to / flat;
             if (flat > 10.5f)
-                TryMoveToward(world, m, dir, targets[nearest], dt, time, 2f);
-            else if (flat < 9f)
-                TryMoveToward(world, m, -dir, m.Pos - dir * 4f, dt, time, 2f);
+                TryMoveToward(world, m, dir, targets[nearest], dt, time, StormcallerSpeed);
+            else if (flat < StormcallerStandoff)
+                TryMoveToward(world, m, -dir, m.Pos - dir * 4f, dt, time, StormcallerSpeed);
         }
         SettleOnFloor(world, m);
         if (m.Charging)
@@ -751,7 +751,7 @@ public partial class MobManager
             // earlier, so targets that moved away escape it.
             if (time < m.StrikeAt) return;
             m.Charging = false;
-            m.NextAttack = time + 4.2;
+            m.NextAttack = time + StormcallerStrikeCooldown;
             m.AttackUntil = time + 0.3;
             explosions.Add(m.StrikeTarget);
             for (int i = 0; i < targets.Count; i++)
@@ -759,20 +759,20 @@ public partial class MobManager
                 Vector3 d = targets[i] - m.StrikeTarget;
                 // Targets within 2.6 units of the strike point take 9 damage, with Mining set, and
                 // a horizontal push of 6.
-                if (d.Length() > 2.6f) continue;
+                if (d.Length() > StormcallerStrikeRadius) continue;
                 Vector3 flatKb = d;
                 flatKb.Y = 0f;
                 if (flatKb.LengthSquared() > 1e-3f) flatKb = Vector3.Normalize(flatKb) * 6f;
-                hits.Add((i, 9, true, flatKb, true));
+                hits.Add((i, StormcallerStrikeDamage, true, flatKb, true));
             }
             return;
         }
         // A charge needs the cooldown finished, the nearest target within 17 units and
         // HasClearAttackPath to succeed.
-        if (time >= m.NextAttack && nearestDist <= 17f && HasClearAttackPath(world, m.Pos, targets[nearest]))
+        if (time >= m.NextAttack && nearestDist <= StormcallerStrikeRange && HasClearAttackPath(world, m.Pos, targets[nearest]))
         {
             m.Charging = true;
-            m.StrikeAt = time + 1.35;
+            m.StrikeAt = time + StormcallerWindup;
             m.StrikeTarget = targets[nearest];
         }
     }
@@ -804,7 +804,7 @@ public partial class MobManager
             m.Alarmed = true;
             // The alarm is renewed on every tick a threat is seen and lapses 5 seconds after the
             // last sighting. Fleeing itself only happens while a threat is present.
-            m.AlarmUntil = time + 5.0;
+            m.AlarmUntil = time + QuillAlarmSeconds;
             Vector3 away = m.Pos - threatAt;
             away.Y = 0f;
             if (away.LengthSquared() > 1e-4f)
@@ -857,10 +857,10 @@ public partial class MobManager
             Vector3 to = m.FollowTarget - m.Pos;
             to.Y = 0f;
             float d = to.Length();
-            if (d > 3f)
+            if (d > DraybeastFollowStop)
             {
                 m.Yaw = MathF.Atan2(to.X, to.Z);
-                TryMoveToward(world, m, to / d, m.FollowTarget, dt, time, 3.4f);
+                TryMoveToward(world, m, to / d, m.FollowTarget, dt, time, DraybeastFollowSpeed);
             }
             SettleOnFloor(world, m);
             return;

@@ -147,7 +147,7 @@ public partial class MobManager {
                 }
                 // e^(-10 dt) per frame: after 0.5 s the push is down to e^-5, about 0.7% of its
                 // starting speed.
-                m.KnockVel *= MathF.Exp(-10f * dt);   // fades over about half a second
+                m.KnockVel *= MathF.Exp(-KnockbackDecay * dt);   // fades over about half a second
                 // Snapping to zero stops this branch from firing on a vanishing remainder, letting
                 // steering resume next frame.
                 if (m.KnockVel.LengthSquared() <= KnockbackStopSq) m.KnockVel = Vector3.Zero;
@@ -157,7 +157,7 @@ public partial class MobManager {
             if (m.Lunging) {   // spider lunge / cinder hound charge
                 if (m.Species == MobSpecies.Spider || m.Species == MobSpecies.CinderHound) {
                     // Cinder hounds carry their charge a little further than a spider's lunge.
-                    float friction = m.Species == MobSpecies.CinderHound ? 5.2f : 6f;
+                    float friction = m.Species == MobSpecies.CinderHound ? CinderHoundChargeDecay : SpiderLungeDecay;
                     int lungeDamage = 7;
                     // A bite lands the first time the dash brings a target within reach, and ends it.
                     bool gnaw = false;
@@ -237,7 +237,7 @@ public partial class MobManager {
                 // AlertUntil six seconds ahead, so the latch buries itself only after six
                 // target-free seconds, cancelling any wind-up or lunge.
                 if (dist > LatchSleepRange) target = -1;
-                if (target >= 0) m.AlertUntil = time + 6d;   // somebody's here — keep it up until they've gone
+                if (target >= 0) m.AlertUntil = time + LatchAlertSeconds;   // somebody's here — keep it up until they've gone
                 else if (time >= m.AlertUntil) { m.Dormant = true; m.Drawing = false; m.Lunging = false; continue; }
             }
 
@@ -272,7 +272,7 @@ public partial class MobManager {
                 to /= d2;
                 Vector3 chase = targets[target];
                 // Cinder hounds try to circle in from an angle instead of a straight line
-                if (m.Species == MobSpecies.CinderHound && d2 > 6.5f) {
+                if (m.Species == MobSpecies.CinderHound && d2 > CinderHoundFlankRange) {
                     // Id % 3 - 1 spreads hounds over -1, 0 and +1: id 4 gives slot 0 and comes
                     // straight in, while id 5 gives slot +1 and veers by CinderHoundFlankAngle.
                     int slot = (m.Id % 3) - 1;
@@ -291,9 +291,9 @@ public partial class MobManager {
                 float speed = m.Species == MobSpecies.SporeProwler ? SporeProwlerSpeed
                     : m.Species == MobSpecies.Shardback ? ShardbackSpeed
                     : m.Species == MobSpecies.SiegeGnawer ? SiegeGnawerSpeed
-                    : m.Species == MobSpecies.Wayfarer ? 3.8f
-                    : m.Species == MobSpecies.CinderHound ? 4.2f
-                    : m.Species == MobSpecies.Latch ? 2.15f
+                    : m.Species == MobSpecies.Wayfarer ? WayfarerSpeed
+                    : m.Species == MobSpecies.CinderHound ? CinderHoundSpeed
+                    : m.Species == MobSpecies.Latch ? LatchSpeed
                     : 2.6f;
                 TryMoveToward(world, m, to, chase, dt, time, speed);
             }
@@ -312,11 +312,11 @@ public partial class MobManager {
                 m.AttackUntil = time + 0.55;
             } else if (m.Species == MobSpecies.SporeProwler) {
                 // it swells for a moment while in reach, then bursts
-                if (!(d2 <= 2.35f && MathF.Abs(dy) <= 1.5f && clearShot)) {
+                if (!(d2 <= SporePrimeRange && MathF.Abs(dy) <= 1.5f && clearShot)) {
                     m.Drawing = false;
                 } else if (!m.Drawing) {
                     m.Drawing = true;
-                    m.DrawUntil = time + 1.25;
+                    m.DrawUntil = time + SporeFuseSeconds;
                 } else if (time >= m.DrawUntil) {
                     // DetonateSporeProwler is given done, so the ids it puts there are skipped and
                     // removed after the loop.
@@ -324,12 +324,12 @@ public partial class MobManager {
                 }
             } else if (bow) {
                 // draws, holds the aim a moment, then looses
-                if (!(d2 <= 10f && MathF.Abs(dy) <= 3f && clearShot)) {
+                if (!(d2 <= BowRange && MathF.Abs(dy) <= BowReachY && clearShot)) {
                     m.Drawing = false;
                 } else if (!m.Drawing && time >= m.NextAttack) {
                     // The wind-up starts only once the cooldown has passed, and leaving range
                     // cancels it so the draw has to restart.
-                    m.Drawing = true; m.DrawUntil = time + 0.55;
+                    m.Drawing = true; m.DrawUntil = time + DrawTime;
                 } else if (m.Drawing && time >= m.DrawUntil) {
                     // The arrow is a projectile that TickArrows moves after the loop; its hits are
                     // appended there, not here.
@@ -340,10 +340,10 @@ public partial class MobManager {
                 }
             } else {
                 // Spider: out of biting reach but within a lunge, it winds up and leaps.
-                if (m.Species == MobSpecies.Spider && !(d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot)) {
+                if (m.Species == MobSpecies.Spider && !(d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot)) {
                     // Each continue in this block ends the frame for the spider, so while it is
                     // out of bite range no melee code below runs.
-                    if (!(d2 <= 3.2f && MathF.Abs(dy) <= 1f && clearShot)) { m.Drawing = false; continue; }
+                    if (!(d2 <= SpiderLungeRange && MathF.Abs(dy) <= 1f && clearShot)) { m.Drawing = false; continue; }
                     if (!m.Drawing && time >= m.NextAttack) { m.Drawing = true; m.DrawUntil = time + SpiderLungeTelegraph; continue; }
                     if (!m.Drawing || time < m.DrawUntil) continue;
                     var lunge = targets[target] - m.Pos;
@@ -351,25 +351,25 @@ public partial class MobManager {
                     // If the target is straight overhead, the flattened offset is zero, so the
                     // lunge follows the current facing instead of normalizing a zero vector.
                     lunge = lunge.LengthSquared() > 1e-6f ? Vector3.Normalize(lunge) : new Vector3(MathF.Sin(m.Yaw), 0f, MathF.Cos(m.Yaw));
-                    m.LungeVel = lunge * 9f;
+                    m.LungeVel = lunge * SpiderLungeSpeed;
                     m.Lunging = true;
                     m.Drawing = false;
                     // The cooldown counts from launch, so 1.6 s after leaping the spider may wind
                     // up again; within bite reach it falls through to the standard 5-damage bite.
-                    m.NextAttack = time + 1.6;
+                    m.NextAttack = time + SpiderLungeCooldown;
                     continue;
                 }
                 // Cinder hound: out of biting reach but within charge range, it winds up and charges.
-                if (m.Species == MobSpecies.CinderHound && !(d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot)) {
+                if (m.Species == MobSpecies.CinderHound && !(d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot)) {
                     if (!(d2 <= CinderHoundChargeRange && MathF.Abs(dy) <= 1f && clearShot)) { m.Drawing = false; continue; }
-                    if (!m.Drawing && time >= m.NextAttack) { m.Drawing = true; m.DrawUntil = time + 0.45; continue; }
+                    if (!m.Drawing && time >= m.NextAttack) { m.Drawing = true; m.DrawUntil = time + CinderHoundTelegraph; continue; }
                     if (!m.Drawing || time < m.DrawUntil) continue;
                     var charge = targets[target] - m.Pos;
                     charge.Y = 0f;
                     charge = charge.LengthSquared() > 1e-6f ? Vector3.Normalize(charge) : new Vector3(MathF.Sin(m.Yaw), 0f, MathF.Cos(m.Yaw));
                     // Same wind-up and launch as the spider, but shorter telegraph, faster start
                     // (12) and its own cooldown.
-                    m.LungeVel = charge * 12f;
+                    m.LungeVel = charge * CinderHoundChargeSpeed;
                     m.Lunging = true;
                     m.Drawing = false;
                     m.NextAttack = time + CinderHoundChargeCooldown;
@@ -377,18 +377,18 @@ public partial class MobManager {
                 }
                 // A hound in bite reach nips for 4 every 0.9 s instead of taking the standard
                 // bite.
-                if (m.Species == MobSpecies.CinderHound && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
+                if (m.Species == MobSpecies.CinderHound && d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot && time >= m.NextAttack) {
                     m.NextAttack = time + 0.9;
                     m.AttackUntil = time + SpiderLungeTelegraph;
-                    hits.Add((target, 4, false, Vector3.Zero, false));
-                } else if (m.Species == MobSpecies.Latch && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
+                    hits.Add((target, CinderHoundDamage, false, Vector3.Zero, false));
+                } else if (m.Species == MobSpecies.Latch && d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot && time >= m.NextAttack) {
                     // Bites soon after waking deal LatchAmbushDamage: a latch woken at 10 has
                     // DrawUntil 10.55, and WakeLatch holds its first bite until then, so every
                     // bite up to 10.55 + LatchAmbushWindow counts.
                     bool ambush = time <= m.DrawUntil + LatchAmbushWindow;
                     m.NextAttack = time + 1.35;
                     m.AttackUntil = time + 0.45;
-                    hits.Add((target, ambush ? LatchAmbushDamage : 6, false, Vector3.Zero, false));
+                    hits.Add((target, ambush ? LatchAmbushDamage : LatchDamage, false, Vector3.Zero, false));
                 } else {
                     // Hollow: grabs and throws.
                     if (m.Species == MobSpecies.Hollow) {
@@ -398,10 +398,10 @@ public partial class MobManager {
                         if (time >= m.NextAttack || m.Drawing) {
                             bool gripping = d2 <= HollowGrabReach && MathF.Abs(dy) <= 1f && clearShot;
                             if (!gripping) { m.Drawing = false; continue; }
-                            if (!m.Drawing) { m.Drawing = true; m.DrawUntil = time + 0.55; continue; }
+                            if (!m.Drawing) { m.Drawing = true; m.DrawUntil = time + HollowGrabWindup; continue; }
                             if (time < m.DrawUntil) continue; else m.Drawing = false;
                             m.AttackUntil = time + 0.55;
-                            m.NextAttack = time + 2.4;
+                            m.NextAttack = time + HollowGrabCooldown;
                             // The throw deals no damage; all of its effect is the impulse the
                             // caller applies.
                             hits.Add((target, 0, false, HollowThrowImpulse(targets[target], m.Pos), false));
@@ -425,7 +425,7 @@ public partial class MobManager {
                             // directly overhead it stays near zero and the blow lands without a
                             // push.
                             if (shardDir.LengthSquared() > 0.001f) shardDir = Vector3.Normalize(shardDir) * 15f;
-                            hits.Add((target, 12, false, shardDir, false));
+                            hits.Add((target, ShardbackDamage, false, shardDir, false));
                             continue;
                         }
                     }
@@ -433,8 +433,8 @@ public partial class MobManager {
                     if (m.Species == MobSpecies.SiegeGnawer && d2 <= 1.2f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
                         m.NextAttack = time + 0.85;
                         m.AttackUntil = time + 0.42;
-                        hits.Add((target, 6, false, Vector3.Zero, false));
-                    } else if (m.Species == MobSpecies.Wayfarer && d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
+                        hits.Add((target, SiegeGnawerDamage, false, Vector3.Zero, false));
+                    } else if (m.Species == MobSpecies.Wayfarer && d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot && time >= m.NextAttack) {
                         m.NextAttack = time + 1.6;
                         m.AttackUntil = time + 0.5;
                         hits.Add((target, WayfarerDamage, false, Vector3.Zero, false));
@@ -443,9 +443,9 @@ public partial class MobManager {
                         // of 11.
                         if (m.Brute) {
                             if (time >= m.NextAttack || m.Drawing) {
-                                bool cocked = d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot;
+                                bool cocked = d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot;
                                 if (!cocked) { m.Drawing = false; continue; }
-                                if (!m.Drawing) { m.Drawing = true; m.DrawUntil = time + 0.8; continue; }
+                                if (!m.Drawing) { m.Drawing = true; m.DrawUntil = time + BruteWindup; continue; }
                                 if (time < m.DrawUntil) continue; else m.Drawing = false;
                                 m.AttackUntil = time + 0.38;
                                 m.NextAttack = time + 1d;
@@ -459,16 +459,16 @@ public partial class MobManager {
                                 d = Vector3.Normalize(d);
                                 // The recoil goes into KnockVel, so from the next frame the
                                 // knockback branch carries the brute back before it steers again.
-                                m.KnockVel = d * -10f * BruteKnockbackMul;
+                                m.KnockVel = d * -KnockbackSpeed * BruteKnockbackMul;
                                 continue;
                             }
                         }
                         // Any creature not handled above, including a spider in bite reach, bites
                         // for 5 once per second.
-                        if (d2 <= 1f && MathF.Abs(dy) <= 1f && clearShot && time >= m.NextAttack) {
+                        if (d2 <= 1f && MathF.Abs(dy) <= ReachY && clearShot && time >= m.NextAttack) {
                             m.NextAttack = time + 1d;
                             m.AttackUntil = time + 0.32;
-                            hits.Add((target, 5, false, Vector3.Zero, false));
+                            hits.Add((target, MobDamage, false, Vector3.Zero, false));
                         }
                     }
                 }
@@ -519,7 +519,7 @@ public partial class MobManager {
         var creatures = new List<Mob>(mobs.Values);
         // Up to six relaxation passes, since one push can create a new overlap; a pass in which
         // nothing moves ends early.
-        for (int pass = 0; pass < 6; pass++) {
+        for (int pass = 0; pass < CreatureSeparationPasses; pass++) {
             bool moved = false;
             for (int a = 0; a < creatures.Count - 1; a++) {
                 var first = creatures[a];
@@ -681,19 +681,19 @@ public partial class MobManager {
         if (!m.Drawing) return 1f;
         // left is the time since waking: woken at 10 with DrawUntil 10.55, at 10.275 left is 0.275
         // and the reveal is 0.5.
-        double left = 0.55 - (m.DrawUntil - time);
+        double left = LatchRevealSeconds - (m.DrawUntil - time);
         if (left <= 0) return 0f;
-        if (left >= 0.55) return 1f;
-        return (float)(left / 0.55);
+        if (left >= LatchRevealSeconds) return 1f;
+        return (float)(left / LatchRevealSeconds);
     }
 
     void WakeLatch(Mob m, double time) {
         m.Dormant = false;
         m.Drawing = true;
-        m.DrawUntil = time + 0.55;
-        m.AlertUntil = time + 6d;
+        m.DrawUntil = time + LatchRevealSeconds;
+        m.AlertUntil = time + LatchAlertSeconds;
         // no bite before the wind-up has played out
-        m.NextAttack = Math.Max(m.NextAttack, time + 0.55);
+        m.NextAttack = Math.Max(m.NextAttack, time + LatchRevealSeconds);
     }
 
     bool TryGnawStructure(World world, Mob m) {

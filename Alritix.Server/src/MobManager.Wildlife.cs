@@ -104,7 +104,7 @@ public partial class MobManager
         }
         // Standoff is 3 plus a per-id fraction in hundredths, computed left to right in integers.
         // Id 5 gives 185 % 100 = 85, so 3.85.
-        float standoff = 3f + bee.Id * 37 % 100 / 100f;
+        float standoff = BeeOrbitMinRadius + bee.Id * 37 % 100 / 100f;
         // Positive values push the bee out when it is too close, negative values pull it in. At
         // radial 2 with standoff 3.85, (1.85 × 2.2) = 4.07, which clamps to 3.2.
         float radialCorrection = Math.Clamp((standoff - radial) * 2.2f, -3.2f, 3.2f);
@@ -115,9 +115,9 @@ public partial class MobManager
         // bee bob independently.
         float desiredHeight = target.Y + (float)Math.Sin(time * 2.1 + bee.Id) * 0.55f;
         float climb = Math.Clamp((desiredHeight - bee.Pos.Y) * 2.4f, -2.2f, 2.2f);
-        Vector3 velocity = tangent * 3.2f + outward * radialCorrection + Vector3.UnitY * climb;
+        Vector3 velocity = tangent * BeeOrbitSpeed + outward * radialCorrection + Vector3.UnitY * climb;
         float length = velocity.Length();
-        if (length > 5.2f) velocity *= 5.2f / length;
+        if (length > BeeMaxSpeed) velocity *= BeeMaxSpeed / length;
         if (velocity.LengthSquared() > 0.001f)
         {
             Vector3 direction = Vector3.Normalize(velocity);
@@ -136,7 +136,7 @@ public partial class MobManager
             }
             else
             {
-                at = bee.Pos + tangent * (3.2f * dt) + Vector3.UnitY * (climb * dt);
+                at = bee.Pos + tangent * (BeeOrbitSpeed * dt) + Vector3.UnitY * (climb * dt);
                 if (IsBirdCellClear(world, at.X, at.Y, at.Z)) bee.Pos = at;
             }
         }
@@ -145,7 +145,7 @@ public partial class MobManager
         // and a 0.22 s attack window.
         if (radial >= 2.6f && radial <= 4.4f && targetDistance <= MaxStepDown && time >= bee.NextAttack)
         {
-            bee.NextAttack = time + 2.4;
+            bee.NextAttack = time + BeeStingCooldown;
             bee.AttackUntil = time + 0.22;
             // The knockback uses the target's own position, flattened and scaled to
             // `QuillWalkSpeed`. It stays zero when the bee is directly overhead. The tuple means 1
@@ -153,7 +153,7 @@ public partial class MobManager
             Vector3 chargeDirection = targets[targetIndex] - bee.Pos;
             chargeDirection.Y = 0f;
             if (chargeDirection.LengthSquared() > 0.001f) chargeDirection = Vector3.Normalize(chargeDirection) * QuillWalkSpeed;
-            hits.Add((targetIndex, 1, false, chargeDirection, false));
+            hits.Add((targetIndex, BeeStingDamage, false, chargeDirection, false));
         }
         return true;
     }
@@ -242,7 +242,7 @@ public partial class MobManager
             // Only one spar is allowed per 12-unit area.
             if (time < goat.NextSparAt || HasNearbyRockGoatSpar(goat)) return false;
             Mob? partner = null;
-            float partnerDist = 7f * 7f;
+            float partnerDist = RockGoatSparRange * RockGoatSparRange;
             foreach (Mob candidate in mobs.Values)
             {
                 // A partner must be a free, living, non-NPC rock goat that is off cooldown and not
@@ -259,7 +259,7 @@ public partial class MobManager
             if (partner == null) return false;
             goat.SparringPartnerId = partner.Id;
             partner.SparringPartnerId = goat.Id;
-            goat.SparringUntil = partner.SparringUntil = time + 6.0;
+            goat.SparringUntil = partner.SparringUntil = time + RockGoatSparApproachLimit;
             goat.DrawUntil = partner.DrawUntil = 0;
             goat.Drawing = partner.Drawing = false;
         }
@@ -288,7 +288,7 @@ public partial class MobManager
         // branch. The partner is turned to face back.
         if (length <= RockGoatSparContact)
         {
-            double drawUntil = time + 0.7;
+            double drawUntil = time + RockGoatSparContactSeconds;
             goat.DrawUntil = partnerMob.DrawUntil = drawUntil;
             goat.AttackUntil = partnerMob.AttackUntil = drawUntil;
             goat.Drawing = partnerMob.Drawing = true;
@@ -311,7 +311,7 @@ public partial class MobManager
     /// </summary>
     private bool HasNearbyRockGoatSpar(Mob goat)
     {
-        const float range = 12f * 12f;
+        const float range = RockGoatSparHerdRadius * RockGoatSparHerdRadius;
         foreach (Mob candidate in mobs.Values)
         {
             if (candidate.Species != MobSpecies.RockGoat || candidate.SparringPartnerId == 0) continue;
@@ -339,8 +339,8 @@ public partial class MobManager
         mobs.TryGetValue(goat.SparringPartnerId, out Mob? partner);
         Vector3 groupCentre = partner == null ? goat.Pos : (goat.Pos + partner.Pos) * 0.5f;
         int deterministicOffset = partner == null ? goat.Id : goat.Id ^ partner.Id;
-        double nextChance = time + 18.0 + Math.Abs(deterministicOffset * 13 % 9);
-        const float cooldownRange = 12f * 12f;
+        double nextChance = time + RockGoatSparCooldown + Math.Abs(deterministicOffset * 13 % 9);
+        const float cooldownRange = RockGoatSparHerdRadius * RockGoatSparHerdRadius;
         foreach (Mob candidate in mobs.Values)
         {
             if (candidate.Species != MobSpecies.RockGoat) continue;
@@ -594,7 +594,7 @@ public partial class MobManager
             m.WanderDir = new Vector3(-(float)Math.Sin(m.Yaw), 0, -(float)Math.Cos(m.Yaw));
         m.WanderDir = Vector3.Normalize(m.WanderDir);
         m.Yaw = (float)Math.Atan2(m.WanderDir.X, m.WanderDir.Z);
-        if (TryRoamStep(world, m, 1.4f * 3f * dt, time, out Vector3 p)) m.Pos = p;
+        if (TryRoamStep(world, m, AnimalFleeSpeed * dt, time, out Vector3 p)) m.Pos = p;
         SettleOnFloor(world, m);
     }
 
@@ -709,11 +709,11 @@ public partial class MobManager
         if (time < cat.UpsetUntil)
         {
             cat.TreatInterestUntil = 0;
-            if (nearestDistance < 8 && nearestDistance > 0.01f)
+            if (nearestDistance < CatNoticeRange && nearestDistance > 0.01f)
             {
                 Vector3 away = cat.Pos - nearest; away.Y = 0; away = Vector3.Normalize(away);
                 cat.WanderDir = away; cat.WanderUntil = time + 0.35; cat.Yaw = (float)Math.Atan2(away.X, away.Z);
-                if (TryRoamStep(world, cat, 2.1f * dt, time, out Vector3 fled)) cat.Pos = fled;
+                if (TryRoamStep(world, cat, CatFleeSpeed * dt, time, out Vector3 fled)) cat.Pos = fled;
             }
             else WanderCat(world, cat, dt, time);
             SettleOnFloor(world, cat);
@@ -721,14 +721,14 @@ public partial class MobManager
         }
         // Interest needs the previous interest expired, a target within 8, the wander timer
         // expired, and no blocked direction.
-        if (time >= cat.TreatInterestUntil && nearestDistance <= 8 && time >= cat.WanderUntil
+        if (time >= cat.TreatInterestUntil && nearestDistance <= CatNoticeRange && time >= cat.WanderUntil
             && !cat.DirectionBlocked && rng.Next(3) == 0)
         { cat.TreatTarget = nearest; cat.TreatInterestUntil = time + 4.5 + rng.NextDouble() * 3; }
         if (time < cat.TreatInterestUntil)
         {
             Vector3 toward = cat.TreatTarget - cat.Pos; toward.Y = 0; float distance = toward.Length();
             // The cat approaches at 1.35 until within 1.8, then stops and keeps facing the spot.
-            if (distance > 1.8f)
+            if (distance > CatBegDistance)
             {
                 toward /= distance; cat.WanderDir = toward; cat.Yaw = (float)Math.Atan2(toward.X, toward.Z);
                 TryMoveToward(world, cat, toward, cat.TreatTarget, dt, time, 1.35f);
