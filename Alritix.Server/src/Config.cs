@@ -97,7 +97,7 @@ public class Config
     /// <summary>
     /// Only positive integers are accepted; worldScale=0 or a non-number keeps 8.
     /// </summary>
-    public int WorldScale = 8;
+    public int WorldScale = WorldweaverCodec.CurrentDiffusionWorldScale;
     /// <summary>
     /// Clamped on load to 0..256; the same switch clamps the quorum to 1..8, the maximum radius to
     /// at least 0 and the queued tiles to 1..64.

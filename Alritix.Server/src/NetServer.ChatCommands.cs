@@ -176,7 +176,7 @@ public partial class NetServer : IPluginNpcHost
         }
         // The job is tied to the configured seed and the current model revision, along with the
         // tile coordinates.
-        var job = worldweaver.Enqueue(config.Seed, tileX, tileZ, ChunkOfferBudgetPerScan, 1, worldweaverModelRevision);
+        var job = worldweaver.Enqueue(config.Seed, tileX, tileZ, WorldweaverCodec.CurrentTileSize, WorldweaverCodec.CurrentTileSchema, worldweaverModelRevision);
         SendServerMsg(c,
             $"Queued Worldweaver job {job.JobId}: tile ({tileX},{tileZ}), " +
             $"quorum {worldweaver.Quorum}. It will wait for two independent contributors.");

@@ -139,7 +139,7 @@ public partial class NetServer : IPluginNpcHost
         long timeBudget = System.Diagnostics.Stopwatch.GetTimestamp() + ChunkStreamBudgetTicks;
         // sent is incremented only after a chunk actually goes out, so the loop header has no
         // increment.
-        for (int sent = 0; sent < 4 && c.PendingChunkSends.Count > 0; )
+        for (int sent = 0; sent < ChunkSendBudgetPerTick && c.PendingChunkSends.Count > 0; )
         {
             var key = c.PendingChunkSends.Dequeue();
             c.PendingChunkSendSet.Remove(key);
@@ -182,7 +182,7 @@ public partial class NetServer : IPluginNpcHost
         // Walking backwards lets RemoveAt run without skipping entries. done counts every finished
         // task handled, failures included, and the second phase reuses it as a cap on resident
         // loads.
-        for (int i = freeRoamGenerations.Count - 1; i >= 0 && done < 8; i--)
+        for (int i = freeRoamGenerations.Count - 1; i >= 0 && done < FreeRoamInstallPerTick; i--)
         {
             var (task, cx, cz) = freeRoamGenerations[i];
             // Unfinished tasks stay in the list and still count toward the eight in flight.
@@ -204,7 +204,7 @@ public partial class NetServer : IPluginNpcHost
             done++;
         }
         // Queue the nearest missing column, one at a time, while fewer than 8 generations are in flight.
-        while (freeRoamGenerations.Count < 8)
+        while (freeRoamGenerations.Count < FreeRoamParallelism)
         {
             int bestX = 0, bestZ = 0, bestDistance = int.MaxValue;
             // Searching stops once r squared reaches the best distance found, because every column
@@ -245,7 +245,7 @@ public partial class NetServer : IPluginNpcHost
             // eight with this call's installs, and that limit also ends the loop.
             if (regionChunks?.Contains(bestX, bestZ) ?? false)
             {
-                if (done >= 8) break;
+                if (done >= FreeRoamInstallPerTick) break;
                 LoadResidentChunk(bestX, bestZ);
                 done++;
             }
@@ -481,7 +481,7 @@ public partial class NetServer : IPluginNpcHost
             // A point within 56 blocks counts as seen unless it lies more than 5 units behind the
             // camera along the forward vector. With a unit forward, a point 3 blocks straight
             // behind gives a dot of -3 and still counts as seen.
-            const float closeRadius = 56f, closeRadiusSquared = closeRadius * closeRadius, seenDot = -5f;
+            const float closeRadius = MobSnapshotCodec.NaturalSpawnVisibilityDistance, closeRadiusSquared = closeRadius * closeRadius, seenDot = -5f;
             if (Vector3.DistanceSquared(pos, cameraPosition) < closeRadiusSquared
                 && Vector3.Dot(pos - cameraPosition, cameraForward) >= seenDot) return false;
         }

@@ -76,7 +76,7 @@ public partial class NetServer : IPluginNpcHost
         if (!c.Joined || amount <= 0) return;
         if (c.Mode == (byte)GameMode.Creative || c.Mode == (byte)GameMode.Spectator) return;
         bool blockedHit = source.HasValue && IsFrontalBlock(c, source.Value);
-        float perfectWindow = 0.18f;
+        float perfectWindow = Items.ParryWindowSeconds;
         if (blockedHit)
         {
             // A hit within 0.18 s of raising the shield is a parry. It costs 5.6 stamina instead
@@ -84,7 +84,7 @@ public partial class NetServer : IPluginNpcHost
             bool parried = totalSeconds - c.BlockRaisedTime <= perfectWindow;
             // When stamina can't be paid, the shield drops and the hit is treated as unblocked,
             // which also allows knockback.
-            if (!SpendStamina(c, parried ? 5.6f : 16f))
+            if (!SpendStamina(c, parried ? 5.6f : Items.BlockStaminaCost))
             {
                 blockedHit = false;
                 c.Blocking = false;
@@ -200,7 +200,7 @@ public partial class NetServer : IPluginNpcHost
         if (!keepInventory) { DropLoot(c.Pos, c.Inventory); Array.Clear(c.Idn!.ArmorWear, 0, c.Idn.ArmorWear.Length); SendArmorWear(c); }
         SendInventory(c); SendArmor(c);
         // 40 matches the health cap that Regen stops at.
-        c.Health = 40; c.Hunger = 40; c.Stamina = 100f;
+        c.Health = 40; c.Hunger = 40; c.Stamina = Items.MaxStamina;
         c.Breath?.Restore(20f); c.ContactHazard.Reset();
         c.Blocking = false;
         if (c.Idn is not null) c.Idn.Hunger = c.Hunger;
@@ -466,7 +466,7 @@ public partial class NetServer : IPluginNpcHost
         if (drops.Count == 0) return;
         // Becomes true at most once every 0.35 s, and the water step runs only on those calls.
         bool noTerrainCollector = totalSeconds >= nextWaterCollection;
-        if (noTerrainCollector) nextWaterCollection = totalSeconds + 0.35;
+        if (noTerrainCollector) nextWaterCollection = totalSeconds + LootPickup.WaterStepSeconds;
 
         for (int i = drops.Count - 1; i >= 0; i--)
         {

@@ -574,7 +574,7 @@ public partial class NetServer : IPluginNpcHost
                 (other.LiveChest != pos && other.LiveChestNeighbor != pos) ||
                 !CanUseChest(other, pos.X, pos.Y, pos.Z) ||
                 !CanAccessShopStock(other, pos)) continue;
-            SendChest(other, pos, counts, -1);
+            SendChest(other, pos, counts, Net.ChestSnapshot);
         }
     }
 
@@ -603,7 +603,7 @@ public partial class NetServer : IPluginNpcHost
         dir = Vector3.Normalize(dir);
         // Charge is clamped to 0..1 before it scales speed and damage through BowSpeed and
         // BowDamage.
-        charge = Math.Clamp(charge, 0f, 1f);
+        charge = Math.Clamp(charge, 0f, Items.BowMaxDraw);
         SpawnPlayerArrow(c, origin, dir * Items.BowSpeed(charge), Items.BowDamage(charge), originNearby);
     }
 
@@ -618,7 +618,7 @@ public partial class NetServer : IPluginNpcHost
             Matrix4x4.CreateRotationX(-c.Pitch) * Matrix4x4.CreateRotationY(c.Yaw));
         // Glider shots use a 0.2s cooldown, a fixed speed of 64 and damage of 3, and are always
         // audible and flagged as glider shots.
-        c.NextAttackTime = totalSeconds + 0.2; c.Inventory[(int)ItemType.Arrow]--; SendInventory(c);
+        c.NextAttackTime = totalSeconds + GliderWeapons.FireInterval; c.Inventory[(int)ItemType.Arrow]--; SendInventory(c);
         Vector3 origin = c.Pos + Vector3.UnitY * 0.35f;
         SpawnPlayerArrow(c, origin, direction * 64f, 3, true, true);
     }

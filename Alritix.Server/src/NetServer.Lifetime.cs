@@ -131,7 +131,7 @@ public partial class NetServer : IPluginNpcHost {
         // null to World.
         ITerrainFieldProvider terrainFields = config.Generator == TerrainGeneratorKind.Diffusion
             ? new CachedAuthoritativeTerrainProvider(authoritativeTerrainCache, config.Seed,
-                worldweaverModelRevision, ChunkOfferBudgetPerScan)
+                worldweaverModelRevision, WorldweaverCodec.CurrentTileSize)
             : null;
         // Free-roam servers use a chunk radius of 16, all others 1.
         world = new World(config.Seed, terrainGeneration: terrainFields, chunkRadius:config.FreeRoam ? 16:1);
@@ -402,7 +402,7 @@ public partial class NetServer : IPluginNpcHost {
     /// well.
     /// </summary>
     void SendRestartNotice(int seconds) {
-        byte[] frame = Net.Frame(w => { w.Write((byte)110); w.Write(seconds); });
+        byte[] frame = Net.Frame(w => { w.Write(Net.ServerRestart); w.Write(seconds); });
         foreach (Conn player in conns.Values) if (player.Joined || player.WaitingForTerrain) Send(player, frame);
     }
 

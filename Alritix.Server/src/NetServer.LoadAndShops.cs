@@ -250,7 +250,7 @@ public partial class NetServer : IPluginNpcHost
         // The frame is built only when the first client within 24 blocks (squared distance under
         // 576) is found, and the same bytes are then reused for every later client.
         foreach (var client in conns.Values)
-            if (client.Alive && client.Joined && Vector3.DistanceSquared(client.Pos, pos) < 24f * 24f)
+            if (client.Alive && client.Joined && Vector3.DistanceSquared(client.Pos, pos) < Net.DoorGateSoundRange * Net.DoorGateSoundRange)
                 Send(client, frame ??= Net.Frame(w => { w.Write((byte)Net.DoorGateSound); w.Write(metal); w.Write(opening); w.Write(x); w.Write(y); w.Write(z); }));
     }
 
@@ -385,11 +385,11 @@ public partial class NetServer : IPluginNpcHost
             .OrderBy(pair => pair.Key.X).ThenBy(pair => pair.Key.Y).ThenBy(pair => pair.Key.Z).ToArray();
         // Pages hold five listings each, using ceiling division. For example, 12 shops give
         // (12+4)/5 = 3 pages, and page 3 shows listings 11 and 12.
-        int pages = (linked.Length + 5 - 1) / 5;
+        int pages = (linked.Length + MarketPageSize - 1) / MarketPageSize;
         // When nothing is listed, pages is 0, so every page request gets the no-stock message.
         if (page > pages) { SendServerMsg(c, pages == 0 ? "No public shops have stock." : $"Choose a market page from 1 to {pages}."); return; }
         SendServerMsg(c, $"Public shops (page {page} of {pages})");
-        foreach (var pair in linked.Skip((page - 1) * 5).Take(5)) SendServerMsg(c, DescribeShop(pair.Key, pair.Value));
+        foreach (var pair in linked.Skip((page - 1) * MarketPageSize).Take(MarketPageSize)) SendServerMsg(c, DescribeShop(pair.Key, pair.Value));
     }
 
     void SetShop(Conn c, ItemType item, int price)

@@ -366,7 +366,7 @@ public partial class NetServer : IPluginNpcHost
             break;
         }
         if (!found) return;
-        Broadcast(Net.Frame(w => { w.Write((byte)75); w.Write(strike.X); w.Write(strike.Y); w.Write(strike.Z); }));
+        Broadcast(Net.Frame(w => { w.Write(Net.LightningStrike); w.Write(strike.X); w.Write(strike.Y); w.Write(strike.Z); }));
     }
     private bool ChunkExists(int chunkX, int chunkZ)
         => world.GetChunk(chunkX, chunkZ) != null || (regionChunks?.Contains(chunkX, chunkZ) ?? false);

@@ -66,7 +66,7 @@ bool EnsureAuthoritativeTerrainForChunk(int chunkX, int chunkZ)
 if (config.Generator != TerrainGeneratorKind.Diffusion) return true;
 int chunkOriginX = chunkX * 16;
 int chunkOriginZ = chunkZ * 16;
-const int tileSpan = ChunkOfferBudgetPerScan;
+const int tileSpan = WorldweaverCodec.CurrentTileSize;
 int firstTileX = CachedAuthoritativeTerrainProvider.FloorDiv(chunkOriginX, tileSpan);
 int lastTileX = CachedAuthoritativeTerrainProvider.FloorDiv(chunkOriginX + 16 - 1, tileSpan);
 int firstTileZ = CachedAuthoritativeTerrainProvider.FloorDiv(chunkOriginZ, tileSpan);
@@ -80,7 +80,7 @@ if (authoritativeTerrainCache.TryRead(config.Seed, tileX, tileZ, worldweaverMode
 verifiedAuthoritativeTiles.Add((tileX, tileZ));
 else
 {
-worldweaver.Enqueue(config.Seed, tileX, tileZ, ChunkOfferBudgetPerScan, tileSchema: 1, worldweaverModelRevision);
+worldweaver.Enqueue(config.Seed, tileX, tileZ, WorldweaverCodec.CurrentTileSize, tileSchema: WorldweaverCodec.CurrentTileSchema, worldweaverModelRevision);
 cached = false;
 }
 }
@@ -98,7 +98,7 @@ while (worldweaver.PendingJobCount < config.WorldweaverQueuedTiles && scans++ < 
 (int x,int z) position = SpiralPoint(worldweaverContinuousCursor++);
 int maximumDistance = Math.Max(Math.Abs(position.x), Math.Abs(position.z));
 int radiusBlocks = config.WorldweaverMaximumRadiusBlocks;
-if (radiusBlocks > 0 && Math.Max(0, maximumDistance - 1) * ChunkOfferBudgetPerScan > radiusBlocks)
+if (radiusBlocks > 0 && Math.Max(0, maximumDistance - 1) * WorldweaverCodec.CurrentTileSize > radiusBlocks)
 {
 worldweaverContinuousComplete = true;
 Console.WriteLine($"Continuous Worldweaver frontier complete at {radiusBlocks:N0} blocks: {verifiedAuthoritativeTiles.Count:N0} tile(s) verified in this run.");
@@ -108,13 +108,13 @@ if (radiusBlocks > 0 && !TileIntersectsRadius(position.x, position.z, radiusBloc
 if (verifiedAuthoritativeTiles.Contains(position)) continue;
 if (authoritativeTerrainCache.TryRead(config.Seed, position.x, position.z, worldweaverModelRevision, out _))
 verifiedAuthoritativeTiles.Add(position);
-else worldweaver.Enqueue(config.Seed, position.x, position.z, ChunkOfferBudgetPerScan, tileSchema: 1, worldweaverModelRevision);
+else worldweaver.Enqueue(config.Seed, position.x, position.z, WorldweaverCodec.CurrentTileSize, tileSchema: WorldweaverCodec.CurrentTileSchema, worldweaverModelRevision);
 }
 }
 
 static bool TileIntersectsRadius(int tileX, int tileZ, int radius)
 {
-const long tileSpan = ChunkOfferBudgetPerScan;
+const long tileSpan = WorldweaverCodec.CurrentTileSize;
 long minimumX = tileX * tileSpan, maximumX = minimumX + tileSpan - 1;
 long minimumZ = tileZ * tileSpan, maximumZ = minimumZ + tileSpan - 1;
 long distanceX = minimumX > 0 ? minimumX : maximumX < 0 ? -maximumX : 0;
@@ -435,7 +435,7 @@ void UpdateStamina(Conn c)
     double elapsed = Math.Max(0, totalSeconds - c.StaminaUpdatedAt);
     c.StaminaUpdatedAt = totalSeconds;
     if (!c.Blocking && totalSeconds >= c.StaminaRegenBlockedUntil)
-        c.Stamina = Math.Min(100f, c.Stamina + (float)elapsed * 28f);
+        c.Stamina = Math.Min(Items.MaxStamina, c.Stamina + (float)elapsed * Items.StaminaRegenPerSecond);
 }
 void SendCombatState(Conn c, byte feedback = 0)
     => Send(c, Net.Frame(w => { w.Write((byte)Net.CombatState); w.Write(c.Stamina); w.Write((byte)c.ComboStep); w.Write(feedback); }));
@@ -443,14 +443,14 @@ bool SpendStamina(Conn c, float amount)
 {
     UpdateStamina(c);
     if (c.Stamina + 0.001f < amount) { SendCombatState(c); return false; }
-    c.Stamina -= amount; c.StaminaRegenBlockedUntil = totalSeconds + 0.65f;
+    c.Stamina -= amount; c.StaminaRegenBlockedUntil = totalSeconds + Items.StaminaRegenDelay;
     SendCombatState(c); return true;
 }
 int AdvanceCombo(Conn c, ItemType held, CombatMove move)
 {
     if (move == CombatMove.Heavy || Items.Kind(held) != ToolKind.Sword) { c.ComboStep = 0; c.ComboExpires = 0; return 0; }
     c.ComboStep = totalSeconds <= c.ComboExpires ? (c.ComboStep + 1) % 3 : 0;
-    c.ComboExpires = totalSeconds + 0.72f; return c.ComboStep;
+    c.ComboExpires = totalSeconds + Items.ComboWindowSeconds; return c.ComboStep;
 }
 void SetBlocking(Conn c, bool blocking)
 {
@@ -463,7 +463,7 @@ void SetBlocking(Conn c, bool blocking)
 void OnCombatDodge(Conn c)
 {
     if (!c.Joined || c.Mode == (byte)GameMode.Spectator || totalSeconds < c.NextDodgeTime) return;
-    if (!SpendStamina(c, 30f)) return;
+    if (!SpendStamina(c, Items.DodgeStaminaCost)) return;
     c.NextDodgeTime = totalSeconds + 0.8; c.Blocking = false;
 }
 bool BeginAttack(Conn c, ItemType held, CombatMove move, out int comboStep)

@@ -195,7 +195,7 @@ public partial class NetServer
         public string WorldweaverAgentInstanceId = "";
         public string WorldweaverRevision = "";
         public int Health = 40;
-        public float Stamina = 100f;
+        public float Stamina = Items.MaxStamina;
         /// <summary>
         /// Starts at negative infinity, so subtracting it from any finite time gives positive
         /// infinity.
@@ -206,7 +206,7 @@ public partial class NetServer
         public readonly HashSet<(int, int)> Sent = new HashSet<(int, int)>();
         public readonly Queue<(int, int)> PendingChunkSends = new Queue<(int, int)>();
         public readonly HashSet<(int, int)> PendingChunkSendSet = new HashSet<(int, int)>();
-        public int ViewRadius = 8;
+        public int ViewRadius = DefaultViewRadius;
         public int StreamCenterX = int.MinValue;
         public int StreamCenterZ = int.MinValue;
         public int StreamRadius = -1;

@@ -517,11 +517,11 @@ public partial class NetServer : IPluginNpcHost {
     void OnDistantTerrainRequest(Conn requester, int requestedRadiusChunks) {
         if (!requester.Joined) return;
         // The radius is clamped to 16..500 chunks of 16 blocks each.
-        int radiusChunks = Math.Clamp(requestedRadiusChunks, 16, 500);
+        int radiusChunks = Math.Clamp(requestedRadiusChunks, DistantTerrainCodec.MinRadiusChunks, DistantTerrainCodec.MaxRadiusChunks);
         float playerX = requester.Pos.X;
         float playerZ = requester.Pos.Z;
-        int centerTileX = DistantTerrainCodec.FloorDiv((int)Math.Floor(playerX), ChunkOfferBudgetPerScan);
-        int centerTileZ = DistantTerrainCodec.FloorDiv((int)Math.Floor(playerZ), ChunkOfferBudgetPerScan);
+        int centerTileX = DistantTerrainCodec.FloorDiv((int)Math.Floor(playerX), DistantTerrainCodec.TileSize);
+        int centerTileZ = DistantTerrainCodec.FloorDiv((int)Math.Floor(playerZ), DistantTerrainCodec.TileSize);
         // Each request increments the connection's version, and the task compares against it so
         // that it stops once a newer request arrives.
         int requestVersion = Interlocked.Increment(ref requester.DistantTerrainRequestVersion);
@@ -530,7 +530,7 @@ public partial class NetServer : IPluginNpcHost {
                 int radiusBlocks = radiusChunks * 16;
                 // This is the number of tile rings needed to cover the radius: a ceiling division
                 // of blocks by the tile size, plus one ring of margin.
-                int radiusTiles = (radiusBlocks + ChunkOfferBudgetPerScan - 1) / ChunkOfferBudgetPerScan + 1;
+                int radiusTiles = (radiusBlocks + DistantTerrainCodec.TileSize - 1) / DistantTerrainCodec.TileSize + 1;
                 // Rings grow outward by Chebyshev distance, so nearer tiles are built and sent
                 // first.
                 for (int ring = 0; ring <= radiusTiles; ring++) {
@@ -566,8 +566,8 @@ public partial class NetServer : IPluginNpcHost {
     /// tile starting at X 64 give dx 54.
     /// </summary>
     static bool DistantTileIntersectsRadius(int tileX, int tileZ, float playerX, float playerZ, int radiusBlocks) {
-        float minX = tileX * ChunkOfferBudgetPerScan, minZ = tileZ * ChunkOfferBudgetPerScan;
-        float maxX = minX + ChunkOfferBudgetPerScan, maxZ = minZ + ChunkOfferBudgetPerScan;
+        float minX = tileX * DistantTerrainCodec.TileSize, minZ = tileZ * DistantTerrainCodec.TileSize;
+        float maxX = minX + DistantTerrainCodec.TileSize, maxZ = minZ + DistantTerrainCodec.TileSize;
         float dx = playerX < minX ? minX - playerX : playerX > maxX ? playerX - maxX : 0;
         float dz = playerZ < minZ ? minZ - playerZ : playerZ > maxZ ? playerZ - maxZ : 0;
         return Math.Max(dx, dz) <= radiusBlocks;

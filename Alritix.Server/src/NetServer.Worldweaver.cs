@@ -20,7 +20,7 @@ using System.Security.Cryptography;
 public partial class NetServer : IPluginNpcHost {
     /// <summary>
     /// A capability is checked in order: protocol 2, then this world's model revision, then a tile
-    /// size of at least ChunkOfferBudgetPerScan. The first mismatch becomes the reason, and an
+    /// size of at least WorldweaverCodec.CurrentTileSize. The first mismatch becomes the reason, and an
     /// empty reason means compatible. Connections without a uid are ignored.
     /// </summary>
     void OnWorldweaverCapability(Conn c, WorldweaverCapability capability) {
@@ -28,7 +28,7 @@ public partial class NetServer : IPluginNpcHost {
         if (!capability.Enabled) { DisableWorldweaverConnection(c); return; }
         string reason = capability.ProtocolVersion != 2 ? $"protocol {capability.ProtocolVersion} does not match server protocol 2"
             : capability.ModelRevision != worldweaverModelRevision ? "model revision does not match this world"
-            : capability.MaxTileSize < ChunkOfferBudgetPerScan ? $"maximum tile size {capability.MaxTileSize} is below {ChunkOfferBudgetPerScan}" : "";
+            : capability.MaxTileSize < WorldweaverCodec.CurrentTileSize ? $"maximum tile size {capability.MaxTileSize} is below {WorldweaverCodec.CurrentTileSize}" : "";
         if (reason.Length > 0) {
             DisableWorldweaverConnection(c);
             SendServerMsg(c, "Worldweaver contribution unavailable: " + reason + ".");
@@ -107,7 +107,7 @@ public partial class NetServer : IPluginNpcHost {
         var capability = new WorldweaverCapability(true, hello.ProtocolVersion, hello.ModelRevision, hello.MaxTileSize);
         // Agents must meet the same protocol, revision and tile-size rules as clients, but a
         // mismatch ends the session instead of only disabling contribution.
-        if (capability.ProtocolVersion != 2 || capability.ModelRevision != worldweaverModelRevision || capability.MaxTileSize < ChunkOfferBudgetPerScan) { SendKick(c, "Worldweaver protocol, model revision, or tile size is incompatible."); c.Alive = false; return; }
+        if (capability.ProtocolVersion != 2 || capability.ModelRevision != worldweaverModelRevision || capability.MaxTileSize < WorldweaverCodec.CurrentTileSize) { SendKick(c, "Worldweaver protocol, model revision, or tile size is incompatible."); c.Alive = false; return; }
         // When no name is returned, the uid from its fifth character on is used.
         c.Uid = uid; c.Name = string.IsNullOrWhiteSpace(name) ? uid[4..] : name;
         c.IsWorldweaverAgent = true; c.WorldweaverAgentInstanceId = hello.InstanceId;

@@ -461,7 +461,7 @@ public partial class NetServer : IPluginNpcHost
                 if (ev == MountainEagleEncounter.Event.NestDrop)
                 {
                     // Gives the dropped player one second before the eaglets start biting.
-                    released.NextEagletBite = totalSeconds + 1;
+                    released.NextEagletBite = totalSeconds + MountainEagleEncounter.NestLandingGrace;
                     SendServerMsg(released, "The eagle dropped you in its nest!");
                     Hurt(released, MountainEagleEncounter.NestImpactDamage(released.Health),
                         "impact with a mountain eagle nest", null, null, true, false);
@@ -499,7 +499,7 @@ public partial class NetServer : IPluginNpcHost
     /// player-sized box 0.32 in radius and 1.8 tall starting 1.65 below the point.
     /// </summary>
     private bool EagleFlightClear(Vector3 point, bool carrying) =>
-        !EagleBodyBlocked(point, 2.66f, 5.88f) &&
+        !EagleBodyBlocked(point, MountainEagleEncounter.FlightBodyRadius, 5.88f) &&
         (!carrying || !EagleBodyBlocked(point - Vector3.UnitY * 1.65f, .32f, 1.8f));
 
     private bool EagleBodyBlocked(Vector3 point, float radius, float height)
@@ -784,6 +784,6 @@ public partial class NetServer : IPluginNpcHost
         var state = new BoatSnapshot { Present = riverBoat != null, Occupied = boatPilot != null,
             Riding = c == boatPilot, Position = riverBoat?.Position ?? default,
             Yaw = riverBoat?.Yaw ?? 0, Exit = exit, Standing = c == boatPilot && !c.Seated, DeckOffset = riverBoat?.DeckOffset ?? default };
-        Send(c, Net.Frame(w => { w.Write((byte)125); state.Write(w); }));
+        Send(c, Net.Frame(w => { w.Write(Net.BoatState); state.Write(w); }));
     }
 }

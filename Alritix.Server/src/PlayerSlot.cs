@@ -30,7 +30,7 @@ public class PlayerSlot
     public GameMode Mode;
     public int Points;
     public float HungerTimer;
-    public float Stamina = 100f;
+    public float Stamina = Items.MaxStamina;
     public float DrownTimer;
     public bool WasInWater;
     public bool CreativeFlying = true;

@@ -10,7 +10,7 @@ public static class ServerProgram
 {
     public static int Main(string[] args)
     {
-        int port = 25599;
+        int port = Net.DefaultPort;
         // A non-numeric first argument prints usage and exits with code 2. Arguments after the
         // first are ignored.
         if (args.Length != 0 && !int.TryParse(args[0], out port))

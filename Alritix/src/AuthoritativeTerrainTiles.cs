@@ -79,7 +79,7 @@ public sealed class AuthoritativeTerrainTileCache
     public AuthoritativeTerrainTile Read(long seed, int tileX, int tileZ, string revision)
     {
         byte[] envelope = File.ReadAllBytes(PathFor(seed, tileX, tileZ, revision));
-        var request = new WorldweaverJob(0, seed, tileX, tileZ, 256, 1, revision);
+        var request = new WorldweaverJob(0, seed, tileX, tileZ, WorldweaverCodec.CurrentTileSize, WorldweaverCodec.CurrentTileSchema, revision);
         if (!WorldweaverTileVerifier.TryVerify(envelope, request, out _, out string error))
             throw new InvalidDataException("Authoritative terrain tile is invalid: " + error);
         using var input = new MemoryStream(envelope, writable: false);
@@ -161,7 +161,7 @@ public sealed class CachedAuthoritativeTerrainProvider : ITerrainFieldProvider
     public string Revision { get; }
 
     public CachedAuthoritativeTerrainProvider(AuthoritativeTerrainTileCache cache, long seed,
-        string revision = null, int tileSize = 256)
+        string revision = null, int tileSize = WorldweaverCodec.CurrentTileSize)
     {
         this.cache = cache; this.seed = seed; this.tileSize = tileSize;
         calibration = new DiffusionTerrainCalibration(seed);

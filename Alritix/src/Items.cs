@@ -992,10 +992,10 @@ public static class Items
     }
 
     /// <summary>Arrow damage from bow charge (0..1): 3..10.</summary>
-    public static int BowDamage(float charge) => (int)Math.Round(3f + 7f * Math.Clamp(charge, 0f, 1f));
+    public static int BowDamage(float charge) => (int)Math.Round(3f + 7f * Math.Clamp(charge, 0f, BowMaxDraw));
 
     /// <summary>Arrow launch speed from bow charge: 14..26.</summary>
-    public static float BowSpeed(float charge) => 14f + 12f * Math.Clamp(charge, 0f, 1f);
+    public static float BowSpeed(float charge) => 14f + 12f * Math.Clamp(charge, 0f, BowMaxDraw);
 
     /// <summary>Primary tint/outline color for blocks and items.</summary>
     public static RgbColor Color(ItemType i)

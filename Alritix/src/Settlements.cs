@@ -30,7 +30,7 @@ public readonly struct GeneratedSettlement(SettlementDefinition definition, int 
 
 public static class SettlementGenerator {
   public static readonly SettlementDefinition[] Definitions = [
-    new(2, SettlementKind.FarmingVillage, "Greenrow Village", 9, 5, "Follow the road through Greenrow Village to find Oren's farm stand."),
+    new(2, SettlementKind.FarmingVillage, "Greenrow Village", 9, 5, GreenrowVillage.Hint),
     new(4, SettlementKind.RuinedCamp, "Ashfall Ruins", 6, -7, "Broken torchlight flickers near old ruins to the south-east.")
   ];
 
@@ -96,7 +96,7 @@ public static class SettlementGenerator {
   public static SettlementNpcDefinition[] NpcsFor(SettlementKind kind) => kind switch {
     SettlementKind.FarmingVillage => [
       new("Lena", "Farmer", 5.5f, 1, 8.5f),
-      new("Oren", "Merchant", 11.5f, 1, 6.5f)
+      new(GreenrowVillage.TraderName, "Merchant", GreenrowVillage.TraderX, 1, GreenrowVillage.TraderZ)
     ],
     SettlementKind.RuinedCamp => [
       new("Ira", "Scout", 7.5f, 1, 7.5f)
