@@ -274,8 +274,8 @@ public partial class NetServer : IPluginNpcHost
         var rc = world.ChunkOf((int)MathF.Floor(c.Pos.X), (int)MathF.Floor(c.Pos.Z));
         // The chunk is sent only if c.Sent didn't already hold it, because Add returns false for a
         // duplicate.
-        Chunk? resessional = LoadResidentChunk(rc.Cx, rc.Cz);
-        if (resessional is not null && c.Sent.Add((rc.Cx, rc.Cz))) SendChunk(c, resessional);
+        Chunk? resident = LoadResidentChunk(rc.Cx, rc.Cz);
+        if (resident is not null && c.Sent.Add((rc.Cx, rc.Cz))) SendChunk(c, resident);
         // Every client receives the new position together with the bumped sequence number.
         Broadcast(Net.Frame(w => {
             w.Write((byte)Net.Death); w.Write(c.OwnerId); w.Write(c.Pos.X); w.Write(c.Pos.Y);

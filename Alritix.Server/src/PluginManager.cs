@@ -758,11 +758,11 @@ sealed class PluginManager:IDisposable
                 // Plugin names must be unique among enabled plugins, compared without case.
                 if (loaded.Any(p => p.Manifest.Name.Equals(manifest.Name, StringComparison.OrdinalIgnoreCase)))
                     throw new InvalidOperationException("A plugin named '" + manifest.Name + "' is already enabled.");
-                var plugginDataDirectory = Path.Combine(dataRoot, safeName);
-                Directory.CreateDirectory(plugginDataDirectory);
+                var pluginDataDirectory = Path.Combine(dataRoot, safeName);
+                Directory.CreateDirectory(pluginDataDirectory);
                 // The context, its log prefix and its command registrations use the safe name
                 // rather than the manifest name.
-                context = new PluginContext(this, safeName, plugginDataDirectory);
+                context = new PluginContext(this, safeName, pluginDataDirectory);
                 // Attach, OnLoad, then OnEnable: bootstrap plugins get their context before either
                 // lifecycle method.
                 if (plugin is IPluginBootstrap bootstrap) bootstrap.Attach(context);

@@ -163,12 +163,12 @@ public sealed class MountainEagleEncounter
                     Move(new Vector3(Position.X, carryLiftY, Position.Z), 12, dt, clear, true);
                     return Event.None;
                 }
-                var abovenest = Nest + Vector3.UnitY * 12;
+                var aboveNest = Nest + Vector3.UnitY * 12;
                 // Inside 1.5 blocks horizontally, the goal switches from 12 above the nest to 2.75
                 // above it. Release happens within about 0.71 blocks of that point.
                 var nearNest = HorizontalDistanceSquared(Position, Nest) < 2.25f;
                 var releaseOver = Nest + Vector3.UnitY * 2.75f;
-                Move(nearNest ? releaseOver : abovenest, 17, dt, clear, true);
+                Move(nearNest ? releaseOver : aboveNest, 17, dt, clear, true);
                 if (Vector3.DistanceSquared(Position, releaseOver) <= .5f)
                 {
                     Begin(Flight.Recover, now + 12);
