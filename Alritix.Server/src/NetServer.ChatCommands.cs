@@ -471,7 +471,7 @@ public partial class NetServer : IPluginNpcHost
         // The frame holds the project count, followed by each project in board order.
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.FactionProjectBoard); w.Write(faction.Projects.Count);
+            w.Write(Net.FactionProjectBoard); w.Write(faction.Projects.Count);
             foreach (var p in faction.Projects.OrderBy(p => p.Complete).ThenByDescending(p => p.Id))
             {
                 w.Write(p.Id); w.Write(p.Title); w.Write(p.Update);
@@ -539,7 +539,7 @@ public partial class NetServer : IPluginNpcHost
             ? $"★ [{faction.Tag}] completed: {contract.Description}!"
             : $"[{faction.Tag}] {contract.Description}: {contract.Progress}/{contract.Target}";
         // The message goes to every connection, not only to members of the faction.
-        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(message); }));
+        Broadcast(Net.Frame(w => { w.Write(Net.ChatMsg); w.Write(message); }));
     }
 
     private void CompleteFactionContract(Conn c, FactionContractKind kind)
@@ -600,7 +600,7 @@ public partial class NetServer : IPluginNpcHost
             }
 
         // The success message goes to every player, prefixed with the restorer's name.
-        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write("★ " + c.Name + ": " + message); }));
+        Broadcast(Net.Frame(w => { w.Write(Net.ChatMsg); w.Write("★ " + c.Name + ": " + message); }));
     }
 
     private bool AimedBlock(Conn c, out Vector3i hit)
@@ -627,7 +627,7 @@ public partial class NetServer : IPluginNpcHost
         // the block's current fluid.
         foreach (var c in changes) packed.Add(new BlockChange(c.x, c.y, c.z, c.type,
             world.GetFluidState(c.x, c.y, c.z)));
-        Broadcast(Net.Frame(w => { w.Write((byte)Net.SetBlocks); BlockChangeCodec.WriteBatch(w, packed); }));
+        Broadcast(Net.Frame(w => { w.Write(Net.SetBlocks); BlockChangeCodec.WriteBatch(w, packed); }));
         // After the broadcast, the sign at every changed position is cleared, with the new block
         // type passed along.
         foreach (var c in changes) ClearSign(new Vector3i(c.x, c.y, c.z), c.type);
@@ -635,7 +635,7 @@ public partial class NetServer : IPluginNpcHost
 
     private static byte[] BlockFrame(int x, int y, int z, BlockType type, bool leafDecay = false) => Net.Frame(w =>
     {
-        w.Write((byte)Net.SetBlock);
+        w.Write(Net.SetBlock);
         BlockChangeCodec.Write(w, new BlockChange(x, y, z, type));
         // The leaf-decay flag is appended only when true, so ordinary frames end right after the
         // block change.
@@ -682,7 +682,7 @@ public partial class NetServer : IPluginNpcHost
     }
 
     private static byte[] HologramFrame(Vector3i pos, string value) => Net.Frame(w =>
-    { w.Write((byte)Net.HologramText); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(value ?? ""); });
+    { w.Write(Net.HologramText); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(value ?? ""); });
 
     private void SendAllHolograms(Conn c)
     {

@@ -106,7 +106,7 @@ public partial class NetServer : IPluginNpcHost
         }
         // All offers from one scan go out in a single manifest frame.
         if (offers != null)
-            Send(c, Net.Frame(w => { w.Write((byte)Net.ChunkManifest); ChunkNetworkCodec.WriteManifest(w, offers); }));
+            Send(c, Net.Frame(w => { w.Write(Net.ChunkManifest); ChunkNetworkCodec.WriteManifest(w, offers); }));
         // Unload what drifted out of the *outer* ring (view+1), not the view ring itself — a
         // crossing then doesn't immediately discard the chunk at the trailing edge; it stays until
         // the player is genuinely past it.
@@ -123,7 +123,7 @@ public partial class NetServer : IPluginNpcHost
             foreach (var key in stale)
             {
                 c.Sent.Remove(key);
-                Send(c, Net.Frame(w => { w.Write((byte)Net.Unload); w.Write(key.Item1); w.Write(key.Item2); }));
+                Send(c, Net.Frame(w => { w.Write(Net.Unload); w.Write(key.Item1); w.Write(key.Item2); }));
             }
         DrainPendingChunkSends(c, ccx, centerZ);
     }
@@ -359,11 +359,11 @@ public partial class NetServer : IPluginNpcHost
                 amount = target.Breath.Air - before;   // a full tank means no effect and no consumed bloom
                 if (amount <= 0f) continue;
             }
-            Send(target, Net.Frame(w => { w.Write((byte)Net.AirloomBreath); w.Write(amount); }));
+            Send(target, Net.Frame(w => { w.Write(Net.AirloomBreath); w.Write(amount); }));
         }
         // Explosions go to every connection, not only those with the blast in their interest.
         foreach (var center in mobs.Explosions)     // blasts → everyone shakes
-            Broadcast(Net.Frame(w => { w.Write((byte)Net.MobExplosion); w.Write(center.X); w.Write(center.Y); w.Write(center.Z); }));
+            Broadcast(Net.Frame(w => { w.Write(Net.MobExplosion); w.Write(center.X); w.Write(center.Y); w.Write(center.Z); }));
         // Each block a blast destroyed is broadcast as an Air edit, the same delta path as a
         // player's break.
         if (mobs.BrokenBlocks.Count > 0)
@@ -606,7 +606,7 @@ public partial class NetServer : IPluginNpcHost
             for (int z = (int)MathF.Floor(center.Z - 1.45f); z <= (int)MathF.Floor(center.Z + 1.45f); z++)
                 for (int x = (int)MathF.Floor(center.X - 1.45f); x <= (int)MathF.Floor(center.X + 1.45f); x++)
                     if (Blocks.IsSolidCollision(world.GetBlock(x, y, z))) landing = y + 1;
-        Send(pilot, Net.Frame(w => { w.Write((byte)Net.GliderCrash); w.Write(center.X); w.Write(landing + 0.01f); w.Write(center.Z); }));
+        Send(pilot, Net.Frame(w => { w.Write(Net.GliderCrash); w.Write(center.X); w.Write(landing + 0.01f); w.Write(center.Z); }));
     }
 
     /// <summary>Tests a point against the glider's body and wing boxes in the pilot's frame.</summary>
@@ -697,7 +697,7 @@ public partial class NetServer : IPluginNpcHost
             if (!dest.Alive || !dest.Joined) continue;
             var payload = Net.Frame(w =>
             {
-                w.Write((byte)Net.MobList);
+                w.Write(Net.MobList);
                 int nearby = 0;
                 // Both passes must select the same mobs, or the count will not match the number of
                 // records that follow.
@@ -720,7 +720,7 @@ public partial class NetServer : IPluginNpcHost
             if (!dest.Alive || !dest.Joined) continue;
             var payload = Net.Frame(w =>
             {
-                w.Write((byte)Net.ArrowList);
+                w.Write(Net.ArrowList);
                 int nearby = 0;
                 foreach (var a in mobs.Arrows.Values) if (InInterest(dest, a.Pos)) nearby++;
                 foreach (var a in playerArrows.Values) if (InInterest(dest, a.Pos)) nearby++;

@@ -161,7 +161,7 @@ public partial class NetServer : IPluginNpcHost
             direction = new Vector3(MathF.Sin(attacker.Yaw), 0, MathF.Cos(attacker.Yaw));
         Vector3 impulse = Vector3.Normalize(direction) * 7.0f + new Vector3(0, 3.5f, 0);
         Send(target, Net.Frame(w => {
-            w.Write((byte)Net.PlayerKnockback); w.Write(impulse.X); w.Write(impulse.Y); w.Write(impulse.Z);
+            w.Write(Net.PlayerKnockback); w.Write(impulse.X); w.Write(impulse.Y); w.Write(impulse.Z);
         }));
     }
 
@@ -278,17 +278,17 @@ public partial class NetServer : IPluginNpcHost
         if (resident is not null && c.Sent.Add((rc.Cx, rc.Cz))) SendChunk(c, resident);
         // Every client receives the new position together with the bumped sequence number.
         Broadcast(Net.Frame(w => {
-            w.Write((byte)Net.Death); w.Write(c.OwnerId); w.Write(c.Pos.X); w.Write(c.Pos.Y);
+            w.Write(Net.Death); w.Write(c.OwnerId); w.Write(c.Pos.X); w.Write(c.Pos.Y);
             w.Write(c.Pos.Z); w.Write(c.RespawnSequence);
         }));
-        if (bedMessage is not null) Send(c, Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(bedMessage); }));
+        if (bedMessage is not null) Send(c, Net.Frame(w => { w.Write(Net.ChatMsg); w.Write(bedMessage); }));
         SendHealth(c); SendHunger(c); SendCombatState(c, 0); // the new life starts calm
         // Only the attacker "the world" gives a plain "died". Every other attacker name, including
         // "drowning", "fire", "lava" and "hunger", gives the "was slain by" form.
         string msg = attacker == "the world" ? $"{c.Name} died" : $"{c.Name} was slain by {attacker}";
         msg += remote ? " and was stranded far away." : ".";
         if (config.GameRules.ShowDeathMessages)
-            Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(msg); }));
+            Broadcast(Net.Frame(w => { w.Write(Net.ChatMsg); w.Write(msg); }));
         // The console line is written even when death messages are turned off for players.
         Console.WriteLine($"[death] {msg}");
     }
@@ -394,7 +394,7 @@ public partial class NetServer : IPluginNpcHost
         {
             DropPile? pile = drops.Find(p => p.Id == id);
             if (pile is not null) Broadcast(PileFrame(pile));
-            else Broadcast(Net.Frame(w => { w.Write((byte)Net.RemovePile); w.Write(id); }));
+            else Broadcast(Net.Frame(w => { w.Write(Net.RemovePile); w.Write(id); }));
         }
     }
 
@@ -426,7 +426,7 @@ public partial class NetServer : IPluginNpcHost
             drops.Add(pile);
             Broadcast(PileFrame(pile));
         }
-        Send(c, Net.Frame(w => { w.Write((byte)Net.ThrowItemResult); w.Write(request); w.Write(accepted); }));
+        Send(c, Net.Frame(w => { w.Write(Net.ThrowItemResult); w.Write(request); w.Write(accepted); }));
         if (accepted > 0) SendInventory(c);
     }
 
@@ -477,7 +477,7 @@ public partial class NetServer : IPluginNpcHost
             if (gameDay - pile.SpawnDay >= 1.0)
             {
                 drops.RemoveAt(i);
-                Broadcast(Net.Frame(w => { w.Write((byte)Net.RemovePile); w.Write(pile.Id); }));
+                Broadcast(Net.Frame(w => { w.Write(Net.RemovePile); w.Write(pile.Id); }));
                 continue;
             }
             // Piles still inside their pickup delay don't move with water. A false result from
@@ -492,7 +492,7 @@ public partial class NetServer : IPluginNpcHost
             if (pile.IsEmpty())
             {
                 drops.RemoveAt(i);
-                Broadcast(Net.Frame(w => { w.Write((byte)Net.RemovePile); w.Write(pile.Id); }));
+                Broadcast(Net.Frame(w => { w.Write(Net.RemovePile); w.Write(pile.Id); }));
             }
             else Broadcast(PileFrame(pile));
         }
@@ -530,7 +530,7 @@ public partial class NetServer : IPluginNpcHost
                 if (IsEmpty(pile.Counts))
                 {
                     drops.RemoveAt(i);
-                    Broadcast(Net.Frame(w => { w.Write((byte)Net.RemovePile); w.Write(pile.Id); }));
+                    Broadcast(Net.Frame(w => { w.Write(Net.RemovePile); w.Write(pile.Id); }));
                 }
                 else Broadcast(PileFrame(pile));
             }
@@ -538,7 +538,7 @@ public partial class NetServer : IPluginNpcHost
             // piles were taken from.
             if (!added) continue;
             SendInventory(c);
-            Send(c, Net.Frame(w => w.Write((byte)Net.LootPickedUp)));
+            Send(c, Net.Frame(w => w.Write(Net.LootPickedUp)));
         }
     }
 
@@ -548,7 +548,7 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     static byte[] PileFrame(DropPile p) => Net.Frame(w =>
     {
-        w.Write((byte)Net.DropPile);
+        w.Write(Net.DropPile);
         DropPileCodec.Write(w, new DropPileSnapshot(p.Id, p.Pos.X, p.Pos.Y, p.Pos.Z, p.Counts));
     });
 
@@ -650,7 +650,7 @@ public partial class NetServer : IPluginNpcHost
     void SendBreath(Conn c)
     {
         c.SentAir = c.Breath!.DisplayAir;
-        Send(c, Net.Frame(w => { w.Write((byte)Net.BreathSync); w.Write(c.SentAir); }));
+        Send(c, Net.Frame(w => { w.Write(Net.BreathSync); w.Write(c.SentAir); }));
     }
 
     /// <summary>
@@ -660,7 +660,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.Health);
+            w.Write(Net.Health);
             PlayerResourceCodec.WriteValue(w, c.Health);
         }));
     }
@@ -672,7 +672,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.Hunger);
+            w.Write(Net.Hunger);
             PlayerResourceCodec.WriteValue(w, c.Hunger);
         }));
     }
@@ -756,16 +756,16 @@ public partial class NetServer : IPluginNpcHost
             while (reportChat.Count > 20) reportChat.Dequeue();
         }
         Console.WriteLine("[chat] " + line);
-        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(line); }));
+        Broadcast(Net.Frame(w => { w.Write(Net.ChatMsg); w.Write(line); }));
     }
 
     /// <summary>Send a message to a single player.</summary>
-    void SendServerMsg(Conn c, string text) => Send(c, Net.Frame(w => { w.Write((byte)Net.ServerMsg); w.Write(text); }));
+    void SendServerMsg(Conn c, string text) => Send(c, Net.Frame(w => { w.Write(Net.ServerMsg); w.Write(text); }));
     /// <summary>
     /// The kick reason is encoded through ConnectionControlCodec rather than as a plain string.
     /// </summary>
     void SendKick(Conn c, string reason) => Send(c, Net.Frame(w => {
-        w.Write((byte)Net.Kick);ConnectionControlCodec.WriteText(w,reason);
+        w.Write(Net.Kick);ConnectionControlCodec.WriteText(w,reason);
     }));
 
     /// <summary>
@@ -776,7 +776,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Conn? conn = conns.Values.FirstOrDefault(x => x.Alive && x.Joined && x.Uid == id);
         if (conn is null) return false;
-        Send(conn, Net.Frame(w => { w.Write((byte)Net.ModMessage); ClientModCodec.WriteMessage(w, channel, payload); }));
+        Send(conn, Net.Frame(w => { w.Write(Net.ModMessage); ClientModCodec.WriteMessage(w, channel, payload); }));
         return true;
     }
 
@@ -787,6 +787,6 @@ public partial class NetServer : IPluginNpcHost
     {
         Conn? conn = conns.Values.FirstOrDefault(x => x.Alive && x.Joined && x.Uid == id);
         if (conn is not null)
-            Send(conn, Net.Frame(w => { w.Write((byte)Net.ClientModOffers); ClientModCodec.WriteOffers(w, offers); }));
+            Send(conn, Net.Frame(w => { w.Write(Net.ClientModOffers); ClientModCodec.WriteOffers(w, offers); }));
     }
 }

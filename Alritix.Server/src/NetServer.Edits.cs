@@ -87,7 +87,7 @@ namespace Alritix
             // all clients receive the new value.
             gameDay = Math.Floor(gameDay) + 1.08d;
             everyoneAsleepSince = -1d;
-            Broadcast(Net.Frame(w => { w.Write((byte)Net.Day); w.Write(gameDay); }));
+            Broadcast(Net.Frame(w => { w.Write(Net.Day); w.Write(gameDay); }));
             foreach (Conn c in conns.Values) WakeFromBed(c, "Everyone slept until morning.");
         }
 
@@ -111,7 +111,7 @@ namespace Alritix
         {
             Send(c, Net.Frame(w =>
             {
-                w.Write((byte)Net.BedSleep);
+                w.Write(Net.BedSleep);
                 w.Write(c.SleepPose != null);
                 if (c.SleepPose != null) PlayerNetworkCodec.WriteSleepPose(w, c.SleepPose.Value);
                 w.Write(message);
@@ -551,7 +551,7 @@ namespace Alritix
         /// </summary>
         static byte[] SignFrame(Vector3i pos, int owner, string[] lines) => Net.Frame(w =>
         {
-            w.Write((byte)Net.SignText); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z);
+            w.Write(Net.SignText); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z);
             w.Write((byte)lines.Length);
             foreach (string line in lines) w.Write(line ?? "");
             w.Write(owner);
@@ -665,7 +665,7 @@ namespace Alritix
                 voidIdentity.HasPos = true;
                 voidIdentity.PosX = at.X; voidIdentity.PosY = at.Y; voidIdentity.PosZ = at.Z;
             }
-            Send(c, Net.Frame(w => { w.Write((byte)Net.Teleport); w.Write(at.X); w.Write(at.Y); w.Write(at.Z); }));
+            Send(c, Net.Frame(w => { w.Write(Net.Teleport); w.Write(at.X); w.Write(at.Y); w.Write(at.Z); }));
             SendServerMsg(c, "You fell into the void — returned to spawn.");
         }
 
@@ -722,7 +722,7 @@ namespace Alritix
             world.SetOwner(ncx, ncz, c.OwnerId);
             StartBorderContract(c, ncx, ncz);
             c.NextFormTime = totalSeconds + config.ChunkFormDelaySeconds;
-            Send(c, Net.Frame(w => { w.Write((byte)Net.FormCooldown); w.Write(ncx); w.Write(ncz); }));
+            Send(c, Net.Frame(w => { w.Write(Net.FormCooldown); w.Write(ncx); w.Write(ncz); }));
             BroadcastOwner(ncx, ncz, c.OwnerId, world.IsHomeChunk(ncx, ncz));
 
             bool isRuinedCastle = world.IsRuinedCastleChunk(ncx, ncz);
@@ -736,19 +736,19 @@ namespace Alritix
             {
                 if (!world.IsCastleCaptured(ncx, ncz)) SpawnCaveMobsInChunk(ncx, ncz, 4, c.Pos);
                 mobs.SpawnCastleWarden(world, ncx, ncz);
-                Broadcast(Net.Frame(w => { w.Write((byte)Net.CaveNetwork); w.Write(ncx); w.Write(ncz); }));
+                Broadcast(Net.Frame(w => { w.Write(Net.CaveNetwork); w.Write(ncx); w.Write(ncz); }));
             }
             else if (isWatchtower && world.TryFindNearestRuinedCastle(ncx, ncz, out int nearX, out int nearZ))
                 SendServerMsg(c, $"A weathered map in the watchtower points toward a ruined castle near chunk ({nearX},{nearZ}).");
             else if (hazard == HazardType.Lava || hazard == HazardType.Fire || hazard == HazardType.Parkour)
             {
                 world.ApplyHazard(ncx, ncz, hazard);
-                Broadcast(Net.Frame(w => { w.Write((byte)Net.ChunkHazard); w.Write(ncx); w.Write(ncz); }));
+                Broadcast(Net.Frame(w => { w.Write(Net.ChunkHazard); w.Write(ncx); w.Write(ncz); }));
             }
             else if (hazard == HazardType.Mobs)
             {
                 SpawnCaveMobsInChunk(ncx, ncz, 5, c.Pos);
-                Broadcast(Net.Frame(w => { w.Write((byte)Net.ChunkHazardMobs); w.Write(ncx); w.Write(ncz); }));
+                Broadcast(Net.Frame(w => { w.Write(Net.ChunkHazardMobs); w.Write(ncx); w.Write(ncz); }));
             }
 
             Console.WriteLine($"{c.Name} formed chunk ({ncx}, {ncz}) [{hazard}].");

@@ -555,7 +555,7 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     void SendChest(Conn c, Vector3i pos, int[] counts, int? moved = null) => Send(c, Net.Frame(w =>
     {
-        w.Write((byte)Net.ChestData);
+        w.Write(Net.ChestData);
         w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z);
         PlayerResourceCodec.WriteInventory(w, counts, 361);
         if (moved.HasValue) w.Write(moved.Value);
@@ -640,7 +640,7 @@ public partial class NetServer : IPluginNpcHost
         foreach (Conn other in conns.Values)
         {
             if (!other.Alive || !other.Joined || Vector3.DistanceSquared(other.Pos, position) >= 24f * 24f) continue;
-            frame ??= Net.Frame(w => { w.Write((byte)Net.ArrowSound); w.Write(impact);
+            frame ??= Net.Frame(w => { w.Write(Net.ArrowSound); w.Write(impact);
                 w.Write(position.X); w.Write(position.Y); w.Write(position.Z); });
             Send(other, frame);
         }
@@ -723,7 +723,7 @@ public partial class NetServer : IPluginNpcHost
     /// The point defaults to zero, as it does for a miss.
     /// </summary>
     void SendFishingUpdate(Conn c, FishingEvent update, Vector3 point = default) =>
-        Send(c, Net.Frame(w => { w.Write((byte)Net.FishingUpdate); w.Write((byte)update);
+        Send(c, Net.Frame(w => { w.Write(Net.FishingUpdate); w.Write((byte)update);
             w.Write(point.X); w.Write(point.Y); w.Write(point.Z); }));
 
     void OnEatFood(Conn c, ItemType item)
@@ -742,7 +742,7 @@ public partial class NetServer : IPluginNpcHost
         // Copies the new hunger to Idn when there is one.
         if (c.Idn != null) c.Idn.Hunger = c.Hunger;
         SendInventory(c); SendHealth(c); SendHunger(c);
-        Send(c, Net.Frame(w => { w.Write((byte)Net.FoodEaten); w.Write((ushort)item); }));
+        Send(c, Net.Frame(w => { w.Write(Net.FoodEaten); w.Write((ushort)item); }));
     }
 
     // Picks the live mob nearest along the ray. Hitboxes are coarse (width/height

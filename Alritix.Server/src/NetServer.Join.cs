@@ -27,7 +27,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.AdminState);
+            w.Write(Net.AdminState);
             w.Write(canPerms);
             w.Write(canBan);
             // The command nodes are merged with build, break and the wildcard, and Distinct
@@ -76,7 +76,7 @@ public partial class NetServer : IPluginNpcHost
     {
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.StatusReply);
+            w.Write(Net.StatusReply);
             ConnectionControlCodec.WriteStatus(w, PublicStatusSnapshot());
         }));
         c.Alive = false; // status is one-shot
@@ -180,7 +180,7 @@ public partial class NetServer : IPluginNpcHost
                 : $"the startup world preload ({worldweaverPreloadCompletedChunks}/{worldweaverPreloadTotalChunks} chunks)";
             Send(c, Net.Frame(w =>
             {
-                w.Write((byte)Net.QueueUpdate);
+                w.Write(Net.QueueUpdate);
                 ConnectionControlCodec.WriteQueueStatus(
                     w, new QueueStatusData(1, 1, 0));
             }));
@@ -285,13 +285,13 @@ public partial class NetServer : IPluginNpcHost
         bool adminAccess = perms.Has(c.Name, "permissions") || perms.Has(c.Name, "ban");
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.AdminAccess);
+            w.Write(Net.AdminAccess);
             w.Write(adminAccess);
         }));
         LogJoin(c, "welcome_sending");
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.Welcome);
+            w.Write(Net.Welcome);
             // The territory UI is on only when claims are active and the world is not a persistent
             // plugin world.
             HandshakeCodec.WriteWelcome(w, new WelcomeData(
@@ -324,7 +324,7 @@ public partial class NetServer : IPluginNpcHost
         SendAllHolograms(c);
         // A Hub-role server forces the connection into Hub mode and tells the client. In Hub mode
         // the watering, bucket and door handlers below reject every request from this player.
-        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write((byte)Net.ForceMode); w.Write((byte)GameMode.Adventure); })); }
+        if (config.Role == ServerRole.Hub) { c.Mode = (int)GameMode.Adventure; Send(c, Net.Frame(w => { w.Write(Net.ForceMode); w.Write((byte)GameMode.Adventure); })); }
 
         // Make sure the chunk the player stands on is present before the
         // push list is built.
@@ -370,7 +370,7 @@ public partial class NetServer : IPluginNpcHost
     // ---- Watering can ------------------------------------------------------
 
     void SendBucketReply(Conn c, BucketAction action) =>
-        Send(c, Net.Frame(w => { w.Write((byte)Net.BucketAction); w.Write((byte)action); }));
+        Send(c, Net.Frame(w => { w.Write(Net.BucketAction); w.Write((byte)action); }));
 
     /// <summary>
     /// Either fills a can from still water or pours one charge onto farmland. The held can's pour
@@ -462,7 +462,7 @@ public partial class NetServer : IPluginNpcHost
                 Vector3.DistanceSquared(recipient.Pos, center) >= 24f * 24f) continue;
             frame ??= Net.Frame(w =>
             {
-                w.Write((byte)Net.WateringSpray);
+                w.Write(Net.WateringSpray);
                 w.Write(source.Pos.X); w.Write(source.Pos.Y + 1.62f); w.Write(source.Pos.Z);
                 w.Write(source.Yaw); w.Write(x); w.Write(y); w.Write(z);
             });

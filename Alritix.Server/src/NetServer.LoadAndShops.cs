@@ -251,7 +251,7 @@ public partial class NetServer : IPluginNpcHost
         // 576) is found, and the same bytes are then reused for every later client.
         foreach (var client in conns.Values)
             if (client.Alive && client.Joined && Vector3.DistanceSquared(client.Pos, pos) < Net.DoorGateSoundRange * Net.DoorGateSoundRange)
-                Send(client, frame ??= Net.Frame(w => { w.Write((byte)Net.DoorGateSound); w.Write(metal); w.Write(opening); w.Write(x); w.Write(y); w.Write(z); }));
+                Send(client, frame ??= Net.Frame(w => { w.Write(Net.DoorGateSound); w.Write(metal); w.Write(opening); w.Write(x); w.Write(y); w.Write(z); }));
     }
 
     ushort[] CopyPersistentBlocks(Chunk chunk)
@@ -449,7 +449,7 @@ public partial class NetServer : IPluginNpcHost
     {
         // The offer carries the seller id, item and price that the client must send back in
         // OnShopPurchase for the purchase to be accepted.
-        Send(c, Net.Frame(w => { w.Write((byte)Net.ShopOffer); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(shop.Seller.OwnerId); w.Write(shop.Seller.Name); w.Write((ushort)shop.Item); w.Write(shop.Price); w.Write(ShopStock(pos, shop)); }));
+        Send(c, Net.Frame(w => { w.Write(Net.ShopOffer); w.Write(pos.X); w.Write(pos.Y); w.Write(pos.Z); w.Write(shop.Seller.OwnerId); w.Write(shop.Seller.Name); w.Write((ushort)shop.Item); w.Write(shop.Price); w.Write(ShopStock(pos, shop)); }));
     }
 
     /// <summary>Stores the buyer's consulted listing identity server-side instead of trusting a block coordinate alone.</summary>

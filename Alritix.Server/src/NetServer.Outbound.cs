@@ -121,7 +121,7 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     void SendOwnerUids(Conn c) => Send(c, Net.Frame(w =>
     {
-        w.Write((byte)Net.OwnerUids);
+        w.Write(Net.OwnerUids);
         w.Write(identities.Count);
         foreach (var id in identities.Values) { w.Write(id.OwnerId); w.Write(id.Uid); }
     }));
@@ -157,14 +157,14 @@ public partial class NetServer : IPluginNpcHost
         if (!c.Idn.Explored.Add(key)) return;
         // The trailing flag is true for the finder's own discovery and false for the copies sent
         // to faction members.
-        Send(c, Net.Frame(w => { w.Write((byte)Net.MapDiscovery); w.Write(cx); w.Write(cz); w.Write(true); }));
+        Send(c, Net.Frame(w => { w.Write(Net.MapDiscovery); w.Write(cx); w.Write(cz); w.Write(true); }));
         var faction = config.Factions ? factions.For(c.Uid) : null;
         if (faction is null) return;
         // Only other live, joined members of the same faction receive it; offline members see it
         // later through SendMapState.
         foreach (var other in conns.Values)
             if (!ReferenceEquals(other, c) && other.Alive && other.Joined && factions.For(other.Uid)?.Id == faction.Id)
-                Send(other, Net.Frame(w => { w.Write((byte)Net.MapDiscovery); w.Write(cx); w.Write(cz); w.Write(false); }));
+                Send(other, Net.Frame(w => { w.Write(Net.MapDiscovery); w.Write(cx); w.Write(cz); w.Write(false); }));
     }
 
     void SendMapState(Conn c)
@@ -181,7 +181,7 @@ public partial class NetServer : IPluginNpcHost
         shared.ExceptWith(personal);
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.MapState);
+            w.Write(Net.MapState);
             w.Write(personal.Count);
             foreach (var key in personal) { w.Write(MapX(key)); w.Write(MapZ(key)); }
             w.Write(shared.Count);
@@ -196,7 +196,7 @@ public partial class NetServer : IPluginNpcHost
         var invitation = config.Factions ? factions.PendingInvitation(c.Uid) : null;
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.FactionManagement);
+            w.Write(Net.FactionManagement);
             w.Write(config.Factions);
             // An empty role string stands for no faction.
             w.Write(own is null ? "" : factions.RoleOf(c.Uid).ToString());
@@ -234,7 +234,7 @@ public partial class NetServer : IPluginNpcHost
             }
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.FactionState);
+            w.Write(Net.FactionState);
             w.Write(own?.Name ?? "");
             w.Write(own?.Tag ?? "");
             w.Write(friendly.Count); foreach (var x in friendly) w.Write(x);
@@ -254,7 +254,7 @@ public partial class NetServer : IPluginNpcHost
 
     void SendPlayerLeft(Conn dest, int ownerId) => Send(dest, Net.Frame(w =>
     {
-        w.Write((byte)Net.PlayerLeft);
+        w.Write(Net.PlayerLeft);
         w.Write(ownerId);
     }));
 
@@ -292,7 +292,7 @@ public partial class NetServer : IPluginNpcHost
     /// </summary>
     byte[] BuildPlayerState(Conn p) => Net.Frame(w =>
     {
-        w.Write((byte)Net.PlayerState);
+        w.Write(Net.PlayerState);
         // The shield reads armor slot 4 and needs an array longer than 4; slots 0 to 3 are copied
         // below and a null Armor writes zeros.
         var state = new PlayerStateData
@@ -318,7 +318,7 @@ public partial class NetServer : IPluginNpcHost
     void SendSettlements(Conn dest) => Send(dest, Net.Frame(w =>
     {
         // The whole settlements collection is encoded on every send.
-        w.Write((byte)Net.Settlements);
+        w.Write(Net.Settlements);
         SettlementCodec.Write(w, settlements);
     }));
 
@@ -384,7 +384,7 @@ public partial class NetServer : IPluginNpcHost
         bool home = world.IsHomeChunk(ch.ChunkX, ch.ChunkZ);
         if (chunkFrames.TryGetValue(key, out var c) && ReferenceEquals(c.ch, ch) && c.rev == ch.BlockRevision
             && c.owner == owner && c.home == home) return c.frame;
-        var f = Net.Frame(w => { w.Write((byte)Net.AddChunk);
+        var f = Net.Frame(w => { w.Write(Net.AddChunk);
             // CopyBlocks encodes a snapshot of the blocks.
             ChunkNetworkCodec.WriteChunk(w, new ChunkNetworkData(ch.ChunkX, ch.ChunkZ, owner, home, ch.CopyBlocks())); });
         chunkFrames[key] = (ch, ch.BlockRevision, owner, home, f);
@@ -405,7 +405,7 @@ public partial class NetServer : IPluginNpcHost
         RemoveInvalidShops(cx, cz, owner);
         Broadcast(Net.Frame(w =>
         {
-            w.Write((byte)Net.Owner);
+            w.Write(Net.Owner);
             ChunkNetworkCodec.WriteOwnership(w, new ChunkOwnershipData(cx, cz, owner, home));
         }));
     }
@@ -426,7 +426,7 @@ public partial class NetServer : IPluginNpcHost
                 foreach (var o in conns.Values) o.RemotePlayers.Remove(c.OwnerId);
                 plugins.PlayerLeft(ToPluginPlayer(c));
                 // Everyone still joined is told, regardless of view distance.
-                Broadcast(Net.Frame(w => { w.Write((byte)Net.PlayerLeft); w.Write(c.OwnerId); }));
+                Broadcast(Net.Frame(w => { w.Write(Net.PlayerLeft); w.Write(c.OwnerId); }));
                 Console.WriteLine($"{c.Name} left. {CountJoined()} online.");
             }
         }
@@ -463,7 +463,7 @@ public partial class NetServer : IPluginNpcHost
         conns.Values.Where(c => c.Alive && c.Joined).Select(ToPluginPlayer).ToArray();
 
     void PluginBroadcast(string message) =>
-        Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write(message ?? ""); }));
+        Broadcast(Net.Frame(w => { w.Write(Net.ChatMsg); w.Write(message ?? ""); }));
 
     /// <summary>
     /// False means no live, joined player matched; a null message is sent as empty text.
@@ -590,7 +590,7 @@ public partial class NetServer : IPluginNpcHost
         c.Pitch = location.Pitch;
         Send(c, Net.Frame(w =>
         {
-            w.Write((byte)Net.Teleport);
+            w.Write(Net.Teleport);
             w.Write(location.X); w.Write(location.Y); w.Write(location.Z);
         }));
         return true;
@@ -603,7 +603,7 @@ public partial class NetServer : IPluginNpcHost
         if (c is null || !Enum.IsDefined(typeof(Alritix.PluginApi.PluginGameMode), gameMode)) return false;
         var mode = (GameMode)gameMode;
         c.Mode = (int)mode;
-        Send(c, Net.Frame(w => { w.Write((byte)Net.ForceMode); w.Write((byte)mode); }));
+        Send(c, Net.Frame(w => { w.Write(Net.ForceMode); w.Write((byte)mode); }));
         return true;
     }
 

@@ -28,7 +28,7 @@ if (connection.Idn != null) SendPoints(connection);
 if (connection.IsWorldweaverAgent)
 Send(connection, Net.Frame(writer =>
 {
-writer.Write((byte)Net.WorldweaverReward);
+writer.Write(Net.WorldweaverReward);
 WorldweaverCodec.WriteReward(writer, new WorldweaverReward(job.JobId, job.TileX, job.TileZ, awarded, total,
 awarded > 0 ? $"Quorum approved tile ({job.TileX},{job.TileZ})." : "This contribution was already credited."));
 }));
@@ -275,7 +275,7 @@ return;
 }
 Send(c, Net.Frame(w =>
 {
-w.Write((byte)Net.FurnaceJob);
+w.Write(Net.FurnaceJob);
 FurnaceCodec.WriteState(w, c.Idn.Furnace, produced);
 }));
 }
@@ -355,8 +355,8 @@ for (int i = 0; i < loaded.Length; i++) {
 }
 }
 
-void SendArmor(Conn c) => Send(c, Net.Frame(w => { w.Write((byte)Net.SetArmor); PlayerResourceCodec.WriteArmor(w, c.Armor); }));
-void SendArmorWear(Conn c) => Send(c, Net.Frame(w => { w.Write((byte)Net.ArmorWear); PlayerResourceCodec.WriteInventory(w, c.Idn.ArmorWear, 0); }));
+void SendArmor(Conn c) => Send(c, Net.Frame(w => { w.Write(Net.SetArmor); PlayerResourceCodec.WriteArmor(w, c.Armor); }));
+void SendArmorWear(Conn c) => Send(c, Net.Frame(w => { w.Write(Net.ArmorWear); PlayerResourceCodec.WriteInventory(w, c.Idn.ArmorWear, 0); }));
 void SendPoints(Conn c) => Send(c, Net.Frame(w => { w.Write((byte)32); PlayerResourceCodec.WriteValue(w, c.Idn?.Points ?? 0); }));
 void AwardPoints(Conn c, int amount)
 {
@@ -369,7 +369,7 @@ void DamageMob(Conn? c, int mobId, int dmg, string verb, bool gliderShot = false
 if (!mobs.Mobs.TryGetValue(mobId, out var damaged) || c != null && (damaged.Guard || damaged.IsNpc)) return;
 bool died = mobs.Damage(mobId, dmg, c == null ? Vector3.Zero : damaged.Pos - c.Pos, c == null);
 if (c != null && damaged.Species == MobSpecies.MountainEagle) MountainEagleHit(c, damaged, died, gliderShot);
-Broadcast(Net.Frame(w => { w.Write((byte)Net.MobHurt); w.Write(mobId); w.Write(died); }));
+Broadcast(Net.Frame(w => { w.Write(Net.MobHurt); w.Write(mobId); w.Write(died); }));
 if (!died) return;
 if (damaged.Species == MobSpecies.MountainEagleNest) { DestroyMountainEagleNest(c, damaged); return; }
 if (c != null && damaged.Warden) DefeatCastleWarden(c, damaged);
@@ -411,7 +411,7 @@ void DefeatCastleWarden(Conn c, Mob warden)
             for (int ncz = chunkZ - 1; ncz <= chunkZ + 1; ncz++) BroadcastOwner(ncx,ncz,c.OwnerId,world.IsHomeChunk(ncx,ncz));
     mobs.SpawnDungeonCaptain(world, chunkX, chunkZ);
     SendServerMsg(c, "Underground Fortress: descend through the Collapsed Mine and defeat the Buried Foreman.");
-    Broadcast(Net.Frame(w => { w.Write((byte)Net.ChatMsg); w.Write("★ " + c.Name + " defeated the Ruined Warden and claimed the castle!"); }));
+    Broadcast(Net.Frame(w => { w.Write(Net.ChatMsg); w.Write("★ " + c.Name + " defeated the Ruined Warden and claimed the castle!"); }));
 }
 
 void DefeatFortressBoss(Conn? c, Mob boss)
@@ -438,7 +438,7 @@ void UpdateStamina(Conn c)
         c.Stamina = Math.Min(Items.MaxStamina, c.Stamina + (float)elapsed * Items.StaminaRegenPerSecond);
 }
 void SendCombatState(Conn c, byte feedback = 0)
-    => Send(c, Net.Frame(w => { w.Write((byte)Net.CombatState); w.Write(c.Stamina); w.Write((byte)c.ComboStep); w.Write(feedback); }));
+    => Send(c, Net.Frame(w => { w.Write(Net.CombatState); w.Write(c.Stamina); w.Write((byte)c.ComboStep); w.Write(feedback); }));
 bool SpendStamina(Conn c, float amount)
 {
     UpdateStamina(c);

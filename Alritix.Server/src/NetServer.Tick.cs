@@ -176,7 +176,7 @@ public partial class NetServer : IPluginNpcHost {
             dayBeat = 0;
             if (config.Factions) UpdateFactionBorderContracts();
             Broadcast(Net.Frame(w => {
-                w.Write((byte)Net.Day);
+                w.Write(Net.Day);
                 w.Write(gameDay);
             }));
         }
