@@ -634,8 +634,7 @@ public sealed class HollowCompanionPlugin : GamePlugin
                 if (!CanUse(player, "worldedit", out var permissionResult)) Server.SendMessage(player.Id, "[Carity] " + permissionResult);
                 else
                 {
-                    var changed = (config.AllowDestruction || Server.GetBlock(wantedPosition.X, wantedPosition.Y, wantedPosition.Z) == 0)
-                        && Server.SetBlock(wantedPosition.X, wantedPosition.Y, wantedPosition.Z, blockId);
+                    var changed = TrySetBlock(wantedPosition, blockId);
                     Server.SendMessage(player.Id, "[Carity] " + (changed ? $"Set ({wantedPosition.X}, {wantedPosition.Y}, {wantedPosition.Z}) to {blockName}." : "I could not place that block there."));
                 }
                 return true;
@@ -663,10 +662,13 @@ public sealed class HollowCompanionPlugin : GamePlugin
         if (command.Arguments.Count >= 5 && int.TryParse(command.Arguments[2], out var x) && int.TryParse(command.Arguments[3], out var y) && int.TryParse(command.Arguments[4], out var z))
             position = new BlockPosition(x, y, z);
         else position = PositionInFrontOf(command.Player);
-        var changed = (config.AllowDestruction || Server.GetBlock(position.X, position.Y, position.Z) == 0)
-            && Server.SetBlock(position.X, position.Y, position.Z, blockId);
-        command.Reply(changed ? $"Carity set ({position.X}, {position.Y}, {position.Z}) to {name}." : "Carity could not place that block there.");
+        command.Reply(TrySetBlock(position, blockId) ? $"Carity set ({position.X}, {position.Y}, {position.Z}) to {name}." : "Carity could not place that block there.");
     }
+
+    // Only an air cell is set while destruction is off.
+    private bool TrySetBlock(BlockPosition position, ushort blockId) =>
+        (config.AllowDestruction || Server.GetBlock(position.X, position.Y, position.Z) == 0)
+        && Server.SetBlock(position.X, position.Y, position.Z, blockId);
 
     private void Summon(CommandContext command)
     {
