@@ -129,14 +129,14 @@ public partial class MobManager {
                 // Velocity is split into a unit direction and a speed, so the body moves speed
                 // times dt along it this frame.
                 var dir = m.KnockVel; float spd = dir.Length(); dir /= spd;
-                if (m.Species == MobSpecies.Bird || m.Species == MobSpecies.Rook || m.Species == MobSpecies.Fish || m.Species == MobSpecies.Deepmaw || AmbientWildlife.IsFlying(m.Species) || AmbientWildlife.IsAquatic(m.Species) || IsSecondWaveFlying(m.Species) || IsSecondWaveAquatic(m.Species)) {
+                if (IsFlyingCreature(m.Species) || IsAquaticCreature(m.Species)) {
                     // flyers and swimmers are borne on the air or the water, so a hit doesn't pile
                     // them into the wall they were standing against
                     var step = m.Pos + dir * (spd * dt);
-                    // The whole || chain is the ternary's condition: flyers need a clear air cell,
-                    // and the rest of this branch (swimmers) need a water cell. A blocked step
+                    // Flyers need a clear air cell, and the rest of this branch (swimmers) need a
+                    // water cell. A blocked step
                     // leaves the position unchanged.
-                    if (m.Species == MobSpecies.Bird || m.Species == MobSpecies.Rook || AmbientWildlife.IsFlying(m.Species) || IsSecondWaveFlying(m.Species) ? IsBirdCellClear(world, step.X, step.Y, step.Z) : IsWaterCell(world, step))
+                    if (IsFlyingCreature(m.Species) ? IsBirdCellClear(world, step.X, step.Y, step.Z) : IsWaterCell(world, step))
                         m.Pos = step;
                 } else {
                     // If TryStep fails the body stays put, but the velocity below still decays, so

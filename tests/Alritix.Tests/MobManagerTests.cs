@@ -60,6 +60,20 @@ public class MobManagerTests
     }
 
     [Fact]
+    public void AStruckAshwingIsKnockedThroughTheAirNotDownToTheFloor()
+    {
+        var world = FlatWorld();
+        var mobs = new MobManager(3);
+        var air = new Vector3(0.5f, GrassY + 12, 0.5f);
+        mobs.SpawnSpeciesAt(air, MobSpecies.Ashwing);
+        var ashwing = mobs.Mobs.Values.Single();
+        ashwing.KnockVel = new Vector3(6, 0, 0);
+        mobs.Tick(world, 0.05f, 1, new[] { air + new Vector3(0, 0, 30) });
+        Assert.True(ashwing.Pos.Y > GrassY + 10, $"the ashwing fell to {ashwing.Pos.Y}");
+        Assert.True(ashwing.Pos.X > air.X);
+    }
+
+    [Fact]
     public void CastleGuardsStandAtTheirPostsAndComeBackAfterDeath()
     {
         var world = new World(7, chunkRadius: 1) { SolidFloor = true };
