@@ -83,6 +83,11 @@ public class PluginServerTests
         client.WaitForMessage("llm=on.");
         client.Send(Net.Chat, w => w.Write("@carity how are you?"));
         client.WaitForMessage("[Carity] (tiny stand-in) You said \"how are you?\" - 3 words, noted.");
+        // A greeting that names a time of day is talked to, and only a request changes the time.
+        client.Send(Net.Chat, w => w.Write("@carity good morning"));
+        client.WaitForMessage("[Carity] (tiny stand-in) You said \"good morning\" - 2 words, noted.");
+        client.Send(Net.Chat, w => w.Write("@carity set the time to dusk"));
+        client.WaitForMessage("[Carity] Time set to dusk.");
 
         Directory.CreateDirectory(Path.Combine(directory, "Models"));
         TinyGguf.Write(Path.Combine(directory, "Models", "carity.gguf"));

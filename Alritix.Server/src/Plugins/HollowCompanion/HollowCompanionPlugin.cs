@@ -616,7 +616,7 @@ public sealed class HollowCompanionPlugin : GamePlugin
             return true;
         }
 
-        if (TryFindTimeValue(text, out var timeValue))
+        if ((lower.Contains("time") || lower.Contains("make it") || lower.Contains("set")) && TryFindTimeValue(text, out var timeValue))
         {
             if (!CanUse(player, "weather", out var permissionResult)) Server.SendMessage(player.Id, "[Carity] " + permissionResult);
             else Server.SendMessage(player.Id, "[Carity] " + (Server.SetTimeOfDay(timeValue) ? $"Time set to {timeValue}." : "I could not understand that time."));
