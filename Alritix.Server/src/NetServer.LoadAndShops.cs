@@ -202,7 +202,9 @@ public partial class NetServer : IPluginNpcHost
             if (migrateLegacy)
                 Console.WriteLine("Chunk migration complete; the next autosave will replace world.sav with compact v18 metadata.");
         }
-        catch (Exception ex) { Console.WriteLine("Load failed (starting fresh): " + ex.Message); }
+        // What was read before the failure stays loaded, and the next save replaces the file, so
+        // the file is copied aside first.
+        catch (Exception ex) { File.Copy(path, path + ".failed.bak", true); Console.WriteLine($"Load failed partway, keeping what was read (the save is copied to {path}.failed.bak): " + ex.Message); }
     }
 
     /// <summary>

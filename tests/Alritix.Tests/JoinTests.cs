@@ -108,7 +108,20 @@ public class JoinPersistenceTests
             Assert.Equal(BlockType.Stone, FluidState.BlockOf(chunk.Blocks[((100 - VoxelDimensions.MinY) * 16 + 9) * 16 + 9]));
             using var second = new JoinClient(server, accountService, hash);
             Assert.False(second.WaitForFrame(Net.AdminAccess).ReadBoolean());
+            server.Type("quit");
+            Assert.Equal(0, server.WaitForExit());
         }
+        // A save cut off partway is kept aside before the next save replaces it.
+        string save = Path.Combine(directory, "world.sav");
+        byte[] cut = File.ReadAllBytes(save)[..(int)(new FileInfo(save).Length / 2)];
+        File.WriteAllBytes(save, cut);
+        using (var server = ServerProcess.StartServer(directory, JoinClient.ServerEnvironment(accountService)))
+        {
+            server.WaitFor("Load failed");
+            server.Type("quit");
+            Assert.Equal(0, server.WaitForExit());
+        }
+        Assert.Equal(cut, File.ReadAllBytes(save + ".failed.bak"));
     }
 }
 
