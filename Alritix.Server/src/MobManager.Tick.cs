@@ -134,8 +134,7 @@ public partial class MobManager {
                     // them into the wall they were standing against
                     var step = m.Pos + dir * (spd * dt);
                     // Flyers need a clear air cell, and the rest of this branch (swimmers) need a
-                    // water cell. A blocked step
-                    // leaves the position unchanged.
+                    // water cell. A blocked step leaves the position unchanged.
                     if (IsFlyingCreature(m.Species) ? IsBirdCellClear(world, step.X, step.Y, step.Z) : IsWaterCell(world, step))
                         m.Pos = step;
                 } else {
