@@ -113,7 +113,7 @@ public class JoinPersistenceTests
         }
         // A save cut off partway is kept aside before the next save replaces it.
         string save = Path.Combine(directory, "world.sav");
-        byte[] cut = File.ReadAllBytes(save)[..(int)(new FileInfo(save).Length / 2)];
+        byte[] whole = File.ReadAllBytes(save), cut = whole[..(whole.Length / 2)];
         File.WriteAllBytes(save, cut);
         using (var server = ServerProcess.StartServer(directory, JoinClient.ServerEnvironment(accountService)))
         {
